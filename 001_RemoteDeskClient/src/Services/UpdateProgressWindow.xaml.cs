@@ -1,0 +1,43 @@
+using System.Windows;
+
+namespace RemoteDesk.Client.Services;
+
+public partial class UpdateProgressWindow : Window
+{
+    public UpdateProgressWindow(string newVersion)
+    {
+        InitializeComponent();
+        VersionText.Text = "نسخه " + newVersion;
+    }
+
+    public void ReportProgress(double fraction, long bytesRead, long total)
+    {
+        // Invoke marshals calls made off the UI thread onto it and blocks the caller until the
+        // update is applied.
+        Dispatcher.Invoke(() =>
+        {
+            Bar.Value = fraction * 100;
+            StatusText.Text = $"{FormatSize(bytesRead)} از {FormatSize(total)}  ({fraction * 100:F1}%)";
+        });
+    }
+
+    /// <summary>وقتی دانلود تمام شد و حالا در حال اجرای نصاب هستیم — نوار رو نامعیّن می‌کنیم.</summary>
+    public void SetInstalling()
+    {
+        Dispatcher.Invoke(() =>
+        {
+            Bar.IsIndeterminate = true;
+            StatusText.Text = "در حال اجرای نصب‌کننده — لطفاً صبر کنید ...";
+        });
+    }
+
+    /// <summary>
+    /// Binary steps of 1024: 1536 bytes gives "1.5 KB", 3145728 gives "3.0 MB".
+    /// </summary>
+    private static string FormatSize(long bytes)
+    {
+        if (bytes < 1024) return $"{bytes} B";
+        if (bytes < 1024 * 1024) return $"{bytes / 1024.0:F1} KB";
+        return $"{bytes / 1024.0 / 1024.0:F1} MB";
+    }
+}
