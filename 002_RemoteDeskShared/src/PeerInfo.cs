@@ -21,3 +21,17 @@ public sealed record RegisterResult(
     string? Error,
     bool    IsNewId = false,
     string  Secret = "");
+
+/// <summary>What the hub knows of an id before a connection is requested.</summary>
+public enum PeerLookupStatus
+{
+    /// <summary>The numbers travel on the wire.</summary>
+    Unknown = 0,
+    Online = 1,
+    KnownButOffline = 2,
+}
+
+/// <summary>Answer to LookupPeer.</summary>
+public sealed record PeerLookupResult(
+    PeerLookupStatus Status,
+    string? DisplayName);

@@ -12,6 +12,12 @@ public enum FrameCodec : byte
     /// </summary>
     H264 = 1,
     JpegDelta = 2,
+    /// <summary>Full frames plus deltas; full frames travel Deflate-packed.</summary>
+    Compound = 3,
+    /// <summary>Full frames and deltas packed with Zstandard.</summary>
+    Zstd = 4,
+    /// <summary>Raw pixels packed with Deflate.</summary>
+    Deflate = 5,
 }
 
 /// <summary>Musknapp.</summary>
