@@ -40,3 +40,6 @@ public static class LocalizationManager
 
     public static void ApplyDirection(FrameworkElement element) => element.FlowDirection = Direction;
 }
+
+/// <summary>Stored in AddressBookData.Language as "Fa"/"En".</summary>
+public enum AppLanguage { Fa, En }
