@@ -357,7 +357,7 @@ namespace RemoteDesk.Client
                     return;
                 }
                 Services.AppLog.Log("FIREWALL", "قواعدِ فایروال ناقص\u200Cاند و دسترسیِ مدیر داریم — ترمیمِ خودکار ...");
-                if (Services.FirewallHelper.Repair(gui: false))
+                if (Services.FirewallHelper.Repair(elevate: false))
                     Services.FirewallHelper.Check();
             }
             catch (Exception ex) { Services.AppLog.Log("FIREWALL", $"ترمیمِ خودکار انجام نشد: {ex.Message}"); }

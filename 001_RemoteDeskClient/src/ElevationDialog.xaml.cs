@@ -29,7 +29,7 @@ public partial class ElevationDialog : Window
 
         switch (mode)
         {
-            case ElevationDialogMode.InfoElevated:
+            case ElevationDialogMode.Elevated:
                 TitleText.Text     = "با دسترسیِ مدیر اجرا شده";
                 SubtitleText.Text  = "این سیستم از راه دور تقریباً کامل قابلِ کنترل است";
                 ListHeaderText.Text = "این موارد از راه دور کلیک و کیبورد می‌گیرند:";
@@ -39,7 +39,7 @@ public partial class ElevationDialog : Window
                 ShowInfoOnly();
                 break;
 
-            case ElevationDialogMode.InfoService:
+            case ElevationDialogMode.Service:
                 TitleText.Text      = "دسترسیِ کامل";
                 SubtitleText.Text   = "سرویسِ سیستمیِ PeldeNor فعال است";
                 ListHeaderText.Text = "همه‌ی این موارد از راه دور کلیک و کیبورد می‌گیرند:";

@@ -377,7 +377,9 @@ public partial class MainWindow : Window
 
     private void OnOpenFirewall(object sender, RoutedEventArgs e)
     {
-        var ok = FirewallManager.TryOpenPorts(out var msg);
+        var ok = FirewallHelper.Repair() && FirewallHelper.Check() == FirewallStatus.Ok;
+        var msg = ok ? "قواعدِ فایروال ساخته شدند؛ ورودیِ TCP و UDP برای PeldeNor باز است."
+                     : "ساختنِ قواعدِ فایروال ممکن نشد (اجازه\u200Cی مدیر داده نشد یا netsh خطا داد).";
         FirewallStatusText.Text = msg;
         WpfMsgBox.Show(msg, ok ? "فایروال" : "فایروال — ناموفق");
     }

@@ -141,7 +141,7 @@ internal static class GatewayMode
 
         GatewayPolicy? policy = null;
         string? why = null;
-        if (!GatewayPolicy.Verify(doc, rootKey, ref policy, ref why)) return (false, why!, null);
+        if (!GatewayPolicy.Verify(doc, rootKey, out policy, out why)) return (false, why!, null);
 
         // The TLS key is checked only after the signature has passed, so it is compared against a
         // verified policy.

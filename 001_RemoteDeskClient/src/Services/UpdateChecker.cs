@@ -136,7 +136,7 @@ public static class UpdateChecker
                     "به‌روزرسانی PeldeNor", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return false;
             }
-            var lines = body.Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            var lines = body.Replace("\r", "").Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
             if (lines.Length < 2) return false;
 
             var versionStr = lines[0].Trim();
@@ -151,8 +151,8 @@ public static class UpdateChecker
             }
             else
             {
-                // 32-bit process → use line 3 (x86 download, win-x86) if available, otherwise fall back to line 2
-                downloadUrl = lines.Length >= 3 ? lines[2].Trim() : lines[1].Trim();
+                // 32-bit process → use line 3 (x86 download, win-x86) if it is a link, otherwise fall back to line 2
+                downloadUrl = lines.Length >= 3 && lines[2].StartsWith("http", StringComparison.OrdinalIgnoreCase) ? lines[2].Trim() : lines[1].Trim();
                 AppLog.Log("UPDATE", "معماری فعلی: x86 → لینک دانلود: " + downloadUrl);
             }
 
