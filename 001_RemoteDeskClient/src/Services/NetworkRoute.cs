@@ -21,20 +21,16 @@ public static class NetworkRoute
     private static readonly TimeSpan ProbeTimeout = TimeSpan.FromSeconds(8);
     private static volatile RouteInfo _current = new(RouteKind.Unknown, IPAddress.None, "", -1, "هنوز آزمایش نشده");
     private static volatile Uri? _server;
-    private static CancellationTokenSource? _changeDebounce;
-    private static int _watching;
 
     public static RouteInfo Current => _current;
 
     /// <summary>Raised when an evaluation ends on another route (kind, address or adapter).</summary>
     public static event Action<RouteInfo>? RouteChanged;
 
-    /// <summary>The server the route is tested against; from now on a network change re-tests it.</summary>
+    /// <summary>The server the route is tested against.</summary>
     public static void SetServer(string url)
     {
         if (Uri.TryCreate(url, UriKind.Absolute, out var uri)) _server = uri;
-        if (Interlocked.Exchange(ref _watching, 1) == 0)
-            NetworkChange.NetworkAddressChanged += (_, _) => _ = ReevaluateAfterChangeAsync();
     }
 
     /// <summary>Tests the routes the settings allow, keeps and logs the fastest; throws when none reaches the server.</summary>
@@ -175,15 +171,5 @@ public static class NetworkRoute
         AppLog.Log("NET", $"مسیر ({reason}): {info.Description}");
         if (old.Kind != info.Kind || !old.LocalIp.Equals(info.LocalIp) || old.AdapterName != info.AdapterName)
             RouteChanged?.Invoke(info);
-    }
-
-    private static async Task ReevaluateAfterChangeAsync()
-    {
-        var cts = new CancellationTokenSource();
-        Interlocked.Exchange(ref _changeDebounce, cts)?.Cancel();
-        try { await Task.Delay(2000, cts.Token); }
-        catch (OperationCanceledException) { return; }
-        try { await EvaluateAsync("تغییرِ شبکه"); }
-        catch (Exception ex) { AppLog.Log("NET", "آزمایشِ مسیر پس از تغییرِ شبکه ناموفق بود: " + ex.Message); }
     }
 }
