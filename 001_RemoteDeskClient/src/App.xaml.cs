@@ -56,18 +56,6 @@ namespace RemoteDesk.Client
         private bool _reallyExit;
         private Services.AgentPipeServer? _agentServer;
 
-        public static bool IsPortable => true; /* همیشه — هیچ بستهٔ نصبی منتشر نمی‌شود */
-
-        /* عاملِ نشست (session agent): پروسهٔ دومِ داخل همین بسته که سرویسِ SYSTEM به
-           حوزهٔ فعال اسپانِ می‌کند تا روی دسکتاپ‌های UAC و پنجره‌های با دسترسیِ بالاتر
-           هم ورودی/تصویر داشته باشد. این نمونه فقط با پرچم --session-agent بالا می‌آید:
-           بدونِ پنجره و tray، و کارش گوش‌دادن به مجرای نام‌دار است. */
-        public static bool IsSessionAgent { get; private set; }
-
-        /* حالتِ سرور (service host): پروسهٔ SYSTEM که تحتِ سرویسِ ویندوز اجرا می‌شود.
-           این حالت هیچ پنجره‌ای نشان نمی‌دهد. */
-        public static bool IsServiceHost { get; private set; }
-
         /* پرچم‌های Win32 که حالتِ خطاهای سراسری را تغییر می‌دهند. اگر برنامه بدون سرپرست
            روی نگاشته‌های فایل (فونت‌ها، DLL‌های بازاندازپذیر) نشسته باشد، ویندوز دیالوگ
            «An application requires files which are on this network path which is unavailable…»
@@ -273,6 +261,8 @@ namespace RemoteDesk.Client
 
             if (IsServiceHost)
             {
+                // Lets user instances see that the service host runs (MachineStore.ReadServiceHeartbeat).
+                Services.MachineStore.StartServiceHeartbeat();
                 /* پنجره بیرون از صفحه ساخته می‌شود و پس از بارگذاری مخفی می‌ماند؛
                    بستنش جز هنگامِ خروجِ واقعی لغو می‌شود. */
                 _main = new MainWindow

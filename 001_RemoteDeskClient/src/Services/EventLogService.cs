@@ -8,23 +8,20 @@ namespace RemoteDesk.Client.Services;
 
 /// <summary>
 /// Process-wide singleton that keeps up to MaxEvents events in memory and mirrors them to a JSON
-/// file in roaming AppData. Every change rewrites the whole file.
+/// file in the data folder the address book uses. Every change rewrites the whole file.
 /// </summary>
 public sealed class EventLogService
 {
     public static EventLogService Instance => _instance.Value;
-    private static readonly System.Lazy<EventLogService> _instance = new(() => new EventLogService());
+    private static readonly System.Lazy<EventLogService> _instance = new(() => new EventLogService(AddressBook.FolderPath));
 
     private readonly string _path;
     private readonly object _lock = new();
     private readonly List<SessionEvent> _events = new();
     private const int MaxEvents = 5000;
 
-    private EventLogService()
+    internal EventLogService(string dir)
     {
-        var dir = Path.Combine(
-            System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData),
-            "PeldeNor");
         Directory.CreateDirectory(dir);
         _path = Path.Combine(dir, "session_events.json");
         // This runs once, through the Lazy, so the history is loaded before any caller can log or
