@@ -36,18 +36,7 @@ public static class MachineStore
     }
 
     /// <summary>Elevated administrator or SYSTEM, the accounts the store lets write.</summary>
-    public static bool CanWrite
-    {
-        get
-        {
-            try
-            {
-                using var id = WindowsIdentity.GetCurrent();
-                return new WindowsPrincipal(id).IsInRole(WindowsBuiltInRole.Administrator);
-            }
-            catch { return false; }
-        }
-    }
+    public static bool CanWrite => PrivilegeContext.IsElevated;
 
     public static MachineStatus GetStatus()
     {

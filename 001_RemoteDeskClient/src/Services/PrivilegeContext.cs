@@ -1,4 +1,3 @@
-using System.IO;
 using System.Diagnostics;
 using System.Security.Principal;
 
@@ -29,20 +28,8 @@ public static class PrivilegeContext
         catch { return false; }
     }
 
-    /// <summary>
-    /// The service keeps touching service.ready in the update inbox (the signal ServiceUpdater
-    /// reads); a file older than 2 minutes means it is not running.
-    /// </summary>
-    public static bool IsServiceRunning()
-    {
-        try
-        {
-            var ready = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-                                     "PeldeNor", "Update", "service.ready");
-            return File.Exists(ready) && DateTime.UtcNow - File.GetLastWriteTimeUtc(ready) <= TimeSpan.FromMinutes(2);
-        }
-        catch { return false; }
-    }
+    /// <summary>The --service-host instance is up: its heartbeat in the machine store is fresh.</summary>
+    public static bool IsServiceRunning() => MachineStore.ReadServiceHeartbeat().Active;
 
     /// <summary>One log line: account, SID, SYSTEM, elevation, role and Windows session.</summary>
     public static string Describe()
