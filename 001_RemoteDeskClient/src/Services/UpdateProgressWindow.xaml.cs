@@ -17,7 +17,7 @@ public partial class UpdateProgressWindow : Window
         Dispatcher.Invoke(() =>
         {
             Bar.Value = fraction * 100;
-            StatusText.Text = $"{FormatSize(bytesRead)} از {FormatSize(total)}  ({fraction * 100:F1}%)";
+            StatusText.Text = $"{FileSizeFormatter.Format(bytesRead)} از {FileSizeFormatter.Format(total)}  ({fraction * 100:F1}%)";
         });
     }
 
@@ -29,15 +29,5 @@ public partial class UpdateProgressWindow : Window
             Bar.IsIndeterminate = true;
             StatusText.Text = "در حال اجرای نصب‌کننده — لطفاً صبر کنید ...";
         });
-    }
-
-    /// <summary>
-    /// Binary steps of 1024: 1536 bytes gives "1.5 KB", 3145728 gives "3.0 MB".
-    /// </summary>
-    private static string FormatSize(long bytes)
-    {
-        if (bytes < 1024) return $"{bytes} B";
-        if (bytes < 1024 * 1024) return $"{bytes / 1024.0:F1} KB";
-        return $"{bytes / 1024.0 / 1024.0:F1} MB";
     }
 }

@@ -312,9 +312,7 @@ public partial class AccountSecurityWindow : Window
                 System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
                 out var dt)) return "—";
         var local = dt.ToLocalTime();
-        var pc = new System.Globalization.PersianCalendar();
-        // Month and day are zero-padded, so month 1 of the Persian year prints as "01".
-        return $"{pc.GetYear(local)}/{pc.GetMonth(local):00}/{pc.GetDayOfMonth(local):00} {local:HH:mm}";
+        return PersianDate.ToShamsi(local);
     }
 
     private static System.Windows.Media.Imaging.BitmapImage Png(byte[] bytes)
