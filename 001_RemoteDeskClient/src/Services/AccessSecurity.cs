@@ -54,6 +54,8 @@ public sealed class AccessSecurity
         var list = new List<string> { PasswordHasher.Hash(RandomPassword) };
         if (_settings.FixedPasswordEnabled && !string.IsNullOrEmpty(_settings.FixedPassword))
             list.Add(PasswordHasher.Hash(_settings.FixedPassword));
+        // The machine's unattended password; only the SYSTEM service host can read it.
+        if (MachineStore.GetUnattendedPasswordHash() is { Length: > 0 } unattended) list.Add(unattended);
         return list;
     }
 

@@ -87,7 +87,7 @@ public static class MachineStore
     {
         error = null;
         if (!CanWrite) { error = "برای این کار برنامه را با دسترسیِ مدیر اجرا کنید."; return false; }
-        if (string.IsNullOrEmpty(pw)) { error = "رمز را وارد کنید."; return false; }
+        if (AccessSecurity.ValidatePersistentPassword(pw) is { } weak) { error = weak; return false; }
         if (string.IsNullOrEmpty(myId) || string.IsNullOrEmpty(mySecret))
         {
             error = "این سیستم هنوز شناسه ندارد — اول به سرور وصل شوید.";
