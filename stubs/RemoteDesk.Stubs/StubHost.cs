@@ -1,0 +1,29 @@
+namespace RemoteDesk.Stubs;
+
+/// <summary>
+/// Stand-in for the outside servers PeldeNor talks to, on loopback only: the relay (TCP) and STUN
+/// (UDP). Settings come from appsettings.json, section "Stubs". Tests start it in-process with
+/// their own ports.
+/// </summary>
+public static class StubHost
+{
+    public static WebApplication Create(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(args);
+        var settings = builder.Configuration.GetSection("Stubs").Get<StubSettings>() ?? new StubSettings();
+        builder.WebHost.UseUrls($"http://127.0.0.1:{settings.HttpPort}");
+        builder.Services.AddSingleton(settings);
+        builder.Services.AddHostedService<RelayServer>();
+        builder.Services.AddHostedService<StunServer>();
+        return builder.Build();
+    }
+}
+
+/// <summary>The stand-in's settings (appsettings.json, section "Stubs").</summary>
+public sealed class StubSettings
+{
+    /// <summary>HTTP port of the hub and the API.</summary>
+    public int HttpPort { get; set; } = 5080;
+    public int RelayPort { get; set; } = 5443;
+    public int StunPort { get; set; } = 3478;
+}
