@@ -638,7 +638,10 @@ public sealed class ViewerSession : IDisposable
             case SessionMessageType.H264Frame:
                 var (hw, hh, isKey, annexB) = H264FramePayload.Decode(payload);
                 EnsureDecoder(FrameCodec.H264);
-                var hbmp = _decoder!.Decode(annexB, isKey, hw, hh);
+                // A decoder that throws (no Media Foundation, refused type) counts as a failed decode.
+                BitmapSource? hbmp;
+                try { hbmp = _decoder!.Decode(annexB, isKey, hw, hh); }
+                catch (Exception ex) { if (_decodeFailures == 0) AppLog.Log("VIEWER", $"⚠ H.264: {AppLog.Ex(ex)}"); hbmp = null; }
                 if (hbmp is not null)
                 {
                     if (!_firstFrameSeen) { _firstFrameSeen = true; Connecting?.Invoke(false); StatusChanged?.Invoke("متصل شد"); }

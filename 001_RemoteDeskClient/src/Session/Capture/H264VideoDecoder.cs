@@ -33,7 +33,15 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
     // بافرِ BGRA که برای ساختِ BitmapSource دوباره به کار میرود.
     private byte[]? _bgra;
 
+    // Dispose comes from the UI thread while the receive loop may be decoding.
+    private readonly object _gate = new();
+
     public BitmapSource? Decode(ReadOnlyMemory<byte> data, bool isKeyframe, int width, int height)
+    {
+        lock (_gate) return DecodeCore(data, width, height);
+    }
+
+    private BitmapSource? DecodeCore(ReadOnlyMemory<byte> data, int width, int height)
     {
         if (_disposed) throw new ObjectDisposedException(nameof(H264VideoDecoder));
         // Empty input returns null without building or touching the decoder.
@@ -45,7 +53,7 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
             int hr = _mft!.ProcessInput(0, sample, 0);
             // When ProcessInput rejects the sample with this code, one frame is drained first and
             // the same sample is fed again; any other failure throws.
-            if (hr == unchecked((int)0xC00D36B3))
+            if (hr == MfConst.MF_E_NOTACCEPTING)
             {
                 var halfWay = DrainFrame();
                 MfUtil.Check(_mft.ProcessInput(0, sample, 0), "ProcessInput(dec-retry)");
@@ -101,9 +109,9 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
         SetInputType();
         NegotiateOutput();
 
-        MfUtil.Check(_mft.ProcessMessage(MftMessage.BEGIN_STREAMING, IntPtr.Zero),
+        MfUtil.Check(_mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, IntPtr.Zero),
             "BEGIN_STREAMING(dec)");
-        MfUtil.Check(_mft.ProcessMessage(MftMessage.START_OF_STREAM, IntPtr.Zero),
+        MfUtil.Check(_mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_START_OF_STREAM, IntPtr.Zero),
             "START_OF_STREAM(dec)");
         _streaming = true;
         // Timestamps restart at zero for every rebuilt decoder.
@@ -126,7 +134,7 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
             var rateKey = MfGuid.MF_MT_FRAME_RATE;
             inType.SetUINT64(ref rateKey, MfUtil.Pack2UInt32(_fps, 1));
             var interlaceKey = MfGuid.MF_MT_INTERLACE_MODE;
-            inType.SetUINT32(ref interlaceKey, MfK.MFVideoInterlace_Progressive);
+            inType.SetUINT32(ref interlaceKey, MfConst.MFVideoInterlace_Progressive);
             MfUtil.Check(_mft!.SetInputType(0, inType, 0), "SetInputType(dec)");
         }
         finally { MfUtil.Release(inType); }
@@ -146,7 +154,7 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
             int hr = _mft!.GetOutputAvailableType(0, idx, out var avail);
             // The enumeration ends here; the first NV12 type offered is taken and later ones are
             // never looked at.
-            if (hr == MfHr.MF_E_NO_MORE_TYPES) break;
+            if (hr == MfConst.MF_E_NO_MORE_TYPES) break;
             MfUtil.Check(hr, "GetOutputAvailableType(dec)");
             try
             {
@@ -188,8 +196,8 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
         MfUtil.Check(_mft.GetOutputStreamInfo(0, out var si), "GetOutputStreamInfo(dec)");
         // With either flag set, the decoder supplies its own output samples, and pSample goes in
         // as zero.
-        _mftProvidesSamples = (si.dwFlags & (MftOutputStreamInfo.MFT_OUTPUT_STREAM_PROVIDES_SAMPLES
-                                             | MftOutputStreamInfo.MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
+        _mftProvidesSamples = (si.dwFlags & (MfConst.MFT_OUTPUT_STREAM_PROVIDES_SAMPLES
+                                             | MfConst.MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
 
         // A stream change reruns this method, so the previous preallocated sample is released
         // first.
@@ -227,13 +235,13 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
             else outBufs[0].pSample = IntPtr.Zero;
 
             int hr = _mft!.ProcessOutput(0, 1, outBufs, out _);
-            if (hr == MfHr.MF_E_TRANSFORM_NEED_MORE_INPUT)
+            if (hr == MfConst.MF_E_TRANSFORM_NEED_MORE_INPUT)
             {
                 // Anything the decoder handed back is released even when no frame was produced.
                 if (_mftProvidesSamples) ReleaseProvidedSample(ref outBufs[0]);
                 return null;
             }
-            if (hr == MfHr.MF_E_TRANSFORM_STREAM_CHANGE)
+            if (hr == MfConst.MF_E_TRANSFORM_STREAM_CHANGE)
             {
                 if (_mftProvidesSamples) ReleaseProvidedSample(ref outBufs[0]);
                 // The stream changed, so the output type, sizes and stride are renegotiated before
@@ -383,9 +391,9 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
             // swallowed so the releases below still run.
             if (_mft != null && _streaming)
             {
-                _mft.ProcessMessage(MftMessage.NOTIFY_END_OF_STREAM, IntPtr.Zero);
-                _mft.ProcessMessage(MftMessage.DRAIN, IntPtr.Zero);
-                _mft.ProcessMessage(MftMessage.END_STREAMING, IntPtr.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_END_OF_STREAM, IntPtr.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_COMMAND_DRAIN, IntPtr.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_END_STREAMING, IntPtr.Zero);
             }
         }
         catch { /* خاموشی */ }
@@ -398,9 +406,12 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
 
     public void Dispose()
     {
-        if (_disposed) return;
-        // The flag is set before teardown so a second Dispose does nothing.
-        _disposed = true;
-        TearDownMft();
+        lock (_gate)
+        {
+            if (_disposed) return;
+            // The flag is set before teardown so a second Dispose does nothing.
+            _disposed = true;
+            TearDownMft();
+        }
     }
 }

@@ -17,7 +17,7 @@ public sealed class H264VideoEncoder : IVideoEncoder
     private const int MessageNotifyEndStreaming = 0x10000001;
     private const int MessageNotifyEndOfStream = 0x10000002;
     private const int MessageNotifyStartOfStream = 0x10000003;
-    private const int NotAcceptingHr = unchecked((int)0xC00D36B3);
+    private const int NotAcceptingHr = MfConst.MF_E_NOTACCEPTING;
 
     private readonly object _gate = new();
     private int _width, _height;
@@ -433,8 +433,8 @@ public sealed class H264VideoEncoder : IVideoEncoder
         int hr = (_mft ?? throw new InvalidOperationException("MFT در DrainOneOutput آزاد شده."))
             .ProcessOutput(0, 1, buffers, out _);
         // Null means no frame this call, and Encode then returns an empty frame.
-        if (hr == MfHresult.MF_E_TRANSFORM_NEED_MORE_INPUT) return null;
-        if (hr == MfHresult.MF_E_TRANSFORM_STREAM_CHANGE)
+        if (hr == MfConst.MF_E_TRANSFORM_NEED_MORE_INPUT) return null;
+        if (hr == MfConst.MF_E_TRANSFORM_STREAM_CHANGE)
         {
             // تغییرِ نوعِ خروجی: SPS/PPS دوباره خوانده می\u200cشود.
             ExtractSequenceHeader();
@@ -538,7 +538,7 @@ public sealed class H264VideoEncoder : IVideoEncoder
         var key = MfGuid.CODECAPI_AVEncVideoForceKeyFrame;
         object value = 1u;
         var hr = _codecApi.SetValue(ref key, ref value);
-        return hr >= 0 && hr != MfHresult.E_NOTIMPL;
+        return hr >= 0 && hr != MfConst.E_NOTIMPL;
     }
 
     /// <summary>

@@ -23,7 +23,7 @@ internal static class MfConst
     /// <summary>
     /// ProcessInput returns this until pending output has been drained with ProcessOutput.
     /// </summary>
-    public const int MF_E_NOTACCEPTING           = unchecked((int)0xC00D36B3);
+    public const int MF_E_NOTACCEPTING           = unchecked((int)0xC00D36B5);
     public const int MF_E_ATTRIBUTENOTFOUND      = unchecked((int)0xC00D36E6);
     public const int MF_E_TRANSFORM_TYPE_NOT_SET = unchecked((int)0xC00D6D60);
     public const int MF_E_TRANSFORM_STREAM_CHANGE= unchecked((int)0xC00D6D61);
