@@ -369,6 +369,14 @@ namespace RemoteDesk.Client
             catch { }
         }
 
+        /// <summary>Ends this instance once an update was started, so the update can replace the exe.</summary>
+        public void ExitForUpdate()
+        {
+            _reallyExit = true;
+            ReleaseSingleInstanceResources();
+            Shutdown();
+        }
+
         /// <summary>
         /// This leaves _mutex null and _ownsMutex false, so a second call, or OnExit, does nothing
         /// further with the mutex.

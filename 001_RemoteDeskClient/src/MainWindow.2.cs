@@ -359,6 +359,8 @@ public partial class MainWindow : Window
                 // به\u200Cروز\u200Cرسانی نرفت — علامتِ سبز را به حالتِ قبلی (هر چه که هست) برمی\u200Cگردانیم.
                 ShowUpdateButton(UpdateChecker.AvailableVersion);
             }
+            // Started: this instance must exit so the update script can replace it.
+            else ((App)Application.Current).ExitForUpdate();
         }
         catch (Exception ex)
         {

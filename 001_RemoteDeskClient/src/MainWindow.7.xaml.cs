@@ -208,7 +208,7 @@ public partial class MainWindow : Window
                 {
                     // The gateway reported it already cleared the user — the admin's
                     // approval then happens right at this connect request.
-                    gatewayApproval = list.Status == RemoteDesk.Shared.Gateway.GatewayAccessStatus.AdminApprovedAwaitingUser;
+                    gatewayApproval = list.Status == RemoteDesk.Shared.Gateway.GatewayAccessStatus.ApprovalOnConnect;
 
                     // Without an extension the user must choose one of the gateway's clients. With
                     // one, the target ID is kept as typed.
