@@ -20,7 +20,7 @@ public sealed class UserAuthClient
     /// <summary>
     /// deviceName is always the local machine name, not a caller-supplied value.
     /// </summary>
-    public async Task<AuthResponse> RegisterAsync(string username, string mobile, string email, string password, string? firstName = null, string? lastName = null)
+    public async Task<AuthResponse> RegisterAsync(string username, string? mobile, string? email, string password, string? firstName = null, string? lastName = null)
     {
         var payload = new
         {

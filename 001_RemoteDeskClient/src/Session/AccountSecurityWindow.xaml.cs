@@ -38,6 +38,18 @@ public partial class AccountSecurityWindow : Window
         // Null on expiry or on missing data; the lists are then left unchanged.
         if (r?.Data is not { } data) return;
 
+        // A field of another JSON type than expected throws in Get*/EnumerateArray; that is shown
+        // instead of leaving the window half filled.
+        try { ShowOverview(data); }
+        catch (Exception ex)
+        {
+            AppLog.Log("AUTH", "پاسخِ امنیتِ حساب خوانا نبود: " + ex.Message);
+            ShowStatus("پاسخِ سرور قابل خواندن نبود.", ok: false);
+        }
+    }
+
+    private void ShowOverview(JsonElement data)
+    {
         var username = Str(data, "username");
         var mobile = Str(data, "mobile");
         // Str returns "" for missing fields, and empty parts are dropped. With no mobile, only the
