@@ -122,6 +122,11 @@ public partial class MainWindow : Window
         {
             AppLog.Log("FLOW", $"LinkReady برای {peerKey} اما نقش هنوز نرسیده — منتظر می\u200Cمانیم.");
             _pendingLinks[peerKey] = link; // نقش که رسید شروع کن
+            // A parked link that closes (NatSocket drops it after its peer went silent) leaves the list.
+            link.Closed += () => Dispatcher.InvokeAsync(() =>
+            {
+                if (_pendingLinks.TryGetValue(peerKey, out var l) && l == link) _pendingLinks.Remove(peerKey);
+            });
         }
     }
 

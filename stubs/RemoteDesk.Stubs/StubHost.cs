@@ -26,4 +26,6 @@ public sealed class StubSettings
     public int HttpPort { get; set; } = 5080;
     public int RelayPort { get; set; } = 5443;
     public int StunPort { get; set; } = 3478;
+    /// <summary>Second STUN port, for the client's NAT type test; the client takes it as StunPort + 1.</summary>
+    public int StunAltPort { get; set; } = 3479;
 }

@@ -70,7 +70,7 @@ public static class StunClient
     /// The header is 20 bytes: type 0x0001 (binding request), length 0 (no attributes), the magic
     /// cookie, then a 12-byte random transaction id that the response must echo.
     /// </summary>
-    private static byte[] BuildBindingRequest(out byte[] txId)
+    internal static byte[] BuildBindingRequest(out byte[] txId)
     {
         var buf = new byte[20];
         BinaryPrimitives.WriteUInt16BigEndian(buf, 0x0001);
@@ -82,7 +82,7 @@ public static class StunClient
         return buf;
     }
 
-    private static IPEndPoint? ParseResponse(byte[] buf, byte[] expectedTxId)
+    internal static IPEndPoint? ParseResponse(byte[] buf, byte[] expectedTxId)
     {
         if (buf.Length < 20) return null;
         ushort type = BinaryPrimitives.ReadUInt16BigEndian(buf);
