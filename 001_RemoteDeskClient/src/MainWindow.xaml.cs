@@ -245,7 +245,7 @@ namespace RemoteDesk.Client
                     {
                         if (session.Ended)
                         {
-                            AppLog.Log("FLOW", $"جلسه {session.Viewer} @ {session.RemoteIp} قطع شد.");
+                            AppLog.Log("FLOW", $"جلسه {session.ViewerName} @ {session.RemoteEndpoint} قطع شد.");
                         }
                         _connected.Add(session);
                     }

@@ -95,6 +95,11 @@ public static class ClientGuard
         return n <= ApprovalPrompts;
     }
 
+    /// <summary>
+    /// A session was established: every strike counter starts again from zero. Blocks stay.
+    /// </summary>
+    public static void ResetLockdown() => _counters.Clear();
+
     private static void Count(string ip, string bucket, int limit, string kind)
     {
         if (Exempt(ip)) return;

@@ -63,7 +63,9 @@ public sealed partial class SecureChannel : IMessageChannel
     /// </summary>
     private static bool PlainAllowed(SessionMessageType t)
         => t is SessionMessageType.ConnectRequestResult or SessionMessageType.DesktopStarted
-                or SessionMessageType.MachineAccessResult or SessionMessageType.KeyExchange;
+                or SessionMessageType.MachineAccessResult or SessionMessageType.KeyExchange
+                // The upgrade messages travel below both SecureChannels (on the MigratingChannel).
+                or SessionMessageType.UpgradeOffer or SessionMessageType.UpgradeAccept or SessionMessageType.UpgradeProbe;
 
     /// <summary>
     /// کدام پیام‌های خام میان بیننده و میزبان پیش از برقراریِ رمزنگاری هم مجاز هستند؟
@@ -71,7 +73,10 @@ public sealed partial class SecureChannel : IMessageChannel
     private static bool ViewerPreSecureAllowed(SessionMessageType t)
         => PlainAllowed(t) || t is SessionMessageType.ConnectRequest or SessionMessageType.ClientHello
                 or SessionMessageType.ServerHello or SessionMessageType.KeepAlive
-                or SessionMessageType.MachineHello or SessionMessageType.MachineAccess;
+                or SessionMessageType.MachineHello or SessionMessageType.MachineAccess
+                // The host reads Hello and answers Challenge/EndSession before its SecureChannel exists.
+                or SessionMessageType.Hello or SessionMessageType.Challenge
+                or SessionMessageType.ChallengeResponse or SessionMessageType.EndSession;
 
     private static bool? _cryptoSupported;
 
@@ -784,6 +789,32 @@ public sealed partial class SecureChannel : IMessageChannel
             Aad);
         CryptographicOperations.ZeroMemory(plain);
         return frame;
+    }
+
+    /// <summary>
+    /// Opens a frame made by <see cref="Seal"/>. False for a short or foreign-version frame, or
+    /// one that fails authentication (tampered, or sealed under another key).
+    /// </summary>
+    private bool TryOpen(byte[] frame, out SessionMessageType inner, out byte[] plain)
+    {
+        inner = default;
+        plain = [];
+        var aes = _recvAes;
+        if (aes is null || frame.Length < 1 + NonceSize + TagSize + 1 || frame[0] != Version)
+            return false;
+        var pt = new byte[frame.Length - 1 - NonceSize - TagSize];
+        try
+        {
+            aes.Decrypt(frame.AsSpan(1, NonceSize),
+                frame.AsSpan(1 + NonceSize + TagSize),
+                frame.AsSpan(1 + NonceSize, TagSize),
+                pt,
+                Aad);
+        }
+        catch (CryptographicException) { return false; }
+        inner = (SessionMessageType)pt[0];
+        plain = pt[1..];
+        return true;
     }
 
     public void Dispose()

@@ -159,6 +159,13 @@ namespace RemoteDesk.Client.Session
                     // A viewer that sends nothing within HelloTimeout gets an IOException and is
                     // recorded as slow-hello, not bad-hello.
                     stream.ReadTimeout = (int)ClientGuard.HelloTimeout.TotalMilliseconds;
+                    // A reachability probe (connect, then close without a byte) earns no strike. The
+                    // peek's timeout is a SocketException and counts as slow-hello too.
+                    if (client.Client.Receive(new byte[1], SocketFlags.Peek) == 0)
+                    {
+                        client.Dispose();
+                        return;
+                    }
                     var (type, payload) = SessionProtocol.Read(stream);
                     if (type != SessionMessageType.Hello)
                         throw new InvalidDataException("اولین پیام Hello نبود");
@@ -169,7 +176,7 @@ namespace RemoteDesk.Client.Session
                 }
                 catch (Exception ex)
                 {
-                    ClientGuard.BadHello(ip, ex is IOException ? "slow-hello" : "bad-hello");
+                    ClientGuard.BadHello(ip, ex is IOException or SocketException ? "slow-hello" : "bad-hello");
                     Log?.Invoke("🛡 دست‌دادنِ نامعتبر از " + ip + ": " + ex.Message);
                     client.Dispose();
                     return;
@@ -358,7 +365,8 @@ namespace RemoteDesk.Client.Session
             try { _listener?.Stop(); } catch { }
             lock (_sessions)
             {
-                foreach (var s in _sessions) s.Dispose();
+                // A copy: a session's Ended may remove it from the list while it is disposed.
+                foreach (var s in _sessions.ToArray()) s.Dispose();
                 _sessions.Clear();
             }
         }
