@@ -25,5 +25,7 @@ public sealed class StubSettings
     /// <summary>HTTP port of the hub and the API.</summary>
     public int HttpPort { get; set; } = 5080;
     public int RelayPort { get; set; } = 5443;
+    /// <summary>How long the relay waits for a connection's partner (tests shorten it).</summary>
+    public int RelayPairingTimeoutMs { get; set; } = RemoteDesk.Shared.Relay.RelayProtocol.PairingTimeoutMs;
     public int StunPort { get; set; } = 3478;
 }

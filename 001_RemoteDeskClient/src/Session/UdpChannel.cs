@@ -81,7 +81,7 @@ public sealed class UdpChannel : IMessageChannel
         }
     }
 
-    public (SessionMessageType type, byte[] payload) Read(CancellationToken ct)
+    public (SessionMessageType Type, byte[] Payload) Read(CancellationToken ct)
     {
         // Take throws InvalidOperationException once adding is complete and the inbox is empty.
         try { return _inbox.Take(ct); }

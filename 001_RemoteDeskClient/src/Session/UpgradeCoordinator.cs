@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Shared.Session;
 
@@ -49,7 +50,7 @@ public sealed class UpgradeCoordinator : IDisposable
             // Only the first candidate is kept. Later ones are ignored until a fallback reset or a
             // failed probe clears it.
             if (_done || _candidate != null) return;
-            _candidate = direct;
+            _candidate = new ProbeWatch(direct, this);
             _candidateName = name;
             _candidateSince = DateTime.UtcNow;
         }
@@ -170,6 +171,46 @@ public sealed class UpgradeCoordinator : IDisposable
     private void TrySend(SessionMessageType type, byte[] payload)
     {
         try { _send(type, payload); } catch { }
+    }
+
+    /// <summary>
+    /// The candidate's only reader: passes the peer's probe to OnProbeReceived and keeps every other
+    /// message for Read, which MigratingChannel takes over once the candidate becomes a leg.
+    /// </summary>
+    private sealed class ProbeWatch : IMessageChannel
+    {
+        private readonly IMessageChannel _inner;
+        private readonly BlockingCollection<(SessionMessageType Type, byte[] Payload)> _inbox = new();
+
+        public ProbeWatch(IMessageChannel inner, UpgradeCoordinator owner)
+        {
+            _inner = inner;
+            Task.Run(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var m = inner.Read(CancellationToken.None);
+                        if (m.Type == SessionMessageType.UpgradeProbe) owner.OnProbeReceived();
+                        else _inbox.Add(m);
+                    }
+                }
+                catch { }
+                finally { _inbox.CompleteAdding(); }
+            });
+        }
+
+        public long LastActivityTick => _inner.LastActivityTick;
+        public void Send(SessionMessageType type, ReadOnlySpan<byte> payload) => _inner.Send(type, payload);
+
+        public (SessionMessageType Type, byte[] Payload) Read(CancellationToken ct)
+        {
+            try { return _inbox.Take(ct); }
+            catch (InvalidOperationException) { throw new OperationCanceledException("کانال بسته شد."); }
+        }
+
+        public void Dispose() => _inner.Dispose();
     }
 
     public void Dispose()

@@ -1,0 +1,76 @@
+using System.Text;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using RemoteDesk.Client.Session;
+using RemoteDesk.Shared.Relay;
+using RemoteDesk.Shared.Session;
+using RemoteDesk.Stubs;
+using Xunit;
+
+namespace RemoteDesk.Tests.Session;
+
+/// <summary>RelayChannel pairs through the stand-in relay, started in-process on loopback.</summary>
+public class RelayChannelTests : IAsyncLifetime
+{
+    private static readonly TimeSpan Limit = TimeSpan.FromSeconds(10);
+    private WebApplication _stub = null!;
+    private int _port;
+
+    public async Task InitializeAsync()
+    {
+        _stub = StubHost.Create(["--Stubs:HttpPort=0", "--Stubs:RelayPort=0", "--Stubs:StunPort=0", "--Stubs:RelayPairingTimeoutMs=1500"]);
+        await _stub.StartAsync();
+        _port = _stub.Services.GetServices<IHostedService>().OfType<RelayServer>().Single().Port;
+    }
+
+    public async Task DisposeAsync() => await _stub.DisposeAsync();
+
+    // "localhost", not "127.0.0.1": TlsTrust's per-host state is shared with TlsTrustTests.
+    private RelayAllocation Alloc(string token) =>
+        new() { Success = true, RelayId = 1, RelayName = "stub", RelayHost = "localhost", RelayPort = _port, Token = token };
+
+    [Fact]
+    public async Task Pair_carries_messages_both_ways_refuses_oversized_frames_and_ends_on_bye()
+    {
+        var token = Guid.NewGuid().ToString("N");
+        var hostTask = RelayChannel.ConnectAsync(Alloc(token), true, "host-1");
+        using var viewer = await RelayChannel.ConnectAsync(Alloc(token), false, "viewer-1").WaitAsync(Limit);
+        using var host = await hostTask.WaitAsync(Limit);
+        using var cts = new CancellationTokenSource(Limit);
+
+        host.Send(SessionMessageType.ChatMessage, "salam"u8);
+        var (type, payload) = viewer.Read(cts.Token);
+        Assert.Equal(SessionMessageType.ChatMessage, type);
+        Assert.Equal("salam", Encoding.UTF8.GetString(payload));
+
+        var big = new byte[300_000];
+        Random.Shared.NextBytes(big);
+        viewer.Send(SessionMessageType.FileChunk, big);
+        (type, payload) = host.Read(cts.Token);
+        Assert.Equal(SessionMessageType.FileChunk, type);
+        Assert.Equal(big, payload);
+
+        // A message that does not fit one relay frame is refused before it is written.
+        Assert.Throws<InvalidDataException>(() => host.Send(SessionMessageType.FileChunk, new byte[RelayProtocol.MaxFramePayload]));
+        host.Send(SessionMessageType.KeepAlive, []);
+        Assert.Equal(SessionMessageType.KeepAlive, viewer.Read(cts.Token).Type);
+
+        // Closing one side sends Bye: the partner's Read ends.
+        host.Dispose();
+        Assert.Throws<OperationCanceledException>(() => viewer.Read(cts.Token));
+        Assert.False(cts.IsCancellationRequested);
+    }
+
+    [Fact]
+    public async Task Lone_connection_times_out_and_other_refusals_are_io_errors()
+    {
+        var token = Guid.NewGuid().ToString("N");
+        var lone = RelayChannel.ConnectAsync(Alloc(token), true, "host-2");
+        await Task.Delay(300);
+        // A second host with the same token is refused by the relay: not a pairing timeout.
+        var refused = await Assert.ThrowsAsync<IOException>(() => RelayChannel.ConnectAsync(Alloc(token), true, "host-3").WaitAsync(Limit));
+        Assert.IsNotType<RelayPairingTimeoutException>(refused);
+        await Assert.ThrowsAsync<RelayPairingTimeoutException>(() => lone.WaitAsync(Limit));
+    }
+}
