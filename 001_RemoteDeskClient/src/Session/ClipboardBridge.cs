@@ -37,6 +37,10 @@ public sealed class ClipboardBridge : IDisposable
     private static extern bool PostMessage(nint hwnd, uint msg, nint wParam, nint lParam);
     [DllImport("user32.dll")]
     private static extern void PostQuitMessage(int exitCode);
+    [DllImport("user32.dll")]
+    private static extern bool DestroyWindow(nint hwnd);
+    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+    private static extern bool UnregisterClass(string className, nint instance);
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)]
     private static extern nint GetModuleHandle(string? moduleName);
     [DllImport("user32.dll")]
@@ -92,6 +96,7 @@ public sealed class ClipboardBridge : IDisposable
     private const uint WM_APP_OFFER_DELAYED = 0x8003;
     private const uint WM_APP_SET_VIRTUAL = 0x8004;
     private const uint WM_APP_CLEAR_VIRTUAL = 0x8005;
+    private const uint WM_APP_QUIT = 0x8006;          // DestroyWindow must run on the window's own thread
     private const uint WM_RENDERFORMAT = 0x0305;       // WM_RENDERFORMAT/WM_RENDERALLFORMATS
     private const uint WM_RENDERALLFORMATS = 0x0306;   // درخواست رندر تأخیری
     private const uint CF_UNICODETEXT = 13;
@@ -274,6 +279,8 @@ public sealed class ClipboardBridge : IDisposable
         // Cleanup runs here because the virtual object was set on this thread.
         try { ClearVirtualNow(); } catch { /* خروج */ }
         try { OleUninitialize(); } catch { }
+        // The window may still exist if the loop stopped on _running before WM_APP_QUIT came.
+        try { DestroyWindow(_hwnd); UnregisterClass(_className, wc.hInstance); } catch { }
     }
 
     private nint WndProc(nint hwnd, uint msg, nint wParam, nint lParam)
@@ -391,6 +398,10 @@ public sealed class ClipboardBridge : IDisposable
                     try { RenderNow(setOnly: true); }
                     finally { CloseClipboard(); }
                 }
+                break;
+
+            case WM_APP_QUIT:
+                DestroyWindow(hwnd);
                 break;
 
             case WM_DESTROY:
@@ -572,13 +583,13 @@ public sealed class ClipboardBridge : IDisposable
 
     public void Dispose()
     {
-        // The message loop exits only after the posted WM_DESTROY is handled. The thread is not
-        // joined.
+        // The message thread destroys its window (WM_DESTROY then ends the loop) and unregisters
+        // the class. The thread is not joined.
         _running = false;
         if (_hwnd != IntPtr.Zero)
         {
             RemoveClipboardFormatListener(_hwnd);
-            PostMessage(_hwnd, WM_DESTROY, IntPtr.Zero, IntPtr.Zero);
+            PostMessage(_hwnd, WM_APP_QUIT, IntPtr.Zero, IntPtr.Zero);
         }
     }
 

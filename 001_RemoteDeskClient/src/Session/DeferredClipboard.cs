@@ -1,3 +1,4 @@
+using RemoteDesk.Client.Services;
 using RemoteDesk.Shared.Session;
 
 namespace RemoteDesk.Client.Session;
@@ -29,8 +30,9 @@ public sealed class DeferredClipboard
                 if (_incoming is not { } v) return "";
                 var files = v.files;
                 long total = 0;
-                foreach (var f in files) total += f.Item2;
-                return $"{files.Count} فایل — {FileSizeFormatter.Format(total)}";
+                // Directories (size -1) are neither counted nor summed.
+                foreach (var f in files) if (f.Item2 > 0) total += f.Item2;
+                return $"{files.Count(f => f.Item2 >= 0)} فایل — {FileSizeFormatter.Format(total)}";
             }
         }
     }
@@ -90,8 +92,8 @@ public sealed class DeferredClipboard
     {
         // Only the newest incoming offer is kept, and it replaces any earlier one.
         lock (_gate) _incoming = (offerId, files);
-        long total = 0; foreach (var f in files) total += f.Item2;
-        Status?.Invoke($"📋 {files.Count} فایل در طرفِ مقابل کپی شد " +
+        long total = 0; foreach (var f in files) if (f.Item2 > 0) total += f.Item2;
+        Status?.Invoke($"📋 {files.Count(f => f.Item2 >= 0)} فایل در طرفِ مقابل کپی شد " +
             $"({FileSizeFormatter.Format(total)}) — برای دریافت، Paste کنید.");
         OfferReceived?.Invoke(offerId, files);
     }

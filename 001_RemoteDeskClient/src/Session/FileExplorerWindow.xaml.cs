@@ -265,9 +265,10 @@ public partial class FileExplorerWindow : Window
                 // Ticks are UTC and are converted for display. Zero means unknown and becomes
                 // default, which DateText shows as empty.
                 var modified = it.ModifiedTicks > 0 ? new DateTime(it.ModifiedTicks, DateTimeKind.Utc).ToLocalTime() : default;
-                // In the root listing, the path is the name up to its first space. Below the root,
-                // the path is the parent joined with the name.
-                var fullRemote = string.IsNullOrEmpty(path) ? it.Name.Split(' ')[0] : Path.Combine(path, it.Name);
+                // In the root listing, the path is the whole label (share names may hold spaces; the
+                // remote side strips its own " (…)" suffixes). Below the root, the path is the parent
+                // joined with the name.
+                var fullRemote = string.IsNullOrEmpty(path) ? it.Name : Path.Combine(path, it.Name);
                 _remoteRows.Add(new FsRow(it.Name, fullRemote, it.IsDirectory, it.Size, modified));
             }
             SetStatus($"راه دور: {items.Length} آیتم.", isError: false);

@@ -68,6 +68,7 @@ public sealed class RemoteFsHandler
     {
         _files = files;
         _send = send;
+        files.PutHandler = this;    // FEput uploads are placed through TryResolvePutDestination
     }
 
     public void HandleListDir(byte[] payload)
@@ -344,7 +345,8 @@ public sealed class RemoteFsHandler
                         // tag is "FOLD7|a\b.txt" for request 7.
                         var rel = Path.GetRelativePath(root.FullName, fi.FullName);
                         var tagged = $"FOLD{id}|{rel}";
-                        _files.SendFile(fi.FullName, _send, tagged);
+                        // Waiting keeps FolderEnd behind the file data on the wire.
+                        _files.SendFile(fi.FullName, _send, tagged).Wait();
                     }
 
                     // Sent only if every MkDir and file send finished without throwing.

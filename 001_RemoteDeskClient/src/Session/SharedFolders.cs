@@ -107,7 +107,7 @@ public sealed class SharedFolders
                 // matching entry decides readOnly. If "D:\A" (read-only) was added before "D:\A\B"
                 // (writable), then "D:\A\B\x" is read-only.
                 if (string.Equals(full, root, StringComparison.OrdinalIgnoreCase) ||
-                    full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase) ||
+                    full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                     (root.Length == 2 && root[1] == ':' && full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)))
                 {
                     readOnly = e.ReadOnly;

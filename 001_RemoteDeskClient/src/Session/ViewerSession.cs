@@ -1081,8 +1081,7 @@ public sealed class ViewerSession : IDisposable
                 var remoteFolderName = rootInfo.Name;
                 var remoteFolderPath = System.IO.Path.Combine(remoteDestParent, remoteFolderName);
                 var mkDirReq = NextRequestId();
-                // The top folder and each subfolder get their own request ids, while every file
-                // tag carries the outer id.
+                // The top folder, each subfolder and each file get their own request ids.
                 Send(SessionMessageType.RemoteMkDir, RemoteMkDirPayload.Encode(mkDirReq, remoteFolderPath));
                 var dirList = new List<string>();       // نسبت به پوشهٔ ریشه
                 var fileList = new List<System.IO.FileInfo>();
@@ -1105,7 +1104,11 @@ public sealed class ViewerSession : IDisposable
                     var relDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetRelativePath(localFolderPath, fullSrc)) ?? "";
                     var remoteParent = string.IsNullOrEmpty(relDir) ? remoteFolderPath : System.IO.Path.Combine(remoteFolderPath, relDir);
                     var name = System.IO.Path.GetFileName(fullSrc);
-                    var tag = $"FEput{id}|{remoteParent}|{name}";
+                    // The receiver places an FEput file only in a folder a PutFile request recorded,
+                    // once per id, so each file gets its own request.
+                    var putId = NextRequestId();
+                    Send(SessionMessageType.RemotePutFile, RemotePutFilePayload.Encode(putId, remoteParent));
+                    var tag = $"FEput{putId}|{remoteParent}|{name}";
                     _files.SendFile(fullSrc, Send, clipTag: tag);
                 }
             }
