@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Drawing;
+using System.IO;
 using System.IO.Pipes;
 using RemoteDesk.Shared.Agent;
 
@@ -136,11 +137,10 @@ public sealed class AgentPipeClient : IDisposable
         {
             try
             {
-                const int bufSize = 2 * 1024 * 1024; // بافر بزرگ: فریم کپچر تا ~2MB؛ بدون آن تبادل پیچیده می‌شد
                 var pipe = new NamedPipeClientStream(
                     ".", AgentIpc.PipeName(), PipeDirection.InOut,
                     PipeOptions.Asynchronous | PipeOptions.WriteThrough,
-                    System.Security.Principal.TokenImpersonationLevel.None, bufSize, bufSize);
+                    System.Security.Principal.TokenImpersonationLevel.None);
                 await pipe.ConnectAsync(5000, ct);
                 // حفاظ: مطمئن شو عاملِ متصل از همین نشست است و نشست 0 نیست.
                 int askSess;
@@ -203,7 +203,7 @@ public sealed class AgentPipeClient : IDisposable
                 // stays aligned.
                 switch (type)
                 {
-                    case AgentMessageType.Frame:
+                    case AgentMessageType.ScreenFrame:
                         {
                             var (mon, kind, data) = AgentPayload.DecodeFrame(body);
                             if (data.Length > 0)
@@ -268,8 +268,8 @@ public sealed class AgentPipeClient : IDisposable
     public void MouseMove(float nx, float ny) => Send(AgentMessageType.MouseMove, AgentPayload.EncodeMouseMove(nx, ny));
     public void MouseButton(byte button, bool down, float nx, float ny) => Send(AgentMessageType.MouseButton, AgentPayload.EncodeMouseButton(button, down, nx, ny));
     public void MouseWheel(int delta, float nx, float ny) => Send(AgentMessageType.MouseWheel, AgentPayload.EncodeMouseWheel(delta, nx, ny));
-    public void Key(int virtualKey, bool down) => Send(AgentMessageType.Key, AgentPayload.EncodeKey(virtualKey, down));
-    public void SendText(string text) => Send(AgentMessageType.Text, AgentPayload.EncodeText(text));
+    public void Key(int virtualKey, bool down) => Send(AgentMessageType.KeyEvent, AgentPayload.EncodeKey(virtualKey, down));
+    public void SendText(string text) => Send(AgentMessageType.TextInput, AgentPayload.EncodeText(text));
 
     private void Send(AgentMessageType type, byte[] payload)
     {
