@@ -63,8 +63,8 @@ public class MigratingChannelTests
 
         directPeer.Send(SessionMessageType.UpgradeProbe, []);
         directPeer.Send(SessionMessageType.ChatMessage, [7]);
-        Assert.True(SpinWait.SpinUntil(() => coord.Upgraded, 5000));
-        Assert.Equal("direct", channel.ActiveTransport);
+        // Upgraded is set just before the channel moves over.
+        Assert.True(SpinWait.SpinUntil(() => coord.Upgraded && channel.ActiveTransport == "direct", 5000));
         using var cts = new CancellationTokenSource(5000);
         var (type, payload) = channel.Read(cts.Token);
         Assert.Equal(SessionMessageType.ChatMessage, type);

@@ -19,7 +19,7 @@ public class RelayChannelTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        _stub = StubHost.Create(["--Stubs:HttpPort=0", "--Stubs:RelayPort=0", "--Stubs:StunPort=0", "--Stubs:RelayPairingTimeoutMs=1500"]);
+        _stub = StubHost.Create(["--Stubs:HttpPort=0", "--Stubs:RelayPort=0", "--Stubs:StunPort=0", "--Stubs:StunAltPort=0", "--Stubs:RelayPairingTimeoutMs=3000"]);
         await _stub.StartAsync();
         _port = _stub.Services.GetServices<IHostedService>().OfType<RelayServer>().Single().Port;
     }
@@ -66,11 +66,17 @@ public class RelayChannelTests : IAsyncLifetime
     public async Task Lone_connection_times_out_and_other_refusals_are_io_errors()
     {
         var token = Guid.NewGuid().ToString("N");
-        var lone = RelayChannel.ConnectAsync(Alloc(token), true, "host-2");
+        var first = RelayChannel.ConnectAsync(Alloc(token), true, "host-2");
         await Task.Delay(300);
-        // A second host with the same token is refused by the relay: not a pairing timeout.
-        var refused = await Assert.ThrowsAsync<IOException>(() => RelayChannel.ConnectAsync(Alloc(token), true, "host-3").WaitAsync(Limit));
-        Assert.IsNotType<RelayPairingTimeoutException>(refused);
-        await Assert.ThrowsAsync<RelayPairingTimeoutException>(() => lone.WaitAsync(Limit));
+        var second = RelayChannel.ConnectAsync(Alloc(token), true, "host-3");
+        // Two hosts with one token: whichever the relay saw second is refused (not a pairing
+        // timeout), the other waits alone until the pairing timeout.
+        var errors = new[]
+        {
+            await Record.ExceptionAsync(() => first.WaitAsync(Limit)),
+            await Record.ExceptionAsync(() => second.WaitAsync(Limit)),
+        };
+        Assert.Single(errors, e => e is RelayPairingTimeoutException);
+        Assert.Single(errors, e => e is IOException);
     }
 }
