@@ -1,9 +1,9 @@
 namespace RemoteDesk.Stubs;
 
 /// <summary>
-/// Stand-in for the outside servers PeldeNor talks to, on loopback only: the relay (TCP) and STUN
-/// (UDP). Settings come from appsettings.json, section "Stubs". Tests start it in-process with
-/// their own ports.
+/// Stand-in for the outside servers PeldeNor talks to, on loopback only: the rendezvous hub
+/// (SignalR at /rendezvous), the relay (TCP) and STUN (UDP). Settings come from appsettings.json,
+/// section "Stubs". Tests start it in-process with their own ports.
 /// </summary>
 public static class StubHost
 {
@@ -15,7 +15,10 @@ public static class StubHost
         builder.Services.AddSingleton(settings);
         builder.Services.AddHostedService<RelayServer>();
         builder.Services.AddHostedService<StunServer>();
-        return builder.Build();
+        builder.Services.AddSignalR().Services.AddSingleton<RendezvousState>();
+        var app = builder.Build();
+        app.MapHub<RendezvousHub>("/rendezvous");
+        return app;
     }
 }
 
@@ -30,4 +33,12 @@ public sealed class StubSettings
     public int StunPort { get; set; } = 3478;
     /// <summary>Second STUN port, for the client's NAT type test; the client takes it as StunPort + 1.</summary>
     public int StunAltPort { get; set; } = 3479;
+    /// <summary>Relay address the hub hands out.</summary>
+    public string RelayHost { get; set; } = "127.0.0.1";
+    /// <summary>QualityPolicy JSON the hub gives as the client config ("" = none).</summary>
+    public string QualityPolicyJson { get; set; } = "";
+    /// <summary>SessionLimits of the unpaid tier "free" (0 minutes = unlimited).</summary>
+    public int FreeMaxQuality { get; set; } = 75;
+    public int FreeMaxFps { get; set; } = 20;
+    public int FreeMaxMinutes { get; set; }
 }
