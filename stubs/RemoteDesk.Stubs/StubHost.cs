@@ -15,12 +15,13 @@ public static class StubHost
         builder.Services.AddSingleton(settings);
         builder.Services.AddHostedService<RelayServer>();
         builder.Services.AddHostedService<StunServer>();
-        return builder.Build();
+        builder.Services.AddApi();
+        return builder.Build().MapApi();
     }
 }
 
 /// <summary>The stand-in's settings (appsettings.json, section "Stubs").</summary>
-public sealed class StubSettings
+public sealed partial class StubSettings
 {
     /// <summary>HTTP port of the hub and the API.</summary>
     public int HttpPort { get; set; } = 5080;
