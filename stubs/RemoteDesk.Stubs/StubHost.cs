@@ -2,7 +2,7 @@ namespace RemoteDesk.Stubs;
 
 /// <summary>
 /// Stand-in for the outside servers PeldeNor talks to, on loopback only: the rendezvous hub
-/// (SignalR at /rendezvous), the relay (TCP) and STUN (UDP). Settings come from appsettings.json,
+/// (SignalR at /rendezvous), the HTTP API (/api), the relay (TCP) and STUN (UDP). Settings come from appsettings.json,
 /// section "Stubs". Tests start it in-process with their own ports.
 /// </summary>
 public static class StubHost
@@ -16,14 +16,15 @@ public static class StubHost
         builder.Services.AddHostedService<RelayServer>();
         builder.Services.AddHostedService<StunServer>();
         builder.Services.AddSignalR().Services.AddSingleton<RendezvousState>();
-        var app = builder.Build();
+        builder.Services.AddApi();
+        var app = builder.Build().MapApi();
         app.MapHub<RendezvousHub>("/rendezvous");
         return app;
     }
 }
 
 /// <summary>The stand-in's settings (appsettings.json, section "Stubs").</summary>
-public sealed class StubSettings
+public sealed partial class StubSettings
 {
     /// <summary>HTTP port of the hub and the API.</summary>
     public int HttpPort { get; set; } = 5080;
