@@ -7,6 +7,7 @@ using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using System.Security.AccessControl;
 using System.Security.Principal;
+using RemoteDesk.Client.Session;
 using RemoteDesk.Client.Session.Capture;
 using RemoteDesk.Shared.Agent;
 
@@ -210,45 +211,36 @@ public sealed class AgentPipeServer
                 {
                     var (nx, ny) = AgentPayload.DecodeMouseMove(body);
                     desk.Follow();
-                    Input.Mouse(ToScreen(nx, ny), 0, 0);
+                    InputInjector.MouseMove(nx, ny, Target());
                     break;
                 }
                 case AgentMessageType.MouseButton:
                 {
                     var (button, down, nx, ny) = AgentPayload.DecodeMouseButton(body);
-                    uint flags = button switch
-                    {
-                        0 => down ? Input.MOUSEEVENTF_LEFTDOWN : Input.MOUSEEVENTF_LEFTUP,
-                        1 => down ? Input.MOUSEEVENTF_RIGHTDOWN : Input.MOUSEEVENTF_RIGHTUP,
-                        2 => down ? Input.MOUSEEVENTF_MIDDLEDOWN : Input.MOUSEEVENTF_MIDDLEUP,
-                        _ => 0,
-                    };
-                    if (flags == 0) break;
                     desk.Follow();
-                    Input.Mouse(ToScreen(nx, ny), flags, 0);
+                    InputInjector.MouseButton((RemoteDesk.Shared.Session.MouseButtonKind)button, down, nx, ny, Target());
                     break;
                 }
                 case AgentMessageType.MouseWheel:
                 {
                     var (delta, nx, ny) = AgentPayload.DecodeMouseWheel(body);
                     desk.Follow();
-                    Input.Mouse(ToScreen(nx, ny), Input.MOUSEEVENTF_WHEEL, unchecked((uint)delta));
+                    InputInjector.MouseWheel(delta, nx, ny, Target());
                     break;
                 }
                 case AgentMessageType.KeyEvent:
                 {
                     var (vk, down) = AgentPayload.DecodeKey(body);
                     desk.Follow();
-                    Input.Key(vk, down);
+                    InputInjector.Key(vk, down);
                     break;
                 }
                 case AgentMessageType.TextInput:
                     desk.Follow();
-                    Input.Text(AgentPayload.DecodeText(body));
+                    InputInjector.Text(AgentPayload.DecodeText(body));
                     break;
                 case AgentMessageType.Sas:
-                    try { SendSAS(false); AppLog.Log("AGENT", "Ctrl+Alt+Del فرستاده شد."); }
-                    catch (Exception ex) { AppLog.Log("AGENT", "⚠ SendSAS: " + ex.Message); }
+                    AppLog.Log("AGENT", InputInjector.SendSas() ? "Ctrl+Alt+Del فرستاده شد." : "⚠ Ctrl+Alt+Del از این‌جا فرستاده نمی‌شود.");
                     break;
                 case AgentMessageType.StartCapture:
                 {
@@ -267,15 +259,12 @@ public sealed class AgentPipeServer
             }
         }
 
-        /// <summary>Normalized 0..1 position on the target rectangle (the captured monitor until SetTarget) in screen pixels.</summary>
-        private Point ToScreen(float nx, float ny)
+        /// <summary>The rectangle normalized input positions refer to: the captured monitor until SetTarget, in screen pixels.</summary>
+        private Rectangle Target()
         {
             Rectangle t;
             lock (_capGate) t = _target;
-            if (t.Width <= 0 || t.Height <= 0) t = MonitorBounds(_monitor);
-            nx = Math.Clamp(nx, 0f, 1f);
-            ny = Math.Clamp(ny, 0f, 1f);
-            return new Point(t.Left + (int)Math.Round(nx * (t.Width - 1)), t.Top + (int)Math.Round(ny * (t.Height - 1)));
+            return t.Width <= 0 || t.Height <= 0 ? MonitorBounds(_monitor) : t;
         }
 
         private void CaptureLoop()
@@ -331,17 +320,14 @@ public sealed class AgentPipeServer
 
         private void SendCursor(Rectangle bounds, ref (float, float, bool)? lastPos, ref int lastShape)
         {
-            var ci = new CURSORINFO { cbSize = Marshal.SizeOf<CURSORINFO>() };
-            if (!GetCursorInfo(ref ci) || bounds.Width <= 0 || bounds.Height <= 0) return;
-            var visible = (ci.flags & CURSOR_SHOWING) != 0;
-            var pos = ((ci.ptScreenPos.X - bounds.Left) / (float)bounds.Width,
-                       (ci.ptScreenPos.Y - bounds.Top) / (float)bounds.Height, visible);
+            if (!CursorReader.TryGetPosition(bounds, out var nx, out var ny, out var visible)) return;
+            var pos = (nx, ny, visible);
             if (lastPos != pos)
             {
                 Send(AgentMessageType.CursorPos, AgentPayload.EncodeCursorPos(pos.Item1, pos.Item2, visible));
                 lastPos = pos;
             }
-            var code = CursorCode(ci.hCursor);
+            var code = CursorCode(CursorReader.CurrentCursorHandle());
             if (visible && code != lastShape)
             {
                 Send(AgentMessageType.CursorShape, new[] { (byte)code });
@@ -460,121 +446,10 @@ public sealed class AgentPipeServer
         }
     }
 
-    // ---------------------------------------------------------------- SendInput
-
-    private static class Input
-    {
-        public const uint MOUSEEVENTF_MOVE = 0x0001, MOUSEEVENTF_LEFTDOWN = 0x0002, MOUSEEVENTF_LEFTUP = 0x0004,
-            MOUSEEVENTF_RIGHTDOWN = 0x0008, MOUSEEVENTF_RIGHTUP = 0x0010, MOUSEEVENTF_MIDDLEDOWN = 0x0020,
-            MOUSEEVENTF_MIDDLEUP = 0x0040, MOUSEEVENTF_WHEEL = 0x0800, MOUSEEVENTF_VIRTUALDESK = 0x4000,
-            MOUSEEVENTF_ABSOLUTE = 0x8000;
-        private const uint KEYEVENTF_EXTENDEDKEY = 0x0001, KEYEVENTF_KEYUP = 0x0002, KEYEVENTF_UNICODE = 0x0004;
-        private const uint INPUT_MOUSE = 0, INPUT_KEYBOARD = 1;
-        private const int SM_XVIRTUALSCREEN = 76, SM_YVIRTUALSCREEN = 77, SM_CXVIRTUALSCREEN = 78, SM_CYVIRTUALSCREEN = 79;
-        private const ushort VK_RETURN = 0x0D;
-
-        /// <summary>Moves to <paramref name="p"/> and applies <paramref name="flags"/> there, in one event.</summary>
-        public static void Mouse(Point p, uint flags, uint data)
-        {
-            int vx = GetSystemMetrics(SM_XVIRTUALSCREEN), vy = GetSystemMetrics(SM_YVIRTUALSCREEN);
-            int vw = Math.Max(2, GetSystemMetrics(SM_CXVIRTUALSCREEN)), vh = Math.Max(2, GetSystemMetrics(SM_CYVIRTUALSCREEN));
-            var mi = new MOUSEINPUT
-            {
-                // Absolute coordinates run 0..65535 across the whole virtual desktop.
-                dx = (int)Math.Round((p.X - vx) * 65535.0 / (vw - 1)),
-                dy = (int)Math.Round((p.Y - vy) * 65535.0 / (vh - 1)),
-                mouseData = data,
-                dwFlags = flags | MOUSEEVENTF_MOVE | MOUSEEVENTF_ABSOLUTE | MOUSEEVENTF_VIRTUALDESK,
-            };
-            Send(new[] { new INPUT { type = INPUT_MOUSE, u = new InputUnion { mi = mi } } });
-        }
-
-        public static void Key(int vk, bool down)
-        {
-            if (vk < 1 || vk > 254) return;
-            var flags = down ? 0 : KEYEVENTF_KEYUP;
-            if (IsExtended(vk)) flags |= KEYEVENTF_EXTENDEDKEY;
-            Send(new[] { KeyInput((ushort)vk, (ushort)MapVirtualKeyW((uint)vk, 0 /* MAPVK_VK_TO_VSC */), flags) });
-        }
-
-        /// <summary>Types the text as Unicode keystrokes; a line break (CR, LF or CRLF) becomes Enter.</summary>
-        public static void Text(string text)
-        {
-            var list = new List<INPUT>();
-            for (var i = 0; i < text.Length; i++)
-            {
-                var ch = text[i];
-                if (ch == '\n' && i > 0 && text[i - 1] == '\r') continue;
-                if (ch is '\r' or '\n')
-                {
-                    list.Add(KeyInput(VK_RETURN, 0, 0));
-                    list.Add(KeyInput(VK_RETURN, 0, KEYEVENTF_KEYUP));
-                    continue;
-                }
-                list.Add(KeyInput(0, ch, KEYEVENTF_UNICODE));
-                list.Add(KeyInput(0, ch, KEYEVENTF_UNICODE | KEYEVENTF_KEYUP));
-            }
-            if (list.Count > 0) Send(list.ToArray());
-        }
-
-        private static INPUT KeyInput(ushort vk, ushort scan, uint flags) => new()
-        {
-            type = INPUT_KEYBOARD,
-            u = new InputUnion { ki = new KEYBDINPUT { wVk = vk, wScan = scan, dwFlags = flags } },
-        };
-
-        /// <summary>Keys that sit in the extended part of the keyboard (right Ctrl/Alt, the navigation block, arrows, …).</summary>
-        private static bool IsExtended(int vk) => vk is 0x03 /* CANCEL */ or 0x21 or 0x22 or 0x23 or 0x24  // PgUp PgDn End Home
-            or 0x25 or 0x26 or 0x27 or 0x28 /* arrows */ or 0x2C /* SNAPSHOT */ or 0x2D or 0x2E /* INSERT DELETE */
-            or 0x5B or 0x5C or 0x5D /* LWIN RWIN APPS */ or 0x6F /* DIVIDE */ or 0x90 /* NUMLOCK */
-            or 0xA3 or 0xA5 /* RCONTROL RMENU */;
-
-        private static void Send(INPUT[] inputs)
-        {
-            if (SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>()) != inputs.Length)
-                AppLog.Log("AGENT", $"⚠ SendInput: خطای {Marshal.GetLastWin32Error()}");
-        }
-    }
-
     // ---------------------------------------------------------------- Win32
 
-    [StructLayout(LayoutKind.Sequential)]
-    private struct INPUT { public uint type; public InputUnion u; }
-
-    [StructLayout(LayoutKind.Explicit)]
-    private struct InputUnion
-    {
-        [FieldOffset(0)] public MOUSEINPUT mi;
-        [FieldOffset(0)] public KEYBDINPUT ki;
-    }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct MOUSEINPUT { public int dx; public int dy; public uint mouseData; public uint dwFlags; public uint time; public nint dwExtraInfo; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct KEYBDINPUT { public ushort wVk; public ushort wScan; public uint dwFlags; public uint time; public nint dwExtraInfo; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct POINT { public int X; public int Y; }
-
-    [StructLayout(LayoutKind.Sequential)]
-    private struct CURSORINFO { public int cbSize; public int flags; public nint hCursor; public POINT ptScreenPos; }
-
-    private const int CURSOR_SHOWING = 0x0001;
     private const uint GENERIC_ALL = 0x10000000;
     private const int UOI_NAME = 2;
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern uint SendInput(uint nInputs, INPUT[] pInputs, int cbSize);
-
-    [DllImport("user32.dll")]
-    private static extern uint MapVirtualKeyW(uint uCode, uint uMapType);
-
-    [DllImport("user32.dll")]
-    private static extern int GetSystemMetrics(int nIndex);
-
-    [DllImport("user32.dll", SetLastError = true)]
-    private static extern bool GetCursorInfo(ref CURSORINFO pci);
 
     [DllImport("user32.dll")]
     private static extern nint LoadCursorW(nint hInstance, nint lpCursorName);
@@ -602,8 +477,4 @@ public sealed class AgentPipeServer
 
     [DllImport("wtsapi32.dll", SetLastError = true)]
     private static extern bool WTSQueryUserToken(uint sessionId, out nint phToken);
-
-    /// <summary>Ctrl+Alt+Del; asUser is FALSE because the agent runs as LocalSystem.</summary>
-    [DllImport("sas.dll")]
-    private static extern void SendSAS(bool asUser);
 }
