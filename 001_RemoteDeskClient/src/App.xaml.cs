@@ -252,6 +252,8 @@ namespace RemoteDesk.Client
 
             base.OnStartup(e);
             Services.AppLog.Log("PRIV", Services.PrivilegeContext.Describe());
+            // A viewer's elevation request (HostSession) restarts this app elevated, on the UI thread.
+            Session.HostSession.RestartElevated = () => Dispatcher.Invoke(RestartElevated);
 
             if (IsSessionAgent)
             {

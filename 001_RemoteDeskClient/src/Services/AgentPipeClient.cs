@@ -138,7 +138,7 @@ public sealed class AgentPipeClient : IDisposable
             try
             {
                 var pipe = new NamedPipeClientStream(
-                    ".", AgentIpc.PipeName(), PipeDirection.InOut,
+                    ".", _targetSession is int ts ? AgentProtocol.PipeNameFor(ts) : AgentIpc.PipeName(), PipeDirection.InOut,
                     PipeOptions.Asynchronous | PipeOptions.WriteThrough,
                     System.Security.Principal.TokenImpersonationLevel.None);
                 await pipe.ConnectAsync(5000, ct);
@@ -147,7 +147,10 @@ public sealed class AgentPipeClient : IDisposable
                 // Only a proven mismatch rejects the pipe, because IsSameSession returns true when
                 // it cannot read a session. mySession starts at -1 and is set first, so if even
                 // that fails, askSess stays -1 and the pipe is dropped. Session 0 is also refused.
-                if (!IsSameSession(pipe, out _, out askSess) || askSess <= 0)
+                bool same = IsSameSession(pipe, out var agentSess, out askSess);
+                // A chosen session (the service host in session 0) wants that session's agent.
+                if (_targetSession is int want) { same = agentSess == want; askSess = want; }
+                if (!same || askSess <= 0)
                 {
                     try { pipe.Dispose(); } catch { }
                     await Task.Delay(250, ct);
@@ -270,6 +273,7 @@ public sealed class AgentPipeClient : IDisposable
     public void MouseWheel(int delta, float nx, float ny) => Send(AgentMessageType.MouseWheel, AgentPayload.EncodeMouseWheel(delta, nx, ny));
     public void Key(int virtualKey, bool down) => Send(AgentMessageType.KeyEvent, AgentPayload.EncodeKey(virtualKey, down));
     public void SendText(string text) => Send(AgentMessageType.TextInput, AgentPayload.EncodeText(text));
+    public void SendSas() => Send(AgentMessageType.Sas, Array.Empty<byte>());
 
     private void Send(AgentMessageType type, byte[] payload)
     {

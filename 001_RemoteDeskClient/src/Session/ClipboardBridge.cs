@@ -190,7 +190,8 @@ public sealed class ClipboardBridge : IDisposable
 
     public void Start()
     {
-        if (_running) return;
+        // Only Windows has this clipboard; elsewhere (the test run) the bridge stays idle.
+        if (_running || !OperatingSystem.IsWindows()) return;
         _running = true;
         _thread = new Thread(ThreadMain) { IsBackground = true, Name = "ClipboardBridge" };
         // OLE clipboard calls need a single-threaded apartment.

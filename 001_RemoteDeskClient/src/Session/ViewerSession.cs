@@ -28,6 +28,7 @@ public sealed class ViewerSession : IDisposable
     private readonly string _viewerName;
     private readonly string _machineName;
     private readonly bool _injectedMode;
+    private readonly bool _plain;           // raw stream (the host's peer-files browser): no SecureChannel, no clipboard
     private long _pingSentTick;             // برای اندازه‌گیری RTT
     // تنظیمات با Lock خوانده/نوشته می‌شود چون هم حلقهٔ دریافتِ نشست و هم رشتهٔ UI به آن دست می‌زنند.
     private readonly object _settingsLock = new();
@@ -60,7 +61,15 @@ public sealed class ViewerSession : IDisposable
     public event Action<bool>? InputPermissionChanged;
 
     /// <summary>مالتی‌پلکسرِ معکوس این جلسه در اولین استفاده ساخته می‌شود.</summary>
-    private ReverseMux Mux => _mux ??= new ReverseMux(_channel!);
+    private ReverseMux Mux => _mux ??= new ReverseMux(new CurrentChannel(this));
+
+    /// <summary>The mux writes through the session's channel of the moment: the TCP path makes a new one per connection (and none before it).</summary>
+    private sealed class CurrentChannel(ViewerSession s) : IMessageChannel
+    {
+        public void Send(SessionMessageType type, ReadOnlySpan<byte> payload) => s._channel?.Send(type, payload);
+        public (SessionMessageType Type, byte[] Payload) Read(CancellationToken ct) => throw new NotSupportedException();
+        public void Dispose() { }
+    }
 
     /// <summary>آیا این جلسه صفحهٔ خودِ من را به طرفِ مقابل نشان می‌دهد؟</summary>
     public bool IsSharingMyScreen => _reverseHost is not null;
@@ -358,12 +367,13 @@ public sealed class ViewerSession : IDisposable
         _injectedMode = false;
         WireFiles();
     }
-    public ViewerSession(IMessageChannel channel, SessionSettingsPayload settings, string viewerName, string machineName, string token = "", string passwordHash = "", string? authSecret = null)
+    public ViewerSession(IMessageChannel channel, SessionSettingsPayload settings, string viewerName, string machineName, string token = "", string passwordHash = "", string? authSecret = null, bool plain = false)
     {
         _authSecret = authSecret;
         // An injected channel is wrapped once here. The TCP path wraps each new connection in
-        // RunTcp.
-        _channel = WrapSecure(channel);
+        // RunTcp. A plain session talks to the peer's raw file-server loop.
+        _channel = plain ? channel : WrapSecure(channel);
+        _plain = plain;
         _settings = settings; _viewerName = viewerName; _machineName = machineName;
         _ip = ""; _port = 0; _token = token ?? ""; _passwordHash = passwordHash ?? "";
         _injectedMode = true;
@@ -400,7 +410,7 @@ public sealed class ViewerSession : IDisposable
     {
         _cts = new CancellationTokenSource();
         // اگر پوشه‌ای از قبل اشتراک گذاشته شده باشد، این سمت باید آمادهٔ سرویس‌دهی باشد حتی بدونِ درخواست از سمتِ میزبان
-        try { EnsureMyFsServer(); } catch { }
+        if (!_plain) try { EnsureMyFsServer(); } catch { }
         FileTransfer.CleanupOldClipTemp();
         _clipboard = new ClipboardBridge();
         _clipboard.TextCopied += text =>
@@ -418,7 +428,7 @@ public sealed class ViewerSession : IDisposable
         {
             if (ClipboardSyncEnabled) PlaceVirtualClipboard(files);
         };
-        _clipboard.Start();
+        if (!_plain) _clipboard.Start();
         StartStallWatch();
         if (_injectedMode)
         {
@@ -441,8 +451,7 @@ public sealed class ViewerSession : IDisposable
         // whatever the strategy held.
         if (!RemoteSessionWindow.AutoQualityDefault)
         {
-            q.Ramp = false;
-            q.Congestion = false;
+            q = q with { Ramp = false, Congestion = false };
         }
         AppLog.Log("QUALITY", "استراتژیِ کیفیت (" + (lan ? "شبکه‌ی داخلی" : "اینترنت") + "): "
             + (q.Ramp ? $"افزایشِ تدریجی از {q.StartScale}٪، هر {q.StepSeconds} ثانیه" : "کیفیتِ کامل از ابتدا")
@@ -469,8 +478,7 @@ public sealed class ViewerSession : IDisposable
         {
             Connecting?.Invoke(false);
             StatusChanged?.Invoke("متصل شد");
-            var hello = new HelloPayload(_token, _passwordHash, _viewerName, _machineName, CurrentSettings);
-            hello.Quality = CurrentQualityStrategy();
+            var hello = new HelloPayload(_token, _passwordHash, _viewerName, _machineName, CurrentSettings) { Quality = CurrentQualityStrategy() };
             var helloBytes = hello.Encode();
             _channel!.Send(SessionMessageType.Hello, helloBytes);
             while (!ct.IsCancellationRequested)
@@ -517,8 +525,7 @@ public sealed class ViewerSession : IDisposable
                 // current connection.
                 _gotDirectChallenge = false;
                 string credential = _directChallengeSent ? "cr2?" : _passwordHash;
-                var hello = new HelloPayload(_token, credential, _viewerName, _machineName, CurrentSettings);
-                hello.Quality = CurrentQualityStrategy();   // استراتژیِ کیفیت بسته به شبکهٔ داخلی/اینترنت
+                var hello = new HelloPayload(_token, credential, _viewerName, _machineName, CurrentSettings) { Quality = CurrentQualityStrategy() };   // استراتژیِ کیفیت بسته به شبکهٔ داخلی/اینترنت
                 var helloBytes = hello.Encode();
                 _channel.Send(SessionMessageType.Hello, helloBytes);
                 // Direct means no token and no password. The host must approve by hand, so the UI
@@ -612,52 +619,12 @@ public sealed class ViewerSession : IDisposable
                 _byeReason = ByePayload.Decode(payload);
                 Rejected?.Invoke(_byeReason);
                 return true;
+            // Pictures are decoded to WPF bitmaps in their own method, so this one runs without WPF.
             case SessionMessageType.ScreenFrame:
-                // For raw frames the first frame is marked before decoding. H264 marks it only
-                // after a successful decode, so NoteDecodeFailure can tell a host whose video
-                // never decoded.
-                if (!_firstFrameSeen) { _firstFrameSeen = true; Connecting?.Invoke(false); StatusChanged?.Invoke("متصل شد"); }
-                var (sw, sh, raw) = ScreenFramePayload.Decode(payload);
-                // Any codec setting other than Zstd, H264 included, decodes full frames as
-                // Deflate.
-                var codec = CurrentSettings.Codec == FrameCodec.Zstd ? FrameCodec.Zstd : FrameCodec.Deflate;
-                EnsureDecoder(codec);
-                var bmp = _decoder!.Decode(raw, true, sw, sh);
-                if (bmp is not null) FrameReceived?.Invoke(bmp);
-                CountFrame(payload.Length, true);
-                break;
             case SessionMessageType.ScreenDelta:
-                {
-                    var (dw, dh, deltaRaw) = ScreenDeltaPayload.Decode(payload);
-                    EnsureDecoder(FrameCodec.Zstd); // دلتا همیشه با Zstd می‌رسد
-                    var dbmp = _decoder!.Decode(deltaRaw, false, dw, dh);
-                    if (dbmp is not null) { FrameReceived?.Invoke(dbmp); CountFrame(payload.Length, false); }
-                    else { try { _channel?.Send(SessionMessageType.RequestKeyframe, Array.Empty<byte>()); } catch { } }   // بازنشانی فوری
-                    break;
-                }
             case SessionMessageType.H264Frame:
-                var (hw, hh, isKey, annexB) = H264FramePayload.Decode(payload);
-                EnsureDecoder(FrameCodec.H264);
-                // A decoder that throws (no Media Foundation, refused type) counts as a failed decode.
-                BitmapSource? hbmp;
-                try { hbmp = _decoder!.Decode(annexB, isKey, hw, hh); }
-                catch (Exception ex) { if (_decodeFailures == 0) AppLog.Log("VIEWER", $"⚠ H.264: {AppLog.Ex(ex)}"); hbmp = null; }
-                if (hbmp is not null)
-                {
-                    if (!_firstFrameSeen) { _firstFrameSeen = true; Connecting?.Invoke(false); StatusChanged?.Invoke("متصل شد"); }
-                    // The failure count resets on each good frame, so the 1/10/50 log points and
-                    // the threshold of 15 apply to a run of failures.
-                    _decodeFailures = 0;
-                    FrameReceived?.Invoke(hbmp);
-                }
-                else
-                {
-                    NoteDecodeFailure(isKey, annexB.Length);
-                    // فریمی که رمزگشایی نشد: کی‌فریمِ تازه با محدودیتِ نرخ خواسته می‌شود.
-                    RequestKeyframeThrottled();
-                }
-                // H264 frames are counted whether or not they decoded.
-                CountFrame(payload.Length, isKey);
+            case SessionMessageType.CursorShape:
+                HandlePicture(type, payload);
                 break;
             case SessionMessageType.ScreenInfo:
                 // The payload holds two big-endian Int32 values, width in bytes 0–3 and height in
@@ -692,9 +659,9 @@ public sealed class ViewerSession : IDisposable
                 CursorMoved?.Invoke(cx, cy, cVisible);
                 break;
             // پیام‌های ارتقا — کنترلرِ ارتقا (که در همین نشست زنده است) تحویل می‌گیرد.
-            case SessionMessageType.Upgrade:
-            case SessionMessageType.UpgradeAck:
-            case SessionMessageType.ReturnTicket:
+            case SessionMessageType.UpgradeOffer:
+            case SessionMessageType.UpgradeAccept:
+            case SessionMessageType.UpgradeProbe:
                 UpgradeMessage?.Invoke(type, payload);
                 break;
             case SessionMessageType.ReverseMuxData:
@@ -714,25 +681,6 @@ public sealed class ViewerSession : IDisposable
                 bool allowed = payload.Length != 0 && payload[0] != 0;
                 InputAllowed = allowed;
                 InputPermissionChanged?.Invoke(allowed);
-                break;
-            case SessionMessageType.CursorShape:
-                var (cHx, cHy, _, _, pngBytes) = CursorShapePayload.Decode(payload);
-                if (pngBytes.Length > 0)
-                {
-                    try
-                    {
-                        var ci = new System.Windows.Media.Imaging.BitmapImage();
-                        ci.BeginInit();
-                        // OnLoad decodes during EndInit, so the image does not depend on the
-                        // stream afterwards. Freeze lets the UI thread use a bitmap built on the
-                        // receive thread.
-                        ci.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-                        ci.StreamSource = new MemoryStream(pngBytes.ToArray());
-                        ci.EndInit(); ci.Freeze();
-                        CursorShapeReceived?.Invoke(ci, cHx, cHy);
-                    }
-                    catch { /* شکلِ بد */ }
-                }
                 break;
             case SessionMessageType.HostPrivilege:
                 if (payload.Length >= 1) HostPrivilegeReceived?.Invoke(payload[0]);
@@ -831,6 +779,79 @@ public sealed class ViewerSession : IDisposable
                 break;
         }
         return false;
+    }
+
+    private void HandlePicture(SessionMessageType type, byte[] payload)
+    {
+        switch (type)
+        {
+            case SessionMessageType.ScreenFrame:
+                // For raw frames the first frame is marked before decoding. H264 marks it only
+                // after a successful decode, so NoteDecodeFailure can tell a host whose video
+                // never decoded.
+                if (!_firstFrameSeen) { _firstFrameSeen = true; Connecting?.Invoke(false); StatusChanged?.Invoke("متصل شد"); }
+                var (sw, sh, raw) = ScreenFramePayload.Decode(payload);
+                // Any codec setting other than Zstd, H264 included, decodes full frames as
+                // Deflate.
+                var codec = CurrentSettings.Codec == FrameCodec.Zstd ? FrameCodec.Zstd : FrameCodec.Deflate;
+                EnsureDecoder(codec);
+                var bmp = _decoder!.Decode(raw, true, sw, sh);
+                if (bmp is not null) FrameReceived?.Invoke(bmp);
+                CountFrame(payload.Length, true);
+                break;
+            case SessionMessageType.ScreenDelta:
+                {
+                    var (dw, dh, deltaRaw) = ScreenDeltaPayload.Decode(payload);
+                    EnsureDecoder(FrameCodec.Zstd); // دلتا همیشه با Zstd می‌رسد
+                    var dbmp = _decoder!.Decode(deltaRaw, false, dw, dh);
+                    if (dbmp is not null) { FrameReceived?.Invoke(dbmp); CountFrame(payload.Length, false); }
+                    else { try { _channel?.Send(SessionMessageType.RequestKeyframe, Array.Empty<byte>()); } catch { } }   // بازنشانی فوری
+                    break;
+                }
+            case SessionMessageType.H264Frame:
+                var (hw, hh, isKey, annexB) = H264FramePayload.Decode(payload);
+                EnsureDecoder(FrameCodec.H264);
+                // A decoder that throws (no Media Foundation, refused type) counts as a failed decode.
+                BitmapSource? hbmp;
+                try { hbmp = _decoder!.Decode(annexB, isKey, hw, hh); }
+                catch (Exception ex) { if (_decodeFailures == 0) AppLog.Log("VIEWER", $"⚠ H.264: {AppLog.Ex(ex)}"); hbmp = null; }
+                if (hbmp is not null)
+                {
+                    if (!_firstFrameSeen) { _firstFrameSeen = true; Connecting?.Invoke(false); StatusChanged?.Invoke("متصل شد"); }
+                    // The failure count resets on each good frame, so the 1/10/50 log points and
+                    // the threshold of 15 apply to a run of failures.
+                    _decodeFailures = 0;
+                    FrameReceived?.Invoke(hbmp);
+                }
+                else
+                {
+                    NoteDecodeFailure(isKey, annexB.Length);
+                    // فریمی که رمزگشایی نشد: کی‌فریمِ تازه با محدودیتِ نرخ خواسته می‌شود.
+                    RequestKeyframeThrottled();
+                }
+                // H264 frames are counted whether or not they decoded.
+                CountFrame(payload.Length, isKey);
+                break;
+            case SessionMessageType.CursorShape:
+                var (cHx, cHy, _, _, pngBytes) = CursorShapePayload.Decode(payload);
+                if (pngBytes.Length > 0)
+                {
+                    try
+                    {
+                        var ci = new System.Windows.Media.Imaging.BitmapImage();
+                        ci.BeginInit();
+                        // OnLoad decodes during EndInit, so the image does not depend on the
+                        // stream afterwards. Freeze lets the UI thread use a bitmap built on the
+                        // receive thread.
+                        ci.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                        ci.StreamSource = new MemoryStream(pngBytes.ToArray());
+                        ci.EndInit(); ci.Freeze();
+                        CursorShapeReceived?.Invoke(ci, cHx, cHy);
+                    }
+                    catch { /* شکلِ بد */ }
+                }
+                break;
+        }
     }
 
     /// <summary>پینگ برای اندازه‌گیریِ زمانِ رفت‌وبرگشت (RTT).</summary>

@@ -113,7 +113,7 @@ public readonly record struct HelloPayload(string Token, string PasswordHash, st
             // first byte of the token's length prefix, so an unknown codec value sends decoding to
             // the fallback below.
             settings = SessionSettingsPayload.Read(br.ReadBytes(SessionSettingsPayload.Size));
-            if (settings.Codec is not (FrameCodec.Jpeg or FrameCodec.H264 or FrameCodec.Compound))
+            if (!Enum.IsDefined(settings.Codec))
                 throw new System.IO.InvalidDataException();
         }
         catch
