@@ -86,7 +86,7 @@ public sealed class AviMjpegRecorder : IDisposable
 
             // The RIFF size leaves out the 8-byte 'RIFF' tag and size field themselves.
             _fs.Position = _riffSizePos;       _bw.Write((uint)(fileEnd - 8));
-            _fs.Position = _moviSizePos;       _bw.Write((uint)(moviEnd - _moviDataStart + 4));
+            _fs.Position = _moviSizePos;       _bw.Write((uint)(moviEnd - _moviDataStart));
             // The frame count goes in twice: avih dwTotalFrames and strh dwLength must agree.
             _fs.Position = _frameCountPos;     _bw.Write((uint)_frameCount);
             _fs.Position = _streamFrameCountPos; _bw.Write((uint)_frameCount);

@@ -13,7 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Microsoft.Win32;
-using RemoteDesk.Client.Custom;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Shared.Session;
 
@@ -46,7 +45,8 @@ public partial class SessionView : UserControl
     public string Title { get; private set; } = "";
 
     private readonly ViewerSession _session;
-    private readonly ClipboardBridge _clipboard = new();
+    /// <summary>Put each received file on the local clipboard (the host window's auto-paste toggle).</summary>
+    public bool AutoPasteFiles { get; set; }
 
     private SizeMode _sizeMode = SizeMode.Fit;
     private double _zoom = 1.0;
@@ -54,6 +54,7 @@ public partial class SessionView : UserControl
     private bool _showCursor = true;
     private bool _clipboardEnabled = true;
     private int _monitor;
+    private readonly FrameCodec _codec;
     private bool _suppressMonitor;
     private readonly string _peerLabel;
     private ChatWindow? _chatWindow;
@@ -79,6 +80,7 @@ public partial class SessionView : UserControl
         FpsValue.Text = settings.TargetFps.ToString();
         // A negative monitor index is clamped to 0.
         _monitor = Math.Max(0, settings.Monitor);
+        _codec = settings.Codec;
         _peerLabel = peerLabel;
 
         _session = session;
@@ -97,25 +99,7 @@ public partial class SessionView : UserControl
         _session.FileStatus += s => Dispatcher.Invoke(() => SessionStatus.Text = s);
         _session.FileReceived += OnFileReceived;
         _session.FileProgress += p => FileTransferWindow.Post(p);
-
-        _session.ClipboardReceived += text =>
-        {
-            if (_clipboardEnabled) _clipboard.SetText(text);
-        };
-        _clipboard.TextCopied += text =>
-        {
-            if (!_clipboardEnabled) return;
-            _session.SendClipboard(text);
-        };
-        // A copied FILE on this PC is delivered to the remote as a file.
-        _clipboard.FilesCopied += files =>
-        {
-            if (!_clipboardEnabled) return;
-            foreach (var f in files)
-            {
-                try { if (File.Exists(f)) _session.SendFile(f); } catch { }
-            }
-        };
+        // The session syncs the clipboard itself (text both ways, copied files as a lazy offer).
         _session.CursorMoved += OnCursorMoved;
 
         // Handlers are attached after the sliders get their initial values, so building the view
@@ -133,7 +117,6 @@ public partial class SessionView : UserControl
             // starting size mode once all controls exist.
             OnSizeModeChanged(SizeModeCombo, null);
             _session.Start();
-            _clipboard.Start();
             // The system cursor is hidden while CursorGlyph is drawn in its place.
             Surface.Cursor = _showCursor ? Cursors.None : Cursors.Arrow;
             BringToFrontAndFocus();
@@ -147,7 +130,6 @@ public partial class SessionView : UserControl
         if (_disposed) return;
         _disposed = true;
         try { _session.Dispose(); } catch { }
-        try { _clipboard.Dispose(); } catch { }
         try { _chatWindow?.Close(); } catch { }
         try { SessionClosed?.Invoke(); } catch { }
     }
@@ -165,7 +147,10 @@ public partial class SessionView : UserControl
     private void OnSendSas(object sender, RoutedEventArgs e)
     {
         _session.SendSas();
+        LogEvent("CtrlAltDel");
     }
+
+    private void LogEvent(string type) => EventLogService.Instance.LogSimple(type, PeerIdForThumbnail, _peerLabel, "Outgoing");
 
     // ---------------- Files ----------------
 
@@ -178,6 +163,7 @@ public partial class SessionView : UserControl
         };
         if (dlg.ShowDialog(HostWindow) != true) return;
         _session.SendFile(dlg.FileName);
+        LogEvent("FileSent");
         SessionStatus.Text = "در حال ارسال: " + System.IO.Path.GetFileName(dlg.FileName);
     }
 
@@ -192,9 +178,10 @@ public partial class SessionView : UserControl
         Dispatcher.Invoke(() =>
         {
             SessionStatus.Text = "فایل دریافت شد: " + System.IO.Path.GetFileName(path);
-            if (_clipboardEnabled)
+            LogEvent("FileReceived");
+            if (_clipboardEnabled && AutoPasteFiles)
             {
-                try { _clipboard.SetFiles(new[] { path }); } catch { }
+                try { _session.SetClipboardFiles(new[] { path }); } catch { }
             }
         });
     }
@@ -283,6 +270,7 @@ public partial class SessionView : UserControl
             // An incoming message opens the chat window if it is not already open.
             EnsureChat();
             _chatWindow!.AppendIncoming(text);
+            LogEvent("ChatReceived");
         });
     }
 
@@ -290,7 +278,7 @@ public partial class SessionView : UserControl
     {
         if (_chatWindow is null)
         {
-            _chatWindow = new ChatWindow(_peerLabel, text => _session.SendChat(text));
+            _chatWindow = new ChatWindow(_peerLabel, text => { _session.SendChat(text); LogEvent("ChatSent"); });
             // Clearing the field lets the next incoming message or Chat click open a fresh window.
             _chatWindow.Closed += (_, _) => _chatWindow = null;
             _chatWindow.Show();
@@ -367,7 +355,7 @@ public partial class SessionView : UserControl
         int fps = (int)FpsSlider.Value;
         QualityValue.Text = q.ToString();
         FpsValue.Text = fps.ToString();
-        _session.UpdateSettings(new SessionSettingsPayload(q, fps, _monitor) { StableQuality = !RemoteSessionWindow.AutoQualityDefault });
+        _session.UpdateSettings(new SessionSettingsPayload(q, fps, _monitor, _codec) { StableQuality = !RemoteSessionWindow.AutoQualityDefault });
     }
 
     // ---------------- Monitors ----------------
@@ -406,7 +394,7 @@ public partial class SessionView : UserControl
         if (_suppressMonitor || MonitorCombo is null || MonitorCombo.SelectedIndex < 0) return;
         _monitor = MonitorCombo.SelectedIndex;
         if (MonitorStateText is not null) MonitorStateText.Text = "مانیتور " + (_monitor + 1);
-        _session.UpdateSettings(new SessionSettingsPayload((int)QualitySlider.Value, (int)FpsSlider.Value, _monitor) { StableQuality = !RemoteSessionWindow.AutoQualityDefault });
+        _session.UpdateSettings(new SessionSettingsPayload((int)QualitySlider.Value, (int)FpsSlider.Value, _monitor, _codec) { StableQuality = !RemoteSessionWindow.AutoQualityDefault });
     }
 
     // ---------------- Size / zoom ----------------
@@ -528,6 +516,8 @@ public partial class SessionView : UserControl
     private void OnClipboardToggle(object sender, RoutedEventArgs e)
     {
         _clipboardEnabled = sender is CheckBox c && c.IsChecked == true;
+        // The XAML's IsChecked raises this inside InitializeComponent, before there is a session.
+        if (_session is not null) _session.ClipboardSyncEnabled = _clipboardEnabled;
         if (ClipStateText is not null)
             ClipStateText.Text = _clipboardEnabled ? "کلیپ‌بورد: روشن" : "کلیپ‌بورد: خاموش";
     }
@@ -580,6 +570,13 @@ public partial class SessionView : UserControl
         {
             _session.SendMouseButton(btn, false, nx, ny);
         }
+    }
+
+    private static bool TryButton(MouseButton b, out MouseButtonKind kind)
+    {
+        // Only the three buttons the wire format knows are sent; XButton1/2 are dropped.
+        kind = b switch { MouseButton.Right => MouseButtonKind.Right, MouseButton.Middle => MouseButtonKind.Middle, _ => MouseButtonKind.Left };
+        return b is MouseButton.Left or MouseButton.Right or MouseButton.Middle;
     }
 
     private void OnImageMouseWheel(object sender, MouseWheelEventArgs e)

@@ -440,6 +440,9 @@ public sealed class ViewerSession : IDisposable
         }
     }
 
+    /// <summary>Automatic quality (ramp and congestion) for new sessions; RemoteSessionWindow.AutoQualityDefault forwards here.</summary>
+    public static bool AutoQualityDefault { get; set; }
+
     /// <summary>استراتژیِ کیفیت بسته به اینکه میزبان در شبکهٔ داخلی است یا اینترنت.</summary>
     private QualityStrategy CurrentQualityStrategy()
     {
@@ -449,7 +452,7 @@ public sealed class ViewerSession : IDisposable
         var q = QualitySettings.Current.ForConnection(lan);
         // With auto quality off, both the gradual ramp and the automatic reduction are disabled,
         // whatever the strategy held.
-        if (!RemoteSessionWindow.AutoQualityDefault)
+        if (!AutoQualityDefault)
         {
             q = q with { Ramp = false, Congestion = false };
         }
@@ -857,9 +860,9 @@ public sealed class ViewerSession : IDisposable
     /// <summary>پینگ برای اندازه‌گیریِ زمانِ رفت‌وبرگشت (RTT).</summary>
     public void SendPing()
     {
-        // Only one ping is in flight at a time. A send that throws clears the mark so the next
-        // ping can go.
-        if (_pingSentTick != 0) return;   // pong هنوز نرسیده
+        // Only one ping is in flight at a time. A send that throws clears the mark, and one left
+        // unanswered for 2 s counts as lost (a dropped packet or a reconnect), so pings keep going.
+        if (_pingSentTick != 0 && Environment.TickCount64 - _pingSentTick < 2000) return;   // pong هنوز نرسیده
         _pingSentTick = Environment.TickCount64;
         try { Send(SessionMessageType.Ping, Array.Empty<byte>()); } catch { _pingSentTick = 0; }
     }
@@ -1038,6 +1041,8 @@ public sealed class ViewerSession : IDisposable
         EnqueueInput(SessionMessageType.TextInput, new TextInputData(text).Encode());
     }
     public void SendClipboard(string text) => Send(SessionMessageType.ClipboardText, ClipboardPayload.Encode(text));
+    /// <summary>Puts files on the local clipboard through the session's own bridge, so they are not offered back.</summary>
+    public void SetClipboardFiles(string[] paths) => _clipboard?.SetFiles(paths);
     public void SendChat(string text) => Send(SessionMessageType.ChatMessage, ChatPayload.Encode(text));
     public void SendSas() => Send(SessionMessageType.SendSas, Array.Empty<byte>());
 
