@@ -584,7 +584,7 @@ namespace RemoteDesk.Client
                 // above. Waiting up to 8 seconds gives that shutdown time to finish. If it is
                 // still alive after that, the takeover fails and this instance exits as a
                 // duplicate.
-                if (_mutex.WaitOne(TimeSpan.FromSeconds(8)))
+                if (_mutex!.WaitOne(TimeSpan.FromSeconds(8)))
                 {
                     _ownsMutex = true;
                     return true;

@@ -136,8 +136,8 @@ public partial class MainWindow : Window
             AppLog.Log("FEEDBACK", $"{fresh.Count} پاسخِ جدید از پشتیبانی.");
             var ans = MessageBox.Show(this,
                 fresh.Count == 1
-                    ? $"تیمِ پشتیبانیِ زدسک به پیامِ «{fresh[0].Subject}» پاسخ داده است.\n\nالان ببینید؟"
-                    : $"تیمِ پشتیبانیِ زدسک به {fresh.Count} پیامِ شما پاسخ داده است.\n\nالان ببینید؟",
+                    ? $"تیمِ پشتیبانیِ PeldeNor به پیامِ «{fresh[0].Subject}» پاسخ داده است.\n\nالان ببینید؟"
+                    : $"تیمِ پشتیبانیِ PeldeNor به {fresh.Count} پیامِ شما پاسخ داده است.\n\nالان ببینید؟",
                 "پاسخِ پشتیبانی", MessageBoxButton.YesNo, MessageBoxImage.Information);
             if (ans == MessageBoxResult.Yes)
             {

@@ -97,19 +97,9 @@ namespace RemoteDesk.Client
 
         // ── Hosting ──────────────────────────────────────────────────────
 
-        private void OnAccept(object? sender, P2PListener.Incoming incoming)
+        // UDP (peer endpoint) and relay (peer ID) host sessions: peerKey labels the session, its history row and upgrade hook.
+        private void StartHostOverChannel(IMessageChannel channel, string peerKey, bool isRelay)
         {
-            var isRelay = incoming.Channel is RelayHostControlChannel;
-            var peerKey = "";
-            try
-            {
-                // If RemoteDescription does not parse as an IP endpoint, peerKey stays "". That
-                // empty key is then used for the history row, the upgrade hook and the activity
-                // push.
-                peerKey = System.Net.IPEndPoint.Parse(incoming.Channel.RemoteDescription).Address.ToString();
-            }
-            catch { /* best-effort label */ }
-
             // Session log callbacks may arrive off the UI thread, so the status update is
             // marshalled through the Dispatcher.
             Action<string> stage = m =>
@@ -126,10 +116,10 @@ namespace RemoteDesk.Client
                 {
                     AppLog.Log("FLOW", $"میزبان: منتظر Hello از بیننده ({(isRelay ? "رله" : "UDP")}) ...");
 
-                    var (hmsg, hpayload) = incoming.Channel.Read(CancellationToken.None);
+                    var (hmsg, hpayload) = channel.Read(CancellationToken.None);
                     // The first message must be Hello. Anything else closes the channel without a
                     // reply.
-                    if (hmsg != SessionMessageType.Hello) { incoming.Channel.Dispose(); return; }
+                    if (hmsg != SessionMessageType.Hello) { channel.Dispose(); return; }
                     var hello = HelloPayload.Decode(hpayload);
 
                     // Accept either a connection token or the current access password.
@@ -141,8 +131,8 @@ namespace RemoteDesk.Client
                     if (!ok)
                     {
                         AppLog.Log("SECURITY", $"⛔ اتصالِ {(isRelay ? "رله" : "UDP")} رد شد — توکن/رمزِ نامعتبر از «{hello.ViewerName}».");
-                        try { incoming.Channel.Send(SessionMessageType.Bye, ByePayload.Encode("اتصال رد شد (توکن یا رمز نامعتبر).")); } catch { }
-                        incoming.Channel.Dispose();
+                        try { channel.Send(SessionMessageType.Bye, ByePayload.Encode("اتصال رد شد (توکن یا رمز نامعتبر).")); } catch { }
+                        channel.Dispose();
                         Dispatcher.Invoke(() => SetStatus($"⛔ تلاشِ اتصالِ غیرمجاز از «{hello.ViewerName}» رد شد.", _client?.IsConnected == true));
                         return;
                     }
@@ -150,7 +140,7 @@ namespace RemoteDesk.Client
 
                     // A null secret also sets the flag passed next to it to false.
                     var authSecret = AuthSecretForToken(hello.Token);
-                    var session = new HostSession(incoming.Channel, peerKey,
+                    var session = new HostSession(channel, peerKey,
                         hello.Settings, hello.ViewerName, hello.MachineName,
                         authSecret, authSecret != null)
                     { StartStrategy = hello.Quality, FileSpeedLimit = _book.Data.FileSpeedLimit };
@@ -240,7 +230,7 @@ namespace RemoteDesk.Client
                     // registered.
                     session.Start();
                 }
-                catch { incoming.Channel.Dispose(); }
+                catch { channel.Dispose(); }
             });
         }
 

@@ -144,6 +144,10 @@ public partial class MainWindow : Window
             _connected.Clear();
             foreach (var info in list)
                 _connected.Add(info);
+            // UDP/relay host sessions are not the listener's; their rows stay.
+            foreach (var h in _udpHostSessions.Values) _connected.Add(h.Info);
+            if (list.Count > 0) ClientGuard.ResetLockdown(); // اتصال موفق ⇒ شمارنده صفر
+            RefreshRecentTilesOnlineStatus();                // چراغِ آنلاینِ کارت‌ها به‌روز شود
 
             // This is the net change in count. When as many sessions leave as join in one update,
             // it is zero and no pending entry is cleared.
@@ -171,7 +175,7 @@ public partial class MainWindow : Window
                         ? info.ViewerName + "@" + info.MachineName
                         : info.MachineName ?? "",
                     Direction = "Incoming",
-                    StartedAt = DateTime.Now,
+                    StartedAt = sessionStartTimes[info.SessionId],
                     ConnectionType = "Direct"
                 });
             }
@@ -181,9 +185,8 @@ public partial class MainWindow : Window
                 if (sessionStartTimes.TryGetValue(id, out var started))
                 {
                     var seconds = (int)(DateTime.Now - started).TotalSeconds;
-                    // The record is matched by direction and a zero duration, not by session id,
-                    // so the first such incoming record in history order gets these seconds.
-                    var record = _book.Data.ConnectionHistory.FirstOrDefault(r => r.Direction == "Incoming" && r.DurationSeconds == 0);
+                    // The record is matched by its start time, the one logged when the session appeared.
+                    var record = _book.Data.ConnectionHistory.FirstOrDefault(r => r.Direction == "Incoming" && r.StartedAt == started);
                     if (record != null)
                     {
                         record.DurationSeconds = seconds;
@@ -204,8 +207,8 @@ public partial class MainWindow : Window
     {
         RefreshPeerCards();
         var seconds = (int)(DateTime.Now - started).TotalSeconds;
-        // The report is sent even when no local history record matches.
-        ReportSessionToServer(grant.PeerId, "Outgoing", transport, seconds);
+        // The report (and the account activity) is sent even when no local history record matches.
+        PushActivityIfLoggedIn(grant.PeerId, ResolvePeerName(grant.PeerId), "Outgoing", transport, seconds);
         // The match needs the exact StartedAt value, so `started` must be the same DateTime that
         // was stored when the record was logged.
         var record = _book.Data.ConnectionHistory.FirstOrDefault(r => r.PeerId == grant.PeerId && r.StartedAt == started);
@@ -220,22 +223,10 @@ public partial class MainWindow : Window
     private async void SubmitConnectPassword()
     {
         var password = ConnectPasswordBox?.Password ?? "";
-        // An empty password shows an inline error and sends nothing.
-        if (password.Length == 0)
-        {
-            if (ConnectPasswordError is not null)
-            {
-                ConnectPasswordError.Text = "رمز را وارد کنید.";
-                ConnectPasswordError.Visibility = Visibility.Visible;
-            }
-            return;
-        }
-
         var target = _pendingConnectTarget;
-        if (string.IsNullOrWhiteSpace(target) || _client == null || !_client.IsConnected)
-            return;
 
-        if (_pendingIpPort > 0)
+        // Direct IP first: it needs no server, and an empty password asks the host for approval.
+        if (_pendingIpPort > 0 && !string.IsNullOrWhiteSpace(target))
         {
             var port = _pendingIpPort;
             // The port is cleared before continuing, so a second submit does not repeat the
@@ -249,6 +240,20 @@ public partial class MainWindow : Window
             ContinueDirectIp(target, port, password);
             return;
         }
+
+        // An empty password shows an inline error and sends nothing.
+        if (password.Length == 0)
+        {
+            if (ConnectPasswordError is not null)
+            {
+                ConnectPasswordError.Text = "رمز را وارد کنید.";
+                ConnectPasswordError.Visibility = Visibility.Visible;
+            }
+            return;
+        }
+
+        if (string.IsNullOrWhiteSpace(target) || _client == null || !_client.IsConnected)
+            return;
 
         try
         {

@@ -1,10 +1,7 @@
 using RemoteDesk.Client.Models;
-using RemoteDesk.Client.Security;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
-using RemoteDesk.Client.ViewModels;
 using RemoteDesk.Shared;
-using RemoteDesk.Shared.Protocol;
 using RemoteDesk.Shared.Session;
 using System.Windows;
 using Bitmap = System.Drawing.Bitmap;
@@ -104,7 +101,7 @@ public partial class MainWindow : Window
             if (lanIp != null)
             {
                 _viewerApproved.Remove(grant.PeerId);
-                var lanSession = new RemoteSessionWindow(lanIp, grant.PeerPort, grant.Token, "", _book.Data.MyDisplayName,
+                var lanSession = new RemoteSessionWindow(lanIp, grant.PeerPort, grant.Token ?? "", "", _book.Data.MyDisplayName,
                     Environment.MachineName, settings, grant.PeerId, ViewerSecretFor(grant.PeerId));
                 lanSession.PeerIdForThumbnail = grant.PeerId;
                 AttachAutoReconnect(lanSession, grant.PeerId);
@@ -122,7 +119,7 @@ public partial class MainWindow : Window
                 });
                 // The closure captures the same start time that was logged, so the close handler
                 // can match this record.
-                lanSession.SessionClosed += () => OnOutgoingSessionClosed(grant.PeerId, lanStart);
+                lanSession.SessionClosed += () => OnOutgoingSessionClosed(grant, "LAN", lanStart);
                 lanSession.Show();
                 UpdateLoopGuard();
                 HideConnectOverlay();
@@ -140,7 +137,7 @@ public partial class MainWindow : Window
         if (directOk)
         {
             _viewerApproved.Remove(grant.PeerId);
-            var session = new RemoteSessionWindow(grant.PeerIp, grant.PeerPort, grant.Token, "", _book.Data.MyDisplayName,
+            var session = new RemoteSessionWindow(grant.PeerIp, grant.PeerPort, grant.Token ?? "", "", _book.Data.MyDisplayName,
                 Environment.MachineName, settings, grant.PeerId, ViewerSecretFor(grant.PeerId));
             session.PeerIdForThumbnail = grant.PeerId;
             AttachAutoReconnect(session, grant.PeerId);
@@ -156,7 +153,7 @@ public partial class MainWindow : Window
                 StartedAt = tcpStart,
                 ConnectionType = "TCP"
             });
-            session.SessionClosed += () => OnOutgoingSessionClosed(grant.PeerId, tcpStart);
+            session.SessionClosed += () => OnOutgoingSessionClosed(grant, "TCP", tcpStart);
             session.Show();
             UpdateLoopGuard();
             HideConnectOverlay();
@@ -182,7 +179,7 @@ public partial class MainWindow : Window
         {
             ShowConnectRejected("اتصال ناموفق", "خطای NAT: " + ex.Message);
         }
-        FallbackToRelayIfStuck(grant.PeerId);
+        _ = FallbackToRelayIfStuck(grant.PeerId);
     }
 
     /// <summary>

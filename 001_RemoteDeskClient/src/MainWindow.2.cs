@@ -11,7 +11,6 @@ using System.Windows.Threading;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
-using RemoteDesk.Client.Views;
 using RemoteDesk.Shared.Gateway;
 
 namespace RemoteDesk.Client;

@@ -63,7 +63,7 @@ public partial class MainWindow : Window
             if (!string.IsNullOrEmpty(grant.PeerId)) _viewerApproved.Add(grant.PeerId);
             UpdateConnectStep("تأیید شد؛ در حال بررسی مسیر اتصال ...");
             ShowConnectPasswordPanel(false);
-            OpenViewerSession(grant);
+            OnSessionGranted(grant);
         });
 
         client.SessionAuthorized += grant =>

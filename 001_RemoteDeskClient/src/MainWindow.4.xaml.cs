@@ -351,7 +351,7 @@ public partial class MainWindow : Window
             RefreshAllHistoryViews();
 
             // لاگ سازمانی
-            EventLogService.Instance.LogSimple("SessionStart", rec.PeerId, rec.PeerName,
+            EventLogService.Instance.LogSimple("SessionStart", rec.PeerId, rec.PeerName ?? "",
                 rec.Direction, "", new Dictionary<string, string> { ["connectionType"] = rec.ConnectionType });
             RefreshReports();
 
@@ -548,7 +548,7 @@ public partial class MainWindow : Window
                         TimeLabel = r.StartedAt.ToString("HH:mm"),
                         PeerId = r.PeerId,
                         PeerLabel = peerLabel,
-                        KindLabel = r.ConnectionType switch { "Relay" => "رله", "P2P" => "مستقیم", "LAN" => "شبکه\u200cی محلی", "Direct" => "مستقیم", _ => "" },
+                        KindLabel = r.ConnectionType switch { "Relay" => "رله", "P2P" => "مستقیم", "LAN" => "شبکه\u200cی محلی", "Direct" => "مستقیم", "TCP" => "مستقیم", _ => "" },
                         DurationLabel = r.DurationSeconds > 0 ? FormatDuration(r.DurationSeconds) : ""
                     });
                 }

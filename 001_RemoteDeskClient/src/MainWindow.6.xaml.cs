@@ -13,7 +13,6 @@ using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using Microsoft.AspNetCore.SignalR;
 using RemoteDesk.Client.Models;
-using RemoteDesk.Client.Native;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
 using RemoteDesk.Shared;
@@ -59,13 +58,16 @@ public partial class MainWindow
                                        note.Contains(f, StringComparison.CurrentCultureIgnoreCase))) prio = 2;
             else return;
             // Every non-matching case above has already returned, so only matches reach this line.
-            found.Add((new ConnectSuggestion { Id = id, Title = title, Note = note }, prio, at));
+            // The template shows Title (the name, or the formatted ID when there is none), IdText and Meta.
+            var idText = id.All(char.IsDigit) ? FormatId(id) : id;
+            var noName = string.IsNullOrWhiteSpace(title);
+            found.Add((new ConnectSuggestion { Id = id, Title = noName ? idText : title, TitleIsId = noName, IdText = idText, Meta = note }, prio, at));
         }
 
         // تاریخچه: همیشه بر اساس آخرین تماس.
         // مخاطبین: بعد از تاریخچه، بدون زمان.
         foreach (var r in _book.Data.ConnectionHistory.OrderByDescending(r => r.StartedAt))
-            Match(r.PeerId ?? "", nameById.TryGetValue(r.PeerId ?? "", out var nm) ? nm : r.PeerName,
+            Match(r.PeerId ?? "", nameById.TryGetValue(r.PeerId ?? "", out var nm) ? nm : r.PeerName ?? "",
                   r.Direction == "Incoming" ? "اتصالِ ورودی" : "اتصالِ اخیر", r.StartedAt);
         // Contacts get DateTime.MinValue, so they always sort after every history entry.
         foreach (var sc in _book.Data.Contacts)
@@ -401,7 +403,7 @@ public partial class MainWindow
         }
 
         // بدونِ تأییدِ دستی: بعد از ارسالِ چالش رد می‌شود
-        RespondAfterChallengeAsync(client, req.FromConnectionId);
+        _ = RespondAfterChallengeAsync(client, req.FromConnectionId);
     }
 
     private void StoreAuthSecret(string viewerId, string? hash)

@@ -8,7 +8,6 @@ using System.Windows.Media;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Shared;
-using RemoteDesk.Shared.Frames;
 using RemoteDesk.Shared.Gateway;
 
 namespace RemoteDesk.Client;
@@ -57,6 +56,9 @@ public partial class MainWindow : Window
     }
 
     private void OnOpenFileExplorer(object sender, RoutedEventArgs e) { new Session.FileExplorerWindow(null) { Owner = this }.Show(); UpdateLoopGuard(); }
+
+    // The header's settings buttons open the settings tab.
+    private void OnOpenSettings(object sender, RoutedEventArgs e) => MainTabs.SelectedItem = TabSettings;
 
     private void OnAddGroup(object sender, RoutedEventArgs e)
     {
@@ -397,64 +399,8 @@ public partial class MainWindow : Window
         if (e.Key == Key.Enter) OnSendConnectPassword(sender, new RoutedEventArgs());
     }
 
-    private async void OnSendConnectPassword(object sender, RoutedEventArgs e)
-    {
-        // The target is captured before the await, because cancel or rejection can clear
-        // _pendingConnectTarget meanwhile.
-        var targetId = _pendingConnectTarget;
-        if (string.IsNullOrEmpty(targetId) || _client == null || !_client.IsConnected) return;
-        var pwd = ConnectPasswordBox?.Password ?? "";
-
-        // Don't block on an unverified saved password (plan §2.1: "conditionally").
-        // If the target already holds an ACTIVE session with this same viewer, it
-        // groups the new connection there (instant) — the password would have been
-        // rejected with "توقفِ اتصالِ فعال" even though the reconnect was harmless.
-        // A fresh connection still honours the saved/typed password.
-        var grouping = _client.IsHostingSession(targetId);
-
-        SetPasswordButtonBusy(true);
-        AppLog.Log("FLOW", "ارسالِ درخواستِ اتصال به " + targetId + (grouping ? " (گروه‌بندی در نشسته‌ی فعال)" : " (با رمز)"));
-
-        try
-        {
-            if (grouping)
-                await _client.RequestConnectionAsync(targetId);   // same device → approved in place
-            else
-            {
-                _lastRequestHadPassword = !string.IsNullOrEmpty(pwd);   // rejection may mean the saved password is stale
-                // An empty box is sent as no password, so the target falls back to asking for
-                // approval.
-                await _client.RequestConnectionAsync(targetId, pwd.Length > 0 ? pwd : null);
-            }
-            // Added after ShowConnectWaiting cleared the set at the start of this attempt.
-            _viewerApproved.Add(targetId);        // target approved or walks the password — no offer
-            UpdateConnectStep("در حال بازسازیِ تصویرِ مقصد ...");
-            // The button stays busy until a reply or until the 20 s timeout re-enables it.
-            StartPasswordTimeout();
-
-            if (grouping)
-            {
-                if (SavePasswordCheck?.IsChecked == true && pwd.Length > 0)
-                {
-                    _book.Data.SavedPasswords[targetId] = SecretProtector.Protect(pwd);
-                    _book.Save();
-                }
-                return;                           // attaches on the existing session
-            }
-            if (SavePasswordCheck?.IsChecked == true && pwd.Length > 0)
-            {
-                // Only staged here. CommitSavedPassword writes it after the connection is granted.
-                _pendingSavePassword = pwd;      // committed once the password is accepted (next frame)
-                _lastSavedPwd = pwd;
-                _lastSavedFor = targetId;
-            }
-        }
-        catch (Exception ex)
-        {
-            SetPasswordButtonBusy(false);
-            if (ConnectPasswordError != null) { ConnectPasswordError.Text = "خطا: " + ex.Message; ConnectPasswordError.Visibility = Visibility.Visible; }
-        }
-    }
+    // The password goes out as a proof over the host's challenge (or the legacy hash), never as typed.
+    private void OnSendConnectPassword(object sender, RoutedEventArgs e) => SubmitConnectPassword();
 
     private void ShowConnectWaiting(string title, string step)
     {
@@ -513,6 +459,7 @@ public partial class MainWindow : Window
     {
         ConnectOverlay.Visibility = Visibility.Collapsed;
         ShowConnectPasswordPanel(false);
+        _pendingIpPort = 0;   // a closed direct-IP prompt must not turn the next ID's password into an IP connect
         // Cleared last: after this, a late password send or panel prefill finds no target and does
         // nothing.
         _pendingConnectTarget = null;

@@ -282,7 +282,7 @@ namespace RemoteDesk.Client
                 return;
             }
 
-            TryConnectToAsync(target);
+            _ = TryConnectToAsync(target);
         }
 
         private void OnIdTextClick(object sender, MouseButtonEventArgs e)
@@ -328,9 +328,9 @@ namespace RemoteDesk.Client
                 ConnectTo(contactId);
             };
             var editItem = new MenuItem { Header = LocalizationManager.T("L_EditName", "ویرایش نام"), DataContext = contact };
-            editItem.Click += (_, _) => EditContactName(contact);
+            editItem.Click += (s, _) => EditContactFromMenu(s);
             var deleteItem = new MenuItem { Header = LocalizationManager.T("L_DeleteContact", "حذف مخاطب"), DataContext = contact };
-            deleteItem.Click += (_, _) => DeleteContact(contact);
+            deleteItem.Click += (s, _) => DeleteContactFromMenu(s);
 
             var groupsItem = new MenuItem { Header = LocalizationManager.T("L_AddToGroup", "افزودن به گروه") };
             foreach (var group in _book.Data.Groups)
@@ -340,12 +340,12 @@ namespace RemoteDesk.Client
                 // from the book shows every group unticked.
                 var inGroup = _book.Data.Contacts.FirstOrDefault(c => c.Id == contactId)?.GroupIds.Contains(groupId) ?? false;
                 var groupItem = new MenuItem { Header = group.Name, IsChecked = inGroup };
-                groupItem.Click += (_, _) => ToggleContactGroup(contactId, groupId);
+                groupItem.Click += (_, _) => ToggleContactGroup(contact, groupId);
                 groupsItem.Items.Add(groupItem);
             }
 
             var removeAllItem = new MenuItem { Header = LocalizationManager.T("L_RemoveFromAllGroups", "خارج از همه‌ی گروه‌ها") };
-            removeAllItem.Click += (_, _) => RemoveContactFromAllGroups(contactId);
+            removeAllItem.Click += (_, _) => ClearContactGroups(contact);
 
             menu.Items.Add(connectItem);
             menu.Items.Add(editItem);
@@ -612,7 +612,7 @@ namespace RemoteDesk.Client
             // during a burst of events only the token from the latest event stays uncancelled.
             // Each handler runs off the caller thread.
             Interlocked.Exchange(ref _ipChangeDebounce, cts)?.Cancel();
-            _ = Task.Run(() => HandleNetworkAddressChangeAsync(cts.Token));
+            _ = Task.Run(() => RefreshLocalIpsAfterDelayAsync(cts.Token));
         }
     }
 }

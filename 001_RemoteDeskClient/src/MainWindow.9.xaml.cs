@@ -439,8 +439,8 @@ try
 // On the UI thread the question is asked directly. Queuing it and then waiting on it here would
 // block the thread that has to run it.
 if (Dispatcher.CheckAccess())
-return SecureChannel.Decide(this, reason);
-var op = Dispatcher.InvokeAsync(() => SecureChannel.Decide(this, reason));
+return ConfirmUnencryptedConnection(reason);
+var op = Dispatcher.InvokeAsync(() => ConfirmUnencryptedConnection(reason));
 // Other threads block for at most 60 seconds. A timeout or any exception counts as "no".
 if (op.Task.Wait(TimeSpan.FromSeconds(60))) return op.Task.Result;
 LogStore.Log("SECURITY", "پرسشِ «ادامه بدونِ رمزنگاری» تا ۶۰ ثانیه پاسخ نگرفت ⇒ رد شد.");
@@ -610,10 +610,10 @@ Thread.Sleep(60);
 return false;
 }
 
-private void SetStatus(string text, bool online)
+private void SetStatus(string text, bool ok)
 {
 StatusText.Text = text;
-StatusDot.Fill = (System.Windows.Media.Brush)WpfApplication.Current.Resources[online ? "OnlineBrush" : "OfflineBrush"];
+StatusDot.Fill = (System.Windows.Media.Brush)WpfApplication.Current.Resources[ok ? "OnlineBrush" : "OfflineBrush"];
 }
 
 private void OnClosedHandler(object? sender, EventArgs e)

@@ -350,7 +350,7 @@ public partial class MainWindow : Window
     private volatile bool _serverSupportsChallenge = true;
 
     // راز چالش موقت
-    private readonly Dictionary<string, (string secret, DateTime at)> _authSecrets = new();
+    private readonly Dictionary<string, (string Hash, DateTime At)> _authSecrets = new();
 
     private readonly Dictionary<string, string> _tokenViewer = new(); // token → viewerId (میزبان)
     private readonly Dictionary<string, string> _viewerAuthSecrets = new(); // viewerId → راز موقت

@@ -16,7 +16,8 @@ namespace RemoteDesk.Client
     {
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            CenterOnCurrentMonitor();
+            // The service host stays where App put it (off-screen) until it hides.
+            if (!App.IsServiceHost) CenterOnCurrentMonitor();
             _book.Load();
             if (App.IsServiceHost) ApplyServiceHostOverrides();
             else ApplyMachineIdentity();
@@ -196,8 +197,6 @@ namespace RemoteDesk.Client
             // شروع گوش‌دادن برای جلسات کنترلی (پورت قابل تنظیم)
             try
             {
-                var previousSessionIds = new HashSet<string>();
-                var sessionStartTimes = new Dictionary<string, DateTime>();
                 // Invoke is synchronous, so the listener waits for the UI thread on every log
                 // line.
                 _listener.Log += m => Dispatcher.Invoke(() =>
@@ -235,23 +234,8 @@ namespace RemoteDesk.Client
                 };
                 ConnectedList.ItemsSource = _connected;
                 PendingList.ItemsSource = _pending;
-                // The visible list is rebuilt from scratch on every notice. Ended sessions are
-                // logged and still added. Any non-empty list resets the guard's lockdown, even if
-                // every session in it has ended.
-                _listener.SessionsChanged += (System.Collections.Generic.IReadOnlyList<ActiveSessionInfo> sessions) => Dispatcher.BeginInvoke(() =>
-                {
-                    _connected.Clear();
-                    foreach (var session in sessions)
-                    {
-                        if (session.Ended)
-                        {
-                            AppLog.Log("FLOW", $"جلسه {session.ViewerName} @ {session.RemoteEndpoint} قطع شد.");
-                        }
-                        _connected.Add(session);
-                    }
-                    if (sessions.Count > 0) ClientGuard.ResetLockdown(); // اتصال موفق ⇒ شمارنده صفر
-                    RefreshRecentTilesOnlineStatus();                    // چراغِ آنلاینِ کارت‌ها به‌روز شود
-                });
+                // Rows, history, password rotation and pending cards follow the listener's sessions.
+                _listener.SessionsChanged += CreateActiveSessionsChangedHandler();
                 _listener.SessionChat += (session, text) => Dispatcher.Invoke(() => RouteHostChat(session, text));
                 _listener.SessionFileProgress += p =>
                 {
@@ -264,7 +248,7 @@ namespace RemoteDesk.Client
                 {
                     AppLog.Log("HOST", "حالتِ سرور فعال است — میزبانی با سرویس است؛ این نسخه گوش نمی‌دهد.");
                 }
-                else _listener.Start(7000, 20);
+                else _listener.Start(_book.Data.DefaultListenPort, 20);
             }
             catch (Exception ex) { SetStatus("خطای گوش‌دادن: " + ex.Message, false); }
 
@@ -285,6 +269,7 @@ namespace RemoteDesk.Client
             _discovery.Start(_book.Data.MyDisplayName, _listener.ActualPort);
 
             GroupsList.ItemsSource = _groups;
+            RecentTilesList.ItemsSource = _recentTiles;
             RebuildGroups();
 
             AutoConnectCheck.IsChecked = _book.Data.AutoConnectServer;
