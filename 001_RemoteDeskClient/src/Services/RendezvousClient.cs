@@ -125,11 +125,11 @@ public sealed class RendezvousClient : IAsyncDisposable
         _connection.On<ConnectionRequest>("IncomingConnectionRequest",
             req => IncomingConnectionRequest?.Invoke(req));
         _connection.On<SessionGrant>("ConnectionAccepted",
-            grant => { SetHosting(grant.PeerId, true); ConnectionAccepted?.Invoke(grant); });
+            grant => ConnectionAccepted?.Invoke(grant));
         _connection.On<SessionGrant>("SessionAuthorized",
             grant => SessionAuthorized?.Invoke(grant));
         _connection.On<string, string>("ConnectionRejected",
-            (byId, reason) => { SetHosting(byId, false); ConnectionRejected?.Invoke(byId, reason); });
+            (byId, reason) => ConnectionRejected?.Invoke(byId, reason));
         _connection.On<string, string>("AuthChallenge",
             (byId, nonce) => AuthChallengeReceived?.Invoke(byId, nonce));
         _connection.On<PunchInfo>("PunchTo",
@@ -175,22 +175,6 @@ public sealed class RendezvousClient : IAsyncDisposable
 
     public bool IsConnected => _connection.State == HubConnectionState.Connected;
 
-    // Hosts that granted this viewer a session (ConnectionAccepted) which has not yet been
-    // reported ended or been rejected since.
-    private readonly HashSet<string> _hostingPeers = new(StringComparer.OrdinalIgnoreCase);
-
-    /// <summary>True while peerId holds a session it granted to this viewer.</summary>
-    public bool IsHostingSession(string peerId)
-    {
-        lock (_hostingPeers) return _hostingPeers.Contains(peerId ?? "");
-    }
-
-    private void SetHosting(string? peerId, bool on)
-    {
-        if (string.IsNullOrEmpty(peerId)) return;
-        lock (_hostingPeers) { if (on) _hostingPeers.Add(peerId); else _hostingPeers.Remove(peerId); }
-    }
-
     /// <summary>لغوِ درخواستِ اتصالِ در جریان.</summary>
     public async Task CancelConnectionAsync(string targetId)
     {
@@ -209,7 +193,6 @@ public sealed class RendezvousClient : IAsyncDisposable
     /// <summary>گزارش پایان جلسه با طول مدت و نوعِ انتقال به سرور.</summary>
     public async Task ReportSessionEndedAsync(string peerId, string role, string transport, int seconds)
     {
-        if (role == "viewer") SetHosting(peerId, false);
         if (_connection.State != HubConnectionState.Connected) return;
         try
         {
