@@ -301,7 +301,7 @@ public partial class MainWindow : Window
         var initial = new RemoteDesk.Shared.Session.SessionSettingsPayload(_book.Data.DefaultQuality, _book.Data.DefaultFps, 0, codec);
         var win = new RemoteSessionWindow(ip, port, "", pwHash,
             _book.Data.MyDisplayName, Environment.MachineName, initial, ip)
-        { PeerIdForThumbnail = ip };
+        { PeerIdForThumbnail = ip + ":" + port };   // the history record below is keyed "ip:port" too
         win.SessionClosed   += RefreshPeerCards;
         win.FileSpeedLimit    = _book.Data.FileSpeedLimit;
         win.ScreenshotSaveDir = _book.Data.ScreenshotPath;
