@@ -1,9 +1,7 @@
-using System.Net;
 using Microsoft.AspNetCore.Builder;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
+using RemoteDesk.Tests.Accounts;
 using Xunit;
 
 namespace RemoteDesk.Tests.Services;
@@ -11,23 +9,12 @@ namespace RemoteDesk.Tests.Services;
 /// <summary>FeedbackClient against a small /api/feedback endpoint hosted on loopback.</summary>
 public class FeedbackClientTests
 {
-    private static async Task<(WebApplication App, string Url)> HostAsync(Action<WebApplication> map)
-    {
-        HttpFactory.CurrentProxy = new ProxySettings { Mode = NetConnectionMode.Direct };
-        var builder = WebApplication.CreateSlimBuilder();
-        builder.WebHost.UseKestrel(o => o.Listen(IPAddress.Loopback, 0));
-        var app = builder.Build();
-        map(app);
-        await app.StartAsync();
-        return (app, app.Urls.First());
-    }
-
     [Fact]
     public async Task Message_with_attachment_is_sent_then_tracked_with_its_reply()
     {
         IFormCollection? form = null;
         string? sentAuth = null, trackAuth = null, trackCodes = null;
-        var (app, url) = await HostAsync(a =>
+        await using var api = await LoopbackApi.StartAsync(a =>
         {
             a.MapGet("/api/feedback/captcha", () => Results.Json(new { id = "c1", image = Convert.ToBase64String(new byte[] { 1, 2, 3 }) }));
             a.MapPost("/api/feedback", async (HttpRequest r) =>
@@ -44,8 +31,7 @@ public class FeedbackClientTests
                     createdUtc = "2026-01-02T03:04:05Z", reply = "Fixed in 2.1", repliedUtc = (string?)null } } });
             });
         });
-        await using var _ = app;
-        var client = new FeedbackClient(url + "/");
+        var client = new FeedbackClient(api.Url + "/");
 
         var captcha = await client.GetCaptchaAsync();
         Assert.Equal("c1", captcha!.Value.Id);
@@ -72,15 +58,14 @@ public class FeedbackClientTests
     [Fact]
     public async Task Refusals_and_server_errors_come_back_as_failures()
     {
-        var (app, url) = await HostAsync(a =>
+        await using var api = await LoopbackApi.StartAsync(a =>
         {
             a.MapPost("/api/feedback", async (HttpRequest r) => (await r.ReadFormAsync())["subject"] == "captcha"
                 ? Results.Json(new { ok = false, error = "کدِ امنیتی نادرست است.", captcha = true }, statusCode: 400)
                 : Results.StatusCode(500));
             a.MapGet("/api/feedback/track", () => Results.Unauthorized());
         });
-        await using var _ = app;
-        var client = new FeedbackClient(url);
+        var client = new FeedbackClient(api.Url);
         var none = Array.Empty<FeedbackClient.Attachment>();
 
         var captcha = await client.SubmitAsync(0, "", "", "captcha", "A question of mine.", none, "c1", "0", "", "");
