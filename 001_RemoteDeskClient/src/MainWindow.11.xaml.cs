@@ -145,35 +145,7 @@ namespace RemoteDesk.Client
                         authSecret, authSecret != null)
                     { StartStrategy = hello.Quality, FileSpeedLimit = _book.Data.FileSpeedLimit };
                     session.Log += stage;
-                    RemoteSessionWindow? reverseWin = null;
-                    session.ReverseSessionChanged += rv => Dispatcher.Invoke(() =>
-                    {
-                        if (App.IsServiceHost) return;   // service: remote displays go to the global cast window
-
-                        if (rv == null)
-                        {
-                            try { reverseWin?.Close(); } catch { }
-                            reverseWin = null;
-                            SetStatus("🔄 نمایشِ صفحه‌ی طرفِ مقابل پایان یافت.", true);
-                            return;
-                        }
-                        reverseWin = new RemoteSessionWindow(rv,
-                            new SessionSettingsPayload(50, 10, 0, FrameCodec.Jpeg),
-                            $"صفحه‌ی {hello.ViewerName}")
-                        { OpenFullscreen = false, JoinTabs = false,
-                          WindowState = WindowState.Normal, Width = 900, Height = 600,
-                          WindowStartupLocation = WindowStartupLocation.CenterScreen,
-                          ShowActivated = false, Topmost = false,
-                        };
-                        reverseWin.Show();
-                        UpdateLoopGuard();
-                        // Local copy so the Loaded handler excludes this exact window from
-                        // capture, even if reverseWin is reassigned or cleared before Loaded
-                        // fires.
-                        var rw = reverseWin;
-                        rw.Loaded += (_, _) => CaptureExclusion.SetExcluded(rw, true);
-                        SetStatus($"🔄 {hello.ViewerName} صفحه‌ی خود را به اشتراک گذاشت.", true);
-                    });
+                    AttachReverseWindow(session, hello.ViewerName);
                     session.ChatReceived += text => Dispatcher.Invoke(() => RouteHostChat(session, text));
                     session.FileProgress += p =>
                     {
@@ -231,6 +203,43 @@ namespace RemoteDesk.Client
                     session.Start();
                 }
                 catch { channel.Dispose(); }
+            });
+        }
+
+        /// <summary>
+        /// Shows the screen a viewer shares back (its reverse session) in a window of its own; relay, UDP
+        /// and listener sessions alike.
+        /// </summary>
+        private void AttachReverseWindow(HostSession session, string? viewerName)
+        {
+            RemoteSessionWindow? reverseWin = null;
+            session.ReverseSessionChanged += rv => Dispatcher.Invoke(() =>
+            {
+                if (App.IsServiceHost) return;   // service: remote displays go to the global cast window
+
+                if (rv == null)
+                {
+                    try { reverseWin?.Close(); } catch { }
+                    reverseWin = null;
+                    SetStatus("🔄 نمایشِ صفحه‌ی طرفِ مقابل پایان یافت.", true);
+                    return;
+                }
+                reverseWin = new RemoteSessionWindow(rv,
+                    new SessionSettingsPayload(50, 10, 0, FrameCodec.Jpeg),
+                    $"صفحه‌ی {viewerName}")
+                { OpenFullscreen = false, JoinTabs = false,
+                  WindowState = WindowState.Normal, Width = 900, Height = 600,
+                  WindowStartupLocation = WindowStartupLocation.CenterScreen,
+                  ShowActivated = false, Topmost = false,
+                };
+                reverseWin.Show();
+                UpdateLoopGuard();
+                // Local copy so the Loaded handler excludes this exact window from
+                // capture, even if reverseWin is reassigned or cleared before Loaded
+                // fires.
+                var rw = reverseWin;
+                rw.Loaded += (_, _) => CaptureExclusion.SetExcluded(rw, true);
+                SetStatus($"🔄 {viewerName} صفحه‌ی خود را به اشتراک گذاشت.", true);
             });
         }
 

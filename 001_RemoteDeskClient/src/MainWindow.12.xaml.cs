@@ -167,6 +167,7 @@ public partial class MainWindow : Window
 
             foreach (var info in list.Where(x => !previousSessionIds.Contains(x.SessionId)))
             {
+                if (_listener.TryGetSession(info.SessionId) is { } hostSession) AttachReverseWindow(hostSession, info.ViewerName);
                 sessionStartTimes[info.SessionId] = DateTime.Now;
                 LogConnection(new ConnectionRecord
                 {

@@ -35,7 +35,7 @@ public sealed partial class StubSettings
     /// <summary>Second STUN port, for the client's NAT type test; the client takes it as StunPort + 1.</summary>
     public int StunAltPort { get; set; } = 3479;
     /// <summary>Relay address the hub hands out.</summary>
-    public string RelayHost { get; set; } = "127.0.0.1";
+    public string RelayHost { get; set; } = "localhost";
     /// <summary>QualityPolicy JSON the hub gives as the client config ("" = none).</summary>
     public string QualityPolicyJson { get; set; } = "";
     /// <summary>SessionLimits of the unpaid tier "free" (0 minutes = unlimited).</summary>

@@ -88,7 +88,7 @@ public sealed class HostSession : IDisposable
         _clipFiles.Status += m => Log?.Invoke(m);
         _clipFiles.OfferReceived += (_, files) => PlaceVirtualClipboard(files);
         _tunnels.Log += m => Log?.Invoke(m);
-        _channel.SecurityChanged += on => Log?.Invoke(on ? "🔒 اتصالِ این جلسه رمزنگاری شد." : "⚠ این جلسه بدونِ رمزنگاری ادامه می‌یابد.");
+        _channel.SecurityChanged += on => Log?.Invoke(on ? "🔒 اتصالِ این جلسه رمزنگاری شد. کدِ امنیتی: " + _channel.SecurityCode : "⚠ این جلسه بدونِ رمزنگاری ادامه می‌یابد.");
         _channel.InsecureRefused += r => Log?.Invoke("⛔ " + r);
         _channel.PeerCannotEncrypt += () => Log?.Invoke("⚠ بیننده نمی‌تواند رمزنگاری کند.");
     }

@@ -95,9 +95,9 @@ public sealed class UpgradeCoordinator : IDisposable
     public void OnOfferReceived()
     {
         bool haveCandidate;
-        lock (_gate) haveCandidate = _candidate != null && !_done;
+        lock (_gate) { haveCandidate = _candidate != null && !_done; if (haveCandidate) _peerAccepted = true; }
         // The reply is 1 to accept and 0 to decline. On accept, this side also probes the direct
-        // path so the offerer can finish.
+        // path so the offerer can finish, and moves over itself once the offerer's probe arrives.
         TrySend(SessionMessageType.UpgradeAccept, new[] { haveCandidate ? (byte)1 : (byte)0 });
         if (!haveCandidate)
         {
@@ -105,6 +105,7 @@ public sealed class UpgradeCoordinator : IDisposable
             return;
         }
         SendProbeOnCandidate();
+        TryFinish();
     }
 
     public void OnAcceptReceived(bool accepted)

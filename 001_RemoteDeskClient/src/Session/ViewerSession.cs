@@ -92,6 +92,7 @@ public sealed class ViewerSession : IDisposable
                 var s = new SessionSettingsPayload(50, 10, 0, FrameCodec.H264);
                 _reverseHost = new HostSession(stream, "reverse", s, "طرفِ مقابل", Environment.MachineName, null, false);
                 _reverseHost.Log += m => FileStatus?.Invoke(m);
+                _reverseHost.ChatReceived += text => ChatReceived?.Invoke(text);
                 _reverseHost.Ended += OnReverseHostEnded;
                 _reverseHost.Start();
             }
@@ -125,7 +126,8 @@ public sealed class ViewerSession : IDisposable
         finally { Interlocked.Exchange(ref _stoppingShare, 0); }
     }
 
-    private void OnReverseHostEnded(HostSession h) => StopSharing();
+    // The host closed its window: it is told, as a stop from the button tells it, and the button unchecks.
+    private void OnReverseHostEnded(HostSession h) { SetSharingMyScreen(false); ShareScreenResponded?.Invoke(false); }
     public void SetRemoteInputLock(bool locked)
     {
         // Send failures are ignored, as in the other one-shot commands below.

@@ -36,9 +36,8 @@ public sealed class HostViewerRelayTests : IAsyncLifetime
         _dir.Dispose();
     }
 
-    // "localhost", not "127.0.0.1": TlsTrust's per-host state is shared with TlsTrustTests.
-    private RelayAllocation Alloc(string token) =>
-        new() { Success = true, RelayId = 1, RelayName = "stub", RelayHost = "localhost", RelayPort = _port, Token = token };
+    private RelayAllocation Alloc(string token) => new() { Success = true, RelayId = 1, RelayName = "stub",
+        RelayHost = _stub.Services.GetRequiredService<StubSettings>().RelayHost, RelayPort = _port, Token = token };
 
     [Fact]
     public async Task Relay_session_is_key_confirmed_carries_chat_and_files_and_ends_on_kick()

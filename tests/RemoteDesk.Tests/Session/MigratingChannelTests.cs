@@ -48,28 +48,27 @@ public class MigratingChannelTests
     }
 
     [Fact]
-    public void Peer_probe_on_the_candidate_completes_the_upgrade_and_later_messages_still_arrive()
+    public void An_accepted_offer_moves_both_ends_to_the_direct_leg_and_later_messages_still_arrive()
     {
         var (relay, relayPeer) = Leg();
         var (direct, directPeer) = Leg();
-        using var channel = new MigratingChannel(relay, "relay", true);
-        using var coord = new UpgradeCoordinator(channel, (_, _) => { }, () => { });
+        using var host = new MigratingChannel(relay, "relay", true);
+        using var viewer = new MigratingChannel(relayPeer, "relay", true);
+        using var hostCoord = new UpgradeCoordinator(host, (_, _) => { }, () => { });
+        // The viewer's answer reaches the host as the session's read loop hands it on.
+        using var viewerCoord = new UpgradeCoordinator(viewer,
+            (type, p) => { if (type == SessionMessageType.UpgradeAccept) hostCoord.OnAcceptReceived(p[0] == 1); }, () => { });
+        hostCoord.OfferCandidate(direct, "direct");
+        viewerCoord.OfferCandidate(directPeer, "direct");
 
-        coord.OfferCandidate(direct, "direct");
-        coord.OnAcceptReceived(true);
-        // Our own probe goes out on the candidate, not on the relay.
-        Assert.Equal(SessionMessageType.UpgradeProbe, directPeer.Read(default).Type);
-        Assert.False(coord.Upgraded);
-
-        directPeer.Send(SessionMessageType.UpgradeProbe, []);
-        directPeer.Send(SessionMessageType.ChatMessage, [7]);
-        // Upgraded is set just before the channel moves over.
-        Assert.True(SpinWait.SpinUntil(() => coord.Upgraded && channel.ActiveTransport == "direct", 5000));
+        // The host's offer arrives; each side probes on its own candidate, and each probe completes the other side.
+        viewerCoord.OnOfferReceived();
+        Assert.True(SpinWait.SpinUntil(() => hostCoord.Upgraded && viewerCoord.Upgraded
+            && host.ActiveTransport == "direct" && viewer.ActiveTransport == "direct", 5000));
+        host.Send(SessionMessageType.ChatMessage, [7]);
         using var cts = new CancellationTokenSource(5000);
-        var (type, payload) = channel.Read(cts.Token);
+        var (type, payload) = viewer.Read(cts.Token);
         Assert.Equal(SessionMessageType.ChatMessage, type);
         Assert.Equal([7], payload);
-        relayPeer.Dispose();
-        directPeer.Dispose();
     }
 }

@@ -26,9 +26,8 @@ public class RelayChannelTests : IAsyncLifetime
 
     public async Task DisposeAsync() => await _stub.DisposeAsync();
 
-    // "localhost", not "127.0.0.1": TlsTrust's per-host state is shared with TlsTrustTests.
-    private RelayAllocation Alloc(string token) =>
-        new() { Success = true, RelayId = 1, RelayName = "stub", RelayHost = "localhost", RelayPort = _port, Token = token };
+    private RelayAllocation Alloc(string token) => new() { Success = true, RelayId = 1, RelayName = "stub",
+        RelayHost = _stub.Services.GetRequiredService<StubSettings>().RelayHost, RelayPort = _port, Token = token };
 
     [Fact]
     public async Task Pair_carries_messages_both_ways_refuses_oversized_frames_and_ends_on_bye()

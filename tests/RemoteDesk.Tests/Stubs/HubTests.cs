@@ -22,9 +22,8 @@ public class HubTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         HttpFactory.CurrentProxy = new ProxySettings { Mode = NetConnectionMode.Direct };
-        // "localhost" for the relay: TlsTrust's per-host state for 127.0.0.1 is shared with TlsTrustTests.
         _stub = StubHost.Create(["--Stubs:HttpPort=0", "--Stubs:RelayPort=0", "--Stubs:StunPort=0", "--Stubs:StunAltPort=0",
-            "--Stubs:RelayHost=localhost", "--Logging:LogLevel:Default=Warning"]);
+            "--Logging:LogLevel:Default=Warning"]);
         await _stub.StartAsync();
         _url = _stub.Urls.First();
     }
