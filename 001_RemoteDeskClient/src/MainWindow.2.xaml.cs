@@ -35,6 +35,7 @@ public partial class MainWindow : Window
             // offline.
             _onlineIds = peers.Select(p => p.Id).ToHashSet();
             ApplyPresence();
+            RefreshRecentTilesOnlineStatus();
             PrunePendingByPresence(peers);
         });
 

@@ -380,7 +380,8 @@ public partial class MainWindow : Window
 
     private void RefreshHistoryList()
     {
-        // جایگزین شده با نمای روزانه در RefreshDayGroups
+        // فهرستِ قدیمی جایش را به نمای روزانه داده؛ همان تازه می‌شود تا مدتِ جلسهٔ تمام‌شده در ردیفش بیاید
+        RefreshDayGroups();
     }
 
     private void OnClearHistory(object sender, RoutedEventArgs e)
@@ -473,9 +474,7 @@ public partial class MainWindow : Window
         {
             // Address-book contacts take priority and match on Id only. Discovered peers match on
             // Id or Ip.
-            foreach (var g in _groups)
-                foreach (var c in g.Contacts)
-                    if (c.Id == peerIdOrIp && !string.IsNullOrEmpty(c.Name)) return c.Name;
+            if (_contactVms.TryGetValue(peerIdOrIp, out var c) && !string.IsNullOrEmpty(c.Name)) return c.Name;
             foreach (var d in _discovered)
                 if ((d.Id == peerIdOrIp || d.Ip == peerIdOrIp) && !string.IsNullOrEmpty(d.Name)) return d.Name;
         }

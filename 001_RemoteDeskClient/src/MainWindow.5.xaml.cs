@@ -147,7 +147,7 @@ public partial class MainWindow : Window
             // A discovered peer counts as online even if no contact marks it so. Any exception
             // reads as offline.
             if (_discovered.Any(p => p.Id == peerId)) return true;
-            return _groups.Any(g => g.Contacts.Any(c => c.Id == peerId && c.IsOnline));
+            return _contactVms.TryGetValue(peerId, out var c) && c.IsOnline;
         }
         catch { return false; }
     }

@@ -524,6 +524,8 @@ public partial class MainWindow : Window
                 || (p.Name ?? "").ToLowerInvariant().Contains(_searchQuery)
                 || (p.Ip ?? "").ToLowerInvariant().Contains(_searchQuery);
         };
+        var uView = System.Windows.Data.CollectionViewSource.GetDefaultView(UngroupedList.ItemsSource);
+        if (uView != null) uView.Filter = obj => obj is not ContactVm c || string.IsNullOrEmpty(_searchQuery) || ContactMatches(c, _searchQuery);
     }
 
     private static bool ContactMatches(ContactVm c, string q) =>

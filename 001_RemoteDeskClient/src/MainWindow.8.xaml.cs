@@ -577,6 +577,7 @@ namespace RemoteDesk.Client
             // Static defaults are updated too, so sessions opened after this pick up the new
             // values.
             RemoteSessionWindow.DefaultOpenFullscreen = _book.Data.DefaultFullscreen;
+            RemoteSessionWindow.DefaultOpenActualSize = _book.Data.DefaultActualSize;
             _book.Data.OpenSessionsInTabs = OpenInTabsCheck.IsChecked == true;
             SessionTabs.Enabled = _book.Data.OpenSessionsInTabs;
             _book.Data.ShowTransferWindow = ShowTransferWindowCheck.IsChecked == true;

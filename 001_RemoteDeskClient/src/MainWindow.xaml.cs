@@ -121,6 +121,7 @@ namespace RemoteDesk.Client
             DefaultSizeCombo.SelectedIndex = _book.Data.DefaultActualSize ? 1 : 0;
             DefaultFullscreenCheck.IsChecked = _book.Data.DefaultFullscreen;
             RemoteSessionWindow.DefaultOpenFullscreen = _book.Data.DefaultFullscreen;
+            RemoteSessionWindow.DefaultOpenActualSize = _book.Data.DefaultActualSize;
             OpenInTabsCheck.IsChecked = _book.Data.OpenSessionsInTabs;
             SessionTabs.Enabled = _book.Data.OpenSessionsInTabs;
             ShowTransferWindowCheck.IsChecked = _book.Data.ShowTransferWindow;
@@ -324,6 +325,7 @@ namespace RemoteDesk.Client
                 foreach (var c in _book.Data.Contacts)
                     if (c.GroupIds.Count <= 0 && _contactVms.TryGetValue(c.Id, out var vm)) ungrouped.Add(vm);
                 UngroupedList.ItemsSource = ungrouped;
+                ApplyContactFilter();   // the fresh list needs the search filter again
                 if (UngroupedExpander != null) UngroupedExpander.Visibility = ungrouped.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
             }
             // Presence is reapplied because the rebuild may add new view models.

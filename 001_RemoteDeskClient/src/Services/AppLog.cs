@@ -56,10 +56,10 @@ public static class AppLog
         return sb.ToString();
     }
 
-    /// <summary>The retained lines as one text.</summary>
+    /// <summary>The retained lines as one text, each ending in a newline as the log tab appends new ones.</summary>
     public static string Dump()
     {
-        lock (_gate) return string.Join(Environment.NewLine, _lines);
+        lock (_gate) return string.Concat(_lines.Select(l => l + Environment.NewLine));
     }
 
     /// <summary>Forgets the retained lines; the file stays.</summary>

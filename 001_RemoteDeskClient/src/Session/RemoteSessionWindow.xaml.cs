@@ -22,6 +22,8 @@ public partial class RemoteSessionWindow : Window
     public static bool AutoQualityDefault { get => ViewerSession.AutoQualityDefault; set => ViewerSession.AutoQualityDefault = value; }
     /// <summary>Starting value of <see cref="OpenFullscreen"/>.</summary>
     public static bool DefaultOpenFullscreen { get; set; }
+    /// <summary>New sessions start in actual size instead of fit; the main window sets it from the settings.</summary>
+    public static bool DefaultOpenActualSize { get; set; }
     /// <summary>Saved view toggles by key ("cursor", "clipboard"); null keeps the view's default.</summary>
     public static Func<string, bool?>? LoadPreference { get; set; }
     public static Action<string, bool>? SavePreference { get; set; }

@@ -112,6 +112,7 @@ public partial class SessionView : UserControl
             if (_started) return;   // guard against repeated Loaded events
             _started = true;
             LocalizationManager.ApplyDirection(this);
+            if (RemoteSessionWindow.DefaultOpenActualSize) SizeModeCombo.SelectedIndex = 1;   // index 1 is actual size
             // The SelectionChanged raised by the combo's initial SelectedIndex in XAML comes
             // before ZoomPanel exists, and the handler returns early. This call applies the
             // starting size mode once all controls exist.

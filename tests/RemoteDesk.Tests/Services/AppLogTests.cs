@@ -18,7 +18,9 @@ public class AppLogTests
         finally { AppLog.LineAdded -= handler; }
 
         Assert.EndsWith("[TEST] line " + AppLog.MaxLines, seen[^1]);
-        var kept = AppLog.Dump().Split(Environment.NewLine);
+        var dump = AppLog.Dump();
+        Assert.EndsWith(Environment.NewLine, dump);   // the log tab appends each new line after it
+        var kept = dump.Split(Environment.NewLine, StringSplitOptions.RemoveEmptyEntries);
         Assert.Equal(AppLog.MaxLines, kept.Length);
         Assert.DoesNotContain(kept, l => l.EndsWith("[TEST] line 0"));
         Assert.Contains("line " + AppLog.MaxLines, File.ReadAllText(AppLog.FilePath));
