@@ -40,6 +40,19 @@ public sealed class RemoteFsHandler
         return null;
     }
 
+    // همانندسازی مسیرهایی که از UI می‌آیند: ممکن است پسوند نمایش داشته باشند
+    private static string FromDriveRow(string tryPath)
+    {
+        // "C:" -> "C:\"
+        if (tryPath.Length == 2 && tryPath[1] == ':')
+            tryPath = tryPath + "\\";
+        // "C:\ (Windows)" -> "C:\"
+        var spaceIdx = tryPath.IndexOf(' ');
+        if (spaceIdx > 0 && tryPath[spaceIdx + 1] == '(')
+            tryPath = tryPath.Substring(0, spaceIdx);
+        return tryPath;
+    }
+
     /// <summary>اگر path داخل هیچ اشتراکی نبود (یا برای نوشتن فقط‌خواندنی بود)، یک RemoteFsError مناسب می‌فرستد و true برمی‌گرداند.</summary>
     private bool Deny(int id, string path, bool needWrite = false)
     {
@@ -122,15 +135,7 @@ public sealed class RemoteFsHandler
             // ENFORCE: فقط داخل اشتراک‌ها
             if (Deny(id, path)) return;
 
-            // همانندسازی مسیرهایی که از UI می‌آیند: ممکن است پسوند نمایش داشته باشند
-            var tryPath = path;
-            // "C:" -> "C:\"
-            if (tryPath.Length == 2 && tryPath[1] == ':')
-                tryPath = tryPath + "\\";
-            // "C:\ (Windows)" -> "C:\"
-            var spaceIdx = tryPath.IndexOf(' ');
-            if (spaceIdx > 0 && tryPath[spaceIdx + 1] == '(')
-                tryPath = tryPath.Substring(0, spaceIdx);
+            var tryPath = FromDriveRow(path);
             var dir = new DirectoryInfo(tryPath);
             if (!dir.Exists) { _send(SessionMessageType.RemoteFsError, RemoteFsErrorPayload.Encode(id, "پوشه پیدا نشد: " + tryPath)); return; }
 
@@ -309,7 +314,10 @@ public sealed class RemoteFsHandler
     public void HandleGetFolder(byte[] payload)
     {
         var (id, folderPath) = RemoteGetFolderPayload.Decode(payload);
+        // The explorer's root rows send a share's label or a drive row, as to HandleListDir.
+        folderPath = ResolveShareName(folderPath) ?? folderPath;
         if (Deny(id, folderPath)) return;
+        folderPath = FromDriveRow(folderPath);
         try
         {
             if (!Directory.Exists(folderPath))

@@ -355,6 +355,8 @@ public partial class RemoteSessionWindow : Window
         {
             _printer = new PrinterBridge();
             _printer.DocumentReady += path => Ui(() => _printer?.Print(path, _printerWindow?.SelectedPrinter ?? _printerName));
+            // The remote side reaches the watched folder through the viewer's shares.
+            _session.ShareMyFolder(PrinterBridge.SpoolFolder, "چاپ");
         }
         if (_printerWindow is null)
         {

@@ -101,6 +101,7 @@ public partial class SessionView : UserControl
         _session.FileProgress += p => FileTransferWindow.Post(p);
         // The session syncs the clipboard itself (text both ways, copied files as a lazy offer).
         _session.CursorMoved += OnCursorMoved;
+        _session.CursorShapeReceived += OnCursorShape;
 
         // Handlers are attached after the sliders get their initial values, so building the view
         // sends no settings update.
@@ -501,6 +502,17 @@ public partial class SessionView : UserControl
             CursorGlyph.Visibility = Visibility.Visible;
         });
     }
+
+    /// <summary>
+    /// The remote cursor's own shape takes the arrow's place: the glyph becomes the picture, drawn so
+    /// that its hotspot sits at the cursor position.
+    /// </summary>
+    private void OnCursorShape(BitmapSource shape, int hotX, int hotY) => Dispatcher.Invoke(() =>
+    {
+        CursorGlyph.Data = new RectangleGeometry(new Rect(-hotX, -hotY, shape.PixelWidth, shape.PixelHeight));
+        CursorGlyph.Fill = new ImageBrush(shape);
+        CursorGlyph.Stroke = null;
+    });
 
     // ---------------- Toggles ----------------
 

@@ -39,6 +39,10 @@ public sealed class RemoteFsHandlerTests : IDisposable
         _fs.HandleGetFile(RemoteGetFilePayload.Encode(3, Path.Combine(_share, "a.txt"), "a.txt"));
         Assert.True(SpinWait.SpinUntil(() => { lock (_sent) return _sent.Any(m => m.Type == SessionMessageType.FileEnd); }, 5000));
         Assert.Equal("FE3|a.txt", FileStartPayload.Decode(_sent.First(m => m.Type == SessionMessageType.FileStart).Payload).Name);
+        _fs.HandleGetFolder(RemoteGetFolderPayload.Encode(8, "My Docs"));  // a whole share from the root list
+        Assert.True(SpinWait.SpinUntil(() => { lock (_sent) return _sent.Any(m => m.Type == SessionMessageType.RemoteFolderStart); }, 5000));
+        var (folderId, rootName, fileCount, _) = RemoteFolderStartPayload.Decode(_sent.First(m => m.Type == SessionMessageType.RemoteFolderStart).Payload);
+        Assert.Equal((8, "share", 1), (folderId, rootName, fileCount));
 
         var sub = Path.Combine(_share, "in");
         _fs.HandlePutFile(RemotePutFilePayload.Encode(4, sub));
