@@ -1,7 +1,6 @@
 namespace RemoteDesk.Client
 {
-    /* How this process runs. Kept apart from App.xaml.cs so the services that ask can build
-       without the WPF application class. */
+    /* How this process runs. */
     public partial class App
     {
         public static bool IsPortable => true; /* همیشه — هیچ بستهٔ نصبی منتشر نمی‌شود */

@@ -1,3 +1,4 @@
+// Stand-in relay for PeldeNor (not the real service): pairs two connections by token and forwards their frames.
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Security;

@@ -1,3 +1,4 @@
+// Stand-in STUN server for PeldeNor (not the real service): binding answers on StunPort and StunAltPort.
 using System.Buffers.Binary;
 using System.Net;
 using System.Net.Sockets;

@@ -41,15 +41,7 @@ public static class NetworkInfo
     public static IPAddress? GetPrimaryIPv4()
     {
         var all = GetAllLocalIPv4();
-        try
-        {
-            // Connecting a UDP socket sends nothing; it only asks the routing table for the source address.
-            using var s = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-            s.Connect(new IPEndPoint(IPAddress.Parse("8.8.8.8"), 53));
-            if (s.LocalEndPoint is IPEndPoint ep && all.Any(a => a.Ip.Equals(ep.Address))) return ep.Address;
-        }
-        catch (SocketException) { }
-        // No default route: prefer an adapter with a gateway, and a physical one over a VPN.
+        // Prefer an adapter with a gateway, and a physical one over a VPN.
         return (all.FirstOrDefault(a => a.HasGateway && !a.IsVpn) ?? all.FirstOrDefault(a => a.HasGateway) ?? all.FirstOrDefault())?.Ip;
     }
 

@@ -190,7 +190,7 @@ public sealed class ClipboardBridge : IDisposable
 
     public void Start()
     {
-        // Only Windows has this clipboard; elsewhere (the test run) the bridge stays idle.
+        // Only Windows has this clipboard; off Windows the bridge stays idle.
         if (_running || !OperatingSystem.IsWindows()) return;
         _running = true;
         _thread = new Thread(ThreadMain) { IsBackground = true, Name = "ClipboardBridge" };

@@ -114,7 +114,7 @@ public sealed class HostSession : IDisposable
     /// <summary>Set by the app: restarts it with administrator rights (App.RestartElevated); true when the restart is under way.</summary>
     public static Func<bool>? RestartElevated { get; set; }
 
-    /// <summary>Length of one minute of an account's time limit (shortened by tests).</summary>
+    /// <summary>Length of one minute of an account's time limit.</summary>
     internal static TimeSpan Minute { get; set; } = TimeSpan.FromMinutes(1);
 
     /// <summary>The settings the picture is made with: the viewer's, clamped by the account limits.</summary>
@@ -695,7 +695,7 @@ public sealed class HostSession : IDisposable
         foreach (var obj in all)
         {
             try { obj.FailAll(); } catch { }
-            foreach (var dir in obj.TempDirectories()) { try { if (Directory.Exists(dir)) Directory.Delete(dir, true); } catch { } }
+            ViewerSession.CleanupTemp(obj);
         }
         try { _clipboard?.Dispose(); } catch { }
     }

@@ -1164,7 +1164,7 @@ public sealed class ViewerSession : IDisposable
     private VirtualFileDataObject? _virtualClip;
     private readonly List<VirtualFileDataObject> _oldVirtuals = new();
 
-    private static void CleanupTemp(VirtualFileDataObject obj)
+    internal static void CleanupTemp(VirtualFileDataObject obj)
     {
         foreach (var dir in obj.TempDirectories())
         {

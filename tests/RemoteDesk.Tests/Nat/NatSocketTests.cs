@@ -33,7 +33,7 @@ public class NatSocketTests
     private static IPEndPoint Loopback(NatSocket nat) => new(IPAddress.Loopback, nat.LocalPort);
 
     [Fact]
-    public async Task Stun_discovery_on_the_socket_finds_its_loopback_endpoint_and_a_cone_mapping()
+    public async Task Stun_and_http_discovery_on_the_socket_find_its_loopback_endpoint_and_a_cone_mapping()
     {
         // The stand-in answers on a port and the next one (the NAT type test's second port).
         int port = FreeUdpPortPair();
@@ -52,6 +52,8 @@ public class NatSocketTests
         Assert.Equal(Loopback(nat), pub);
         Assert.Equal(pub, nat.PublicEndPoint);
         Assert.Equal(NatType.Cone, await nat.DetectNatTypeAsync(stun));
+        // The server's address echo, where STUN does not get through.
+        Assert.Equal(pub, await nat.DiscoverViaHttpAsync(stubs.Urls.First()));
     }
 
     [Fact]

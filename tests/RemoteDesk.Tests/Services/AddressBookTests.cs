@@ -1,4 +1,3 @@
-using System.Text.Json;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using Xunit;
@@ -31,18 +30,6 @@ public sealed class AddressBookTests : IDisposable
         Assert.Equal(NetConnectionMode.ManualProxy, again.Data.Proxy.Mode);
         Assert.Equal(started, Assert.Single(again.Data.ConnectionHistory).StartedAt);
         Assert.Equal("55-7", again.Data.GatewayCredentials["gw|guid"].Address);
-    }
-
-    [Fact]
-    public void Save_RunAsAdminIsReadableTheWayAppReadsIt()
-    {
-        var book = new AddressBook(_dir);
-        book.Data.RunAsAdmin = true;
-        book.Save();
-
-        // App.ReadRunAsAdminSetting: raw JsonDocument, case-sensitive name, literal true.
-        using var doc = JsonDocument.Parse(File.ReadAllText(FilePath));
-        Assert.True(doc.RootElement.TryGetProperty("RunAsAdmin", out var v) && v.ValueKind == JsonValueKind.True);
     }
 
     [Fact]

@@ -1,12 +1,8 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using RemoteDesk.Client.Session;
 using RemoteDesk.Shared;
-using RemoteDesk.Shared.Relay;
 using RemoteDesk.Shared.Session;
-using RemoteDesk.Stubs;
 using RemoteDesk.Tests.Files;
+using RemoteDesk.Tests.Stubs;
 using Xunit;
 using static RemoteDesk.Tests.Session.HostViewerTests;
 
@@ -19,16 +15,10 @@ namespace RemoteDesk.Tests.Session;
 [Collection("Sessions")]
 public sealed class HostViewerRelayTests : IAsyncLifetime
 {
-    private WebApplication _stub = null!;
-    private int _port;
+    private StandIn _stub = null!;
     private readonly TempDir _dir = new();
 
-    public async Task InitializeAsync()
-    {
-        _stub = StubHost.Create(["--Stubs:HttpPort=0", "--Stubs:RelayPort=0", "--Stubs:StunPort=0", "--Stubs:StunAltPort=0"]);
-        await _stub.StartAsync();
-        _port = _stub.Services.GetServices<IHostedService>().OfType<RelayServer>().Single().Port;
-    }
+    public async Task InitializeAsync() => _stub = await StandIn.StartAsync();
 
     public async Task DisposeAsync()
     {
@@ -36,16 +26,13 @@ public sealed class HostViewerRelayTests : IAsyncLifetime
         _dir.Dispose();
     }
 
-    private RelayAllocation Alloc(string token) => new() { Success = true, RelayId = 1, RelayName = "stub",
-        RelayHost = _stub.Services.GetRequiredService<StubSettings>().RelayHost, RelayPort = _port, Token = token };
-
     [Fact]
     public async Task Relay_session_is_key_confirmed_carries_chat_and_files_and_ends_on_kick()
     {
         var token = Guid.NewGuid().ToString("N");
         var secret = PasswordHasher.Hash("relay-secret");
-        var hostLeg = RelayChannel.ConnectAsync(Alloc(token), true, "host-7");
-        var viewerLeg = await RelayChannel.ConnectAsync(Alloc(token), false, "viewer-7").WaitAsync(Limit);
+        var hostLeg = RelayChannel.ConnectAsync(_stub.Alloc(token), true, "host-7");
+        var viewerLeg = await RelayChannel.ConnectAsync(_stub.Alloc(token), false, "viewer-7").WaitAsync(Limit);
         var hostChannel = new MigratingChannel(await hostLeg.WaitAsync(Limit), "رله", true);
 
         // Host: the Hello first, then the session (StartHostOverChannel).

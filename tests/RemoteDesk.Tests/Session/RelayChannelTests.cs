@@ -1,11 +1,8 @@
 using System.Text;
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using RemoteDesk.Client.Session;
 using RemoteDesk.Shared.Relay;
 using RemoteDesk.Shared.Session;
-using RemoteDesk.Stubs;
+using RemoteDesk.Tests.Stubs;
 using Xunit;
 
 namespace RemoteDesk.Tests.Session;
@@ -14,27 +11,18 @@ namespace RemoteDesk.Tests.Session;
 public class RelayChannelTests : IAsyncLifetime
 {
     private static readonly TimeSpan Limit = TimeSpan.FromSeconds(10);
-    private WebApplication _stub = null!;
-    private int _port;
+    private StandIn _stub = null!;
 
-    public async Task InitializeAsync()
-    {
-        _stub = StubHost.Create(["--Stubs:HttpPort=0", "--Stubs:RelayPort=0", "--Stubs:StunPort=0", "--Stubs:StunAltPort=0", "--Stubs:RelayPairingTimeoutMs=3000"]);
-        await _stub.StartAsync();
-        _port = _stub.Services.GetServices<IHostedService>().OfType<RelayServer>().Single().Port;
-    }
+    public async Task InitializeAsync() => _stub = await StandIn.StartAsync("--Stubs:RelayPairingTimeoutMs=3000");
 
     public async Task DisposeAsync() => await _stub.DisposeAsync();
-
-    private RelayAllocation Alloc(string token) => new() { Success = true, RelayId = 1, RelayName = "stub",
-        RelayHost = _stub.Services.GetRequiredService<StubSettings>().RelayHost, RelayPort = _port, Token = token };
 
     [Fact]
     public async Task Pair_carries_messages_both_ways_refuses_oversized_frames_and_ends_on_bye()
     {
         var token = Guid.NewGuid().ToString("N");
-        var hostTask = RelayChannel.ConnectAsync(Alloc(token), true, "host-1");
-        using var viewer = await RelayChannel.ConnectAsync(Alloc(token), false, "viewer-1").WaitAsync(Limit);
+        var hostTask = RelayChannel.ConnectAsync(_stub.Alloc(token), true, "host-1");
+        using var viewer = await RelayChannel.ConnectAsync(_stub.Alloc(token), false, "viewer-1").WaitAsync(Limit);
         using var host = await hostTask.WaitAsync(Limit);
         using var cts = new CancellationTokenSource(Limit);
 
@@ -65,9 +53,9 @@ public class RelayChannelTests : IAsyncLifetime
     public async Task Lone_connection_times_out_and_other_refusals_are_io_errors()
     {
         var token = Guid.NewGuid().ToString("N");
-        var first = RelayChannel.ConnectAsync(Alloc(token), true, "host-2");
+        var first = RelayChannel.ConnectAsync(_stub.Alloc(token), true, "host-2");
         await Task.Delay(300);
-        var second = RelayChannel.ConnectAsync(Alloc(token), true, "host-3");
+        var second = RelayChannel.ConnectAsync(_stub.Alloc(token), true, "host-3");
         // Two hosts with one token: whichever the relay saw second is refused (not a pairing
         // timeout), the other waits alone until the pairing timeout.
         var errors = new[]

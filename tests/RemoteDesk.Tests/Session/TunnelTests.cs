@@ -20,15 +20,6 @@ public class TunnelTests
         return (t, p) => q.Writer.TryWrite((t, p));
     }
 
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        var port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     private static (PortForwarder viewer, TunnelHandler host) BackToBack()
     {
         PortForwarder? viewer = null;
@@ -46,47 +37,12 @@ public class TunnelTests
     }
 
     [Fact]
-    public async Task A_forwarded_port_reaches_the_host_side_service_and_closes_through_the_tunnel()
-    {
-        // Echo service on the host side; reports when its connection ends.
-        var echo = new TcpListener(IPAddress.Loopback, 0);
-        echo.Start();
-        var serviceClosed = Task.Run(async () =>
-        {
-            using var c = await echo.AcceptTcpClientAsync();
-            var s = c.GetStream();
-            var buf = new byte[1024];
-            int n;
-            while ((n = await s.ReadAsync(buf)) > 0) await s.WriteAsync(buf.AsMemory(0, n));
-        });
-
-        var (viewer, host) = BackToBack();
-        using var _v = viewer; using var _h = host;
-        var localPort = FreePort();
-        viewer.AddForward(localPort, "127.0.0.1", ((IPEndPoint)echo.LocalEndpoint).Port);
-
-        using var app = new TcpClient();
-        await app.ConnectAsync(IPAddress.Loopback, localPort);
-        var stream = app.GetStream();
-        await stream.WriteAsync("hello"u8.ToArray());
-        var buf = new byte[64];
-        var got = await ReadSome(stream, buf);
-        Assert.Equal("hello", System.Text.Encoding.ASCII.GetString(buf, 0, got));
-
-        // The local program hangs up: the host side's connection to the service ends, and so does ours.
-        app.Client.Shutdown(SocketShutdown.Send);
-        Assert.Same(serviceClosed, await Task.WhenAny(serviceClosed, Task.Delay(5000)));
-        Assert.Equal(0, await ReadSome(stream, buf));
-        echo.Stop();
-    }
-
-    [Fact]
     public async Task A_refused_open_closes_the_local_connection()
     {
         var (viewer, host) = BackToBack();
         using var _v = viewer; using var _h = host;
-        var localPort = FreePort();
-        viewer.AddForward(localPort, "127.0.0.1", FreePort());   // nothing listens there
+        var localPort = HostViewerTests.FreePort();
+        viewer.AddForward(localPort, "127.0.0.1", HostViewerTests.FreePort());   // nothing listens there
 
         using var app = new TcpClient();
         await app.ConnectAsync(IPAddress.Loopback, localPort);

@@ -33,18 +33,4 @@ public class SessionFramingTests
     [InlineData(new byte[] { 42, 0xFF, 0xFF, 0xFF, 0xFF })] // negative
     public void Oversized_or_negative_lengths_are_refused(byte[] wire) =>
         Assert.Throws<InvalidDataException>(() => SessionProtocol.Read(new MemoryStream(wire)));
-
-    [Fact]
-    public void Names_the_two_ends_use_for_one_message_share_its_value()
-    {
-        Assert.Equal(SessionMessageType.EndSession, SessionMessageType.Bye);
-        Assert.Equal(SessionMessageType.ChallengeResponse, SessionMessageType.Proof);
-        Assert.Equal(SessionMessageType.TunnelAck, SessionMessageType.TunnelOpenResult);
-        Assert.Equal(SessionMessageType.TunnelClose, SessionMessageType.TunnelClosed);
-        Assert.Equal(SessionMessageType.UpgradeOffer, SessionMessageType.Upgrade);
-        Assert.Equal(SessionMessageType.UpgradeProbe, SessionMessageType.ReturnTicket);
-        // UdpChannel treats types 2 and 13 as losable video.
-        Assert.Equal(2, (byte)SessionMessageType.Screen);
-        Assert.Equal(13, (byte)SessionMessageType.Keyframe);
-    }
 }

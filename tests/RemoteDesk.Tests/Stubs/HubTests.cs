@@ -1,13 +1,9 @@
-using Microsoft.AspNetCore.Builder;
-using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
 using RemoteDesk.Shared;
 using RemoteDesk.Shared.Relay;
 using RemoteDesk.Shared.Session;
-using RemoteDesk.Stubs;
 using Xunit;
 
 namespace RemoteDesk.Tests.Stubs;
@@ -16,21 +12,17 @@ namespace RemoteDesk.Tests.Stubs;
 public class HubTests : IAsyncLifetime
 {
     private static readonly TimeSpan Limit = TimeSpan.FromSeconds(10);
-    private WebApplication _stub = null!;
-    private string _url = "";
+    private StandIn _stub = null!;
 
     public async Task InitializeAsync()
     {
         HttpFactory.CurrentProxy = new ProxySettings { Mode = NetConnectionMode.Direct };
-        _stub = StubHost.Create(["--Stubs:HttpPort=0", "--Stubs:RelayPort=0", "--Stubs:StunPort=0", "--Stubs:StunAltPort=0",
-            "--Logging:LogLevel:Default=Warning"]);
-        await _stub.StartAsync();
-        _url = _stub.Urls.First();
+        _stub = await StandIn.StartAsync();
     }
 
     public async Task DisposeAsync() => await _stub.DisposeAsync();
 
-    private RendezvousClient NewClient() => new(_url, new ProxySettings { Mode = NetConnectionMode.Direct });
+    private RendezvousClient NewClient() => new(_stub.Url, new ProxySettings { Mode = NetConnectionMode.Direct });
 
     private static TaskCompletionSource<T> Tcs<T>() => new(TaskCreationOptions.RunContinuationsAsynchronously);
 

@@ -400,7 +400,7 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
         TearDownOutputSample();
         MfUtil.Release(_mft); _mft = null;
         _streaming = false;
-        // This pairs with the Startup in BuildMft, giving one Startup and one Shutdown per build.
+        // Media Foundation stays up for the whole process; MfPlatform.Shutdown leaves it running.
         MfPlatform.Shutdown();
     }
 
