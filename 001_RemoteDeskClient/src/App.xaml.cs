@@ -228,6 +228,8 @@ namespace RemoteDesk.Client
                     /* یک محدودیتِ امنیتی (ACL) نباید کلِ برنامه را کیل کند — بدونِ این رویداد ادامه می‌دهیم */
                     Services.AppLog.Log("APP", $"رویدادِ «نمایشِ پنجره» ساخته نشد — برنامه بدونِ آن ادامه می\u200Cدهد: {ex.Message}");
                 }
+                // Only a non-elevated instance gives way; an elevated one keeps running.
+                if (!Services.PrivilegeContext.IsElevated)
                 try
                 {
                     /* نمونه\u200Cی عادی وقتی چنین رویدادی دریافت کند خودش را کنار می‌کشد تا

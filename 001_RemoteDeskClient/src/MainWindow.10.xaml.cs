@@ -421,15 +421,15 @@ public partial class MainWindow : Window
 
         if (_book.Data.AccountUserId is null) return;   // کاربر وارد نشده → فقط همین
         if (string.IsNullOrEmpty(_book.Data.AccountAccessToken)) return;
-        // StartedAt is the time of this call, which is when the session ended. A 120-second
-        // session is therefore stamped at its end, not 120 seconds earlier.
+        // This call comes when the session ended, so StartedAt is that time less the duration: a
+        // 120-second session is stamped 120 seconds earlier.
         var activity = new SyncActivity
         {
             PeerId = peerId,
             PeerName = peerName,
             Direction = direction,   // "Outgoing" یا "Incoming"
             ConnectionType = connType,
-            StartedAt = DateTime.UtcNow,
+            StartedAt = DateTime.UtcNow.AddSeconds(-durationSeconds),
             DurationSeconds = durationSeconds
         };
         // The token is captured now, so a logout after this point does not change the value sent.

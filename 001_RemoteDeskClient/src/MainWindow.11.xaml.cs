@@ -52,9 +52,9 @@ namespace RemoteDesk.Client
             string myId, HashSet<string> seen, string filter, string filterDigits,
             List<(ConnectSuggestion, int, DateTime)> found)
         {
-            // seen.Add runs before the filter check, so an id that fails the filter is still
-            // marked seen. A later call with the same id is then dropped even if it would match.
-            if (string.IsNullOrWhiteSpace(id) || id == myId || !seen.Add(id)) return;
+            // An id is marked seen only once it passes the filter, so a later call with the same id
+            // and a matching name can still add it.
+            if (string.IsNullOrWhiteSpace(id) || id == myId || seen.Contains(id)) return;
 
             int rank;
             // An empty filter ranks every candidate 1, so ordering then rests on the other sort
@@ -81,6 +81,7 @@ namespace RemoteDesk.Client
             }
 
             // All-digit ids are shown through FormatId. Any other id is shown as stored.
+            seen.Add(id);
             var idText = id.All(char.IsDigit) ? FormatId(id) : id;
             var hasName = !string.IsNullOrWhiteSpace(name);
             // DateTime.MinValue means no known time, so Meta is just the kind with no age suffix.
@@ -261,6 +262,8 @@ namespace RemoteDesk.Client
             public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
 
             public string ConnectionId { get; init; } = "";
+            /// The requester's id, as presence updates name it.
+            public string PeerId { get; init; } = "";
             public string ViewerName { get; init; } = "";
 
             /// When this connection attempt was first seen.

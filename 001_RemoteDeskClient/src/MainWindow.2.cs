@@ -413,13 +413,13 @@ public partial class MainWindow : Window
         try
         {
             await _client.StopAsync();
+            SetStatus("ارتباط با سرور قطع شد؛ کسی نمی\u200Cتواند وصل شود.", ok: false);
         }
         catch (Exception ex)
         {
             SetStatus("خطا در قطع: " + ex.Message, ok: false);
         }
         SetServerUi(false, "قطع");
-        SetStatus("ارتباط با سرور قطع شد؛ کسی نمی\u200Cتواند وصل شود.", ok: false);
     }
 
     /// <summary>

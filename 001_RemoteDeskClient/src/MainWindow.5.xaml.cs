@@ -96,7 +96,7 @@ public partial class MainWindow : Window
             ConnStatOutgoing.Text = totalOutgoing.ToString();
             ConnStatIncoming.Text = totalIncoming.ToString();
         }
-        catch { }
+        catch (Exception ex) { AppLog.Log("HISTORY", "خطا در به‌روزرسانیِ گزارش‌ها: " + ex.Message); }
     }
 
     /// <summary>

@@ -351,7 +351,7 @@ public partial class MainWindow
             AppLog.Log("FLOW", "میزبان: رمز معتبر بود؛ به‌صورت خودکار پذیرفته شد.");
             CloseApprovalFor(req.FromConnectionId);
             client.RespondToConnectionAsync(req.FromConnectionId, true);
-            AddPending(req.FromConnectionId, req.FromDisplayName);
+            AddPending(req.FromConnectionId, req.FromId ?? "", req.FromDisplayName);
             SetStatus(req.FromDisplayName + " با رمز معتبر متصل شد.", true);
             return;
         }
@@ -395,7 +395,7 @@ public partial class MainWindow
                 {
                     // Manual approval clears any stored password secret for this viewer.
                     StoreAuthSecret(viewerId, null);
-                    AddPending(req.FromConnectionId, req.FromDisplayName);
+                    AddPending(req.FromConnectionId, req.FromId ?? "", req.FromDisplayName);
                 }
             };
             dlg.Show();
@@ -532,7 +532,7 @@ public partial class MainWindow
     }
 
     /// <summary>کارتِ انتظار برای درخواستِ پذیرفته‌شده تا جلسه برقرار شود.</summary>
-    private void AddPending(string connectionId, string viewerName)
+    private void AddPending(string connectionId, string peerId, string viewerName)
     {
         // At most one card per connection ID.
         foreach (var x in _pending)
@@ -541,6 +541,7 @@ public partial class MainWindow
         _pending.Add(new PendingConnectionVm
         {
             ConnectionId = connectionId,
+            PeerId = peerId,
             ViewerName = string.IsNullOrWhiteSpace(viewerName) ? "کاربرِ ناشناس" : viewerName
         });
         NoConnectedText.Visibility = Visibility.Collapsed;
@@ -571,7 +572,7 @@ public partial class MainWindow
 
             // First seen online stamps the time. Still online more than 60 s later without a
             // session, the card is dropped.
-            if (online.Contains(item.ConnectionId))
+            if (online.Contains(item.PeerId))
             {
                 if (!_pendingLastSeen.TryGetValue(item.ConnectionId, out var seen))
                     _pendingLastSeen[item.ConnectionId] = now;

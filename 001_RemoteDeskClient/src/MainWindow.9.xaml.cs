@@ -529,8 +529,8 @@ return;
 }
 
 // رمزِ پایدارِ جدید حتماً باید قوی باشد (رمز کوتاه در برابر brute-force ناامن می‌شود)؛
-// رمزِ قبلیِ بدونِ تغییر دوباره بررسی نمی‌شود.
-if (enableFixed && newFixed != _book.Data.Access.FixedPassword)
+// رمزِ قبلیِ بدونِ تغییر فقط وقتی دوباره بررسی نمی‌شود که از قبل فعال بوده است.
+if (enableFixed && (newFixed != _book.Data.Access.FixedPassword || !_book.Data.Access.FixedPasswordEnabled))
 {
 var weak = AccessSecurity.ValidatePersistentPassword(newFixed);
 if (weak != null)

@@ -92,7 +92,7 @@ public sealed class AviMjpegRecorder : IDisposable
             _fs.Position = _streamFrameCountPos; _bw.Write((uint)_frameCount);
             _bw.Flush();
         }
-        catch { /* best effort */ }
+        // A failed patch reaches the caller: the file is then not playable.
         finally { _bw.Dispose(); _fs.Dispose(); }
     }
 

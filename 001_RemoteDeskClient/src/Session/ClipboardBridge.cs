@@ -325,7 +325,8 @@ public sealed class ClipboardBridge : IDisposable
                     // BeginOwnWrite comes before the clipboard is opened, so IsOwnChange waits for
                     // the sequence number this write records.
                     BeginOwnWrite();
-                    try { WriteClipboardText(hwnd, text); } finally { EndOwnWrite(); }
+                    bool wrote = false;
+                    try { wrote = WriteClipboardText(hwnd, text); } finally { EndOwnWrite(wrote); }
                     break;
                 }
 
@@ -466,16 +467,16 @@ public sealed class ClipboardBridge : IDisposable
         finally { CloseClipboard(); }
     }
 
-    private static void WriteClipboardText(nint hwnd, string text)
+    private static bool WriteClipboardText(nint hwnd, string text)
     {
-        if (!OpenClipboardRetry(hwnd)) return;
+        if (!OpenClipboardRetry(hwnd)) return false;
         try
         {
             EmptyClipboard();
             // CF_UNICODETEXT must end in a NUL. For example, "ab" plus the NUL becomes 6 bytes.
             var bytes = System.Text.Encoding.Unicode.GetBytes(text + "\0");
             nint handle = GlobalAlloc(GMEM_MOVEABLE, (nuint)bytes.Length);
-            if (handle == IntPtr.Zero) return;
+            if (handle == IntPtr.Zero) return true;
             nint ptr = GlobalLock(handle);
             Marshal.Copy(bytes, 0, ptr, bytes.Length);
             GlobalUnlock(handle);
@@ -484,6 +485,7 @@ public sealed class ClipboardBridge : IDisposable
             SetClipboardData(CF_UNICODETEXT, handle);
         }
         finally { CloseClipboard(); }
+        return true;
     }
 
     /// <summary>
@@ -558,11 +560,13 @@ public sealed class ClipboardBridge : IDisposable
 
     private static void BeginOwnWrite() => System.Threading.Interlocked.Increment(ref s_writers);
 
-    private static void EndOwnWrite()
+    private static void EndOwnWrite(bool wrote = true)
     {
         // The number is read after the write has finished, so it is the value the write produced.
+        // A write that never opened the clipboard records nothing: the number is then another
+        // program's.
         uint seq = GetClipboardSequenceNumber();
-        lock (s_seqLock)
+        if (wrote) lock (s_seqLock)
         {
             // A repeated number is not added twice. This happens when a write never opened the
             // clipboard and so did not change the sequence number.

@@ -205,7 +205,7 @@ public partial class FileExplorerWindow : Window
     private void OnLocalRename(object sender, RoutedEventArgs e)
     {
         if (LocalList.SelectedItem is not FsRow row) return;
-        var name = PromptForName("نام جدید:", row.Display);
+        var name = PromptForName("نام جدید:", row.Display.Replace("📁 ", "").Replace("📄 ", ""));
         if (string.IsNullOrEmpty(name)) return;
         try
         {
@@ -340,7 +340,7 @@ public partial class FileExplorerWindow : Window
     {
         if (_remote == null) return;
         if (RemoteList.SelectedItem is not FsRow row) return;
-        var name = PromptForName("نام جدید:", row.Display);
+        var name = PromptForName("نام جدید:", row.Display.Replace("📁 ", "").Replace("📄 ", ""));
         if (string.IsNullOrEmpty(name)) return;
         // Only the new name is sent, not a full path.
         var reqId = _remote.RequestRemoteRename(row.FullPath, name);
@@ -412,7 +412,8 @@ public partial class FileExplorerWindow : Window
                     SetStatus($"نام نامعتبر: {row.Display}", isError: true);
                     continue;
                 }
-                Directory.CreateDirectory(localTarget);
+                try { Directory.CreateDirectory(localTarget); }
+                catch (Exception ex) { SetStatus($"خطا: {ex.Message}", isError: true); continue; }
                 var reqId = _remote.RequestRemoteGetFolder(row.FullPath, localTarget);
                 _pendingOps[reqId] = $"دریافتِ پوشه {row.Display}";
                 gotDirs++;
@@ -501,7 +502,8 @@ public partial class FileExplorerWindow : Window
                         SetStatus($"نام نامعتبر: {row.Display}", isError: true);
                         continue;
                     }
-                    Directory.CreateDirectory(target);
+                    try { Directory.CreateDirectory(target); }
+                    catch (Exception ex) { SetStatus($"خطا: {ex.Message}", isError: true); continue; }
                     var reqId = _remote.RequestRemoteGetFolder(row.FullPath, target);
                     _pendingOps[reqId] = $"دریافتِ پوشه {row.Display}";
                 }
@@ -515,7 +517,9 @@ public partial class FileExplorerWindow : Window
             return;
         }
         // از Windows Explorer → کپی به مسیر محلی فعلی
-        if (e.Data.GetData(DataFormats.FileDrop) is string[] files && _dragSource != LocalList)
+        // Only rows dragged from this local list are skipped; _dragSource keeps naming the list
+        // last pressed, so a drop from the shell is recognised by carrying no rows.
+        if (e.Data.GetData(DataFormats.FileDrop) is string[] files && (_dragSource != LocalList || !e.Data.GetDataPresent(typeof(FsRow[]))))
         {
             if (string.IsNullOrEmpty(_localPath)) return;
             foreach (var path in files)

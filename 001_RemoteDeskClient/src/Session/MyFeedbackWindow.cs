@@ -28,6 +28,7 @@ public sealed class MyFeedbackWindow : Window
     /// that load does not start a second one.
     /// </summary>
     private bool _dirty;
+    private int _loads;
 
     public MyFeedbackWindow(string serverUrl, string? accessToken,
         Func<IReadOnlyList<string>> codes, Action<IEnumerable<string>> markSeen, Action newMessage)
@@ -88,7 +89,10 @@ public sealed class MyFeedbackWindow : Window
             _info.Text = "هنوز پیامی از این برنامه فرستاده نشده است.";
             return;
         }
+        // Only the newest of overlapping loads fills the list.
+        var load = ++_loads;
         var items = await _api.TrackAsync(codes, _token);
+        if (load != _loads) return;
         // Null means the request failed; an empty list means it succeeded with no matches. Both
         // leave the list empty.
         if (items is null)

@@ -16,8 +16,10 @@ public partial class PrinterWindow : Window
         Services.LocalizationManager.ApplyDirection(this);
         _bridge = bridge;
         // Status is raised from pool threads by OnNewFile, so text updates are sent to the UI
-        // thread.
-        _bridge.Status += m => Dispatcher.Invoke(() => StatusText.Text = m);
+        // thread. The handler leaves the bridge when the window closes.
+        Action<string> onStatus = m => Dispatcher.Invoke(() => StatusText.Text = m);
+        _bridge.Status += onStatus;
+        Closed += (_, _) => _bridge.Status -= onStatus;
         SpoolPathText.Text = PrinterBridge.SpoolFolder;
         LoadPrinters();
     }

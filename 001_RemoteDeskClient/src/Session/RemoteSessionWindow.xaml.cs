@@ -294,7 +294,8 @@ public partial class RemoteSessionWindow : Window
         AviMjpegRecorder? rec;
         lock (_recordGate) { rec = _recorder; _recorder = null; }
         if (rec is null) return;
-        rec.Dispose();
+        try { rec.Dispose(); }
+        catch (Exception ex) { _view.SessionStatus.Text = $"⚠ ضبط درست بسته نشد: {ex.Message}"; return; }
         LogEvent("RecordingStopped", _recordPath);
         _view.SessionStatus.Text = $"⏹ ضبط پایان یافت ({rec.FrameCount} فریم): {_recordPath}";
     }

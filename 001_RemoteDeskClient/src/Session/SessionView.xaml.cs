@@ -24,6 +24,7 @@ namespace RemoteDesk.Client.Session;
 public partial class SessionView : UserControl
 {
     public event Action<SessionView>? CloseRequested;
+    private DispatcherTimer? _endTimer;
     public event Action<SessionView>? FullscreenToggleRequested;
     /// <summary>Fired when the user interacts so the session tab can come to front.</summary>
     public event Action<SessionView>? ActivateRequested;
@@ -234,7 +235,7 @@ public partial class SessionView : UserControl
             // tick CloseRequested is raised instead.
             int left = 8;
             OverlayCloseButton.Content = $"بستن ({left})";
-            var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
+            var t = _endTimer = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
             t.Tick += (_, _) =>
             {
                 if (--left <= 0) { t.Stop(); CloseRequested?.Invoke(this); }
@@ -259,6 +260,8 @@ public partial class SessionView : UserControl
     /// </summary>
     private void OnOverlayCancel(object sender, RoutedEventArgs e)
     {
+        // A close before the countdown ends stops it, so CloseRequested is not raised again.
+        _endTimer?.Stop();
         _session.Dispose();
         CloseRequested?.Invoke(this);
     }
@@ -600,9 +603,10 @@ public partial class SessionView : UserControl
         {
             if (_sizeMode != SizeMode.Custom)
             {
+                // The slider takes the current zoom first: switching to Custom reads _zoom from it.
+                ZoomSlider.Value = Math.Round(_zoom * 100);
                 // The cast works because SizeMode.Custom (2) matches the "custom" item's index.
                 SizeModeCombo.SelectedIndex = (int)SizeMode.Custom;
-                ZoomSlider.Value = Math.Round(_zoom * 100);
             }
             // Each notch changes zoom by 10%, kept within the slider's 25–300 range.
             ZoomSlider.Value = Math.Clamp(ZoomSlider.Value + (e.Delta > 0 ? 10 : -10), ZoomSlider.Minimum, ZoomSlider.Maximum);

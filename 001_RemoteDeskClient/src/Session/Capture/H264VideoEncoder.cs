@@ -233,9 +233,9 @@ public sealed class H264VideoEncoder : IVideoEncoder
         if (Environment.TickCount64 - _lastRebuildTick < RebuildThrottleMs) return;
 
         // If the rollback build also throws, the exception escapes Encode. After a successful
-        // rollback, the next call recomputes _bitrate from quality, so the new setting is tried
-        // again after the throttle.
-        int prevBitrate = _appliedBitrate, prevFps = _appliedFps;
+        // rollback, the next call recomputes _bitrate from quality and the requested fps is put
+        // back, so the new setting is tried again after the throttle.
+        int prevBitrate = _appliedBitrate, prevFps = _appliedFps, wantFps = _fps;
         TearDownMft();
         try { BuildMft(); }
         catch (Exception ex)
@@ -246,6 +246,7 @@ public sealed class H264VideoEncoder : IVideoEncoder
             _bitrate = prevBitrate;
             _frameDuration = 10_000_000L / Math.Max(1, _fps);
             BuildMft();
+            _fps = wantFps;
             return;
         }
         Log?.Invoke($"[ENC] 🔁 بازسازیِ انکودر برای اعمالِ تنظیمات: " +
