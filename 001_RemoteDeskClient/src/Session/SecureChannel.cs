@@ -504,7 +504,7 @@ public sealed partial class SecureChannel : IMessageChannel
             CryptographicOperations.ZeroMemory(kViewerToHost);
             try { _fallbackTimer?.Dispose(); } catch { }
             AppLog.Log("SECURE", "🔒 رمزنگاریِ سرتاسریِ جلسه برقرار شد (ECDH P-256 + AES-256-GCM).");
-            SecurityChanged?.Invoke(true);
+            try { SecurityChanged?.Invoke(true); } catch { }
         }
         catch (Exception ex)
         {

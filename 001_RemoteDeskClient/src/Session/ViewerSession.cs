@@ -614,7 +614,8 @@ public sealed class ViewerSession : IDisposable
                 break;
             case SessionMessageType.EndSession:
                 // از میزبانِ قدیمی cr2 رد شده → یک بار با روشِ قدیمی تلاش (میزبان به‌روز جلوی replay را می‌گیرد)
-                if (_directChallengeSent && !_gotDirectChallenge && !_legacyDirect)
+                // Only with the user's insecure compatibility setting on: the old way sends the reusable hash itself.
+                if (_directChallengeSent && !_gotDirectChallenge && !_legacyDirect && SecureChannel.AllowInsecureCompat)
                 {
                     _legacyDirect = true;
                     AppLog.Log("SECURE", "⚠ میزبان نسخه‌ی قدیمی است و چالش-پاسخ ندارد — یک بار با روشِ قدیمیِ رمز تلاش می‌شود. برای امنیتِ کامل، برنامه‌ی میزبان را به‌روز کنید.");
@@ -1140,7 +1141,8 @@ public sealed class ViewerSession : IDisposable
                     _files.SendFile(fullSrc, Send, clipTag: tag);
                 }
             }
-            catch { }
+            // The caller holds the id: a failure is reported under it.
+            catch (Exception ex) { RemoteFsError?.Invoke(id, "ارسالِ پوشه ناموفق بود: " + ex.Message); }
         });
         return id;
     }
@@ -1225,6 +1227,8 @@ public sealed class ViewerSession : IDisposable
         _disposing = true;
         _inputStop = true;
         try { _inputSignal.Set(); } catch { }
+        // Sharing my screen ends with the session. StopSharing detaches OnReverseHostEnded first, so no ShareScreenResponded follows.
+        StopSharing();
         try
         {
             var bye = RemoteDesk.Shared.Session.ByePayload.Encode("بیننده جلسه را بست");

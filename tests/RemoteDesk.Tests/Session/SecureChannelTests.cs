@@ -99,6 +99,23 @@ public class SecureChannelTests
     }
 
     [Fact]
+    public void A_throwing_security_handler_does_not_undo_the_key_exchange()
+    {
+        var (h, v) = TcpPair();
+        using var host = new SecureChannel(h, true);
+        using var viewer = new SecureChannel(v, false);
+        viewer.SecurityChanged += _ => throw new InvalidOperationException("subscriber");
+        var vr = new Reader(viewer);
+        _ = new Reader(host);
+
+        host.BeginHandshake();
+        host.Send(SessionMessageType.ChatMessage, B("after keys"));
+
+        Assert.Equal((SessionMessageType.ChatMessage, "after keys"), vr.Next());
+        Assert.True(viewer.IsEncrypted);
+    }
+
+    [Fact]
     public async Task Mismatched_secrets_end_the_session_before_any_message()
     {
         var (h, v) = TcpPair();
