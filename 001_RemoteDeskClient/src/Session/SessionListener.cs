@@ -349,7 +349,8 @@ namespace RemoteDesk.Client.Session
             // run. A found token is removed even if expired, so each token is checked only once.
             for (var attempt = 0; attempt < 20; attempt++)
             {
-                // Finding and removing is one step, so two connections with the same token cannot both find it.
+                // Finding and removing is one step, so two connections with the same token cannot
+                // both find it.
                 if (_authorized.TryRemove(token, out var expires))
                     return expires > DateTime.UtcNow;
                 Thread.Sleep(100);

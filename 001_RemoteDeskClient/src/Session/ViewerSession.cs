@@ -614,7 +614,8 @@ public sealed class ViewerSession : IDisposable
                 break;
             case SessionMessageType.EndSession:
                 // از میزبانِ قدیمی cr2 رد شده → یک بار با روشِ قدیمی تلاش (میزبان به‌روز جلوی replay را می‌گیرد)
-                // Only with the user's insecure compatibility setting on: the old way sends the reusable hash itself.
+                // Only with the user's insecure compatibility setting on: the old way sends the
+                // reusable hash itself.
                 if (_directChallengeSent && !_gotDirectChallenge && !_legacyDirect && SecureChannel.AllowInsecureCompat)
                 {
                     _legacyDirect = true;
@@ -1227,7 +1228,8 @@ public sealed class ViewerSession : IDisposable
         _disposing = true;
         _inputStop = true;
         try { _inputSignal.Set(); } catch { }
-        // Sharing my screen ends with the session. StopSharing detaches OnReverseHostEnded first, so no ShareScreenResponded follows.
+        // Sharing my screen ends with the session. StopSharing detaches OnReverseHostEnded first,
+        // so no ShareScreenResponded follows.
         StopSharing();
         try
         {
