@@ -100,10 +100,10 @@ public sealed class AgentPipeClient : IDisposable
     /// <summary>روشن‌کردن/به‌روزرسانی کپچر عامل. کیفیت/مانیتور/نرخ/مقیاس با هر تغییری فرستاده می‌شوند.</summary>
     public void SetCapture(bool on, int quality = 55, int monitor = 0, int fps = 8, int scale = 100)
     {
+        // Calling with on=true while capture is already on sends changed values as a live update.
+        if (on && _captureOn) { UpdateCapture(quality, monitor, fps, scale); return; }
         // Settings are stored only when turning on. Turning off leaves the last values in place.
         if (on) { _capQuality = quality; _capMonitor = monitor; _capFps = fps; _capScale = scale; }
-        // Calling with on=true while capture is already on stores the values but sends nothing.
-        // UpdateCapture is the call that pushes live changes.
         if (_captureOn == on) return;
         _captureOn = on;
         if (on) Send(AgentMessageType.StartCapture, AgentPayload.EncodeStartCapture(_capQuality, _capMonitor, _capFps, _capScale));
@@ -239,7 +239,9 @@ public sealed class AgentPipeClient : IDisposable
         catch { }
         finally
         {
-            lock (_gate) { _connected = false; _pipe = null; }
+            // Closing the pipe lets the connect loop see the drop and connect again, also when
+            // reading stopped on a bad length or a handler's exception while the pipe was still open.
+            lock (_gate) { _connected = false; _pipe = null; try { pipe.Dispose(); } catch { } }
             // An empty name makes both desktop checks return false while no agent is connected.
             _agentDesktop = "";
         }

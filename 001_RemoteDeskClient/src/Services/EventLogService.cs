@@ -17,6 +17,7 @@ public sealed class EventLogService
 
     private readonly string _path;
     private readonly object _lock = new();
+    private readonly object _saveLock = new();
     private readonly List<SessionEvent> _events = new();
     private const int MaxEvents = 5000;
 
@@ -135,10 +136,15 @@ public sealed class EventLogService
     {
         try
         {
-            List<SessionEvent> snapshot;
-            lock (_lock) snapshot = new List<SessionEvent>(_events);
-            var json = JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = false });
-            File.WriteAllText(_path, json);
+            // Saves run one at a time and each takes its snapshot inside, so the last one to
+            // write holds the newest state and no older snapshot can overwrite it.
+            lock (_saveLock)
+            {
+                List<SessionEvent> snapshot;
+                lock (_lock) snapshot = new List<SessionEvent>(_events);
+                var json = JsonSerializer.Serialize(snapshot, new JsonSerializerOptions { WriteIndented = false });
+                File.WriteAllText(_path, json);
+            }
         }
         catch { }
     }

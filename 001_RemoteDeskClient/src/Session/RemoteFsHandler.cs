@@ -46,9 +46,9 @@ public sealed class RemoteFsHandler
         // "C:" -> "C:\"
         if (tryPath.Length == 2 && tryPath[1] == ':')
             tryPath = tryPath + "\\";
-        // "C:\ (Windows)" -> "C:\"
-        var spaceIdx = tryPath.IndexOf(' ');
-        if (spaceIdx > 0 && tryPath[spaceIdx + 1] == '(')
+        // "C:\ (Windows)" -> "C:\"; only a drive root is trimmed, so a folder "My (stuff)" stays whole
+        var spaceIdx = tryPath.IndexOf(" (", StringComparison.Ordinal);
+        if (spaceIdx > 0 && Path.GetPathRoot(tryPath.Substring(0, spaceIdx)) == tryPath.Substring(0, spaceIdx))
             tryPath = tryPath.Substring(0, spaceIdx);
         return tryPath;
     }
@@ -132,10 +132,10 @@ public sealed class RemoteFsHandler
             var resolved = ResolveShareName(path);
             if (resolved != null) path = resolved;
 
-            // ENFORCE: فقط داخل اشتراک‌ها
-            if (Deny(id, path)) return;
-
+            // ENFORCE: فقط داخل اشتراک‌ها — روی همان مسیری که لیست می‌شود
             var tryPath = FromDriveRow(path);
+            if (Deny(id, tryPath)) return;
+
             var dir = new DirectoryInfo(tryPath);
             if (!dir.Exists) { _send(SessionMessageType.RemoteFsError, RemoteFsErrorPayload.Encode(id, "پوشه پیدا نشد: " + tryPath)); return; }
 
@@ -316,8 +316,8 @@ public sealed class RemoteFsHandler
         var (id, folderPath) = RemoteGetFolderPayload.Decode(payload);
         // The explorer's root rows send a share's label or a drive row, as to HandleListDir.
         folderPath = ResolveShareName(folderPath) ?? folderPath;
-        if (Deny(id, folderPath)) return;
         folderPath = FromDriveRow(folderPath);
+        if (Deny(id, folderPath)) return;
         try
         {
             if (!Directory.Exists(folderPath))

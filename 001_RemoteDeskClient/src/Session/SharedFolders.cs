@@ -98,24 +98,26 @@ public sealed class SharedFolders
         }
         catch { return false; }
 
+        int best = -1;
         lock (_gate)
         {
             foreach (var e in _entries)
             {
                 var root = e.FullPath.TrimEnd('\\');
-                // The trailing separator stops "D:\Data" from matching "D:\Database". The first
-                // matching entry decides readOnly. If "D:\A" (read-only) was added before "D:\A\B"
-                // (writable), then "D:\A\B\x" is read-only.
-                if (string.Equals(full, root, StringComparison.OrdinalIgnoreCase) ||
+                // The trailing separator stops "D:\Data" from matching "D:\Database". The most
+                // specific (longest) matching entry decides readOnly. If "D:\A" is writable and
+                // "D:\A\B" read-only, then "D:\A\B\x" is read-only, whatever the order they were added.
+                if ((string.Equals(full, root, StringComparison.OrdinalIgnoreCase) ||
                     full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                     (root.Length == 2 && root[1] == ':' && full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)))
+                    && root.Length > best)
                 {
                     readOnly = e.ReadOnly;
-                    return true;
+                    best = root.Length;
                 }
             }
         }
-        return false;
+        return best >= 0;
     }
 
     public bool IsWritable(string path) => IsAllowed(path, out var ro) && !ro;

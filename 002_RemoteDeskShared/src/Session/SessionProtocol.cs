@@ -106,14 +106,20 @@ public readonly record struct HelloPayload(string Token, string PasswordHash, st
         using var ms = new System.IO.MemoryStream(p);
         using var br = new System.IO.BinaryReader(ms, System.Text.Encoding.UTF8);
         SessionSettingsPayload settings;
+        string token, hash, name, machine;
         var pos = ms.Position;
         try
         {
             // Legacy peers wrote only the 12-byte settings block. Here the 13th byte is really the
-            // first byte of the token's length prefix, so an unknown codec value sends decoding to
-            // the fallback below.
+            // first byte of the token's length prefix, so an unknown codec value, strings that
+            // overrun the payload, or a remainder that is neither empty nor the 5-byte quality
+            // block send decoding to the fallback below (a short token's length reads as a codec).
             settings = SessionSettingsPayload.Read(br.ReadBytes(SessionSettingsPayload.Size));
             if (!Enum.IsDefined(settings.Codec))
+                throw new System.IO.InvalidDataException();
+            token = br.ReadString(); hash = br.ReadString(); name = br.ReadString(); machine = br.ReadString();
+            var rest = ms.Length - ms.Position;
+            if (rest != 0 && (rest != 5 || p[ms.Position] != QualityMarker))
                 throw new System.IO.InvalidDataException();
         }
         catch
@@ -122,8 +128,8 @@ public readonly record struct HelloPayload(string Token, string PasswordHash, st
             // exception from the 13-byte attempt, not just a bad codec, ends up here.
             ms.Position = pos;
             settings = SessionSettingsPayload.Read(br.ReadBytes(SessionSettingsPayload.LegacySize));
+            token = br.ReadString(); hash = br.ReadString(); name = br.ReadString(); machine = br.ReadString();
         }
-        string token = br.ReadString(), hash = br.ReadString(), name = br.ReadString(), machine = br.ReadString();
         QualityStrategy? quality = null;
         // The optional tail is the marker byte 81 plus exactly 4 bytes, so fewer than 5 remaining
         // bytes means no quality block. If the marker does not match, that byte is still consumed

@@ -75,4 +75,22 @@ public sealed class RemoteFsHandlerTests : IDisposable
         Assert.True(File.Exists(Path.Combine(_share, "a.txt")));
         Assert.DoesNotContain(_sent, m => m.Type == SessionMessageType.FileStart);
     }
+
+    [Fact]
+    public void FolderNamedWithParentheses_ListsItself()
+    {
+        var sub = Path.GetDirectoryName(_dir.Write("share/a (b)/x.txt", "X"u8.ToArray()))!;
+        _fs.HandleListDir(RemoteListDirPayload.Encode(1, sub));
+        var (_, path, items) = RemoteDirListingPayload.Decode(Last().Payload);
+        Assert.Equal((sub, "x.txt"), (path, Assert.Single(items).Name));
+    }
+
+    [Fact]
+    public void ReadOnlySubfolderOfAWritableShare_RefusesWrites()
+    {
+        var ro = Directory.CreateDirectory(Path.Combine(_share, "ro")).FullName;
+        Assert.True(_fs.Shares.Add(ro, "RO", readOnly: true));
+        _fs.HandlePutFile(RemotePutFilePayload.Encode(1, ro)); AssertRefused(1);
+        _fs.HandlePutFile(RemotePutFilePayload.Encode(2, _share)); AssertOk(2);
+    }
 }

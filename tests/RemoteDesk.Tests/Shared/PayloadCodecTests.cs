@@ -40,6 +40,23 @@ public class PayloadCodecTests
     }
 
     [Fact]
+    public void Legacy_hello_with_an_empty_token_still_decodes()
+    {
+        var ms = new MemoryStream();
+        var bw = new BinaryWriter(ms);
+        var settings = new byte[12];
+        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(settings, 60);
+        bw.Write(settings);
+        // The empty token's length byte 0 reads as a known codec (Jpeg).
+        bw.Write(""); bw.Write("HASH"); bw.Write("v"); bw.Write("m");
+
+        var back = HelloPayload.Decode(ms.ToArray());
+
+        Assert.Equal(new SessionSettingsPayload(60, 0, 0, FrameCodec.Jpeg), back.Settings);
+        Assert.Equal(("", "HASH", "v", "m"), (back.Token, back.PasswordHash, back.ViewerName, back.MachineName));
+    }
+
+    [Fact]
     public void Settings_update_keeps_the_stable_quality_flag_apart_from_unset()
     {
         var on = SessionSettingsPayload.Read(new SessionSettingsPayload(50, 10, 0, FrameCodec.Zstd) { StableQuality = true }.EncodeUpdate());
