@@ -79,6 +79,8 @@ public sealed class MyFeedbackWindow : Window
 
     private async Task LoadAsync()
     {
+        // Only the newest of overlapping loads fills the list.
+        var load = ++_loads;
         // Cleared before the await so a failed or empty result never leaves old cards on screen.
         _list.Children.Clear();
         _info.Text = "در حالِ دریافت…";
@@ -89,8 +91,6 @@ public sealed class MyFeedbackWindow : Window
             _info.Text = "هنوز پیامی از این برنامه فرستاده نشده است.";
             return;
         }
-        // Only the newest of overlapping loads fills the list.
-        var load = ++_loads;
         var items = await _api.TrackAsync(codes, _token);
         if (load != _loads) return;
         // Null means the request failed; an empty list means it succeeded with no matches. Both
