@@ -46,10 +46,12 @@ public sealed class RemoteFsHandler
         // "C:" -> "C:\"
         if (tryPath.Length == 2 && tryPath[1] == ':')
             tryPath = tryPath + "\\";
-        // "C:\ (Windows)" -> "C:\"; only a drive root is trimmed, so a folder "My (stuff)" stays whole
+        // "C:\ (Windows)" -> "C:\"; only a drive root is trimmed, so a folder "My (stuff)" stays
+        // whole.
         var spaceIdx = tryPath.IndexOf(" (", StringComparison.Ordinal);
-        if (spaceIdx > 0 && Path.GetPathRoot(tryPath.Substring(0, spaceIdx)) == tryPath.Substring(0, spaceIdx))
-            tryPath = tryPath.Substring(0, spaceIdx);
+        var head = spaceIdx > 0 ? tryPath.Substring(0, spaceIdx) : null;
+        if (head != null && Path.GetPathRoot(head) == head)
+            tryPath = head;
         return tryPath;
     }
 

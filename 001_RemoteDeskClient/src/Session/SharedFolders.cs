@@ -106,7 +106,8 @@ public sealed class SharedFolders
                 var root = e.FullPath.TrimEnd('\\');
                 // The trailing separator stops "D:\Data" from matching "D:\Database". The most
                 // specific (longest) matching entry decides readOnly. If "D:\A" is writable and
-                // "D:\A\B" read-only, then "D:\A\B\x" is read-only, whatever the order they were added.
+                // "D:\A\B" read-only, then "D:\A\B\x" is read-only, in whatever order they were
+                // added.
                 if ((string.Equals(full, root, StringComparison.OrdinalIgnoreCase) ||
                     full.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) ||
                     (root.Length == 2 && root[1] == ':' && full.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase)))
