@@ -12,7 +12,7 @@ public class ResourceKeysTests
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!File.Exists(Path.Combine(dir.FullName, "RemoteDesk.sln"))) dir = dir.Parent!;
-        var client = Path.Combine(dir.FullName, "001_RemoteDeskClient");
+        var client = Path.Combine(dir.FullName, "RemoteDesk.Client");
         string All(string ext) => string.Concat(Directory.GetFiles(Path.Combine(client, "src"), ext, SearchOption.AllDirectories).Select(File.ReadAllText));
         var cs = All("*.cs");
         var xaml = All("*.xaml");
