@@ -17,7 +17,7 @@ namespace RemoteDesk.Stubs;
 public sealed class RendezvousHub(RendezvousState state, StubSettings settings, IEnumerable<IHostedService> hosted,
     ILogger<RendezvousHub> log) : Hub<IRendezvousClient>
 {
-    /// <summary>Compared word for word by the viewer (MainWindow.2.xaml.cs).</summary>
+    /// <summary>Compared word for word by the viewer (MainWindow.HubEvents.cs).</summary>
     public const string RejectedText = "درخواست اتصال رد شد (رمز نادرست یا عدم تأیید).";
     private const string OfflineText = "مقصد آنلاین نیست.";
     private const string FreeTier = "free";
