@@ -1,8 +1,5 @@
 #nullable enable
 
-using RemoteDesk.Shared.Relay;
-using RemoteDesk.Shared.Gateway;
-
 namespace RemoteDesk.Shared;
 
 /// <summary>Namnen på metoderna som RemoteDesk-hubben exponerar och anropar.

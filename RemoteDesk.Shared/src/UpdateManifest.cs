@@ -25,8 +25,8 @@ public static class UpdateManifest
         // Null, empty and whitespace-only notes all collapse to the empty string, which ReadNotes
         // then drops.
         if (string.IsNullOrWhiteSpace(s)) return "";
-        var sb = new StringBuilder(s!.Length);
-        foreach (var ch in s!)
+        var sb = new StringBuilder(s.Length);
+        foreach (var ch in s)
             if (!char.IsControl(ch)) sb.Append(ch);
         var t = sb.ToString().Trim();
         // Control characters (including tab and newline) are removed before trimming, so the

@@ -1,5 +1,8 @@
 #nullable enable
 
+using System.Buffers.Binary;
+using System.Text;
+
 namespace RemoteDesk.Shared.Agent;
 
 /// <summary>Meddelandetyperna i agentens protokoll.</summary>
@@ -115,8 +118,8 @@ public static class AgentPayload
         // All multi-byte fields in this class are big-endian, so both ends agree regardless of the
         // host's byte order.
         var buf = new byte[8];
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(buf, nx);
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(4), ny);
+        BinaryPrimitives.WriteSingleBigEndian(buf, nx);
+        BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(4), ny);
 
         return buf;
     }
@@ -127,8 +130,8 @@ public static class AgentPayload
     /// </summary>
     public static (float nx, float ny) DecodeMouseMove(byte[] p) =>
         p.Length < 8 ? (0, 0)
-            : (System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(p),
-               System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(4)));
+            : (BinaryPrimitives.ReadSingleBigEndian(p),
+               BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(4)));
 
 
     /// <summary>[byte knapp][byte ned][4 byte float x][4 byte float y].</summary>
@@ -138,8 +141,8 @@ public static class AgentPayload
         var buf = new byte[10];
         buf[0] = button;
         buf[1] = (byte)(down ? 1 : 0);
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(2), nx);
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(6), ny);
+        BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(2), nx);
+        BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(6), ny);
 
         return buf;
     }
@@ -152,8 +155,8 @@ public static class AgentPayload
         p.Length < 10
             ? (0, false, 0, 0)
             : (p[0], p[1] != 0,
-               System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(2)),
-               System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(6)));
+               BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(2)),
+               BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(6)));
 
 
     /// <summary>[4 byte int delta][4 byte float x][4 byte float y].</summary>
@@ -162,9 +165,9 @@ public static class AgentPayload
         // The layout is 4 + 4 + 4 = 12 bytes; delta is a signed int, so negative values carry the
         // opposite wheel direction.
         var buf = new byte[12];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf, delta);
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(4), nx);
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(8), ny);
+        BinaryPrimitives.WriteInt32BigEndian(buf, delta);
+        BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(4), nx);
+        BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(8), ny);
 
         return buf;
     }
@@ -175,9 +178,9 @@ public static class AgentPayload
     public static (int delta, float nx, float ny) DecodeMouseWheel(byte[] p) =>
         p.Length < 12
             ? (0, 0, 0)
-            : (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p),
-               System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(4)),
-               System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(8)));
+            : (BinaryPrimitives.ReadInt32BigEndian(p),
+               BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(4)),
+               BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(8)));
 
 
     // Tangentbord
@@ -187,7 +190,7 @@ public static class AgentPayload
     {
         // The layout is a 4-byte virtual key plus a 1-byte down flag, for 5 bytes in total.
         var buf = new byte[5];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf, virtualKey);
+        BinaryPrimitives.WriteInt32BigEndian(buf, virtualKey);
         buf[4] = (byte)(down ? 1 : 0);
 
         return buf;
@@ -197,17 +200,17 @@ public static class AgentPayload
     /// Anything under 5 bytes yields key 0 released.
     /// </summary>
     public static (int virtualKey, bool down) DecodeKey(byte[] p) =>
-        p.Length < 5 ? (0, false) : (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p), p[4] != 0);
+        p.Length < 5 ? (0, false) : (BinaryPrimitives.ReadInt32BigEndian(p), p[4] != 0);
 
 
     ///<summary>Text: UTF-8.</summary>
-    public static byte[] EncodeText(string text) => System.Text.Encoding.UTF8.GetBytes(text ?? "");
+    public static byte[] EncodeText(string text) => Encoding.UTF8.GetBytes(text ?? "");
 
     /// <summary>
     /// Any byte count is accepted; invalid UTF-8 sequences become replacement characters instead of
     /// raising an error.
     /// </summary>
-    public static string DecodeText(byte[] p) => System.Text.Encoding.UTF8.GetString(p);
+    public static string DecodeText(byte[] p) => Encoding.UTF8.GetString(p);
 
 
     // Skärmbilder
@@ -218,10 +221,10 @@ public static class AgentPayload
     {
         // This always writes all 16 bytes, even when fps and scale keep their defaults.
         var buf = new byte[16];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf, quality);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(4), monitor);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(8), fps);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(12), scale);
+        BinaryPrimitives.WriteInt32BigEndian(buf, quality);
+        BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(4), monitor);
+        BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(8), fps);
+        BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(12), scale);
 
         return buf;
     }
@@ -237,13 +240,13 @@ public static class AgentPayload
         if (p.Length < 8) return (55, 0, 8, 100);
 
         if (p.Length >= 16)
-            return (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p),
-                    System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(4)),
-                    System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(8)),
-                    System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(12)));
+            return (BinaryPrimitives.ReadInt32BigEndian(p),
+                    BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(4)),
+                    BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(8)),
+                    BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(12)));
 
-        return (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p),
-                System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(4)),
+        return (BinaryPrimitives.ReadInt32BigEndian(p),
+                BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(4)),
                 8, 100);
     }
 
@@ -253,8 +256,8 @@ public static class AgentPayload
     {
         // The visible flag sits at offset 8 after the two floats, for 9 bytes in total.
         var buf = new byte[9];
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(buf, nx);
-        System.Buffers.Binary.BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(4), ny);
+        BinaryPrimitives.WriteSingleBigEndian(buf, nx);
+        BinaryPrimitives.WriteSingleBigEndian(buf.AsSpan(4), ny);
         buf[8] = (byte)(visible ? 1 : 0);
 
         return buf;
@@ -266,8 +269,8 @@ public static class AgentPayload
     public static (float nx, float ny, bool visible) DecodeCursorPos(byte[] p) =>
         p.Length < 9
             ? (0, 0, false)
-            : (System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(p),
-               System.Buffers.Binary.BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(4)),
+            : (BinaryPrimitives.ReadSingleBigEndian(p),
+               BinaryPrimitives.ReadSingleBigEndian(p.AsSpan(4)),
                p[8] != 0);
 
 
@@ -277,8 +280,8 @@ public static class AgentPayload
         // An 8-byte header comes before the JPEG; for example, a 1000-byte JPEG gives a 1008-byte
         // payload.
         var buf = new byte[8 + jpeg.Length];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf, width);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(4), height);
+        BinaryPrimitives.WriteInt32BigEndian(buf, width);
+        BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(4), height);
         jpeg.CopyTo(buf, 8);
 
         return buf;
@@ -295,8 +298,8 @@ public static class AgentPayload
 
         // An exactly 8-byte payload gives the stated size with an empty JPEG.
         return (
-            System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p),
-            System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(4)),
+            BinaryPrimitives.ReadInt32BigEndian(p),
+            BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(4)),
             new ReadOnlyMemory<byte>(p, 8, p.Length - 8));
     }
 
@@ -307,10 +310,10 @@ public static class AgentPayload
     public static byte[] EncodeTarget(int left, int top, int width, int height)
     {
         var buf = new byte[16];
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf, left);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(4), top);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(8), width);
-        System.Buffers.Binary.BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(12), height);
+        BinaryPrimitives.WriteInt32BigEndian(buf, left);
+        BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(4), top);
+        BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(8), width);
+        BinaryPrimitives.WriteInt32BigEndian(buf.AsSpan(12), height);
         return buf;
     }
 
@@ -320,8 +323,8 @@ public static class AgentPayload
     public static (int left, int top, int width, int height) DecodeTarget(byte[] p) =>
         p.Length < 16
             ? (0, 0, 0, 0)
-            : (System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p),
-               System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(4)),
-               System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(8)),
-               System.Buffers.Binary.BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(12)));
+            : (BinaryPrimitives.ReadInt32BigEndian(p),
+               BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(4)),
+               BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(8)),
+               BinaryPrimitives.ReadInt32BigEndian(p.AsSpan(12)));
 }

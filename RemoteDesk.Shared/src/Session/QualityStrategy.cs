@@ -1,3 +1,5 @@
+using System.Text.Json;
+
 namespace RemoteDesk.Shared.Session;
 
 /// <summary>
@@ -47,7 +49,7 @@ public sealed class QualityPolicy
     public int StepSeconds { get; set; } = 4;
     public bool Congestion { get; set; } = true;
 
-    private static readonly System.Text.Json.JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
+    private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
 
     /// <summary>
     /// Only the exact lowercase "ramp" enables ramping; any other mode string means full.
@@ -55,7 +57,7 @@ public sealed class QualityPolicy
     public QualityStrategy ForConnection(bool lan) =>
         new((lan ? LanMode : InternetMode) == "ramp", StartScale, StepSeconds, Congestion);
 
-    public string ToJson() => System.Text.Json.JsonSerializer.Serialize(this, Json);
+    public string ToJson() => JsonSerializer.Serialize(this, Json);
 
     public static QualityPolicy Parse(string json)
     {
@@ -66,7 +68,7 @@ public sealed class QualityPolicy
         try
         {
             // A literal JSON null deserializes to null and becomes the defaults.
-            return Normalize(System.Text.Json.JsonSerializer.Deserialize<QualityPolicy>(json, Json) ?? new QualityPolicy());
+            return Normalize(JsonSerializer.Deserialize<QualityPolicy>(json, Json) ?? new QualityPolicy());
         }
         catch
         {

@@ -65,8 +65,7 @@ public readonly record struct SessionSettingsPayload(int Quality, int TargetFps,
         int mon = BinaryPrimitives.ReadInt32BigEndian(src[8..]);
         // A 12-byte legacy block has no codec byte, so the codec becomes (FrameCodec)0. Inputs
         // shorter than 12 bytes throw from the reads above.
-        int cx = src.Length >= Size ? src[LegacySize] : 0;
-        var codec = (FrameCodec)cx;
+        var codec = (FrameCodec)(src.Length >= Size ? src[LegacySize] : 0);
         bool? stable = null;
         // The flag byte only exists in 14-byte update payloads. It is ignored unless bit0 is set,
         // so an older sender's 0 or a missing byte both give null.
@@ -88,8 +87,8 @@ public readonly record struct HelloPayload(string Token, string PasswordHash, st
 
     public byte[] Encode()
     {
-        using var ms = new System.IO.MemoryStream();
-        using var bw = new System.IO.BinaryWriter(ms, System.Text.Encoding.UTF8);
+        using var ms = new MemoryStream();
+        using var bw = new BinaryWriter(ms, Encoding.UTF8);
         // BinaryWriter.Write(byte[]) adds no length prefix, so the 13 settings bytes come first
         // and have a fixed size.
         bw.Write(Settings.Encode());
@@ -103,11 +102,10 @@ public readonly record struct HelloPayload(string Token, string PasswordHash, st
 
     public static HelloPayload Decode(byte[] p)
     {
-        using var ms = new System.IO.MemoryStream(p);
-        using var br = new System.IO.BinaryReader(ms, System.Text.Encoding.UTF8);
+        using var ms = new MemoryStream(p);
+        using var br = new BinaryReader(ms, Encoding.UTF8);
         SessionSettingsPayload settings;
         string token, hash, name, machine;
-        var pos = ms.Position;
         try
         {
             // Legacy peers wrote only the 12-byte settings block. Here the 13th byte is really the
@@ -116,17 +114,17 @@ public readonly record struct HelloPayload(string Token, string PasswordHash, st
             // block send decoding to the fallback below (a short token's length reads as a codec).
             settings = SessionSettingsPayload.Read(br.ReadBytes(SessionSettingsPayload.Size));
             if (!Enum.IsDefined(settings.Codec))
-                throw new System.IO.InvalidDataException();
+                throw new InvalidDataException();
             token = br.ReadString(); hash = br.ReadString(); name = br.ReadString(); machine = br.ReadString();
             var rest = ms.Length - ms.Position;
             if (rest != 0 && (rest != 5 || p[ms.Position] != QualityMarker))
-                throw new System.IO.InvalidDataException();
+                throw new InvalidDataException();
         }
         catch
         {
             // Rewind so the legacy read starts again from the beginning of the payload. Any
             // exception from the 13-byte attempt, not just a bad codec, ends up here.
-            ms.Position = pos;
+            ms.Position = 0;
             settings = SessionSettingsPayload.Read(br.ReadBytes(SessionSettingsPayload.LegacySize));
             token = br.ReadString(); hash = br.ReadString(); name = br.ReadString(); machine = br.ReadString();
         }
@@ -313,8 +311,8 @@ public static class ClipboardOfferPayload
         ms.Write(buf[..4]);
         foreach (var (name, size) in files)
         {
-            var nb = System.Text.Encoding.UTF8.GetBytes(name ?? "");
-            BinaryPrimitives.WriteUInt16BigEndian(buf, (ushort)Math.Min(nb.Length, 65535));
+            var nb = Encoding.UTF8.GetBytes(name ?? "");
+            BinaryPrimitives.WriteUInt16BigEndian(buf, (ushort)Math.Min(nb.Length, ushort.MaxValue));
             ms.Write(buf[..2]);
             ms.Write(nb);
             BinaryPrimitives.WriteInt64BigEndian(buf, size);
@@ -340,7 +338,7 @@ public static class ClipboardOfferPayload
             // If an entry is truncated (missing name bytes or the 8-byte size), decoding stops and
             // the entries read so far are kept.
             if (pos + nl + 8 > p.Length) break;
-            string name = System.Text.Encoding.UTF8.GetString(p, pos, nl);
+            string name = Encoding.UTF8.GetString(p, pos, nl);
             pos += nl;
             long size = BinaryPrimitives.ReadInt64BigEndian(p.AsSpan(pos));
             pos += 8;
