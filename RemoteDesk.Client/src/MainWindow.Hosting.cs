@@ -132,7 +132,7 @@ namespace RemoteDesk.Client
                     if (!ok)
                     {
                         AppLog.Log("SECURITY", $"⛔ اتصالِ {(isRelay ? "رله" : "UDP")} رد شد — توکن/رمزِ نامعتبر از «{hello.ViewerName}».");
-                        try { channel.Send(SessionMessageType.Bye, ByePayload.Encode("اتصال رد شد (توکن یا رمز نامعتبر).")); } catch { }
+                        try { channel.Send(SessionMessageType.EndSession, ByePayload.Encode("اتصال رد شد (توکن یا رمز نامعتبر).")); } catch { }
                         channel.Dispose();
                         Dispatcher.Invoke(() => SetStatus($"⛔ تلاشِ اتصالِ غیرمجاز از «{hello.ViewerName}» رد شد.", _client?.IsConnected == true));
                         return;

@@ -208,7 +208,7 @@ namespace RemoteDesk.Client.Session
                         stream.ReadTimeout = 15000;
                         var (proofType, proofBytes) = SessionProtocol.Read(stream);
                         stream.ReadTimeout = Timeout.Infinite;
-                        if (proofType == SessionMessageType.Proof
+                        if (proofType == SessionMessageType.ChallengeResponse
                             && PasswordHasher.TryParseProof(
                                 Encoding.ASCII.GetString(proofBytes),
                                 out var chal, out var resp)
@@ -265,7 +265,7 @@ namespace RemoteDesk.Client.Session
                 {
                     try
                     {
-                        SessionProtocol.Write(stream, SessionMessageType.Bye,
+                        SessionProtocol.Write(stream, SessionMessageType.EndSession,
                             ByePayload.Encode("اتصال رد شد (توکن یا رمز نامعتبر)."));
                     }
                     catch { }

@@ -769,9 +769,9 @@ public sealed class ViewerSession : IDisposable
                     _pingSentTick = 0;
                 }
                 break;
-            case SessionMessageType.TunnelOpenResult:
+            case SessionMessageType.TunnelAck:
             case SessionMessageType.TunnelData:
-            case SessionMessageType.TunnelClosed:
+            case SessionMessageType.TunnelClose:
                 {
                     var t = type;
                     // Tunnel messages are handled without blocking the read loop. Faults are only
@@ -1218,8 +1218,8 @@ public sealed class ViewerSession : IDisposable
             { _lastSendFailLog = Environment.TickCount64; AppLog.Log("TUNNEL", $"⚠ ارسالِ {type} شکست خورد: {ex.Message}"); }
         }
     }
-    private static bool IsTunnel(SessionMessageType t) => t is SessionMessageType.TunnelOpenRequest
-        or SessionMessageType.TunnelData or SessionMessageType.TunnelClosed or SessionMessageType.ServiceListRequest;
+    private static bool IsTunnel(SessionMessageType t) => t is SessionMessageType.TunnelOpen
+        or SessionMessageType.TunnelData or SessionMessageType.TunnelClose or SessionMessageType.ServiceListRequest;
 
     public void Dispose()
     {

@@ -4,18 +4,15 @@ namespace RemoteDesk.Shared.Session;
 
 /// <summary>
 /// The type byte of every session frame. Both ends are this program, so the numbers only have to
-/// agree between them; Screen and Keyframe are fixed by UdpChannel. Where the sender and the
-/// receiver name one message differently, the second name is an alias with the same value.
+/// agree between them; Screen and Keyframe are fixed by UdpChannel.
 /// </summary>
 public enum SessionMessageType : byte
 {
     Hello = 1,
     Screen = 2,
     EndSession = 3,
-    Bye = EndSession,
     Challenge = 4,
     ChallengeResponse = 5,
-    Proof = ChallengeResponse,
     KeyExchange = 6,
     OutOfBand = 7,
     RekeyHint = 8,
@@ -69,23 +66,17 @@ public enum SessionMessageType : byte
     RemoteFolderMkDir = 56,
     RemoteFolderEnd = 57,
     TunnelOpen = 58,
-    TunnelOpenRequest = TunnelOpen,
     TunnelAck = 59,
-    TunnelOpenResult = TunnelAck,
     TunnelData = 60,
     TunnelClose = 61,
-    TunnelClosed = TunnelClose,
     ServiceListRequest = 62,
     ServiceList = 63,
     ReverseScreenState = 64,
     ReverseScreenResponse = 65,
     ReverseMuxData = 66,
     UpgradeOffer = 67,
-    Upgrade = UpgradeOffer,
     UpgradeAccept = 68,
-    UpgradeAck = UpgradeAccept,
     UpgradeProbe = 69,
-    ReturnTicket = UpgradeProbe,
     ClientHello = 70,
     ServerHello = 71,
     ConnectRequest = 72,
