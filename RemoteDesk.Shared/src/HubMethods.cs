@@ -30,10 +30,10 @@ public static class HubMethods
     public const string RegistrationLost = "RegistrationLost";
 
     // HUB → KLIENTER (klientmetoder)
-    public const string ClientConfig = "ClientConfig";
     /// <summary>
     /// Hub to client callbacks; each one must match a member name in IRendezvousClient.
     /// </summary>
+    public const string ClientConfig = "ClientConfig";
     public const string PeersUpdated = "PeersUpdated";
     public const string IncomingConnectionRequest = "IncomingConnectionRequest";
     public const string ConnectionAccepted = "ConnectionAccepted";
@@ -45,11 +45,11 @@ public static class HubMethods
     public const string AuthChallenge = "AuthChallenge";
 
     // GATEWAY → HUB
-    public const string GatewayHello = "GatewayHello";
     /// <summary>
     /// Sent by a gateway to the hub; a renamed value only takes effect once the hub and every
     /// gateway are updated together.
     /// </summary>
+    public const string GatewayHello = "GatewayHello";
     public const string GatewayReportClients = "GatewayReportClients";
     public const string GatewayAuthChallenge = "GatewayAuthChallenge";
     public const string GatewayRespond = "GatewayRespond";
@@ -68,10 +68,10 @@ public static class HubMethods
     public const string GatewayAccessAnswer = "GatewayAccessAnswer";
 
     // HUB → GATEWAY
-    public const string GatewayIncoming = "GatewayIncoming";
     /// <summary>
     /// Hub to gateway callbacks; each one matches a member of IRendezvousClient with the same name.
     /// </summary>
+    public const string GatewayIncoming = "GatewayIncoming";
     public const string GatewaySessionAuthorized = "GatewaySessionAuthorized";
     public const string GatewayRelayAssigned = "GatewayRelayAssigned";
     public const string GatewayCancelled = "GatewayCancelled";
