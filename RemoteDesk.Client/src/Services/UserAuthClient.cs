@@ -1,9 +1,7 @@
 using System.Net.Http;
-using System.Security.Principal;
 using System.Text;
 using System.Net.Http.Json;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 
 namespace RemoteDesk.Client.Services;
@@ -54,7 +52,7 @@ public sealed class UserAuthClient
         try
         {
             using var http = HttpFactory.Create(TimeSpan.FromSeconds(15));
-            using var json = System.Text.Json.JsonDocument.Parse(await http.GetStringAsync($"{_baseUrl}/api/auth/captcha"));
+            using var json = JsonDocument.Parse(await http.GetStringAsync($"{_baseUrl}/api/auth/captcha"));
             var id = json.RootElement.GetProperty("id").GetString() ?? "";
             // A missing "image" value becomes an empty byte array; a missing property or bad
             // Base64 throws and is turned into null by the catch below.
@@ -137,7 +135,7 @@ public sealed class UserAuthClient
     private async Task<AuthResponse> PostAsync(string path, object payload)
     {
         string raw = "";
-        System.Net.Http.HttpResponseMessage resp;
+        HttpResponseMessage resp;
         try
         {
             using var http = HttpFactory.Create(TimeSpan.FromSeconds(20));
@@ -187,13 +185,13 @@ public sealed class UserAuthClient
 
         try
         {
-            var result = System.Text.Json.JsonSerializer.Deserialize<AuthResponse>(raw, JsonOpts);
+            var result = JsonSerializer.Deserialize<AuthResponse>(raw, JsonOpts);
             // A body of the JSON literal null deserialises to null rather than throwing.
             if (result == null)
                 return AuthResponse.Fail($"پاسخ سرور خالی بود (کد {status}).");
             return result;
         }
-        catch (System.Text.Json.JsonException jex)
+        catch (JsonException jex)
         {
             AppLog.Log("AUTH", $"JSON نامعتبر از {path} (کد {status}): {jex.Message}");
             AppLog.Log("AUTH", $"پاسخ خام: " + (raw.Length > 200 ? raw[..200] + "..." : raw));
