@@ -141,7 +141,7 @@ public sealed class RendezvousClient : IAsyncDisposable
         _connection.On<string, string, int, int, string, int>("SessionLimits",
             (peerId, role, maxQ, maxFps, tier, maxMin) => SessionLimitsReceived?.Invoke(peerId, role, maxQ, maxFps, tier, maxMin));
         _connection.On<RemoteDesk.Shared.Relay.RelayAllocation, bool, string>("RelayAssigned",
-            (a, once, peer) => RelayAssigned?.Invoke(a, once, peer));
+            (alloc, asHost, peerId) => RelayAssigned?.Invoke(alloc, asHost, peerId));
         // سرور خبر می‌دهد که این دستگاه دیگر ثبت نیست.
         _connection.On<string>("RegistrationLost",
             async reason => await OnRegistrationLostAsync(reason));
