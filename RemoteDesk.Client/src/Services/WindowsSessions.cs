@@ -59,8 +59,8 @@ public static class WindowsSessions
                 var user = Query(wsi.SessionId, 5 /* WTSUserName */);
                 var domain = Query(wsi.SessionId, 7 /* WTSDomainName */);
                 if (!isConsole && string.IsNullOrEmpty(user)) continue; // نشست‌های بی‌کاربر
-                var fqdn = string.IsNullOrEmpty(user) ? "" : string.IsNullOrEmpty(domain) ? user : domain + "\\" + user;
-                list.Add(new WindowsSessionInfo(wsi.SessionId, fqdn,
+                var userName = string.IsNullOrEmpty(user) ? "" : string.IsNullOrEmpty(domain) ? user : domain + "\\" + user;
+                list.Add(new WindowsSessionInfo(wsi.SessionId, userName,
                     wsi.WinStationName ?? "", isConsole, wsi.SessionId == currentSessionId));
             }
         }
