@@ -197,8 +197,8 @@ public sealed class UdpLink : IDisposable
                 {
                     uint aseq = BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(1));
                     // TryRemove makes a repeated ack a no-op for the in-flight count.
-                    if (_pending.TryRemove(aseq, out var pkt))
-                        OnAcked(pkt);
+                    if (_pending.TryRemove(aseq, out var pending))
+                        OnAcked(pending);
                 }
                 break;
 
@@ -253,7 +253,7 @@ public sealed class UdpLink : IDisposable
             // Before anything arrives, 1 is expected. ulong math keeps expected + window from
             // wrapping.
             ulong expected = _expectedSeq == 0 ? 1UL : _expectedSeq;
-            return seq < expected + (ulong)MaxReorderWindow;
+            return seq < expected + MaxReorderWindow;
         }
     }
 
