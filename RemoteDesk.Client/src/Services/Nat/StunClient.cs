@@ -118,12 +118,12 @@ public static class StunClient
     {
         byte family = buf[pos + 1];
         if (family != 0x01) return null;
-        ushort port0 = BinaryPrimitives.ReadUInt16BigEndian(buf.AsSpan(pos + 2));
-        uint ip0 = BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(pos + 4));
+        ushort xorPort = BinaryPrimitives.ReadUInt16BigEndian(buf.AsSpan(pos + 2));
+        uint xorIp = BinaryPrimitives.ReadUInt32BigEndian(buf.AsSpan(pos + 4));
         // The port is XORed with the cookie's high 16 bits (0x2112) and the address with the whole
         // cookie.
-        ushort port = (ushort)(port0 ^ (ushort)(MagicCookie >> 16));
-        uint ip = ip0 ^ MagicCookie;
+        ushort port = (ushort)(xorPort ^ (MagicCookie >> 16));
+        uint ip = xorIp ^ MagicCookie;
         return new IPEndPoint(new IPAddress(new[]
         {
             (byte)(ip >> 24), (byte)(ip >> 16), (byte)(ip >> 8), (byte)ip,
