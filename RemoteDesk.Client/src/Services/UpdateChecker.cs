@@ -253,20 +253,20 @@ public static class UpdateChecker
                 try
                 {
                     var sourcePath = Environment.ProcessPath ?? "";
-                    var batPath2 = Path.Combine(Path.GetTempPath(), "PeldeNor-Portable-Updater.cmd");
+                    var portableBatPath = Path.Combine(Path.GetTempPath(), "PeldeNor-Portable-Updater.cmd");
                     // Waits about 3 s (ping -n 4 spaces four echoes a second apart) for this exe
                     // to be released, copies the download over it, starts the replaced exe and
                     // deletes the download; if the copy fails it starts the downloaded file
                     // instead, and finally deletes itself.
-                    var script2 = "@echo off\r\nchcp 65001 > nul\r\n" +
-                                  "ping -n 4 127.0.0.1 > nul\r\n" + // تا پایانِ نمونهٔ فعلیِ برنامه مهلت بده
-                                  $"copy /y \"{targetPath}\" \"{sourcePath}\" > nul\r\n" +
-                                  $"if errorlevel 1 (start \"\" \"{targetPath}\") else (start \"\" \"{sourcePath}\" & del \"{targetPath}\")\r\n" +
-                                  "(goto) 2>nul & del \"%~f0\"\r\n";
-                    File.WriteAllText(batPath2, script2, new UTF8Encoding(false));
+                    var portableScript = "@echo off\r\nchcp 65001 > nul\r\n" +
+                                         "ping -n 4 127.0.0.1 > nul\r\n" + // تا پایانِ نمونهٔ فعلیِ برنامه مهلت بده
+                                         $"copy /y \"{targetPath}\" \"{sourcePath}\" > nul\r\n" +
+                                         $"if errorlevel 1 (start \"\" \"{targetPath}\") else (start \"\" \"{sourcePath}\" & del \"{targetPath}\")\r\n" +
+                                         "(goto) 2>nul & del \"%~f0\"\r\n";
+                    File.WriteAllText(portableBatPath, portableScript, new UTF8Encoding(false));
                     Process.Start(new ProcessStartInfo
                     {
-                        FileName = batPath2,
+                        FileName = portableBatPath,
                         UseShellExecute = true,
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden,
@@ -286,8 +286,7 @@ public static class UpdateChecker
             // با امضای معتبر، اول نصبِ بی‌صدا از طریقِ سرویس امتحان می‌شود؛ اگر نشد، روشِ معمولی.
             if (signedHashes != null)
             {
-                var avail = ServiceUpdater.IsAvailable(out var availWhy);
-                if (avail)
+                if (ServiceUpdater.IsAvailable(out var availWhy))
                 {
                     var (ok, svcWhy, reqId) = await ServiceUpdater.SubmitAsync(
                         targetPath, body, Path.GetFileName(new Uri(downloadUrl).LocalPath), remoteVer);
