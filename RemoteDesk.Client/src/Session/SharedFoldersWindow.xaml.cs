@@ -73,7 +73,7 @@ public partial class SharedFoldersWindow : Window
 
         var pick = Services.InputDialog.Show(this, "انتخابِ درایو",
             "حرفِ درایو را وارد کنید.\n\nدرایوهای موجود:\n" + string.Join("\n", drives),
-            hint: drives[0].Split(' ')[0]);
+            initialText: drives[0].Split(' ')[0]);
         if (string.IsNullOrWhiteSpace(pick)) return;
 
         // "D", "D:" and "D:\" all become "D:\". The letter is not checked further, and Add rejects
