@@ -198,7 +198,7 @@ public sealed class AgentPipeClient : IDisposable
                 var len = BinaryPrimitives.ReadInt32BigEndian(hdr.AsSpan(1));
                 // A negative length or one over 8 MiB (8,388,608) stops reading, since the stream
                 // can no longer be split into messages.
-                if (len < 0 || len > 8 * 1024 * 1024) break;
+                if (len < 0 || len > AgentProtocol.MaxPayload) break;
                 var body = new byte[len];
                 if (len > 0 && !await ReadExactAsync(pipe, body, ct)) break;
 
