@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace RemoteDesk.Client.Services;
 
-/// <summary>کلاینت قطعهٔ پشتیبانی در برنامهٔ اصلی — ارسال/پیگیریِ پیام و نظر (F-105)</summary>
+/// <summary>کلاینت قطعهٔ پشتیبانی در برنامهٔ اصلی — ارسال/پیگیریِ پیام و نظر</summary>
 public sealed class FeedbackClient
 {
     /// <summary>سقف تعداد و حجم پیوست‌ها</summary>
@@ -110,7 +110,7 @@ public sealed class FeedbackClient
         }
     }
 
-    /// <summary>پیگیریِ وضعیت و پاسخِ پیام‌ها (F-106)؛ null یعنی خواندنی نبود (شبکه/سرور)</summary>
+    /// <summary>پیگیریِ وضعیت و پاسخِ پیام‌ها؛ null یعنی خواندنی نبود (شبکه/سرور)</summary>
     public async Task<List<TrackItem>?> TrackAsync(IEnumerable<string> codes, string? accessToken)
     {
         try
