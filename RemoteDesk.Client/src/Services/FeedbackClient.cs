@@ -61,25 +61,24 @@ public sealed class FeedbackClient
         {
             using var form = new MultipartFormDataContent();
             // Null values are sent as empty strings, so every field is always present in the form.
-            void adv(string key, string value) => form.Add(new StringContent(value ?? "", Encoding.UTF8), key);
-            adv("kind", kind.ToString());
-            adv("source", "app");
-            adv("name", name);
-            adv("contact", contact);
-            adv("subject", subject);
-            adv("body", body);
-            adv("deviceId", deviceId);
-            adv("appVersion", typeof(FeedbackClient).Assembly.GetName().Version?.ToString() ?? "");
-            adv("os", System.Runtime.InteropServices.RuntimeInformation.OSDescription);
-            adv("captchaId", captchaId);
-            adv("captchaAnswer", captchaAnswer);
-            adv("website", "");
+            void AddField(string key, string value) => form.Add(new StringContent(value ?? "", Encoding.UTF8), key);
+            AddField("kind", kind.ToString());
+            AddField("source", "app");
+            AddField("name", name);
+            AddField("contact", contact);
+            AddField("subject", subject);
+            AddField("body", body);
+            AddField("deviceId", deviceId);
+            AddField("appVersion", typeof(FeedbackClient).Assembly.GetName().Version?.ToString() ?? "");
+            AddField("os", System.Runtime.InteropServices.RuntimeInformation.OSDescription);
+            AddField("captchaId", captchaId);
+            AddField("captchaAnswer", captchaAnswer);
+            AddField("website", "");
             foreach (var f in files)
             {
                 // Every attachment goes under the same field name, "files", with its own file
                 // name. No content type is set.
-                var content = new ByteArrayContent(f.Data);
-                form.Add(content, "files", f.FileName);
+                form.Add(new ByteArrayContent(f.Data), "files", f.FileName);
             }
 
             using var http = HttpFactory.Create(TimeSpan.FromSeconds(90));
