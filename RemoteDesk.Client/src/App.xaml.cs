@@ -8,7 +8,7 @@ using System.Windows;
 
 namespace RemoteDesk.Client
 {
-    public partial class App : System.Windows.Application
+    public partial class App : Application
     {
         [DllImport("user32.dll", SetLastError = true)]
         private static extern bool SetProcessDpiAwarenessContext(nint value);
@@ -110,8 +110,7 @@ namespace RemoteDesk.Client
                     ver.Major == 6 && ver.Minor == 2 ? "Windows 8/Server 2012" :
                     ver.Major == 6 && ver.Minor == 1 ? "Windows 7/Server 2008 R2" :
                     "نامشخص";
-                const string logTag = "APP";
-                Services.AppLog.Log(logTag,
+                Services.AppLog.Log("APP",
                     $"{name} ({ver}) · {(Environment.Is64BitOperatingSystem ? "۶۴ بیتی" : "۳۲ بیتی")} · " +
                     $"پروسه {(Environment.Is64BitProcess ? "۶۴ بیتی" : "۳۲ بیتی")} · {Environment.ProcessorCount} هسته · .NET {Environment.Version}");
                 // RenderCapability.Tier keeps the tier in its high word, so shifting by 16 gives
@@ -211,7 +210,7 @@ namespace RemoteDesk.Client
 
             /* A reconnected standard client may receive WM_QUIT; after its window is
                hidden, startup code must not shut down the tray instance accidentally. */
-            ShutdownMode = System.Windows.ShutdownMode.OnExplicitShutdown;
+            ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
             if (!IsServiceHost && !IsSessionAgent) /* میزبان و عامل رویدادِ پنجره و کیل ندارند */
             {
@@ -446,9 +445,9 @@ namespace RemoteDesk.Client
         {
             try
             {
-                var path = System.IO.Path.Combine(Services.AddressBook.FolderPath, "addressbook.json");
-                if (!System.IO.File.Exists(path)) return false;
-                using var doc = System.Text.Json.JsonDocument.Parse(System.IO.File.ReadAllText(path));
+                var path = Path.Combine(Services.AddressBook.FolderPath, "addressbook.json");
+                if (!File.Exists(path)) return false;
+                using var doc = System.Text.Json.JsonDocument.Parse(File.ReadAllText(path));
                 // Only a JSON literal true enables elevation. A missing file, unparsable JSON, a
                 // missing property or the string "true" all give false.
                 return doc.RootElement.TryGetProperty("RunAsAdmin", out var v)
