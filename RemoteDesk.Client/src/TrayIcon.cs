@@ -15,7 +15,7 @@ public sealed class TrayIcon : IDisposable
 
     public TrayIcon(Action showAction, Action exitAction)
     {
-        var menu = new ContextMenuStrip { RightToLeft = System.Windows.Forms.RightToLeft.Yes };
+        var menu = new ContextMenuStrip { RightToLeft = RightToLeft.Yes };
         menu.Items.Add("باز کردن", null, (_, _) => showAction());
 
         // انتقال‌های فایل — فعالیت‌های پس‌زمینه وقتی پنجره بسته است از اینجا قابل دسترس‌اند

@@ -372,7 +372,7 @@ public sealed class AgentPipeServer
         _jpegCodec ??= ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
         using var ms = new MemoryStream();
         using var ps = new EncoderParameters(1);
-        ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
+        ps.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
         bmp.Save(ms, _jpegCodec, ps);
         return ms.ToArray();
     }

@@ -101,7 +101,7 @@ public sealed class EventLogService
     {
         // The set is built outside the lock. Duplicate ids are harmless, and ids not in the
         // history are ignored.
-        var set = new System.Collections.Generic.HashSet<string>(ids);
+        var set = new HashSet<string>(ids);
         lock (_lock)
         {
             foreach (var ev in _events.Where(x => set.Contains(x.Id)))
