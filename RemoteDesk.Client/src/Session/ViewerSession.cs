@@ -845,12 +845,12 @@ public sealed class ViewerSession : IDisposable
                 {
                     try
                     {
-                        var ci = new System.Windows.Media.Imaging.BitmapImage();
+                        var ci = new BitmapImage();
                         ci.BeginInit();
                         // OnLoad decodes during EndInit, so the image does not depend on the
                         // stream afterwards. Freeze lets the UI thread use a bitmap built on the
                         // receive thread.
-                        ci.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                        ci.CacheOption = BitmapCacheOption.OnLoad;
                         ci.StreamSource = new MemoryStream(pngBytes.ToArray());
                         ci.EndInit(); ci.Freeze();
                         CursorShapeReceived?.Invoke(ci, cHx, cHy);
@@ -1066,7 +1066,7 @@ public sealed class ViewerSession : IDisposable
     {
         var id = NextRequestId();
         _files.RegisterFileExplorerDestination(id, destinationLocalDir);
-        var baseName = System.IO.Path.GetFileName(sourcePath);
+        var baseName = Path.GetFileName(sourcePath);
         Send(SessionMessageType.RemoteGetFile, RemoteGetFilePayload.Encode(id, sourcePath, baseName));
         return id;
     }
@@ -1074,7 +1074,7 @@ public sealed class ViewerSession : IDisposable
     public int RequestRemotePutFile(string localPath, string remoteDir)
     {
         var id = NextRequestId();
-        var fileName = System.IO.Path.GetFileName(localPath);
+        var fileName = Path.GetFileName(localPath);
         // Tag format: with id 7, directory D:\in and file a.txt, the tag is "FEput7|D:\in|a.txt".
         var tag = $"FEput{id}|{remoteDir}|{fileName}";
         // The put request is sent before the file data that carries the matching tag.
@@ -1106,22 +1106,22 @@ public sealed class ViewerSession : IDisposable
         {
             try
             {
-                var rootInfo = new System.IO.DirectoryInfo(localSourceDir);
+                var rootInfo = new DirectoryInfo(localSourceDir);
                 var localFolderPath = rootInfo.FullName;
                 var remoteFolderName = rootInfo.Name;
-                var remoteFolderPath = System.IO.Path.Combine(remoteDestParent, remoteFolderName);
+                var remoteFolderPath = Path.Combine(remoteDestParent, remoteFolderName);
                 var mkDirReq = NextRequestId();
                 // The top folder, each subfolder and each file get their own request ids.
                 Send(SessionMessageType.RemoteMkDir, RemoteMkDirPayload.Encode(mkDirReq, remoteFolderPath));
                 var dirList = new List<string>();       // نسبت به پوشهٔ ریشه
-                var fileList = new List<System.IO.FileInfo>();
+                var fileList = new List<FileInfo>();
                 long totalBytes = 0;
                 CollectRecursive(rootInfo, "", dirList, fileList, ref totalBytes);
                 // Folders are created before any file. CollectRecursive adds a parent before
                 // recursing into it, so "a" is always created before "a\b".
                 foreach (var relDir in dirList)
                 {
-                    var remoteChildPath = System.IO.Path.Combine(remoteFolderPath, relDir);
+                    var remoteChildPath = Path.Combine(remoteFolderPath, relDir);
                     var r = NextRequestId();
                     Send(SessionMessageType.RemoteMkDir, RemoteMkDirPayload.Encode(r, remoteChildPath));
                 }
@@ -1131,9 +1131,9 @@ public sealed class ViewerSession : IDisposable
                     // With root C:\src and file C:\src\a\b.txt, the relative path is "a\b.txt" and
                     // relDir is "a", so the file goes under remoteFolderPath\a. A file at the root
                     // has an empty relDir.
-                    var relDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetRelativePath(localFolderPath, fullSrc)) ?? "";
-                    var remoteParent = string.IsNullOrEmpty(relDir) ? remoteFolderPath : System.IO.Path.Combine(remoteFolderPath, relDir);
-                    var name = System.IO.Path.GetFileName(fullSrc);
+                    var relDir = Path.GetDirectoryName(Path.GetRelativePath(localFolderPath, fullSrc)) ?? "";
+                    var remoteParent = string.IsNullOrEmpty(relDir) ? remoteFolderPath : Path.Combine(remoteFolderPath, relDir);
+                    var name = Path.GetFileName(fullSrc);
                     // The receiver places an FEput file only in a folder a PutFile request recorded,
                     // once per id, so each file gets its own request.
                     var putId = NextRequestId();
@@ -1148,7 +1148,7 @@ public sealed class ViewerSession : IDisposable
         return id;
     }
 
-    private static void CollectRecursive(System.IO.DirectoryInfo dir, string relBase, List<string> dirs, List<System.IO.FileInfo> files, ref long total)
+    private static void CollectRecursive(DirectoryInfo dir, string relBase, List<string> dirs, List<FileInfo> files, ref long total)
     {
         try
         {
@@ -1157,7 +1157,7 @@ public sealed class ViewerSession : IDisposable
             foreach (var f in dir.EnumerateFiles()) { try { files.Add(f); total += f.Length; } catch { } }
             foreach (var d in dir.EnumerateDirectories())
             {
-                try { var rel = string.IsNullOrEmpty(relBase) ? d.Name : System.IO.Path.Combine(relBase, d.Name); dirs.Add(rel); CollectRecursive(d, rel, dirs, files, ref total); } catch { }
+                try { var rel = string.IsNullOrEmpty(relBase) ? d.Name : Path.Combine(relBase, d.Name); dirs.Add(rel); CollectRecursive(d, rel, dirs, files, ref total); } catch { }
             }
         }
         catch { }
@@ -1233,7 +1233,7 @@ public sealed class ViewerSession : IDisposable
         StopSharing();
         try
         {
-            var bye = RemoteDesk.Shared.Session.ByePayload.Encode("بیننده جلسه را بست");
+            var bye = ByePayload.Encode("بیننده جلسه را بست");
             // EndSession is sent three times and followed by a 120 ms pause before cancelling and
             // closing the channel, giving the goodbye a chance to leave. Send failures here are
             // ignored.
