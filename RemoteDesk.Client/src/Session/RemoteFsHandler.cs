@@ -15,7 +15,7 @@ namespace RemoteDesk.Client.Session;
 /// </summary>
 public sealed class RemoteFsHandler
 {
-    private readonly System.Action<SessionMessageType, byte[]> _send;
+    private readonly Action<SessionMessageType, byte[]> _send;
     private readonly SharedFolders _shares = new();
     private readonly FileTransfer _files;
 
@@ -79,7 +79,7 @@ public sealed class RemoteFsHandler
     /// </summary>
     private readonly Dictionary<int, string> _pendingPuts = new();
 
-    public RemoteFsHandler(FileTransfer files, System.Action<SessionMessageType, byte[]> send)
+    public RemoteFsHandler(FileTransfer files, Action<SessionMessageType, byte[]> send)
     {
         _files = files;
         _send = send;

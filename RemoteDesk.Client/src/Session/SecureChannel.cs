@@ -149,7 +149,7 @@ public sealed partial class SecureChannel : IMessageChannel
     private static string ComputeSecurityCode(byte[] transcript)
     {
         Span<byte> h = stackalloc byte[32];
-        SHA256.HashData(System.Text.Encoding.ASCII.GetBytes("peldenor-sas-v1|" + Convert.ToHexString(transcript)), h);
+        SHA256.HashData(Encoding.ASCII.GetBytes("peldenor-sas-v1|" + Convert.ToHexString(transcript)), h);
         // The first 4 hash bytes, big-endian, are reduced mod 1,000,000. D6 keeps leading zeros,
         // so 42 shows as "000 042". The code depends only on the transcript, so both sides show
         // the same digits.

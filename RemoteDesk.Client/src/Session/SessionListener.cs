@@ -195,7 +195,7 @@ namespace RemoteDesk.Client.Session
                 {
                     // اثباتِ چالش/پاسخ: یک چالشِ تازه به هر اتصال.
                     string nonce = Convert.ToHexString(
-                        System.Security.Cryptography.RandomNumberGenerator.GetBytes(16));
+                        RandomNumberGenerator.GetBytes(16));
                     // 16 random bytes give a 32-character hex challenge. The proof is accepted
                     // only if it echoes this exact challenge, so a proof recorded from another
                     // connection fails.
