@@ -1,4 +1,3 @@
-using System.IO;
 using System.Net.Sockets;
 using RemoteDesk.Shared.Session;
 
