@@ -235,7 +235,7 @@ namespace RemoteDesk.Client.Session
                 else
                 {
                     // اتصال بدون رمز: میزبان باید درخواست را تأیید کند.
-                    var client0 = client.Client.RemoteEndPoint?.ToString() ?? "?";
+                    var remoteEndpoint = client.Client.RemoteEndPoint?.ToString() ?? "?";
                     if (ApprovalHandler is null)
                     {
                         Log?.Invoke("⚠ ApprovalHandler وصل نشده — اتصالِ بدونِ رمز رد شد.");
@@ -248,10 +248,10 @@ namespace RemoteDesk.Client.Session
                     }
                     else
                     {
-                        Log?.Invoke($"درخواستِ اتصالِ مستقیم از {client0} — در انتظارِ تأیید ...");
+                        Log?.Invoke($"درخواستِ اتصالِ مستقیم از {remoteEndpoint} — در انتظارِ تأیید ...");
                         // This call blocks this connection's thread until the host answers, which
                         // is why each connection gets its own task.
-                        accepted = ApprovalHandler(hello.ViewerName ?? "", hello.MachineName ?? "", client0);
+                        accepted = ApprovalHandler(hello.ViewerName ?? "", hello.MachineName ?? "", remoteEndpoint);
                     }
                 }
 
