@@ -484,8 +484,7 @@ public sealed class ViewerSession : IDisposable
             Connecting?.Invoke(false);
             StatusChanged?.Invoke("متصل شد");
             var hello = new HelloPayload(_token, _passwordHash, _viewerName, _machineName, CurrentSettings) { Quality = CurrentQualityStrategy() };
-            var helloBytes = hello.Encode();
-            _channel!.Send(SessionMessageType.Hello, helloBytes);
+            _channel!.Send(SessionMessageType.Hello, hello.Encode());
             while (!ct.IsCancellationRequested)
             {
                 var (type, payload) = _channel.Read(ct);
@@ -531,8 +530,7 @@ public sealed class ViewerSession : IDisposable
                 _gotDirectChallenge = false;
                 string credential = _directChallengeSent ? "cr2?" : _passwordHash;
                 var hello = new HelloPayload(_token, credential, _viewerName, _machineName, CurrentSettings) { Quality = CurrentQualityStrategy() };   // استراتژیِ کیفیت بسته به شبکهٔ داخلی/اینترنت
-                var helloBytes = hello.Encode();
-                _channel.Send(SessionMessageType.Hello, helloBytes);
+                _channel.Send(SessionMessageType.Hello, hello.Encode());
                 // Direct means no token and no password. The host must approve by hand, so the UI
                 // is told it may wait a long time before the first frame.
                 bool direct = string.IsNullOrEmpty(_token) && string.IsNullOrEmpty(_passwordHash);
@@ -588,8 +586,7 @@ public sealed class ViewerSession : IDisposable
         try { return HandleMessageCore(type, payload); }
         catch (Exception ex)
         {
-            const string Tag = "VIEWER";
-            AppLog.Log(Tag, $"⚠ پیامِ خراب رد شد (نوع={type}، {payload?.Length ?? 0} بایت): {AppLog.Ex(ex)}");
+            AppLog.Log("VIEWER", $"⚠ پیامِ خراب رد شد (نوع={type}، {payload?.Length ?? 0} بایت): {AppLog.Ex(ex)}");
             // برای فریمِ خراب، کی‌فریمِ تازه از میزبان خواسته می‌شود.
             if (type is SessionMessageType.ScreenFrame or SessionMessageType.H264Frame or SessionMessageType.ScreenDelta)
             {
@@ -764,8 +761,7 @@ public sealed class ViewerSession : IDisposable
                 // اندازه‌گیری تأخیر شبکه از روی رفت‌وبرگشتِ پینگ
                 if (_pingSentTick != 0)
                 {
-                    int rttVal = (int)(Environment.TickCount64 - _pingSentTick);
-                    Stats.NoteRtt(rttVal);
+                    Stats.NoteRtt((int)(Environment.TickCount64 - _pingSentTick));
                     _pingSentTick = 0;
                 }
                 break;
@@ -943,8 +939,7 @@ public sealed class ViewerSession : IDisposable
             double kbps = _rxByteCount * 8.0 / 1000.0 / sec;
             double avgKb = _rxFrameCount > 0 ? _rxByteCount / 1024.0 / _rxFrameCount : 0;
             string detail = (_decoder?.Codec == FrameCodec.H264 || _decoder?.Codec == FrameCodec.Zstd) ? $"، کی‌فریم={_rxKeyframeCount}" : "";
-            const string Tag = "VIEWER";
-            AppLog.Log(Tag, $"📊 {_decoder?.Codec}: {fps:F1} fps، {kbps:F0} kbps، میانگین فریم={avgKb:F1} KB{detail}");
+            AppLog.Log("VIEWER", $"📊 {_decoder?.Codec}: {fps:F1} fps، {kbps:F0} kbps، میانگین فریم={avgKb:F1} KB{detail}");
             _rxFrameCount = 0; _rxByteCount = 0; _rxKeyframeCount = 0; _rxStatsTick = now;
         }
     }
