@@ -769,11 +769,10 @@ public sealed class ViewerSession : IDisposable
             case SessionMessageType.TunnelData:
             case SessionMessageType.TunnelClosed:
                 {
-                    var t = type;
                     // Tunnel messages are handled without blocking the read loop. Faults are only
-                    // logged, with the type copied into t for the message.
+                    // logged.
                     Forwarder.HandleMessageAsync(type, payload).ContinueWith(
-                        task => AppLog.Log("TUNNEL", $"⚠ پردازشِ {t} شکست خورد: {AppLog.Ex(task.Exception)}"),
+                        task => AppLog.Log("TUNNEL", $"⚠ پردازشِ {type} شکست خورد: {AppLog.Ex(task.Exception)}"),
                         TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 }
