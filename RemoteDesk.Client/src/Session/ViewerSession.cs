@@ -484,8 +484,7 @@ public sealed class ViewerSession : IDisposable
             Connecting?.Invoke(false);
             StatusChanged?.Invoke("متصل شد");
             var hello = new HelloPayload(_token, _passwordHash, _viewerName, _machineName, CurrentSettings) { Quality = CurrentQualityStrategy() };
-            var helloBytes = hello.Encode();
-            _channel!.Send(SessionMessageType.Hello, helloBytes);
+            _channel!.Send(SessionMessageType.Hello, hello.Encode());
             while (!ct.IsCancellationRequested)
             {
                 var (type, payload) = _channel.Read(ct);
@@ -531,8 +530,7 @@ public sealed class ViewerSession : IDisposable
                 _gotDirectChallenge = false;
                 string credential = _directChallengeSent ? "cr2?" : _passwordHash;
                 var hello = new HelloPayload(_token, credential, _viewerName, _machineName, CurrentSettings) { Quality = CurrentQualityStrategy() };   // استراتژیِ کیفیت بسته به شبکهٔ داخلی/اینترنت
-                var helloBytes = hello.Encode();
-                _channel.Send(SessionMessageType.Hello, helloBytes);
+                _channel.Send(SessionMessageType.Hello, hello.Encode());
                 // Direct means no token and no password. The host must approve by hand, so the UI
                 // is told it may wait a long time before the first frame.
                 bool direct = string.IsNullOrEmpty(_token) && string.IsNullOrEmpty(_passwordHash);
@@ -588,8 +586,7 @@ public sealed class ViewerSession : IDisposable
         try { return HandleMessageCore(type, payload); }
         catch (Exception ex)
         {
-            const string Tag = "VIEWER";
-            AppLog.Log(Tag, $"⚠ پیامِ خراب رد شد (نوع={type}، {payload?.Length ?? 0} بایت): {AppLog.Ex(ex)}");
+            AppLog.Log("VIEWER", $"⚠ پیامِ خراب رد شد (نوع={type}، {payload?.Length ?? 0} بایت): {AppLog.Ex(ex)}");
             // برای فریمِ خراب، کی‌فریمِ تازه از میزبان خواسته می‌شود.
             if (type is SessionMessageType.ScreenFrame or SessionMessageType.H264Frame or SessionMessageType.ScreenDelta)
             {
@@ -764,8 +761,7 @@ public sealed class ViewerSession : IDisposable
                 // اندازه‌گیری تأخیر شبکه از روی رفت‌وبرگشتِ پینگ
                 if (_pingSentTick != 0)
                 {
-                    int rttVal = (int)(Environment.TickCount64 - _pingSentTick);
-                    Stats.NoteRtt(rttVal);
+                    Stats.NoteRtt((int)(Environment.TickCount64 - _pingSentTick));
                     _pingSentTick = 0;
                 }
                 break;
@@ -773,11 +769,10 @@ public sealed class ViewerSession : IDisposable
             case SessionMessageType.TunnelData:
             case SessionMessageType.TunnelClose:
                 {
-                    var t = type;
                     // Tunnel messages are handled without blocking the read loop. Faults are only
-                    // logged, with the type copied into t for the message.
+                    // logged.
                     Forwarder.HandleMessageAsync(type, payload).ContinueWith(
-                        task => AppLog.Log("TUNNEL", $"⚠ پردازشِ {t} شکست خورد: {AppLog.Ex(task.Exception)}"),
+                        task => AppLog.Log("TUNNEL", $"⚠ پردازشِ {type} شکست خورد: {AppLog.Ex(task.Exception)}"),
                         TaskContinuationOptions.OnlyOnFaulted);
                     break;
                 }
@@ -845,12 +840,12 @@ public sealed class ViewerSession : IDisposable
                 {
                     try
                     {
-                        var ci = new System.Windows.Media.Imaging.BitmapImage();
+                        var ci = new BitmapImage();
                         ci.BeginInit();
                         // OnLoad decodes during EndInit, so the image does not depend on the
                         // stream afterwards. Freeze lets the UI thread use a bitmap built on the
                         // receive thread.
-                        ci.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
+                        ci.CacheOption = BitmapCacheOption.OnLoad;
                         ci.StreamSource = new MemoryStream(pngBytes.ToArray());
                         ci.EndInit(); ci.Freeze();
                         CursorShapeReceived?.Invoke(ci, cHx, cHy);
@@ -943,8 +938,7 @@ public sealed class ViewerSession : IDisposable
             double kbps = _rxByteCount * 8.0 / 1000.0 / sec;
             double avgKb = _rxFrameCount > 0 ? _rxByteCount / 1024.0 / _rxFrameCount : 0;
             string detail = (_decoder?.Codec == FrameCodec.H264 || _decoder?.Codec == FrameCodec.Zstd) ? $"، کی‌فریم={_rxKeyframeCount}" : "";
-            const string Tag = "VIEWER";
-            AppLog.Log(Tag, $"📊 {_decoder?.Codec}: {fps:F1} fps، {kbps:F0} kbps، میانگین فریم={avgKb:F1} KB{detail}");
+            AppLog.Log("VIEWER", $"📊 {_decoder?.Codec}: {fps:F1} fps، {kbps:F0} kbps، میانگین فریم={avgKb:F1} KB{detail}");
             _rxFrameCount = 0; _rxByteCount = 0; _rxKeyframeCount = 0; _rxStatsTick = now;
         }
     }
@@ -1066,7 +1060,7 @@ public sealed class ViewerSession : IDisposable
     {
         var id = NextRequestId();
         _files.RegisterFileExplorerDestination(id, destinationLocalDir);
-        var baseName = System.IO.Path.GetFileName(sourcePath);
+        var baseName = Path.GetFileName(sourcePath);
         Send(SessionMessageType.RemoteGetFile, RemoteGetFilePayload.Encode(id, sourcePath, baseName));
         return id;
     }
@@ -1074,7 +1068,7 @@ public sealed class ViewerSession : IDisposable
     public int RequestRemotePutFile(string localPath, string remoteDir)
     {
         var id = NextRequestId();
-        var fileName = System.IO.Path.GetFileName(localPath);
+        var fileName = Path.GetFileName(localPath);
         // Tag format: with id 7, directory D:\in and file a.txt, the tag is "FEput7|D:\in|a.txt".
         var tag = $"FEput{id}|{remoteDir}|{fileName}";
         // The put request is sent before the file data that carries the matching tag.
@@ -1106,22 +1100,22 @@ public sealed class ViewerSession : IDisposable
         {
             try
             {
-                var rootInfo = new System.IO.DirectoryInfo(localSourceDir);
+                var rootInfo = new DirectoryInfo(localSourceDir);
                 var localFolderPath = rootInfo.FullName;
                 var remoteFolderName = rootInfo.Name;
-                var remoteFolderPath = System.IO.Path.Combine(remoteDestParent, remoteFolderName);
+                var remoteFolderPath = Path.Combine(remoteDestParent, remoteFolderName);
                 var mkDirReq = NextRequestId();
                 // The top folder, each subfolder and each file get their own request ids.
                 Send(SessionMessageType.RemoteMkDir, RemoteMkDirPayload.Encode(mkDirReq, remoteFolderPath));
                 var dirList = new List<string>();       // نسبت به پوشهٔ ریشه
-                var fileList = new List<System.IO.FileInfo>();
+                var fileList = new List<FileInfo>();
                 long totalBytes = 0;
                 CollectRecursive(rootInfo, "", dirList, fileList, ref totalBytes);
                 // Folders are created before any file. CollectRecursive adds a parent before
                 // recursing into it, so "a" is always created before "a\b".
                 foreach (var relDir in dirList)
                 {
-                    var remoteChildPath = System.IO.Path.Combine(remoteFolderPath, relDir);
+                    var remoteChildPath = Path.Combine(remoteFolderPath, relDir);
                     var r = NextRequestId();
                     Send(SessionMessageType.RemoteMkDir, RemoteMkDirPayload.Encode(r, remoteChildPath));
                 }
@@ -1131,9 +1125,9 @@ public sealed class ViewerSession : IDisposable
                     // With root C:\src and file C:\src\a\b.txt, the relative path is "a\b.txt" and
                     // relDir is "a", so the file goes under remoteFolderPath\a. A file at the root
                     // has an empty relDir.
-                    var relDir = System.IO.Path.GetDirectoryName(System.IO.Path.GetRelativePath(localFolderPath, fullSrc)) ?? "";
-                    var remoteParent = string.IsNullOrEmpty(relDir) ? remoteFolderPath : System.IO.Path.Combine(remoteFolderPath, relDir);
-                    var name = System.IO.Path.GetFileName(fullSrc);
+                    var relDir = Path.GetDirectoryName(Path.GetRelativePath(localFolderPath, fullSrc)) ?? "";
+                    var remoteParent = string.IsNullOrEmpty(relDir) ? remoteFolderPath : Path.Combine(remoteFolderPath, relDir);
+                    var name = Path.GetFileName(fullSrc);
                     // The receiver places an FEput file only in a folder a PutFile request recorded,
                     // once per id, so each file gets its own request.
                     var putId = NextRequestId();
@@ -1148,7 +1142,7 @@ public sealed class ViewerSession : IDisposable
         return id;
     }
 
-    private static void CollectRecursive(System.IO.DirectoryInfo dir, string relBase, List<string> dirs, List<System.IO.FileInfo> files, ref long total)
+    private static void CollectRecursive(DirectoryInfo dir, string relBase, List<string> dirs, List<FileInfo> files, ref long total)
     {
         try
         {
@@ -1157,7 +1151,7 @@ public sealed class ViewerSession : IDisposable
             foreach (var f in dir.EnumerateFiles()) { try { files.Add(f); total += f.Length; } catch { } }
             foreach (var d in dir.EnumerateDirectories())
             {
-                try { var rel = string.IsNullOrEmpty(relBase) ? d.Name : System.IO.Path.Combine(relBase, d.Name); dirs.Add(rel); CollectRecursive(d, rel, dirs, files, ref total); } catch { }
+                try { var rel = string.IsNullOrEmpty(relBase) ? d.Name : Path.Combine(relBase, d.Name); dirs.Add(rel); CollectRecursive(d, rel, dirs, files, ref total); } catch { }
             }
         }
         catch { }
@@ -1233,7 +1227,7 @@ public sealed class ViewerSession : IDisposable
         StopSharing();
         try
         {
-            var bye = RemoteDesk.Shared.Session.ByePayload.Encode("بیننده جلسه را بست");
+            var bye = ByePayload.Encode("بیننده جلسه را بست");
             // EndSession is sent three times and followed by a 120 ms pause before cancelling and
             // closing the channel, giving the goodbye a chance to leave. Send failures here are
             // ignored.
