@@ -16,7 +16,7 @@ public sealed class ChatMessage
     /// <summary>
     /// With no Dir given, a message renders right-to-left.
     /// </summary>
-    public System.Windows.FlowDirection Dir { get; init; } = System.Windows.FlowDirection.RightToLeft;
+    public FlowDirection Dir { get; init; } = FlowDirection.RightToLeft;
 }
 
 /// <summary>
@@ -109,14 +109,14 @@ public partial class ChatWindow : Window
         try { Clipboard.SetText(sb.ToString()); } catch { }
     }
 
-    private static System.Windows.FlowDirection Detect(string t)
+    private static FlowDirection Detect(string t)
     {
         // The first decisive letter wins: U+0590–U+08FF gives right-to-left and ASCII Latin gives
         // left-to-right. Other characters are skipped, so "hi سلام" is left-to-right and "123"
         // falls through to right-to-left.
         foreach (var c in t)
-            if (c >= '\u0590' && c <= '\u08FF') return System.Windows.FlowDirection.RightToLeft; // Hebrew/Arabic scripts
-            else if ((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z')) return System.Windows.FlowDirection.LeftToRight;
-        return System.Windows.FlowDirection.RightToLeft;
+            if (c >= '\u0590' && c <= '\u08FF') return FlowDirection.RightToLeft; // Hebrew/Arabic scripts
+            else if ((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z')) return FlowDirection.LeftToRight;
+        return FlowDirection.RightToLeft;
     }
 }

@@ -144,7 +144,7 @@ public sealed class FeedbackWindow : Window
         _captchaRow.Children.Add(Label("کدِ امنیتی"));
         var capRow = new StackPanel { Orientation = Orientation.Horizontal };
         _captchaImg.Width = 200; _captchaImg.Height = 64;
-        capRow.Children.Add(new System.Windows.Controls.Border { Child = _captchaImg, Background = System.Windows.Media.Brushes.White, CornerRadius = new CornerRadius(6) });
+        capRow.Children.Add(new Border { Child = _captchaImg, Background = Brushes.White, CornerRadius = new CornerRadius(6) });
         capRow.Children.Add(SmallButton("کدِ جدید", async () => await LoadCaptcha()));
         var capBox = Field(_captcha, 8, ltr: true);
         capBox.Width = 140;

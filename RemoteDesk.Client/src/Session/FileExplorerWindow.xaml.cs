@@ -222,7 +222,7 @@ public partial class FileExplorerWindow : Window
     {
         // The selection is copied to a list first, because NavigateLocal clears the rows it refers
         // to.
-        var picked = (LocalList.SelectedItems.Cast<FsRow>()).ToList();
+        var picked = LocalList.SelectedItems.Cast<FsRow>().ToList();
         if (picked.Count == 0) return;
         if (MessageBox.Show(this, $"حذفِ {picked.Count} آیتم؟", "تأیید حذف",
             MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
@@ -652,7 +652,7 @@ public sealed class FsRow
     /// <summary>
     /// Folders show no size.
     /// </summary>
-    public string SizeText => IsDir ? "" : RemoteDesk.Client.Services.FileSizeFormatter.Format(Size);
+    public string SizeText => IsDir ? "" : FileSizeFormatter.Format(Size);
     public string DateText => Modified == default ? "" : Modified.ToString("yyyy/MM/dd HH:mm");
 
     public FsRow(string display, string fullPath, bool isDir, long size, DateTime modified)

@@ -44,7 +44,7 @@ public sealed class MyFeedbackWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         // Right-to-left flow also mirrors docking and margins, so Dock.Left and left margins land
         // on the visual right.
-        FlowDirection = System.Windows.FlowDirection.RightToLeft;
+        FlowDirection = FlowDirection.RightToLeft;
         FontFamily = new System.Windows.Media.FontFamily("Segoe UI, Tahoma");
         SetResourceReference(BackgroundProperty, "BgBrush");
 
@@ -106,7 +106,7 @@ public sealed class MyFeedbackWindow : Window
         foreach (var it in items) _list.Children.Add(Card(it));
         // Only codes of items with a non-blank reply go to markSeen; unanswered items are not
         // reported.
-        _markSeen(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(items, i => !string.IsNullOrWhiteSpace(i.Reply)), i => i.Code));
+        _markSeen(items.Where(i => !string.IsNullOrWhiteSpace(i.Reply)).Select(i => i.Code));
     }
 
     private static UIElement Card(FeedbackClient.TrackItem it)

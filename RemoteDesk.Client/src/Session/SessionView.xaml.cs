@@ -299,7 +299,7 @@ public partial class SessionView : UserControl
         // _pendingFrame, so only the newest is painted. Send priority puts the paint ahead of
         // other queued dispatcher work.
         if (Interlocked.Exchange(ref _renderQueued, 1) == 0)
-            Dispatcher.BeginInvoke(new Action(RenderPending), System.Windows.Threading.DispatcherPriority.Send);
+            Dispatcher.BeginInvoke(new Action(RenderPending), DispatcherPriority.Send);
     }
 
     private long _lastThumbTick;
@@ -345,7 +345,7 @@ public partial class SessionView : UserControl
             // Connected state is a substring match on the status text. Any status containing this
             // word counts as connected.
             bool connected = status.Contains("متصل");
-            SessionDot.Fill = (Brush)System.Windows.Application.Current.Resources[connected ? "OnlineBrush" : "OfflineBrush"];
+            SessionDot.Fill = (Brush)Application.Current.Resources[connected ? "OnlineBrush" : "OfflineBrush"];
             ConnectedChanged?.Invoke(connected);
         });
     }

@@ -107,7 +107,7 @@ public partial class SharedFoldersWindow : Window
     private void OnRemove(object sender, RoutedEventArgs e)
     {
         // Tag holds the stored, normalised FullPath, so Remove matches it exactly.
-        if (sender is System.Windows.FrameworkElement { Tag: string path })
+        if (sender is FrameworkElement { Tag: string path })
         {
             _shares.Remove(path);
             Refresh();

@@ -91,7 +91,7 @@ public partial class TunnelWindow : Window
 
     private void OnCopyAddress(object sender, RoutedEventArgs e)
     {
-        if (sender is not System.Windows.FrameworkElement { Tag: TunnelEntry entry }) return;
+        if (sender is not FrameworkElement { Tag: TunnelEntry entry }) return;
         if (string.IsNullOrEmpty(entry.LocalAddress)) return;
         CopyText(entry.LocalAddress);
         ShowHint($"✔ «{entry.LocalAddress}» کپی شد");
@@ -111,7 +111,7 @@ public partial class TunnelWindow : Window
 
     private void OnMakeTunnel(object sender, RoutedEventArgs e)
     {
-        if (sender is not System.Windows.FrameworkElement { Tag: TunnelEntry entry }) return;
+        if (sender is not FrameworkElement { Tag: TunnelEntry entry }) return;
 
         int port;
         // An exception from the forward counts as failure, the same as a returned port of zero or
