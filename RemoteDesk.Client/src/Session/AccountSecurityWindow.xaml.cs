@@ -94,7 +94,7 @@ public partial class AccountSecurityWindow : Window
         var id = s.GetProperty("id").GetInt64();
         var isCurrent = s.TryGetProperty("current", out var cur) && cur.GetBoolean();
 
-        var grid = new DockPanel { Margin = new Thickness(0, 4, 0, 4) };
+        var row = new DockPanel { Margin = new Thickness(0, 4, 0, 4) };
 
         // The current device gets no revoke button; only other sessions can be signed out one by
         // one.
@@ -117,7 +117,7 @@ public partial class AccountSecurityWindow : Window
                 if (r?.Success == true) await ReloadAsync();
             };
             DockPanel.SetDock(revoke, Dock.Left);
-            grid.Children.Add(revoke);
+            row.Children.Add(revoke);
         }
 
         var text = new StackPanel();
@@ -130,13 +130,13 @@ public partial class AccountSecurityWindow : Window
         });
         text.Children.Add(new TextBlock
         {
-            Text = $"آخرین استفاده: {Fa(s, "lastUsedAt")} · ورود: {Fa(s, "createdAt")}",
+            Text = $"آخرین استفاده: {Shamsi(s, "lastUsedAt")} · ورود: {Shamsi(s, "createdAt")}",
             FontSize = 11,
             Opacity = 0.65,
             Foreground = (Brush)FindResource("TextBrush")
         });
-        grid.Children.Add(text);
-        return grid;
+        row.Children.Add(text);
+        return row;
     }
 
     private UIElement LoginRow(JsonElement l)
@@ -144,7 +144,7 @@ public partial class AccountSecurityWindow : Window
         var ok = l.TryGetProperty("success", out var sc) && sc.GetBoolean();
         return new TextBlock
         {
-            Text = $"{(ok ? "✅" : "⛔")}  {Fa(l, "createdAt")}  ·  {Str(l, "ip")}  ·  {Str(l, "reason")}",
+            Text = $"{(ok ? "✅" : "⛔")}  {Shamsi(l, "createdAt")}  ·  {Str(l, "ip")}  ·  {Str(l, "reason")}",
             Margin = new Thickness(0, 2, 0, 2),
             FontSize = 12,
             TextWrapping = TextWrapping.Wrap,
@@ -315,7 +315,7 @@ public partial class AccountSecurityWindow : Window
     private static string Str(JsonElement e, string name) =>
         e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() ?? "" : "";
 
-    private static string Fa(JsonElement e, string name)
+    private static string Shamsi(JsonElement e, string name)
     {
         if (!e.TryGetProperty(name, out var v) || v.ValueKind != JsonValueKind.String) return "—";
         // A timestamp with no offset is treated as UTC and then converted to local time; a missing
@@ -323,8 +323,7 @@ public partial class AccountSecurityWindow : Window
         if (!DateTime.TryParse(v.GetString(), System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AdjustToUniversal | System.Globalization.DateTimeStyles.AssumeUniversal,
                 out var dt)) return "—";
-        var local = dt.ToLocalTime();
-        return PersianDate.ToShamsi(local);
+        return PersianDate.ToShamsi(dt.ToLocalTime());
     }
 
     private static System.Windows.Media.Imaging.BitmapImage Png(byte[] bytes)
