@@ -89,9 +89,9 @@ namespace RemoteDesk.Client.Session
             // Checked fires while XAML is still loading because RegByMobile starts checked, and
             // the later-declared panels are still null at that point.
             if (MobileField == null || EmailField == null) return;
-            bool m = RegByMobile.IsChecked == true;
-            MobileField.Visibility = m ? Visibility.Visible : Visibility.Collapsed;
-            EmailField.Visibility = m ? Visibility.Collapsed : Visibility.Visible;
+            bool byMobile = RegByMobile.IsChecked == true;
+            MobileField.Visibility = byMobile ? Visibility.Visible : Visibility.Collapsed;
+            EmailField.Visibility = byMobile ? Visibility.Collapsed : Visibility.Visible;
         }
 
         // =========================================================
