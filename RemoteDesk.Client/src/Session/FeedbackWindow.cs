@@ -76,7 +76,7 @@ public sealed class FeedbackWindow : Window
             _kind.Items.Add(new ComboBoxItem { Content = text, Tag = kind });
         // The combo lists kind 0 last, so kinds 1–4 map to indexes 0–3. Any other value, including
         // 0, selects the question entry.
-        int idx = initialKind switch
+        _kind.SelectedIndex = initialKind switch
         {
             1 => 0,
             2 => 1,
@@ -84,7 +84,6 @@ public sealed class FeedbackWindow : Window
             4 => 3,
             _ => 4,
         };
-        _kind.SelectedIndex = idx;
         // Choosing the bug-report kind (1) ticks the log box. Any other kind clears it, and this
         // overrides the user's own choice.
         _kind.SelectionChanged += (_, _) => _attachLog.IsChecked = SelectedKind() == 1;
@@ -289,10 +288,10 @@ public sealed class FeedbackWindow : Window
             ShowStatus("دریافتِ کدِ امنیتی ممکن نشد — اتصالِ اینترنت را بررسی کنید.");
             return;
         }
-        _captchaId = captcha.Value.Item1;
+        _captchaId = captcha.Value.Id;
         var img = new BitmapImage();
         img.BeginInit();
-        img.StreamSource = new MemoryStream(captcha.Value.Item2);
+        img.StreamSource = new MemoryStream(captcha.Value.Image);
         // OnLoad decodes the stream during EndInit, so the MemoryStream is not needed after that.
         // Freeze makes the image read-only.
         img.CacheOption = BitmapCacheOption.OnLoad;
