@@ -112,7 +112,7 @@ public partial class SessionView : UserControl
             if (_started) return;   // guard against repeated Loaded events
             _started = true;
             LocalizationManager.ApplyDirection(this);
-            if (RemoteSessionWindow.DefaultOpenActualSize) SizeModeCombo.SelectedIndex = 1;   // index 1 is actual size
+            if (RemoteSessionWindow.DefaultOpenActualSize) SizeModeCombo.SelectedIndex = (int)SizeMode.Actual;
             // The SelectionChanged raised by the combo's initial SelectedIndex in XAML comes
             // before ZoomPanel exists, and the handler returns early. This call applies the
             // starting size mode once all controls exist.
@@ -330,9 +330,8 @@ public partial class SessionView : UserControl
             if (_lastThumbTick == 0 || now - _lastThumbTick > 20000)
             {
                 _lastThumbTick = now;
-                var copy = f;
                 // The save runs on the thread pool so it does not hold up painting.
-                Task.Run(() => ThumbnailStore.Save(PeerIdForThumbnail, copy));
+                Task.Run(() => ThumbnailStore.Save(PeerIdForThumbnail, f));
             }
         }
     }
