@@ -68,7 +68,7 @@ public partial class TunnelWindow : Window
         InitializeComponent();
         _openForward = openForward;
         _requery = requery;
-        List.ItemsSource = _items;
+        ServiceList.ItemsSource = _items;
         // The timer stops itself on its first tick, so each hint is cleared once.
         _hintTimer.Tick += (_, _) => { _hintTimer.Stop(); CopiedHint.Text = ""; };
     }
