@@ -51,10 +51,10 @@ public sealed class MyFeedbackWindow : Window
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(16, 16, 16, 8) };
         var refresh = new Button { Content = "تازه‌سازی", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
         refresh.Click += async (_, _) => await LoadAsync();
-        var fresh = new Button { Content = "پیامِ جدید…", Padding = new Thickness(12, 4, 12, 4) };
-        fresh.Click += (_, _) => _newMessage();
+        var compose = new Button { Content = "پیامِ جدید…", Padding = new Thickness(12, 4, 12, 4) };
+        compose.Click += (_, _) => _newMessage();
         bar.Children.Add(refresh);
-        bar.Children.Add(fresh);
+        bar.Children.Add(compose);
 
         _info.Margin = new Thickness(16, 0, 16, 8);
         _info.TextWrapping = TextWrapping.Wrap;
