@@ -44,17 +44,17 @@ public sealed class MyFeedbackWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         // Right-to-left flow also mirrors docking and margins, so Dock.Left and left margins land
         // on the visual right.
-        FlowDirection = System.Windows.FlowDirection.RightToLeft;
+        FlowDirection = FlowDirection.RightToLeft;
         FontFamily = new System.Windows.Media.FontFamily("Segoe UI, Tahoma");
         SetResourceReference(BackgroundProperty, "BgBrush");
 
         var bar = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(16, 16, 16, 8) };
         var refresh = new Button { Content = "تازه‌سازی", Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(0, 0, 8, 0) };
         refresh.Click += async (_, _) => await LoadAsync();
-        var fresh = new Button { Content = "پیامِ جدید…", Padding = new Thickness(12, 4, 12, 4) };
-        fresh.Click += (_, _) => _newMessage();
+        var compose = new Button { Content = "پیامِ جدید…", Padding = new Thickness(12, 4, 12, 4) };
+        compose.Click += (_, _) => _newMessage();
         bar.Children.Add(refresh);
-        bar.Children.Add(fresh);
+        bar.Children.Add(compose);
 
         _info.Margin = new Thickness(16, 0, 16, 8);
         _info.TextWrapping = TextWrapping.Wrap;
@@ -106,7 +106,7 @@ public sealed class MyFeedbackWindow : Window
         foreach (var it in items) _list.Children.Add(Card(it));
         // Only codes of items with a non-blank reply go to markSeen; unanswered items are not
         // reported.
-        _markSeen(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(items, i => !string.IsNullOrWhiteSpace(i.Reply)), i => i.Code));
+        _markSeen(items.Where(i => !string.IsNullOrWhiteSpace(i.Reply)).Select(i => i.Code));
     }
 
     private static UIElement Card(FeedbackClient.TrackItem it)

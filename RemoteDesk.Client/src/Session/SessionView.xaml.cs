@@ -1,12 +1,10 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Animation;
@@ -114,7 +112,7 @@ public partial class SessionView : UserControl
             if (_started) return;   // guard against repeated Loaded events
             _started = true;
             LocalizationManager.ApplyDirection(this);
-            if (RemoteSessionWindow.DefaultOpenActualSize) SizeModeCombo.SelectedIndex = 1;   // index 1 is actual size
+            if (RemoteSessionWindow.DefaultOpenActualSize) SizeModeCombo.SelectedIndex = (int)SizeMode.Actual;
             // The SelectionChanged raised by the combo's initial SelectedIndex in XAML comes
             // before ZoomPanel exists, and the handler returns early. This call applies the
             // starting size mode once all controls exist.
@@ -301,7 +299,7 @@ public partial class SessionView : UserControl
         // _pendingFrame, so only the newest is painted. Send priority puts the paint ahead of
         // other queued dispatcher work.
         if (Interlocked.Exchange(ref _renderQueued, 1) == 0)
-            Dispatcher.BeginInvoke(new Action(RenderPending), System.Windows.Threading.DispatcherPriority.Send);
+            Dispatcher.BeginInvoke(new Action(RenderPending), DispatcherPriority.Send);
     }
 
     private long _lastThumbTick;
@@ -332,9 +330,8 @@ public partial class SessionView : UserControl
             if (_lastThumbTick == 0 || now - _lastThumbTick > 20000)
             {
                 _lastThumbTick = now;
-                var copy = f;
                 // The save runs on the thread pool so it does not hold up painting.
-                Task.Run(() => ThumbnailStore.Save(PeerIdForThumbnail, copy));
+                Task.Run(() => ThumbnailStore.Save(PeerIdForThumbnail, f));
             }
         }
     }
@@ -347,7 +344,7 @@ public partial class SessionView : UserControl
             // Connected state is a substring match on the status text. Any status containing this
             // word counts as connected.
             bool connected = status.Contains("متصل");
-            SessionDot.Fill = (Brush)System.Windows.Application.Current.Resources[connected ? "OnlineBrush" : "OfflineBrush"];
+            SessionDot.Fill = (Brush)Application.Current.Resources[connected ? "OnlineBrush" : "OfflineBrush"];
             ConnectedChanged?.Invoke(connected);
         });
     }
