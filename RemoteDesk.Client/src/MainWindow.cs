@@ -7,11 +7,9 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using RemoteDesk.Client.Managers;
-using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
 using RemoteDesk.Shared;
-using WpfMsgBox = System.Windows.MessageBox;
 
 namespace RemoteDesk.Client;
 
@@ -43,7 +41,7 @@ public partial class MainWindow : Window
     private RemoteDesk.Client.Services.Nat.NatSocket? _nat;
     private bool _natReady;
     private RemoteDesk.Client.Services.Nat.NatType _lastNatType = RemoteDesk.Client.Services.Nat.NatType.Unknown;
-    private System.Net.IPEndPoint? _cachedStunEp;
+    private IPEndPoint? _cachedStunEp;
 
     // ── بروزرسانی خودکار ──
     private DispatcherTimer? _updateTimer;
@@ -58,7 +56,6 @@ public partial class MainWindow : Window
     private int _connectGen;
     private bool _relayAttempted;
     private int _relayRetries;
-    private const int MaxRelayRetries = 3;
     private int _pendingIpPort;
     private bool _reportByDay; // نمایِ گزارش‌های اتصال: بر اساسِ همتا | بر اساسِ روز
     private bool _uiReady;
@@ -93,10 +90,10 @@ public partial class MainWindow : Window
 
     private bool _serverModeUiUpdating;
 
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern nint MonitorFromWindow(nint hwnd, uint flags);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool GetMonitorInfo(nint hMonitor, ref MONITORINFO mi);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool GetWindowRect(nint hwnd, out RECT r);
-    [System.Runtime.InteropServices.DllImport("user32.dll")] private static extern bool SetWindowPos(nint h, nint after, int x, int y, int cx, int cy, uint flags);
+    [DllImport("user32.dll")] private static extern nint MonitorFromWindow(nint hwnd, uint flags);
+    [DllImport("user32.dll")] private static extern bool GetMonitorInfo(nint hMonitor, ref MONITORINFO mi);
+    [DllImport("user32.dll")] private static extern bool GetWindowRect(nint hwnd, out RECT r);
+    [DllImport("user32.dll")] private static extern bool SetWindowPos(nint h, nint after, int x, int y, int cx, int cy, uint flags);
 
     // ---------- اطلاعیه‌های نوار پایین ----------
 
@@ -196,7 +193,7 @@ public partial class MainWindow : Window
         NewsCounter.Text = $"{_newsIndex + 1}/{_news.Count}";
         // Measured with unbounded size to get the full one-line width of the text, not a width
         // clipped to the canvas.
-        NewsText.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
+        NewsText.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
         var tw = NewsText.DesiredSize.Width;
         // Centres the text vertically, and never above the canvas top when the text is taller.
         Canvas.SetTop(NewsText, Math.Max(0, (NewsCanvas.ActualHeight - NewsText.DesiredSize.Height) / 2));
@@ -332,7 +329,7 @@ public partial class MainWindow : Window
     // نقش هر همتا در اتصال فعال (کنترلگر یا میزبان) — مبنای ارتقای مسیر
     private readonly Dictionary<string, bool> _upgradeRoles = new();
     // همسان‌سازِ ارتقای مسیر
-    private readonly Dictionary<string, RemoteDesk.Client.Session.UpgradeCoordinator> _upgrades = new();
+    private readonly Dictionary<string, UpgradeCoordinator> _upgrades = new();
     // هوک‌هایی که پیش از ساختِ همسان‌ساز ثبت شده‌اند
     private readonly Dictionary<string, Action<object>> _pendingUpgradeHooks = new();
     // همتاهایی که نشستِ P2P با آن‌ها برقرار شده
