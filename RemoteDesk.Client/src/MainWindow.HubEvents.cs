@@ -157,8 +157,8 @@ public partial class MainWindow : Window
             CloseApprovalFor(connId);
             RemovePending(connId);
             // Keys are copied with ToList first, because removing from the dictionary while
-            // enumerating it throws. Item2 holds the viewer ID.
-            foreach (var k in _pendingRole.Where(kv => kv.Value.Item2 == viewerId).Select(kv => kv.Key).ToList())
+            // enumerating it throws.
+            foreach (var k in _pendingRole.Where(kv => kv.Value.PeerId == viewerId).Select(kv => kv.Key).ToList())
                 _pendingRole.Remove(k);
             AppLog.Log("FLOW", $"میزبان: بیننده\u200Cی {viewerId} درخواستش را لغو کرد — تأیید/punch/رله\u200Cی مانده رها شد.");
         });

@@ -322,7 +322,7 @@ public partial class MainWindow : Window
     private readonly SessionListener _listener = new();
     private readonly LanDiscovery _discovery = new();
     private HashSet<string> _onlineIds = new();
-    private readonly Dictionary<string, (bool Owner, string Token)> _pendingRole = new();
+    private readonly Dictionary<string, (bool AsHost, string PeerId)> _pendingRole = new();
     private readonly Dictionary<string, RemoteDesk.Client.Services.Nat.UdpLink> _pendingLinks = new();
     private readonly Dictionary<string, string> _sessionTokens = new();
     private readonly HashSet<string> _viewerApproved = new();
