@@ -4,10 +4,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows;
-using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
-using RemoteDesk.Shared;
 using RemoteDesk.Shared.Gateway;
 
 namespace RemoteDesk.Client
@@ -27,8 +25,8 @@ namespace RemoteDesk.Client
             // failed save is swallowed, so the migration simply runs again on the next start.
             if (!_book.Data.StableQualityMigrated) { _book.Data.StableQualityMigrated = true; _book.Data.AutoQualityEnabled = false; try { _book.Save(); } catch { } }
             RemoteSessionWindow.AutoQualityDefault = _book.Data.AutoQualityEnabled;
-            RemoteDesk.Client.Session.SecureChannel.AllowInsecureCompat = _book.Data.AllowInsecureCompat;
-            RemoteDesk.Client.Session.SecureChannel.InsecureApproval = AskInsecureContinue;
+            SecureChannel.AllowInsecureCompat = _book.Data.AllowInsecureCompat;
+            SecureChannel.InsecureApproval = AskInsecureContinue;
             TlsTrust.AddStrictHost("rendezvous.example");
             TlsTrust.AddStrictHost(_book.Data.ServerUrl);
 
@@ -157,7 +155,7 @@ namespace RemoteDesk.Client
             RefreshReports();
 
             // ثبتِ وقایع — برنامه شروع شد.
-            RemoteDesk.Client.Services.EventLogService.Instance.LogSimple("AppStart", "", "", "Local", "", null);
+            EventLogService.Instance.LogSimple("AppStart", "", "", "Local", "", null);
 
             HttpFactory.CurrentProxy = _book.Data.Proxy;
 
