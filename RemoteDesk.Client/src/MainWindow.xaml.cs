@@ -376,7 +376,7 @@ namespace RemoteDesk.Client
             _book.Data.ServerUrl = url;
             _book.Save();
 
-            // [Z-Net]: در حینِ اتصالِ جاری فرمانِ تازه (تعویضِ مسیر) نادیده گرفته می‌شود — بعدِ پایان، نتیجه‌ی همان دکمه می‌آید.
+            // در حینِ اتصالِ جاری فرمانِ تازه (تعویضِ مسیر) نادیده گرفته می‌شود — بعدِ پایان، نتیجه‌ی همان دکمه می‌آید.
             if (_routeConnecting) return;
             _routeConnecting = true;
             try
@@ -411,7 +411,7 @@ namespace RemoteDesk.Client
                 _client?.DisposeAsync();
                 NetworkRoute.SetServer(url);
                 TlsTrust.AddStrictHost(url);
-                // [Z-Net] پیش از ثبت، سریع\u200Cترین مسیرِ فعلی انتخاب و آموخته می\u200Cشود (نتیجه نیز لاگ می\u200Cشود).
+                // پیش از ثبت، سریع\u200Cترین مسیرِ فعلی انتخاب و آموخته می\u200Cشود (نتیجه نیز لاگ می\u200Cشود).
                 try { await NetworkRoute.EvaluateAsync("اتصال به سرور"); } catch (Exception rex) { AppLog.Log("NET", "انتخابِ مسیر ناموفق بود: " + rex.Message); }
                 UpdateNetRouteText();
                 _client = new RendezvousClient(url, _book.Data.Proxy);
