@@ -4,14 +4,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
 using WpfMsgBox = System.Windows.MessageBox;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Services.Nat;
 using RemoteDesk.Client.Session;
-using RemoteDesk.Shared;
 using RemoteDesk.Shared.Relay;
 
 namespace RemoteDesk.Client;
@@ -146,7 +144,7 @@ public partial class MainWindow : Window
             _book.Data.ServerQualityPolicyJson = json;
             // A failed save is ignored; the new policy is still applied in memory.
             try { _book.Save(); } catch { }
-            Services.QualitySettings.Refresh(_book.Data);
+            QualitySettings.Refresh(_book.Data);
             LoadQualityUi();   // فعال می\u200Cشود بی\u200Cنیاز به ری\u200Cاستارت
             AppLog.Log("QUALITY", "سیاستِ کیفیت از سرور دریافت شد: " + json);
         });
@@ -262,10 +260,9 @@ public partial class MainWindow : Window
             }
             else if (r.IsNewId && !string.IsNullOrEmpty(r.Id))
             {
-                var newId = r.Id;
                 // The server may omit the secret on a new ID; the stored secret is kept then.
                 var newSecret = !string.IsNullOrEmpty(r.Secret) ? r.Secret : _book.Data.MySecret ?? "";
-                PersistIdentity(newId, newSecret);
+                PersistIdentity(r.Id, newSecret);
                 MyIdText.Text = FormatId(r.Id);
                 MyIdText.Tag = r.Id;
                 _discovery.SetIdentity(r.Id, _book.Data.MyDisplayName);
@@ -291,13 +288,13 @@ public partial class MainWindow : Window
     }
 
     /// <summary>وقتی مسیرِ P2P جواب نداد، پس از چند ثانیه خودکار رله درخواست می‌شود.</summary>
-    private async System.Threading.Tasks.Task FallbackToRelayIfStuck(string peerId)
+    private async Task FallbackToRelayIfStuck(string peerId)
     {
         // Capture the generation before waiting. If another connect attempt bumps _connectGen
         // during the 6-second delay, this older fallback returns instead of requesting a relay for
         // a stale target.
         int gen = _connectGen;
-        await System.Threading.Tasks.Task.Delay(TimeSpan.FromSeconds(6));
+        await Task.Delay(TimeSpan.FromSeconds(6));
         if (_connectCancelled || gen != _connectGen) return;
         if (string.IsNullOrEmpty(peerId)) return;
 
@@ -328,14 +325,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>تلاش برای اتصالِ TCP با timeout.</summary>
-    private static async System.Threading.Tasks.Task<bool> TryTcpReachable(string ip, int port, int timeoutMs)
+    private static async Task<bool> TryTcpReachable(string ip, int port, int timeoutMs)
     {
         try
         {
             using var probe = new System.Net.Sockets.TcpClient();
             var connectTask = probe.ConnectAsync(ip, port);
-            var timeout = System.Threading.Tasks.Task.Delay(timeoutMs);
-            var done = await System.Threading.Tasks.Task.WhenAny(connectTask, timeout);
+            var timeout = Task.Delay(timeoutMs);
+            var done = await Task.WhenAny(connectTask, timeout);
             // A connect that fails quickly also completes first, so probe.Connected separates
             // success from failure. On timeout the pending connect is abandoned and the client
             // disposed.
@@ -362,7 +359,7 @@ public partial class MainWindow : Window
         chat.AppendIncoming(text);
     }
 
-    private void OnAutoStartChanged(object sender, System.Windows.RoutedEventArgs e)
+    private void OnAutoStartChanged(object sender, RoutedEventArgs e)
     {
         // Skips the Checked/Unchecked raised while the checkbox gets its initial value.
         if (!IsLoaded) return;  // مقداردهیِ اولیه\u200Cی AutoStartCheck هنگامِ بازشدنِ پنجره نادیده گرفته می\u200Cشود
@@ -393,7 +390,7 @@ public partial class MainWindow : Window
             // Port 0 lets the OS pick a free port. This socket is separate from _nat, so the
             // result is shown only and not reported to the server.
             using var udp = new System.Net.Sockets.UdpClient(0);
-            var r = await RemoteDesk.Client.Services.Nat.StunClient.DiscoverAsync(udp, 2500);
+            var r = await StunClient.DiscoverAsync(udp, 2500);
             PublicAddrText.Text = r == null ? "آدرس عمومی کشف نشد (ممکن است STUN مسدود باشد یا اینترنت در دسترس نباشد)."
                                             : $"آدرس عمومی شما: {r.PublicEndPoint}";
         }
