@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
 using System.Windows;
@@ -357,8 +356,7 @@ public partial class MainWindow : Window
             TlsTrust.Pin(alloc.RelayHost, _gatewayPolicy.KeyHash);
         try
         {
-            var myId = CurrentMyId;
-            var channel = await RemoteDesk.Client.Session.RelayChannel.ConnectAsync(alloc, asHost, myId);
+            var channel = await RelayChannel.ConnectAsync(alloc, asHost, CurrentMyId);
             AppLog.Log("RELAY", "✅ کانالِ رله برقرار شد — شروعِ جلسه.");
             var migrating = new MigratingChannel(channel, "رله", true);
             // Force-relay affects only the viewer side. A host still registers an upgrade watch.
@@ -410,7 +408,7 @@ public partial class MainWindow : Window
                         if (ConnectOverlay.Visibility == Visibility.Visible)
                             UpdateConnectStep("سرورِ رله جواب نداد — در حال امتحانِ رله\u200Cی دیگر ...");
                     });
-                    await System.Threading.Tasks.Task.Delay(500); // کمی صبر بین retryها
+                    await Task.Delay(500); // کمی صبر بین retryها
                     try
                     {
                         // بیننده دوباره درخواست رله می\u200Cکند
@@ -465,13 +463,13 @@ public partial class MainWindow : Window
             _book.Data.DefaultQuality, _book.Data.DefaultFps, 0, codec);
         // A missing token is passed as an empty string.
         _sessionTokens.TryGetValue(peerId, out var token);
-        RemoteDesk.Client.Session.RemoteSessionWindow win;
+        RemoteSessionWindow win;
         try
         {
             var viewer = new ViewerSession(channel, settings, _book.Data.MyDisplayName,
                 Environment.MachineName, token ?? "", "", ViewerSecretFor(peerId));
             ApplyUpgradeHook(peerId, viewer); // کانالِ همین جلسه قابل\u200Cارتقاست — پیش از برپایی خودِ جلسه متصل می\u200Cشود
-            win = new RemoteDesk.Client.Session.RemoteSessionWindow(viewer, settings, $"{peerId} ({connKindLabel})");
+            win = new RemoteSessionWindow(viewer, settings, $"{peerId} ({connKindLabel})");
         }
         catch (Exception ex)
         {
@@ -534,7 +532,7 @@ public partial class MainWindow : Window
         try { host = new Uri(ServerUrlBox.Text.Trim()).Host; }
         catch { return null; }
         if (string.IsNullOrWhiteSpace(host)) return null;
-        var candidates = new System.Collections.Generic.List<string>();
+        var candidates = new List<string>();
         // Example: "a.example.com" tries "stun.a.example.com", "stun.example.com", then
         // "a.example.com". "example.com" tries "stun.example.com", then "example.com". A host
         // already starting with "stun." is tried alone.
@@ -608,8 +606,8 @@ public partial class MainWindow : Window
         try
         {
             // Names and endpoints are compared case-insensitively.
-            var remotes = new System.Collections.Generic.HashSet<string>(
-                System.StringComparer.OrdinalIgnoreCase);
+            var remotes = new HashSet<string>(
+                StringComparer.OrdinalIgnoreCase);
             foreach (var info in _connected)
             {
                 if (!string.IsNullOrEmpty(info.ViewerName))
@@ -620,9 +618,9 @@ public partial class MainWindow : Window
                     remotes.Add(info.RemoteEndpoint);
             }
 
-            foreach (System.Windows.Window w in System.Windows.Application.Current.Windows)
+            foreach (Window w in Application.Current.Windows)
             {
-                if (w is not Session.RemoteSessionWindow rsw) continue;
+                if (w is not RemoteSessionWindow rsw) continue;
                 var peerId = rsw.PeerIdForThumbnail ?? "";
                 var exclude = false;
                 if (!string.IsNullOrEmpty(peerId))
@@ -633,8 +631,8 @@ public partial class MainWindow : Window
                         // peer ID embedded in an endpoint or machine name also counts. The
                         // empty-string guards above matter because Contains("") is always true and
                         // would exclude every session window.
-                        if (r.Contains(peerId, System.StringComparison.OrdinalIgnoreCase)
-                            || peerId.Contains(r, System.StringComparison.OrdinalIgnoreCase))
+                        if (r.Contains(peerId, StringComparison.OrdinalIgnoreCase)
+                            || peerId.Contains(r, StringComparison.OrdinalIgnoreCase))
                         { exclude = true; break; }
                     }
                 }
@@ -642,12 +640,12 @@ public partial class MainWindow : Window
                 if (rsw.IsSharingScreen) exclude = true;
                 // This is called with false too, so exclusion is lifted once a window no longer
                 // matches.
-                RemoteDesk.Client.Services.CaptureExclusion.SetExcluded(rsw, exclude);
+                CaptureExclusion.SetExcluded(rsw, exclude);
             }
         }
         catch (Exception ex)
         {
-            RemoteDesk.Client.Services.AppLog.Log("LOOP", "بررسیِ حلقه ناموفق: " + ex.Message);
+            AppLog.Log("LOOP", "بررسیِ حلقه ناموفق: " + ex.Message);
         }
     }
 }
