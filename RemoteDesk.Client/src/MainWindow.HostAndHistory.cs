@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Runtime.InteropServices;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Session;
@@ -24,10 +23,10 @@ public partial class MainWindow : Window
     {
         bool on = DiagnosticMode.Enabled;
         if (TabLog != null)
-            TabLog.Visibility = on ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            TabLog.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
         // تب اتصال همیشه قابل مشاهده است؛ تب لاگ فقط در حالت تشخیصی
         if (TabConnect != null)
-            TabConnect.Visibility = System.Windows.Visibility.Visible;
+            TabConnect.Visibility = Visibility.Visible;
         if (ServerUrlBox != null)
         {
             // وقتی خاموش است، آدرسِ فعلی را نشان می‌دهیم ولی کاربر نمی‌تواند دستکاری‌اش کند.
@@ -61,7 +60,7 @@ public partial class MainWindow : Window
                 // This runs after TabLog was collapsed above, so a selected tab that is no longer
                 // visible is the log tab, and the view returns to the first tab. Moving this loop
                 // earlier would miss that case.
-                if (item is TabItem ti && ti.IsSelected && ti.Visibility != System.Windows.Visibility.Visible)
+                if (item is TabItem ti && ti.IsSelected && ti.Visibility != Visibility.Visible)
                 {
                     MainTabs.SelectedIndex = 0;
                     break;
@@ -285,7 +284,7 @@ public partial class MainWindow : Window
         _pendingConnectTarget = ip;
         _pendingIpPort = port;
         ShowConnectWaiting($"اتصال به {ip}:{port}", "رمزِ میزبان را وارد کنید، یا برای درخواستِ تأیید خالی بگذارید.");
-        ConnectProgress.Visibility = System.Windows.Visibility.Collapsed;
+        ConnectProgress.Visibility = Visibility.Collapsed;
         ShowConnectPasswordPanel(true); // نمایش صریح رمز + اتصال
     }
 
@@ -296,8 +295,7 @@ public partial class MainWindow : Window
         // below reports it as "empty".
         string pwHash = string.IsNullOrEmpty(password) ? "" : RemoteDesk.Shared.PasswordHasher.Hash(password);
         var codec = _book.Data.DefaultCodec == "H264" ? RemoteDesk.Shared.Session.FrameCodec.H264 : RemoteDesk.Shared.Session.FrameCodec.Jpeg;
-        const string tag = "VIEWER";
-        AppLog.Log(tag, $"▶ اتصال مستقیم به {ip}:{port} — کدک={codec}، رمز={(string.IsNullOrEmpty(pwHash) ? "خالی" : "دارد")}");
+        AppLog.Log("VIEWER", $"▶ اتصال مستقیم به {ip}:{port} — کدک={codec}، رمز={(string.IsNullOrEmpty(pwHash) ? "خالی" : "دارد")}");
         var initial = new RemoteDesk.Shared.Session.SessionSettingsPayload(_book.Data.DefaultQuality, _book.Data.DefaultFps, 0, codec);
         var win = new RemoteSessionWindow(ip, port, "", pwHash,
             _book.Data.MyDisplayName, Environment.MachineName, initial, ip)
@@ -309,7 +307,7 @@ public partial class MainWindow : Window
         string peerName = ResolvePeerName(ip); // پیدا کردنِ نام در دفترچه/فهرستِ کشف
         // PeerId is stored as "ip:port", and startTime is kept. The close handler finds this
         // record by both values, so they must match what is logged here.
-        LogConnection(new Models.ConnectionRecord { PeerId = ip + ":" + port, PeerName = string.IsNullOrEmpty(peerName) ? ip : peerName, Direction = "Outgoing", StartedAt = startTime, ConnectionType = "Direct" });
+        LogConnection(new ConnectionRecord { PeerId = ip + ":" + port, PeerName = string.IsNullOrEmpty(peerName) ? ip : peerName, Direction = "Outgoing", StartedAt = startTime, ConnectionType = "Direct" });
         // پنهان کردن اوورلی و باز کردن پنجره
         HideConnectOverlay();
         CommitSavedPassword(ip);
@@ -355,8 +353,7 @@ public partial class MainWindow : Window
                 rec.Direction, "", new Dictionary<string, string> { ["connectionType"] = rec.ConnectionType });
             RefreshReports();
 
-            const string tag = "HISTORY";
-            AppLog.Log(tag, $"ثبت شد: {rec.Direction} → {rec.PeerName ?? rec.PeerId} ({rec.PeerId})");
+            AppLog.Log("HISTORY", $"ثبت شد: {rec.Direction} → {rec.PeerName ?? rec.PeerId} ({rec.PeerId})");
         }
         catch (Exception ex)
         {
