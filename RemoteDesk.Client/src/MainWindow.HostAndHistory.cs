@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
@@ -244,7 +245,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(ip)) { MessageBox.Show("آدرس IP میزبان را وارد کنید."); return; }
         // An out-of-range port is silently replaced with 7000. For example, 0 or 70000 become
         // 7000.
-        if (port < 1 || port > 65535) port = 7000;
+        if (port < 1 || port > IPEndPoint.MaxPort) port = 7000;
         var pw = InputDialog.ShowPassword(this, "اتصال به " + ip, "رمز عبورِ میزبان را وارد کنید (رمز ثابت یا رمز رندمِ او).");
         // In this path an empty or cancelled password aborts the connection.
         if (string.IsNullOrEmpty(pw)) return;
@@ -272,7 +273,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(ip)) { MessageBox.Show("آدرس IP میزبان را وارد کنید."); return; }
         // The same port fallback to 7000 applies here. The password is asked for later in the
         // overlay.
-        if (port < 1 || port > 65535) port = 7000;
+        if (port < 1 || port > IPEndPoint.MaxPort) port = 7000;
 
         // رمز را در اوورلی جمع می‌کنیم — خالی بگذارید تا درخواستِ تأیید به میزبان برود
         ShowIpConnectOverlay(ip, port);
