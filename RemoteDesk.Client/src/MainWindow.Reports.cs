@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
-using RemoteDesk.Shared;
 
 namespace RemoteDesk.Client;
 
@@ -450,9 +449,9 @@ public partial class MainWindow : Window
         return s;
     }
 
-    private void OnConnectBoxKeyDown(object sender, System.Windows.Input.KeyEventArgs e)
+    private void OnConnectBoxKeyDown(object sender, KeyEventArgs e)
     {
-        if (e.Key != System.Windows.Input.Key.Enter && e.Key != System.Windows.Input.Key.Return) return;
+        if (e.Key != Key.Enter && e.Key != Key.Return) return;
         // Marked handled so the Enter key is not routed further once a connect starts.
         e.Handled = true;
         OnConnectAny(this, new RoutedEventArgs());
