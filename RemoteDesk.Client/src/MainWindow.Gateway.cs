@@ -5,12 +5,10 @@ using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
-using RemoteDesk.Client.Session;
 using RemoteDesk.Shared.Gateway;
 
 namespace RemoteDesk.Client;
@@ -208,8 +206,7 @@ public partial class MainWindow : Window
         var routeCount = 3;
         // Keeps a stored value outside 0..2 from selecting nothing. For example, 5 becomes 2 and
         // -1 becomes 0.
-        var clampedRoute = Math.Clamp(route, 0, routeCount - 1);
-        GatewayRouteCombo.SelectedIndex = clampedRoute;
+        GatewayRouteCombo.SelectedIndex = Math.Clamp(route, 0, routeCount - 1);
         
         GatewayAddressBox.Text = _book.Data.GatewayManualAddress ?? "";
         UpdateGatewayStatusText();
