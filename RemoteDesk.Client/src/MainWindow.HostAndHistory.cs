@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Windows.Media;
-using System.Runtime.InteropServices;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Session;
@@ -24,10 +24,10 @@ public partial class MainWindow : Window
     {
         bool on = DiagnosticMode.Enabled;
         if (TabLog != null)
-            TabLog.Visibility = on ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            TabLog.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
         // تب اتصال همیشه قابل مشاهده است؛ تب لاگ فقط در حالت تشخیصی
         if (TabConnect != null)
-            TabConnect.Visibility = System.Windows.Visibility.Visible;
+            TabConnect.Visibility = Visibility.Visible;
         if (ServerUrlBox != null)
         {
             // وقتی خاموش است، آدرسِ فعلی را نشان می‌دهیم ولی کاربر نمی‌تواند دستکاری‌اش کند.
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
                 // This runs after TabLog was collapsed above, so a selected tab that is no longer
                 // visible is the log tab, and the view returns to the first tab. Moving this loop
                 // earlier would miss that case.
-                if (item is TabItem ti && ti.IsSelected && ti.Visibility != System.Windows.Visibility.Visible)
+                if (item is TabItem ti && ti.IsSelected && ti.Visibility != Visibility.Visible)
                 {
                     MainTabs.SelectedIndex = 0;
                     break;
@@ -245,7 +245,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(ip)) { MessageBox.Show("آدرس IP میزبان را وارد کنید."); return; }
         // An out-of-range port is silently replaced with 7000. For example, 0 or 70000 become
         // 7000.
-        if (port < 1 || port > 65535) port = 7000;
+        if (port < 1 || port > IPEndPoint.MaxPort) port = 7000;
         var pw = InputDialog.ShowPassword(this, "اتصال به " + ip, "رمز عبورِ میزبان را وارد کنید (رمز ثابت یا رمز رندمِ او).");
         // In this path an empty or cancelled password aborts the connection.
         if (string.IsNullOrEmpty(pw)) return;
@@ -273,7 +273,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(ip)) { MessageBox.Show("آدرس IP میزبان را وارد کنید."); return; }
         // The same port fallback to 7000 applies here. The password is asked for later in the
         // overlay.
-        if (port < 1 || port > 65535) port = 7000;
+        if (port < 1 || port > IPEndPoint.MaxPort) port = 7000;
 
         // رمز را در اوورلی جمع می‌کنیم — خالی بگذارید تا درخواستِ تأیید به میزبان برود
         ShowIpConnectOverlay(ip, port);
@@ -285,7 +285,7 @@ public partial class MainWindow : Window
         _pendingConnectTarget = ip;
         _pendingIpPort = port;
         ShowConnectWaiting($"اتصال به {ip}:{port}", "رمزِ میزبان را وارد کنید، یا برای درخواستِ تأیید خالی بگذارید.");
-        ConnectProgress.Visibility = System.Windows.Visibility.Collapsed;
+        ConnectProgress.Visibility = Visibility.Collapsed;
         ShowConnectPasswordPanel(true); // نمایش صریح رمز + اتصال
     }
 
@@ -296,8 +296,7 @@ public partial class MainWindow : Window
         // below reports it as "empty".
         string pwHash = string.IsNullOrEmpty(password) ? "" : RemoteDesk.Shared.PasswordHasher.Hash(password);
         var codec = _book.Data.DefaultCodec == "H264" ? RemoteDesk.Shared.Session.FrameCodec.H264 : RemoteDesk.Shared.Session.FrameCodec.Jpeg;
-        const string tag = "VIEWER";
-        AppLog.Log(tag, $"▶ اتصال مستقیم به {ip}:{port} — کدک={codec}، رمز={(string.IsNullOrEmpty(pwHash) ? "خالی" : "دارد")}");
+        AppLog.Log("VIEWER", $"▶ اتصال مستقیم به {ip}:{port} — کدک={codec}، رمز={(string.IsNullOrEmpty(pwHash) ? "خالی" : "دارد")}");
         var initial = new RemoteDesk.Shared.Session.SessionSettingsPayload(_book.Data.DefaultQuality, _book.Data.DefaultFps, 0, codec);
         var win = new RemoteSessionWindow(ip, port, "", pwHash,
             _book.Data.MyDisplayName, Environment.MachineName, initial, ip)
@@ -309,7 +308,7 @@ public partial class MainWindow : Window
         string peerName = ResolvePeerName(ip); // پیدا کردنِ نام در دفترچه/فهرستِ کشف
         // PeerId is stored as "ip:port", and startTime is kept. The close handler finds this
         // record by both values, so they must match what is logged here.
-        LogConnection(new Models.ConnectionRecord { PeerId = ip + ":" + port, PeerName = string.IsNullOrEmpty(peerName) ? ip : peerName, Direction = "Outgoing", StartedAt = startTime, ConnectionType = "Direct" });
+        LogConnection(new ConnectionRecord { PeerId = ip + ":" + port, PeerName = string.IsNullOrEmpty(peerName) ? ip : peerName, Direction = "Outgoing", StartedAt = startTime, ConnectionType = "Direct" });
         // پنهان کردن اوورلی و باز کردن پنجره
         HideConnectOverlay();
         CommitSavedPassword(ip);
@@ -355,8 +354,7 @@ public partial class MainWindow : Window
                 rec.Direction, "", new Dictionary<string, string> { ["connectionType"] = rec.ConnectionType });
             RefreshReports();
 
-            const string tag = "HISTORY";
-            AppLog.Log(tag, $"ثبت شد: {rec.Direction} → {rec.PeerName ?? rec.PeerId} ({rec.PeerId})");
+            AppLog.Log("HISTORY", $"ثبت شد: {rec.Direction} → {rec.PeerName ?? rec.PeerId} ({rec.PeerId})");
         }
         catch (Exception ex)
         {
