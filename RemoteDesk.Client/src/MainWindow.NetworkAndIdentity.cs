@@ -2,44 +2,15 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Net.Sockets;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Microsoft.Win32;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
-using WpfColor = System.Windows.Media.Color;
 using WpfMessageBox = System.Windows.MessageBox;
-using WinFormsKeys = System.Windows.Forms.Keys;
-using WpfKey = System.Windows.Input.Key;
-using WpfKeyInterop = System.Windows.Input.KeyInterop;
-using WpfButton = System.Windows.Controls.Button;
-using LogStore = RemoteDesk.Client.Services.AppLog;
-using WpfComboBox = System.Windows.Controls.ComboBox;
-using WpfControl = System.Windows.Controls.Control;
-using WpfGrid = System.Windows.Controls.Grid;
-using WpfImage = System.Windows.Controls.Image;
-using WpfMouseEventArgs = System.Windows.Input.MouseEventArgs;
-using WpfMouseButton = System.Windows.Input.MouseButton;
-using WpfMouseButtonState = System.Windows.Input.MouseButtonState;
-using WpfProgressBar = System.Windows.Controls.ProgressBar;
 using WpfApplication = System.Windows.Application;
-using WpfBorder = System.Windows.Controls.Border;
-using WpfCheckBox = System.Windows.Controls.CheckBox;
-using WpfTextBox = System.Windows.Controls.TextBox;
-using WpfResizeMode = System.Windows.ResizeMode;
-using WpfDataFormats = System.Windows.DataFormats;
-using WpfDataObject = System.Windows.DataObject;
-using WpfDragDrop = System.Windows.DragDrop;
-using WpfFileOperationDragEventArgs = System.Windows.DragEventArgs;
-using WpfDragDropEffects = System.Windows.DragDropEffects;
-using WpfTextBlock = System.Windows.Controls.TextBlock;
-using WpfWindow = System.Windows.Window;
-using PropertyMetadata = System.Windows.PropertyMetadata;
 using Clipboard = System.Windows.Clipboard;
 namespace RemoteDesk.Client
 {
@@ -103,7 +74,7 @@ namespace RemoteDesk.Client
             catch { }
             try { await client.UpdateLocalEndpointsAsync(all); }
             catch { }
-            LogStore.Log("NET", "IP ِ محلی به سرور گزارش شد: " + primary + (all.Count > 1 ? " (همه: " + string.Join("، ", all) + ")" : ""));
+            AppLog.Log("NET", "IP ِ محلی به سرور گزارش شد: " + primary + (all.Count > 1 ? " (همه: " + string.Join("، ", all) + ")" : ""));
         }
 
         private static async Task<string?> FirstTcpReachableAsync(IReadOnlyList<string> ips, int port, int timeoutMs)
@@ -170,7 +141,7 @@ namespace RemoteDesk.Client
         {
             NetRouteText.Text = "در حالِ آزمایشِ مسیر ...";
             try { await NetworkRoute.EvaluateAsync("آزمایشِ دستی"); }
-            catch (Exception ex) { LogStore.Log("NET", "آزمایشِ مسیر ناموفق بود: " + ex.Message); }
+            catch (Exception ex) { AppLog.Log("NET", "آزمایشِ مسیر ناموفق بود: " + ex.Message); }
             UpdateNetRouteText();
         }
 
@@ -290,7 +261,7 @@ namespace RemoteDesk.Client
             }
             UnattendedPwBox.Clear();
             UnattendedPwConfirmBox.Clear();
-            LogStore.Log("SECURITY", "رمزِ بدونِ حضور (سطحِ ماشین) ذخیره شد.");
+            AppLog.Log("SECURITY", "رمزِ بدونِ حضور (سطحِ ماشین) ذخیره شد.");
             RefreshUnattendedUi();
         }
 
@@ -307,7 +278,7 @@ namespace RemoteDesk.Client
                 UnattendedErrorText.Visibility = Visibility.Visible;
                 return;
             }
-            LogStore.Log("SECURITY", "رمزِ بدونِ حضور حذف شد.");
+            AppLog.Log("SECURITY", "رمزِ بدونِ حضور حذف شد.");
             RefreshUnattendedUi();
         }
 
@@ -358,9 +329,9 @@ namespace RemoteDesk.Client
                 // "runas" asks for elevation. If it is declined, Process.Start throws, and the catch below logs
                 // it.
                 Process.Start(new ProcessStartInfo { FileName = uninstaller, Arguments = "/SILENT /NORESTART", UseShellExecute = true, Verb = "runas" });
-                LogStore.Log("APP", $"حذفِ نسخه‌ی قدیمیِ {version} شروع شد ({uninstaller}).");
+                AppLog.Log("APP", $"حذفِ نسخه‌ی قدیمیِ {version} شروع شد ({uninstaller}).");
             }
-            catch (Exception ex) { LogStore.Log("APP", "حذفِ نسخه‌ی قدیمی انجام نشد: " + ex.Message); }
+            catch (Exception ex) { AppLog.Log("APP", "حذفِ نسخه‌ی قدیمی انجام نشد: " + ex.Message); }
         }
 
         /// <summary>
@@ -390,11 +361,11 @@ namespace RemoteDesk.Client
                         // If the save fails, the method returns before _book is touched, so the account ID stays in use.
                         if (!MachineIdentity.Save(userId!, userSecret!)) return; // ذخیره ناموفق ⇒ شناسه را دست‌نخورده رها کن
                         machine = (userId!, userSecret!);
-                        LogStore.Log("ID", "شناسه‌ی " + userId + " شناسه‌ی این کامپیوتر شد (نصبِ سراسری؛ برای همه‌ی کاربرانِ این کامپیوتر).");
+                        AppLog.Log("ID", "شناسه‌ی " + userId + " شناسه‌ی این کامپیوتر شد (نصبِ سراسری؛ برای همه‌ی کاربرانِ این کامپیوتر).");
                     }
                     else
                     {
-                        LogStore.Log("ID", string.IsNullOrEmpty(userId)
+                        AppLog.Log("ID", string.IsNullOrEmpty(userId)
                             ? "این کامپیوتر هنوز شناسه ندارد — از سرور گرفته و برای کلِ کامپیوتر ذخیره می‌شود."
                             : "شناسه‌ی " + userId + " روی کامپیوترِ دیگری صادر شده (پروفایلِ رومینگ) — این کامپیوتر شناسه‌ی خودش را می‌گیرد.");
                     }
@@ -407,11 +378,11 @@ namespace RemoteDesk.Client
                 _book.Data.MyId = machine?.Item1;
                 _book.Data.MySecret = machine?.Item2;
                 MachineIdentity.Activate();
-                LogStore.Log("ID", machine == null
+                AppLog.Log("ID", machine == null
                     ? "شناسه‌ی ماشین فعال شد (در انتظارِ صدور)."
                     : "شناسه‌ی ماشین فعال است: " + machine.Value.Item1);
             }
-            catch (Exception ex) { LogStore.Log("ID", "شناسه‌ی ماشین اعمال نشد — ادامه با شناسه‌ی کاربر: " + ex.Message); }
+            catch (Exception ex) { AppLog.Log("ID", "شناسه‌ی ماشین اعمال نشد — ادامه با شناسه‌ی کاربر: " + ex.Message); }
         }
 
         /// <summary>
@@ -443,7 +414,7 @@ namespace RemoteDesk.Client
                 var op = Dispatcher.InvokeAsync(() => ConfirmUnencryptedConnection(reason));
                 // Other threads block for at most 60 seconds. A timeout or any exception counts as "no".
                 if (op.Task.Wait(TimeSpan.FromSeconds(60))) return op.Task.Result;
-                LogStore.Log("SECURITY", "پرسشِ «ادامه بدونِ رمزنگاری» تا ۶۰ ثانیه پاسخ نگرفت ⇒ رد شد.");
+                AppLog.Log("SECURITY", "پرسشِ «ادامه بدونِ رمزنگاری» تا ۶۰ ثانیه پاسخ نگرفت ⇒ رد شد.");
                 return false;
             }
             catch { return false; }
@@ -460,13 +431,13 @@ namespace RemoteDesk.Client
                     + FormatId(_book.Data.MyId ?? "") + "\nاز این پس همین شناسه ثابت می‌ماند.",
                     "شناسه‌ی اختصاصی", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            catch (Exception ex) { LogStore.Log("ID", "گرفتنِ شناسه‌ی اختصاصی ناموفق بود: " + ex.Message); }
+            catch (Exception ex) { AppLog.Log("ID", "گرفتنِ شناسه‌ی اختصاصی ناموفق بود: " + ex.Message); }
         }
 
         private async Task ResetIdentityAndReconnectAsync(string why)
         {
             var oldId = _book.Data.MyId;
-            LogStore.Log("ID", $"این سیستم به‌جای شناسه‌ی تکراریِ {oldId} شناسه‌ی جدید می‌گیرد ({why}).");
+            AppLog.Log("ID", $"این سیستم به‌جای شناسه‌ی تکراریِ {oldId} شناسه‌ی جدید می‌گیرد ({why}).");
             // The ID and secret are cleared before reconnecting so the server issues a fresh pair.
             _book.Data.MyId = null;
             _book.Data.MySecret = null;
@@ -490,7 +461,7 @@ namespace RemoteDesk.Client
             // When the machine settings are incomplete, the existing ID and server URL stay, but the overrides
             // below are still applied.
             if (identity == null || string.IsNullOrWhiteSpace(serverUrl))
-                LogStore.Log("HOST", "⚠ حالتِ سرور: شناسه یا آدرسِ سرور در تنظیماتِ ماشین نیست — مدیر باید حالتِ سرور را دوباره روشن کند.");
+                AppLog.Log("HOST", "⚠ حالتِ سرور: شناسه یا آدرسِ سرور در تنظیماتِ ماشین نیست — مدیر باید حالتِ سرور را دوباره روشن کند.");
             else
             {
                 _book.Data.MyId = identity.Value.Item1;
@@ -501,7 +472,7 @@ namespace RemoteDesk.Client
             _book.Data.Access.InteractiveApproval = false; // پنجره‌ی محلی وجود ندارد
             _book.Data.Access.FixedPasswordEnabled = false; // در حالِ سرور فقط رمزِ بدونِ حضور
             _book.Data.MyDisplayName = Environment.MachineName + " (سرور)";
-            LogStore.Log("HOST", "میزبانِ سرویس با شناسه‌ی ماشین " + _book.Data.MyId + " آماده است (فقط رمزِ بدونِ حضور).");
+            AppLog.Log("HOST", "میزبانِ سرویس با شناسه‌ی ماشین " + _book.Data.MyId + " آماده است (فقط رمزِ بدونِ حضور).");
         }
 
         private void OnSaveSecurity(object sender, RoutedEventArgs e)
@@ -558,7 +529,7 @@ namespace RemoteDesk.Client
             }
             _book.Data.AllowInsecureCompat = insecureCompat;
             SecureChannel.AllowInsecureCompat = insecureCompat; // اعمالِ فوری روی اتصال‌های آینده
-            if (insecureCompat) LogStore.Log("SECURITY", "⚠ «حالتِ سازگاریِ ناامن» توسطِ کاربر روشن شد.");
+            if (insecureCompat) AppLog.Log("SECURITY", "⚠ «حالتِ سازگاریِ ناامن» توسطِ کاربر روشن شد.");
 
             _book.Data.Access.FixedPasswordEnabled = enableFixed;
             // The password is stored even while the fixed password is disabled.
