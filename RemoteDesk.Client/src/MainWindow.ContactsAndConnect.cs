@@ -1,11 +1,6 @@
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
-using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Shared;
 using RemoteDesk.Shared.Gateway;

@@ -1,19 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
-using RemoteDesk.Shared;
 using RemoteDesk.Shared.Session;
 
 namespace RemoteDesk.Client

@@ -4,11 +4,6 @@ using RemoteDesk.Client.Session;
 using RemoteDesk.Shared;
 using RemoteDesk.Shared.Session;
 using System.Windows;
-using Bitmap = System.Drawing.Bitmap;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Collections.Concurrent;
-using Screen = System.Windows.Forms.Screen;
 
 namespace RemoteDesk.Client;
 

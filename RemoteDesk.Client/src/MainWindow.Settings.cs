@@ -1,23 +1,17 @@
 using System;
-using System.Net.NetworkInformation;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using Microsoft.Win32;
-using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
 using RemoteDesk.Shared.Gateway;
 using System.Windows.Input;
 using System.Threading.Tasks;
-using System.Net.Sockets;
-using System.Net.WebSockets;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Linq;
-using System.Security.Principal;
-using System.Text.Json;
 
 namespace RemoteDesk.Client
 {
