@@ -72,7 +72,7 @@ public partial class MainWindow : Window
     private void ShowFeedbackWindow(int kind = 0, Action? afterSent = null)
     {
         // An empty string is passed when this device has no ID yet.
-        var win = new Session.FeedbackWindow(
+        var win = new FeedbackWindow(
             _book.Data.ServerUrl,
             _book.Data.AccountAccessToken,
             _book.Data.MyId ?? "",
@@ -100,7 +100,7 @@ public partial class MainWindow : Window
         // The variable is declared before the window exists so the "new message" callback can
         // reach this window and call MarkDirty after a message is sent from it.
         MyFeedbackWindow? win = null;
-        win = new Session.MyFeedbackWindow(
+        win = new MyFeedbackWindow(
             _book.Data.ServerUrl,
             _book.Data.AccountAccessToken,
             () => _book.Data.FeedbackCodes.ToList(),
@@ -168,7 +168,7 @@ public partial class MainWindow : Window
                 MessageBoxOptions.RtlReading | MessageBoxOptions.RightAlign);
             return;
         }
-        var win = new Session.AccountSecurityWindow(_book.Data.ServerUrl, token) { Owner = this };
+        var win = new AccountSecurityWindow(_book.Data.ServerUrl, token) { Owner = this };
         win.ShowDialog();
         // This is checked after the dialog closes. An expired session signs the user out locally.
         if (win.SessionExpired) LogoutAccount();
@@ -220,7 +220,7 @@ public partial class MainWindow : Window
             {
                 try
                 {
-                    var authCli = new Services.UserAuthClient(_book.Data.ServerUrl);
+                    var authCli = new UserAuthClient(_book.Data.ServerUrl);
                     // The device is unlinked while the old token is still valid, before the server
                     // session is closed. Logout is still attempted when there is no ID or secret.
                     if (!string.IsNullOrEmpty(myId) && !string.IsNullOrEmpty(mySecret))

@@ -205,7 +205,7 @@ public partial class MainWindow : Window
                 {
                     // The gateway reported it already cleared the user — the admin's
                     // approval then happens right at this connect request.
-                    gatewayApproval = list.Status == RemoteDesk.Shared.Gateway.GatewayAccessStatus.ApprovalOnConnect;
+                    gatewayApproval = list.Status == GatewayAccessStatus.ApprovalOnConnect;
 
                     // Without an extension the user must choose one of the gateway's clients. With
                     // one, the target ID is kept as typed.
@@ -480,7 +480,7 @@ public partial class MainWindow : Window
     private void RefreshPeerCards()
     {
         // Posted to the dispatcher so it can be called from threads other than the UI thread.
-        Dispatcher.BeginInvoke(new System.Action(() =>
+        Dispatcher.BeginInvoke(new Action(() =>
         {
             GroupsList.Items.Refresh();
             DiscoveredList.Items.Refresh();

@@ -163,7 +163,7 @@ namespace RemoteDesk.Client
                         _udpHostSessions.Remove(s.Id);
                         var row = _connected.FirstOrDefault(x => x.SessionId == s.Id);
                         if (row != null) _connected.Remove(row);
-                        NoConnectedText.Visibility = _connected.Count == 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                        NoConnectedText.Visibility = _connected.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                         // The access password rotates whenever an incoming session ends, so the
                         // same password cannot be reused for a second session.
                         RotateAccessPassword();
@@ -189,7 +189,7 @@ namespace RemoteDesk.Client
                         _connected.Add(session.Info);
                         UpdateLoopGuard();
                         ClearPendingFor(hello.ViewerName);             // drop any matching pending row
-                        NoConnectedText.Visibility = System.Windows.Visibility.Collapsed;
+                        NoConnectedText.Visibility = Visibility.Collapsed;
                         BringSelfToFront(); // the viewer is actively connecting — show PeldeNor on top
                     });
                     // Start runs last, after every handler is attached and the session is
@@ -310,7 +310,7 @@ namespace RemoteDesk.Client
                 // together. Otherwise the badge would not update.
                 set { if (_isOnline == value) return; _isOnline = value; OnPropertyChanged(nameof(IsOnline)); OnPropertyChanged(nameof(OnlineBadgeVisibility)); }
             }
-            public System.Windows.Visibility OnlineBadgeVisibility => _isOnline ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            public Visibility OnlineBadgeVisibility => _isOnline ? Visibility.Visible : Visibility.Collapsed;
             public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
             private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
         }

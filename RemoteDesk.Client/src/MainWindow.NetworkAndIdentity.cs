@@ -58,7 +58,7 @@ namespace RemoteDesk.Client
             return sb.ToString();
         }
 
-        private async Task ReportLocalAddressesAsync(RemoteDesk.Client.Services.RendezvousClient client, bool force)
+        private async Task ReportLocalAddressesAsync(RendezvousClient client, bool force)
         {
             var primary = NetworkInfo.GetLocalIPv4();
             var all = NetworkInfo.GetAllLocalIPv4().Select(a => a.Ip.ToString()).ToList();

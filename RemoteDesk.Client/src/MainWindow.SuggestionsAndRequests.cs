@@ -270,7 +270,7 @@ public partial class MainWindow
     private void OnAddSubGroup(object sender, RoutedEventArgs e)
     {
         if (MenuTarget<GroupVm>(sender) is not { } parent || parent.Id == null) return;
-        var name = Services.InputDialog.Show(this, "افزودن زیرگروه",
+        var name = InputDialog.Show(this, "افزودن زیرگروه",
             $"نام زیرگروه (زیرِ «{parent.Name}»):", "");
         if (string.IsNullOrWhiteSpace(name)) return;
 
