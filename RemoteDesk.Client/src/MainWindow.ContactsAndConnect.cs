@@ -185,7 +185,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(targetId)) return;
         if (_client == null || !_client.IsConnected) { MessageBox.Show("ابتدا به سرور متصل شوید."); return; }
 
-        // ── Gateway flow (docs/implementation-plan.md §3.3) ──
+        // ── Gateway flow ──
         var gatewayApproval = false;
         // A client that is itself a gateway skips the gateway access flow and connects directly.
         if (!_client.IsGateway)
@@ -279,7 +279,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // Persisted remembered access password for a target ID (plan §2.2.6),
+    // Persisted remembered access password for a target ID,
     // encrypted with DPAPI. The device keeps it (machine-bound, per device) so
     // the viewer connects without asking.
     /// Saves the "remember" password for the CURRENT target once the viewer proved
@@ -487,7 +487,7 @@ public partial class MainWindow : Window
         }));
     }
 
-    // ── Search / filter (plan §3.2): matches ID, name, and gateway (group name).
+    // ── Search / filter: matches ID, name, and gateway (group name).
     private void OnSearchTextChanged(object sender, TextChangedEventArgs e)
     {
         // The query is trimmed and lower-cased once, and the filters compare lower-cased fields
