@@ -199,9 +199,9 @@ public partial class MainWindow : Window
             else if (targetId.All(char.IsAsciiDigit)) gatewayId = targetId;
             if (gatewayId != null)
             {
-                var (outc, list) = await Session.GatewayAccessFlow.RunAsync(this, _client, gatewayId, gwExt);
-                if (outc == Session.GatewayAccessFlow.Outcome.Stop) return;
-                if (outc == Session.GatewayAccessFlow.Outcome.Proceed && list != null)
+                var (outcome, list) = await Session.GatewayAccessFlow.RunAsync(this, _client, gatewayId, gwExt);
+                if (outcome == Session.GatewayAccessFlow.Outcome.Stop) return;
+                if (outcome == Session.GatewayAccessFlow.Outcome.Proceed && list != null)
                 {
                     // The gateway reported it already cleared the user — the admin's
                     // approval then happens right at this connect request.
@@ -220,11 +220,11 @@ public partial class MainWindow : Window
                                 ? $"در «{list.GatewayName}» سیستمی در دسترسِ شما نیست." : list.Message);
                             return;
                         }
-                        var idx = Session.GatewayClientPicker.Pick(this, targetId, list);
-                        if (idx == null) return;           // user cancelled the picker
+                        var pickedId = Session.GatewayClientPicker.Pick(this, targetId, list);
+                        if (pickedId == null) return;      // user cancelled the picker
                         // From here on the chosen client's ID is used for the lookup, the password
                         // prompt and the request.
-                        targetId = idx;                    // the resolved PeldeNor ID
+                        targetId = pickedId;               // the resolved PeldeNor ID
                     }
                 }
             }
@@ -466,9 +466,9 @@ public partial class MainWindow : Window
     private void OnConnectCancel(object sender, RoutedEventArgs e)
     {
         // Captured before HideConnectOverlay clears it.
-        var wasOpen = _pendingConnectTarget;
-        if (!string.IsNullOrEmpty(wasOpen))
-            _ = _client?.CancelConnectionAsync(wasOpen);   // tell the target: withdraw the request, drop any relay viewing
+        var targetId = _pendingConnectTarget;
+        if (!string.IsNullOrEmpty(targetId))
+            _ = _client?.CancelConnectionAsync(targetId);   // tell the target: withdraw the request, drop any relay viewing
         _connectCancelled = true;
         _connectGen++;
         _viewerApproved.Clear();
