@@ -110,11 +110,11 @@ namespace RemoteDesk.Client
                 {
                     AppLog.Log("FLOW", $"میزبان: منتظر Hello از بیننده ({(isRelay ? "رله" : "UDP")}) ...");
 
-                    var (hmsg, hpayload) = channel.Read(CancellationToken.None);
+                    var (type, payload) = channel.Read(CancellationToken.None);
                     // The first message must be Hello. Anything else closes the channel without a
                     // reply.
-                    if (hmsg != SessionMessageType.Hello) { channel.Dispose(); return; }
-                    var hello = HelloPayload.Decode(hpayload);
+                    if (type != SessionMessageType.Hello) { channel.Dispose(); return; }
+                    var hello = HelloPayload.Decode(payload);
 
                     // Accept either a connection token or the current access password.
                     var ok = (!string.IsNullOrEmpty(hello.Token) && _listener.ValidateToken(hello.Token))
