@@ -302,8 +302,7 @@ public partial class MainWindow
     /// <summary>بررسیِ درخواستِ اتصالِ ورودی: مسدود، رمزِ معتبر، رمزِ نادرست یا تأییدِ دستی.</summary>
     private void HandleIncomingRequest(RendezvousClient client, ConnectionRequest req)
     {
-        const string p = "FLOW";
-        AppLog.Log(p, $"میزبان: درخواستِ اتصال از {req.FromDisplayName} رسید (رمز: {(string.IsNullOrEmpty(req.PasswordHash) ? "خالی" : "دارد")}).");
+        AppLog.Log("FLOW", $"میزبان: درخواستِ اتصال از {req.FromDisplayName} رسید (رمز: {(string.IsNullOrEmpty(req.PasswordHash) ? "خالی" : "دارد")}).");
         // Without a security object every request is refused.
         if (_security == null) { client.RespondToConnectionAsync(req.FromConnectionId, false); return; }
 
