@@ -404,11 +404,11 @@ public partial class MainWindow : Window
     {
         var token = _book.Data.AccountAccessToken;
         var id = _book.Data.MyId;
-        var key = _book.Data.MySecret;
-        if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(id) || string.IsNullOrEmpty(key)) return;
+        var secret = _book.Data.MySecret;
+        if (string.IsNullOrEmpty(token) || string.IsNullOrEmpty(id) || string.IsNullOrEmpty(secret)) return;
         var cli = new UserAuthClient(_book.Data.ServerUrl);
         // true links the device. LogoutAccount passes false to unlink it.
-        var ok = await cli.LinkDeviceAsync(token, id, key, true);
+        var ok = await cli.LinkDeviceAsync(token, id, secret, true);
         if (ok) AppLog.Log("AUTH", $"شناسه‌ی {id} به حسابِ کاربری متصل شد.");
     }
 
