@@ -19,10 +19,10 @@ namespace RemoteDesk.Client
     {
         private void OnDisplayNameChanged(object sender, RoutedEventArgs e)
         {
-            var v = DisplayNameBox.Text.Trim();
+            var name = DisplayNameBox.Text.Trim();
             // An empty name or an unchanged name causes no save and no announcement.
-            if (string.IsNullOrWhiteSpace(v) || v == _book.Data.MyDisplayName) return;
-            _book.Data.MyDisplayName = v;
+            if (string.IsNullOrWhiteSpace(name) || name == _book.Data.MyDisplayName) return;
+            _book.Data.MyDisplayName = name;
             _book.Save();
             // همین الان به سرور هم اعلام می‌شود تا پنل بلافاصله نام تازه را ببیند.
             if (!string.IsNullOrEmpty(CurrentMyId))
@@ -30,14 +30,14 @@ namespace RemoteDesk.Client
                 // A failed announcement does not undo the local save above.
                 try
                 {
-                    _discovery.SetIdentity(CurrentMyId, v);
+                    _discovery.SetIdentity(CurrentMyId, name);
                 }
                 catch
                 {
                 }
             }
 
-            SetStatus($"نام نمایشی ذخیره شد: {v}", _client?.IsConnected == true);
+            SetStatus($"نام نمایشی ذخیره شد: {name}", _client?.IsConnected == true);
         }
 
         private void OnConnectAny(object sender, RoutedEventArgs e) => ConnectTo(null);
