@@ -321,7 +321,7 @@ public partial class MainWindow
         var hasPassword = !string.IsNullOrEmpty(req.PasswordHash);
         var passwordOk = false;
         string? authSecret = null;
-        if ((PasswordHasher.TryParseProof(req.PasswordHash, out var nonce, out var proof)))
+        if (PasswordHasher.TryParseProof(req.PasswordHash, out var nonce, out var proof))
         {
             // ConsumeChallenge runs first, so a nonce counts once. If it was not issued,
             // VerifyProof is not run.
@@ -494,10 +494,9 @@ public partial class MainWindow
             AppLog.Log("SECURITY", "میزبان چالش نفرستاد (نسخه‌ی قدیمی) — رمز به روشِ قدیمی فرستاده شد.");
             return hash;
         }
-        var my = CurrentMyId;
         // The proof binds hash, nonce, our ID and the target ID. The host checks it with its own
         // ID as the target.
-        return PasswordHasher.FormatProof(nonce, PasswordHasher.ComputeProof(hash, nonce, my, key));
+        return PasswordHasher.FormatProof(nonce, PasswordHasher.ComputeProof(hash, nonce, CurrentMyId, key));
     }
 
     /// <summary>تغییرِ حالتِ تستِ «فقط رله» — ذخیره در تنظیمات و نمایشِ وضعیت.</summary>
