@@ -580,11 +580,10 @@ public partial class MainWindow
                 // Offline, but stamped less than 2 s ago: kept for now. A card found offline with
                 // no stamp first gets one, which gives it this grace.
                 if ((now - seenAt).TotalSeconds < 2.0) continue;
-                var n = _pending[i].ViewerName;
                 _pending.RemoveAt(i);
                 _pendingLastSeen.Remove(item.ConnectionId);
-                AppLog.Log("FLOW", $"کارتِ انتظارِ «{n}» پاک شد — درخواست‌کننده آفلاین شد.");
-                SetStatus($"درخواستِ «{n}» لغو شد.", _client?.IsConnected == true);
+                AppLog.Log("FLOW", $"کارتِ انتظارِ «{name}» پاک شد — درخواست‌کننده آفلاین شد.");
+                SetStatus($"درخواستِ «{name}» لغو شد.", _client?.IsConnected == true);
             }
             else
                 _pendingLastSeen[item.ConnectionId] = now;
