@@ -97,8 +97,8 @@ public partial class MainWindow : Window
         var c = MenuTarget<ContactVm>(sender); if (c == null) return;
         var name = InputDialog.Show(this, "ویرایش نام", "نام جدید:", c.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
-        var org = _book.Data.Contacts.FirstOrDefault(x => x.Id == c.Id);
-        if (org != null) org.Name = name;
+        var saved = _book.Data.Contacts.FirstOrDefault(x => x.Id == c.Id);
+        if (saved != null) saved.Name = name;
         // Drops the cached entry for this ID before rebuilding, so the rebuild does not reuse one
         // that still holds the old name.
         _contactVms.Remove(c.Id);
