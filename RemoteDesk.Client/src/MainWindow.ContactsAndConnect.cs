@@ -1,11 +1,6 @@
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Text.Json;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using System.Windows.Media;
-using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Shared;
 using RemoteDesk.Shared.Gateway;
@@ -102,8 +97,8 @@ public partial class MainWindow : Window
         var c = MenuTarget<ContactVm>(sender); if (c == null) return;
         var name = InputDialog.Show(this, "ویرایش نام", "نام جدید:", c.Name);
         if (string.IsNullOrWhiteSpace(name)) return;
-        var org = _book.Data.Contacts.FirstOrDefault(x => x.Id == c.Id);
-        if (org != null) org.Name = name;
+        var saved = _book.Data.Contacts.FirstOrDefault(x => x.Id == c.Id);
+        if (saved != null) saved.Name = name;
         // Drops the cached entry for this ID before rebuilding, so the rebuild does not reuse one
         // that still holds the old name.
         _contactVms.Remove(c.Id);
@@ -190,7 +185,7 @@ public partial class MainWindow : Window
         if (string.IsNullOrWhiteSpace(targetId)) return;
         if (_client == null || !_client.IsConnected) { MessageBox.Show("ابتدا به سرور متصل شوید."); return; }
 
-        // ── Gateway flow (docs/implementation-plan.md §3.3) ──
+        // ── Gateway flow ──
         var gatewayApproval = false;
         // A client that is itself a gateway skips the gateway access flow and connects directly.
         if (!_client.IsGateway)
@@ -204,13 +199,13 @@ public partial class MainWindow : Window
             else if (targetId.All(char.IsAsciiDigit)) gatewayId = targetId;
             if (gatewayId != null)
             {
-                var (outc, list) = await Session.GatewayAccessFlow.RunAsync(this, _client, gatewayId, gwExt);
-                if (outc == Session.GatewayAccessFlow.Outcome.Stop) return;
-                if (outc == Session.GatewayAccessFlow.Outcome.Proceed && list != null)
+                var (outcome, list) = await Session.GatewayAccessFlow.RunAsync(this, _client, gatewayId, gwExt);
+                if (outcome == Session.GatewayAccessFlow.Outcome.Stop) return;
+                if (outcome == Session.GatewayAccessFlow.Outcome.Proceed && list != null)
                 {
                     // The gateway reported it already cleared the user — the admin's
                     // approval then happens right at this connect request.
-                    gatewayApproval = list.Status == RemoteDesk.Shared.Gateway.GatewayAccessStatus.ApprovalOnConnect;
+                    gatewayApproval = list.Status == GatewayAccessStatus.ApprovalOnConnect;
 
                     // Without an extension the user must choose one of the gateway's clients. With
                     // one, the target ID is kept as typed.
@@ -225,11 +220,11 @@ public partial class MainWindow : Window
                                 ? $"در «{list.GatewayName}» سیستمی در دسترسِ شما نیست." : list.Message);
                             return;
                         }
-                        var idx = Session.GatewayClientPicker.Pick(this, targetId, list);
-                        if (idx == null) return;           // user cancelled the picker
+                        var pickedId = Session.GatewayClientPicker.Pick(this, targetId, list);
+                        if (pickedId == null) return;      // user cancelled the picker
                         // From here on the chosen client's ID is used for the lookup, the password
                         // prompt and the request.
-                        targetId = idx;                    // the resolved PeldeNor ID
+                        targetId = pickedId;               // the resolved PeldeNor ID
                     }
                 }
             }
@@ -284,7 +279,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // Persisted remembered access password for a target ID (plan §2.2.6),
+    // Persisted remembered access password for a target ID,
     // encrypted with DPAPI. The device keeps it (machine-bound, per device) so
     // the viewer connects without asking.
     /// Saves the "remember" password for the CURRENT target once the viewer proved
@@ -471,9 +466,9 @@ public partial class MainWindow : Window
     private void OnConnectCancel(object sender, RoutedEventArgs e)
     {
         // Captured before HideConnectOverlay clears it.
-        var wasOpen = _pendingConnectTarget;
-        if (!string.IsNullOrEmpty(wasOpen))
-            _ = _client?.CancelConnectionAsync(wasOpen);   // tell the target: withdraw the request, drop any relay viewing
+        var targetId = _pendingConnectTarget;
+        if (!string.IsNullOrEmpty(targetId))
+            _ = _client?.CancelConnectionAsync(targetId);   // tell the target: withdraw the request, drop any relay viewing
         _connectCancelled = true;
         _connectGen++;
         _viewerApproved.Clear();
@@ -485,14 +480,14 @@ public partial class MainWindow : Window
     private void RefreshPeerCards()
     {
         // Posted to the dispatcher so it can be called from threads other than the UI thread.
-        Dispatcher.BeginInvoke(new System.Action(() =>
+        Dispatcher.BeginInvoke(new Action(() =>
         {
             GroupsList.Items.Refresh();
             DiscoveredList.Items.Refresh();
         }));
     }
 
-    // ── Search / filter (plan §3.2): matches ID, name, and gateway (group name).
+    // ── Search / filter: matches ID, name, and gateway (group name).
     private void OnSearchTextChanged(object sender, TextChangedEventArgs e)
     {
         // The query is trimmed and lower-cased once, and the filters compare lower-cased fields

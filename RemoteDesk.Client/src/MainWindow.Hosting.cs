@@ -1,19 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Linq;
-using System.Net;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Controls;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
-using RemoteDesk.Shared;
 using RemoteDesk.Shared.Session;
 
 namespace RemoteDesk.Client
@@ -117,11 +110,11 @@ namespace RemoteDesk.Client
                 {
                     AppLog.Log("FLOW", $"میزبان: منتظر Hello از بیننده ({(isRelay ? "رله" : "UDP")}) ...");
 
-                    var (hmsg, hpayload) = channel.Read(CancellationToken.None);
+                    var (type, payload) = channel.Read(CancellationToken.None);
                     // The first message must be Hello. Anything else closes the channel without a
                     // reply.
-                    if (hmsg != SessionMessageType.Hello) { channel.Dispose(); return; }
-                    var hello = HelloPayload.Decode(hpayload);
+                    if (type != SessionMessageType.Hello) { channel.Dispose(); return; }
+                    var hello = HelloPayload.Decode(payload);
 
                     // Accept either a connection token or the current access password.
                     var ok = (!string.IsNullOrEmpty(hello.Token) && _listener.ValidateToken(hello.Token))
@@ -170,7 +163,7 @@ namespace RemoteDesk.Client
                         _udpHostSessions.Remove(s.Id);
                         var row = _connected.FirstOrDefault(x => x.SessionId == s.Id);
                         if (row != null) _connected.Remove(row);
-                        NoConnectedText.Visibility = _connected.Count == 0 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                        NoConnectedText.Visibility = _connected.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
                         // The access password rotates whenever an incoming session ends, so the
                         // same password cannot be reused for a second session.
                         RotateAccessPassword();
@@ -196,7 +189,7 @@ namespace RemoteDesk.Client
                         _connected.Add(session.Info);
                         UpdateLoopGuard();
                         ClearPendingFor(hello.ViewerName);             // drop any matching pending row
-                        NoConnectedText.Visibility = System.Windows.Visibility.Collapsed;
+                        NoConnectedText.Visibility = Visibility.Collapsed;
                         BringSelfToFront(); // the viewer is actively connecting — show PeldeNor on top
                     });
                     // Start runs last, after every handler is attached and the session is
@@ -317,7 +310,7 @@ namespace RemoteDesk.Client
                 // together. Otherwise the badge would not update.
                 set { if (_isOnline == value) return; _isOnline = value; OnPropertyChanged(nameof(IsOnline)); OnPropertyChanged(nameof(OnlineBadgeVisibility)); }
             }
-            public System.Windows.Visibility OnlineBadgeVisibility => _isOnline ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            public Visibility OnlineBadgeVisibility => _isOnline ? Visibility.Visible : Visibility.Collapsed;
             public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
             private void OnPropertyChanged(string name) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
         }

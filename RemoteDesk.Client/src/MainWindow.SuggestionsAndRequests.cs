@@ -1,16 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Threading;
 using Microsoft.AspNetCore.SignalR;
 using RemoteDesk.Client.Models;
 using RemoteDesk.Client.Services;
@@ -275,7 +270,7 @@ public partial class MainWindow
     private void OnAddSubGroup(object sender, RoutedEventArgs e)
     {
         if (MenuTarget<GroupVm>(sender) is not { } parent || parent.Id == null) return;
-        var name = Services.InputDialog.Show(this, "افزودن زیرگروه",
+        var name = InputDialog.Show(this, "افزودن زیرگروه",
             $"نام زیرگروه (زیرِ «{parent.Name}»):", "");
         if (string.IsNullOrWhiteSpace(name)) return;
 
@@ -307,8 +302,7 @@ public partial class MainWindow
     /// <summary>بررسیِ درخواستِ اتصالِ ورودی: مسدود، رمزِ معتبر، رمزِ نادرست یا تأییدِ دستی.</summary>
     private void HandleIncomingRequest(RendezvousClient client, ConnectionRequest req)
     {
-        const string p = "FLOW";
-        AppLog.Log(p, $"میزبان: درخواستِ اتصال از {req.FromDisplayName} رسید (رمز: {(string.IsNullOrEmpty(req.PasswordHash) ? "خالی" : "دارد")}).");
+        AppLog.Log("FLOW", $"میزبان: درخواستِ اتصال از {req.FromDisplayName} رسید (رمز: {(string.IsNullOrEmpty(req.PasswordHash) ? "خالی" : "دارد")}).");
         // Without a security object every request is refused.
         if (_security == null) { client.RespondToConnectionAsync(req.FromConnectionId, false); return; }
 
@@ -327,7 +321,7 @@ public partial class MainWindow
         var hasPassword = !string.IsNullOrEmpty(req.PasswordHash);
         var passwordOk = false;
         string? authSecret = null;
-        if ((PasswordHasher.TryParseProof(req.PasswordHash, out var nonce, out var proof)))
+        if (PasswordHasher.TryParseProof(req.PasswordHash, out var nonce, out var proof))
         {
             // ConsumeChallenge runs first, so a nonce counts once. If it was not issued,
             // VerifyProof is not run.
@@ -500,10 +494,9 @@ public partial class MainWindow
             AppLog.Log("SECURITY", "میزبان چالش نفرستاد (نسخه‌ی قدیمی) — رمز به روشِ قدیمی فرستاده شد.");
             return hash;
         }
-        var my = CurrentMyId;
         // The proof binds hash, nonce, our ID and the target ID. The host checks it with its own
         // ID as the target.
-        return PasswordHasher.FormatProof(nonce, PasswordHasher.ComputeProof(hash, nonce, my, key));
+        return PasswordHasher.FormatProof(nonce, PasswordHasher.ComputeProof(hash, nonce, CurrentMyId, key));
     }
 
     /// <summary>تغییرِ حالتِ تستِ «فقط رله» — ذخیره در تنظیمات و نمایشِ وضعیت.</summary>
@@ -587,11 +580,10 @@ public partial class MainWindow
                 // Offline, but stamped less than 2 s ago: kept for now. A card found offline with
                 // no stamp first gets one, which gives it this grace.
                 if ((now - seenAt).TotalSeconds < 2.0) continue;
-                var n = _pending[i].ViewerName;
                 _pending.RemoveAt(i);
                 _pendingLastSeen.Remove(item.ConnectionId);
-                AppLog.Log("FLOW", $"کارتِ انتظارِ «{n}» پاک شد — درخواست‌کننده آفلاین شد.");
-                SetStatus($"درخواستِ «{n}» لغو شد.", _client?.IsConnected == true);
+                AppLog.Log("FLOW", $"کارتِ انتظارِ «{name}» پاک شد — درخواست‌کننده آفلاین شد.");
+                SetStatus($"درخواستِ «{name}» لغو شد.", _client?.IsConnected == true);
             }
             else
                 _pendingLastSeen[item.ConnectionId] = now;
