@@ -12,13 +12,6 @@ namespace RemoteDesk.Client.Session.Capture;
 /// </summary>
 public sealed class H264VideoEncoder : IVideoEncoder
 {
-    private const int MessageCommandDrain = 1;
-    private const int MessageNotifyBeginStreaming = 0x10000000;
-    private const int MessageNotifyEndStreaming = 0x10000001;
-    private const int MessageNotifyEndOfStream = 0x10000002;
-    private const int MessageNotifyStartOfStream = 0x10000003;
-    private const int NotAcceptingHr = MfConst.MF_E_NOTACCEPTING;
-
     private readonly object _gate = new();
     private int _width, _height;
     private int _quality = 60;
@@ -145,12 +138,12 @@ public sealed class H264VideoEncoder : IVideoEncoder
             var mft = _mft ?? throw new InvalidOperationException("انکودر در حینِ استفاده آزاد شده (رقابتِ Dispose با SendLoop).");
             int input2 = mft.ProcessInput(0, input, 0);
             // وقتی انکودر ورودی نمی\u200cپذیرد، پیش از تلاشِ دوباره خروجی تخلیه می\u200cشود.
-            if (input2 == NotAcceptingHr)
+            if (input2 == MfConst.MF_E_NOTACCEPTING)
             {
                 EncodedFrame? drained = null;
                 // At most 8 retries. Once one output has been drained, later retries only call
                 // ProcessInput again, so a second pending output waits for the next call.
-                for (int i = 0; i < 8 && input2 == NotAcceptingHr; i++)
+                for (int i = 0; i < 8 && input2 == MfConst.MF_E_NOTACCEPTING; i++)
                 {
                     drained ??= DrainOneOutput();
                     input2 = mft.ProcessInput(0, input, 0);
@@ -302,9 +295,9 @@ public sealed class H264VideoEncoder : IVideoEncoder
         if (_sequenceHeader == null)
             Log?.Invoke("[ENC] SPS/PPS جدا نبود (احتمالاً inline داخلِ IDR می\u200cآید).");
 
-        MfUtil.Check(_mft.ProcessMessage(MessageNotifyBeginStreaming, nint.Zero),
+        MfUtil.Check(_mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, nint.Zero),
             "BEGIN_STREAMING");
-        MfUtil.Check(_mft.ProcessMessage(MessageNotifyStartOfStream, nint.Zero),
+        MfUtil.Check(_mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_START_OF_STREAM, nint.Zero),
             "START_OF_STREAM");
         _streaming = true;
         // Sample timestamps restart at zero with every build, including keyframe rebuilds.
@@ -325,7 +318,7 @@ public sealed class H264VideoEncoder : IVideoEncoder
             type.SetGUID(ref jsk, ref jsv);
             var jbk = MfGuid.MF_MT_AVG_BITRATE; type.SetUINT32(ref jbk, _bitrate);
 
-            var jimk = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref jimk, 2); // پویشِ پیشرونده
+            var jimk = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref jimk, MfConst.MFVideoInterlace_Progressive); // پویشِ پیشرونده
             var jfsk = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref jfsk, MfUtil.Pack2UInt32(_width, _height));
             var jfrk = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref jfrk, MfUtil.Pack2UInt32(_buildFps, 1));
             var jpa = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref jpa, MfUtil.Pack2UInt32(1, 1));
@@ -335,7 +328,7 @@ public sealed class H264VideoEncoder : IVideoEncoder
             MfUtil.Check(_mft!.SetOutputType(0, type, 0), "SetOutputType");
 
             // Profile 66 is Baseline, which has no B-frames, matching BPictureCount = 0.
-            var jmp = MfGuid.MF_MT_MPEG2_PROFILE; type.SetUINT32(ref jmp, 66);
+            var jmp = MfGuid.MF_MT_MPEG2_PROFILE; type.SetUINT32(ref jmp, MfConst.eAVEncH264VProfile_Base);
 
             // بیشترین فاصلهٔ کلیدفریم: ۶۰ ثانیه، در بازهٔ ۶۰ تا ۱۸۰۰ فریم.
             int maxKeyFrameSpacing = Math.Clamp(_buildFps * 60, 60, 1800);
@@ -355,7 +348,7 @@ public sealed class H264VideoEncoder : IVideoEncoder
             var jsk2 = MfGuid.MF_MT_SUBTYPE; var jsv2 = MfGuid.MFVideoFormat_NV12;
             type.SetGUID(ref jmk2, ref jmv2);
             type.SetGUID(ref jsk2, ref jsv2);
-            var jimk2 = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref jimk2, 2);
+            var jimk2 = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref jimk2, MfConst.MFVideoInterlace_Progressive);
             var jfsk2 = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref jfsk2, MfUtil.Pack2UInt32(_width, _height));
             var jfrk2 = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref jfrk2, MfUtil.Pack2UInt32(_buildFps, 1));
             var jpa2 = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref jpa2, MfUtil.Pack2UInt32(1, 1));
@@ -372,7 +365,7 @@ public sealed class H264VideoEncoder : IVideoEncoder
         if (_codecApi == null) return;
         void Set(string name, Guid key, uint value)
         { if (!TrySetCodecUInt32(_codecApi, key, value)) Log?.Invoke($"[ENC] ⚠\uFE0F انکودر «{name}» را نپذیرفت — پیش\u200cفرضِ خودش اعمال می\u200cشود."); }
-        Set("RateControlMode", MfGuid.CODECAPI_AVEncCommonRateControlMode, 0);
+        Set("RateControlMode", MfGuid.CODECAPI_AVEncCommonRateControlMode, MfConst.eAVEncCommonRateControlMode_CBR);
         Set("MeanBitRate", MfGuid.CODECAPI_AVEncCommonMeanBitRate, (uint)_bitrate);
         Set("BPictureCount", MfGuid.CODECAPI_AVEncMPVDefaultBPictureCount, 0);
         // GOP = ده ثانیه
@@ -382,7 +375,8 @@ public sealed class H264VideoEncoder : IVideoEncoder
     private void PrepareOutputSample()
     {
         MfUtil.Check(_mft!.GetOutputStreamInfo(0, out var info), "GetOutputStreamInfo");
-        _mftProvidesSamples = (info.dwFlags & 0x300) != 0; // PROVIDES_SAMPLES | CAN_PROVIDE_SAMPLES
+        _mftProvidesSamples = (info.dwFlags & (MfConst.MFT_OUTPUT_STREAM_PROVIDES_SAMPLES
+                                               | MfConst.MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
         if (_mftProvidesSamples) return; // انکودر بعداً نمونه می\u200cدهد
 
         // At 1920×1080 this is 3,110,400 + 4,096 = 3,114,496 bytes, unless the MFT asks for more.
@@ -651,9 +645,9 @@ public sealed class H264VideoEncoder : IVideoEncoder
                 // The end-of-stream, drain, end-streaming order matches the stream lifecycle.
                 // Output still pending is discarded, and errors are swallowed so the COM objects
                 // below are still released.
-                _mft.ProcessMessage(MessageNotifyEndOfStream, nint.Zero);
-                _mft.ProcessMessage(MessageCommandDrain, nint.Zero);
-                _mft.ProcessMessage(MessageNotifyEndStreaming, nint.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_END_OF_STREAM, nint.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_COMMAND_DRAIN, nint.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_END_STREAMING, nint.Zero);
             }
         }
         catch { /* best-effort */ }
