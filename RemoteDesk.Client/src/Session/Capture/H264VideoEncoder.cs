@@ -136,24 +136,24 @@ public sealed class H264VideoEncoder : IVideoEncoder
         {
             // A null MFT here means Dispose ran between configuration and encoding.
             var mft = _mft ?? throw new InvalidOperationException("انکودر در حینِ استفاده آزاد شده (رقابتِ Dispose با SendLoop).");
-            int input2 = mft.ProcessInput(0, input, 0);
+            int hr = mft.ProcessInput(0, input, 0);
             // وقتی انکودر ورودی نمی\u200cپذیرد، پیش از تلاشِ دوباره خروجی تخلیه می\u200cشود.
-            if (input2 == MfConst.MF_E_NOTACCEPTING)
+            if (hr == MfConst.MF_E_NOTACCEPTING)
             {
                 EncodedFrame? drained = null;
                 // At most 8 retries. Once one output has been drained, later retries only call
                 // ProcessInput again, so a second pending output waits for the next call.
-                for (int i = 0; i < 8 && input2 == MfConst.MF_E_NOTACCEPTING; i++)
+                for (int i = 0; i < 8 && hr == MfConst.MF_E_NOTACCEPTING; i++)
                 {
                     drained ??= DrainOneOutput();
-                    input2 = mft.ProcessInput(0, input, 0);
+                    hr = mft.ProcessInput(0, input, 0);
                 }
-                MfUtil.Check(input2, "ProcessInput(retry)");
+                MfUtil.Check(hr, "ProcessInput(retry)");
                 // Returning the drained frame here skips the timing totals and the final drain for
                 // this call.
                 if (drained != null) return drained;
             }
-            else MfUtil.Check(input2, "ProcessInput");
+            else MfUtil.Check(hr, "ProcessInput");
         }
         finally
         {
@@ -274,10 +274,10 @@ public sealed class H264VideoEncoder : IVideoEncoder
 
         if (_mft.GetAttributes(out var attrs) >= 0 && attrs != null)
         {
-            var lowLtncKey = MfGuid.MF_LOW_LATENCY;
+            var lowLatencyKey = MfGuid.MF_LOW_LATENCY;
             // Low latency is set only if the MFT exposes attributes; otherwise it is skipped
             // silently.
-            attrs.SetUINT32(ref lowLtncKey, 1);
+            attrs.SetUINT32(ref lowLatencyKey, 1);
             MfUtil.Release(attrs);
         }
 
@@ -312,27 +312,27 @@ public sealed class H264VideoEncoder : IVideoEncoder
         MfUtil.Check(MfApi.MFCreateMediaType(out var type), "MFCreateMediaType(out)");
         try
         {
-            var jmk = MfGuid.MF_MT_MAJOR_TYPE; var jmv = MfGuid.MFMediaType_Video;
-            var jsk = MfGuid.MF_MT_SUBTYPE; var jsv = MfGuid.MFVideoFormat_H264;
-            type.SetGUID(ref jmk, ref jmv);
-            type.SetGUID(ref jsk, ref jsv);
-            var jbk = MfGuid.MF_MT_AVG_BITRATE; type.SetUINT32(ref jbk, _bitrate);
+            var majorKey = MfGuid.MF_MT_MAJOR_TYPE; var majorVal = MfGuid.MFMediaType_Video;
+            var subKey = MfGuid.MF_MT_SUBTYPE; var subVal = MfGuid.MFVideoFormat_H264;
+            type.SetGUID(ref majorKey, ref majorVal);
+            type.SetGUID(ref subKey, ref subVal);
+            var bitrateKey = MfGuid.MF_MT_AVG_BITRATE; type.SetUINT32(ref bitrateKey, _bitrate);
 
-            var jimk = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref jimk, MfConst.MFVideoInterlace_Progressive); // پویشِ پیشرونده
-            var jfsk = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref jfsk, MfUtil.Pack2UInt32(_width, _height));
-            var jfrk = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref jfrk, MfUtil.Pack2UInt32(_buildFps, 1));
-            var jpa = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref jpa, MfUtil.Pack2UInt32(1, 1));
+            var interlaceKey = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref interlaceKey, MfConst.MFVideoInterlace_Progressive); // پویشِ پیشرونده
+            var sizeKey = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref sizeKey, MfUtil.Pack2UInt32(_width, _height));
+            var rateKey = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref rateKey, MfUtil.Pack2UInt32(_buildFps, 1));
+            var aspectKey = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref aspectKey, MfUtil.Pack2UInt32(1, 1));
 
             // The type is set once without profile and keyframe spacing and again with them, and
             // both calls must succeed.
             MfUtil.Check(_mft!.SetOutputType(0, type, 0), "SetOutputType");
 
             // Profile 66 is Baseline, which has no B-frames, matching BPictureCount = 0.
-            var jmp = MfGuid.MF_MT_MPEG2_PROFILE; type.SetUINT32(ref jmp, MfConst.eAVEncH264VProfile_Base);
+            var profileKey = MfGuid.MF_MT_MPEG2_PROFILE; type.SetUINT32(ref profileKey, MfConst.eAVEncH264VProfile_Base);
 
             // بیشترین فاصلهٔ کلیدفریم: ۶۰ ثانیه، در بازهٔ ۶۰ تا ۱۸۰۰ فریم.
             int maxKeyFrameSpacing = Math.Clamp(_buildFps * 60, 60, 1800);
-            var jks = MfGuid.MF_MT_MAX_KEYFRAME_SPACING; type.SetUINT32(ref jks, maxKeyFrameSpacing);
+            var spacingKey = MfGuid.MF_MT_MAX_KEYFRAME_SPACING; type.SetUINT32(ref spacingKey, maxKeyFrameSpacing);
             Log?.Invoke($"[ENC] فاصله\u200cی کی\u200cفریم روی {maxKeyFrameSpacing} فریم تنظیم شد (fps={_buildFps}).");
             MfUtil.Check(_mft!.SetOutputType(0, type, 0), "SetOutputType");
         }
@@ -344,16 +344,16 @@ public sealed class H264VideoEncoder : IVideoEncoder
         MfUtil.Check(MfApi.MFCreateMediaType(out var type), "MFCreateMediaType(in)");
         try
         {
-            var jmk2 = MfGuid.MF_MT_MAJOR_TYPE; var jmv2 = MfGuid.MFMediaType_Video;
-            var jsk2 = MfGuid.MF_MT_SUBTYPE; var jsv2 = MfGuid.MFVideoFormat_NV12;
-            type.SetGUID(ref jmk2, ref jmv2);
-            type.SetGUID(ref jsk2, ref jsv2);
-            var jimk2 = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref jimk2, MfConst.MFVideoInterlace_Progressive);
-            var jfsk2 = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref jfsk2, MfUtil.Pack2UInt32(_width, _height));
-            var jfrk2 = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref jfrk2, MfUtil.Pack2UInt32(_buildFps, 1));
-            var jpa2 = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref jpa2, MfUtil.Pack2UInt32(1, 1));
+            var majorKey = MfGuid.MF_MT_MAJOR_TYPE; var majorVal = MfGuid.MFMediaType_Video;
+            var subKey = MfGuid.MF_MT_SUBTYPE; var subVal = MfGuid.MFVideoFormat_NV12;
+            type.SetGUID(ref majorKey, ref majorVal);
+            type.SetGUID(ref subKey, ref subVal);
+            var interlaceKey = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref interlaceKey, MfConst.MFVideoInterlace_Progressive);
+            var sizeKey = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref sizeKey, MfUtil.Pack2UInt32(_width, _height));
+            var rateKey = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref rateKey, MfUtil.Pack2UInt32(_buildFps, 1));
+            var aspectKey = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref aspectKey, MfUtil.Pack2UInt32(1, 1));
             // The stride equals the width because WriteNv12 writes rows with no padding.
-            var jds = MfGuid.MF_MT_DEFAULT_STRIDE; type.SetUINT32(ref jds, _width);
+            var strideKey = MfGuid.MF_MT_DEFAULT_STRIDE; type.SetUINT32(ref strideKey, _width);
 
             MfUtil.Check(_mft!.SetInputType(0, type, 0), "SetInputType");
         }
@@ -394,12 +394,12 @@ public sealed class H264VideoEncoder : IVideoEncoder
         if (_mft!.GetOutputCurrentType(0, out var type) < 0 || type == null) return;
         try
         {
-            var jk = MfGuid.MF_MT_MPEG_SEQUENCE_HEADER;
-            if (type.GetBlobSize(ref jk, out int size) >= 0 && size > 0)
+            var headerKey = MfGuid.MF_MT_MPEG_SEQUENCE_HEADER;
+            if (type.GetBlobSize(ref headerKey, out int size) >= 0 && size > 0)
             {
                 var buf = new byte[size];
                 int count = size;
-                if (type.GetBlob(ref jk, buf, size, ref count) >= 0 && count > 0)
+                if (type.GetBlob(ref headerKey, buf, size, ref count) >= 0 && count > 0)
                 {
                     // Trimmed when GetBlob wrote fewer bytes than the size it reported.
                     _sequenceHeader = count == buf.Length ? buf : buf[..count];
