@@ -1,4 +1,3 @@
-using System;
 using System.Windows.Media.Imaging;
 using RemoteDesk.Client.Session.Capture.MediaFoundation;
 using RemoteDesk.Shared.Session;
@@ -93,17 +92,17 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
         // 666,666.
         _frameDuration = 10_000_000 / Math.Max(1, _fps);
 
-        var myType = Type.GetTypeFromCLSID(MfGuid.CLSID_CMSH264DecoderMFT, throwOnError: false)
+        var mftType = Type.GetTypeFromCLSID(MfGuid.CLSID_CMSH264DecoderMFT, throwOnError: false)
             ?? throw new NotSupportedException(@"رمزگشای H.264 مایکروسافت روی این ویندوز نیست.");
-        var obj = Activator.CreateInstance(myType);
+        var obj = Activator.CreateInstance(mftType);
         _mft = obj as IMFTransform
             ?? throw new NotSupportedException("شیء رمزگشا IMFTransform را پیاده نکرد.");
 
         // حالتِ تأخیرِ پایین: MF_LOW_LATENCY.
-        if (_mft.GetAttributes(out var attrs) >= 0 && attrs is IMFAttributes mA)
+        if (_mft.GetAttributes(out var attrs) >= 0 && attrs is IMFAttributes attributes)
         {
-            var k = MfGuid.MF_LOW_LATENCY; mA.SetUINT32(ref k, 1);
-            MfUtil.Release(mA);
+            var lowLatencyKey = MfGuid.MF_LOW_LATENCY; attributes.SetUINT32(ref lowLatencyKey, 1);
+            MfUtil.Release(attributes);
         }
 
         SetInputType();
@@ -308,7 +307,7 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
                 int need = w * h * 4;
                 if (_bgra == null || _bgra.Length != need) _bgra = new byte[need];
 
-                Nv12ToBgra((IntPtr)p, _outStride, _decH, w, h, _bgra);
+                Nv12ToBgra(p, _outStride, _decH, w, h, _bgra);
 
                 var bmp = BitmapSource.Create(w, h, 96, 96, System.Windows.Media.PixelFormats.Bgra32,
                     null, _bgra, w * 4);
