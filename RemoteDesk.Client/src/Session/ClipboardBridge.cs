@@ -69,9 +69,9 @@ public sealed class ClipboardBridge : IDisposable
     [DllImport("ole32.dll")]
     private static extern void OleUninitialize();
     [DllImport("ole32.dll")]
-    private static extern int OleSetClipboard([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] System.Runtime.InteropServices.ComTypes.IDataObject? pDataObj);
+    private static extern int OleSetClipboard([MarshalAs(UnmanagedType.Interface)] System.Runtime.InteropServices.ComTypes.IDataObject? pDataObj);
     [DllImport("ole32.dll")]
-    private static extern int OleIsCurrentClipboard([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.Interface)] System.Runtime.InteropServices.ComTypes.IDataObject pDataObj);
+    private static extern int OleIsCurrentClipboard([MarshalAs(UnmanagedType.Interface)] System.Runtime.InteropServices.ComTypes.IDataObject pDataObj);
 
     // ── شناسهٔ نوشتن‌های خودمان ──────────────────────────────────────────
     // نوشتنِ متن/فایل روی کلیپ‌بورد توسط خودمان هم پیام WM_CLIPBOARDUPDATE
@@ -123,7 +123,7 @@ public sealed class ClipboardBridge : IDisposable
     /// Only the latest text or file request is kept. SetText clears the pending files, and SetFiles
     /// clears the pending text.
     /// </summary>
-    private string _pendingSet = "";
+    private string _pendingText = "";
     private string[]? _pendingFiles;
     private VirtualFileDataObject? _pendingVirtual;
     private VirtualFileDataObject? _currentVirtual;
@@ -204,7 +204,7 @@ public sealed class ClipboardBridge : IDisposable
     {
         if (!_running || _hwnd == IntPtr.Zero) return;
         // Null is stored as an empty string.
-        lock (_setLock) { _pendingSet = text ?? ""; _pendingFiles = null; }
+        lock (_setLock) { _pendingText = text ?? ""; _pendingFiles = null; }
         PostMessage(_hwnd, WM_APP_SET, IntPtr.Zero, IntPtr.Zero);
     }
 
@@ -213,7 +213,7 @@ public sealed class ClipboardBridge : IDisposable
     {
         // An empty path list is ignored.
         if (!_running || _hwnd == IntPtr.Zero || paths.Length == 0) return;
-        lock (_setLock) { _pendingFiles = paths; _pendingSet = ""; }
+        lock (_setLock) { _pendingFiles = paths; _pendingText = ""; }
         PostMessage(_hwnd, WM_APP_SET_FILES, IntPtr.Zero, IntPtr.Zero);
     }
 
@@ -321,7 +321,7 @@ public sealed class ClipboardBridge : IDisposable
                     string text;
                     // The value is copied under the lock, and the write happens outside it, so
                     // callers are not blocked by open retries.
-                    lock (_setLock) { text = _pendingSet; }
+                    lock (_setLock) { text = _pendingText; }
                     // BeginOwnWrite comes before the clipboard is opened, so IsOwnChange waits for
                     // the sequence number this write records.
                     BeginOwnWrite();
