@@ -1,4 +1,3 @@
-using System.Collections.Concurrent;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
@@ -491,7 +490,7 @@ public sealed class RemoteFileStream : IStream
             while (cb > 0)
             {
                 // With cb = 100000, this copies 65536 and then 34464.
-                var want = (int)Math.Min((long)buffer.Length, cb);
+                var want = (int)Math.Min(buffer.Length, cb);
                 Read(buffer, want, tmpRead);
                 var n = Marshal.ReadInt32(tmpRead);
                 // This stops at end of data. A failed transfer throws from Read, leaving the out
@@ -532,7 +531,7 @@ public sealed class RemoteFileStream : IStream
 [ComVisible(true)]
 internal sealed class FormatEnumerator : IEnumFORMATETC
 {
-    const int S_OK = 0;
+    const int S_OK = 0, S_FALSE = 1;
 
     readonly FORMATETC[] _formats;
     int _index;
@@ -544,12 +543,12 @@ internal sealed class FormatEnumerator : IEnumFORMATETC
         while (fetched < celt && _index < _formats.Length) rgelt[fetched++] = _formats[_index++];
         if (pceltFetched is { Length: > 0 }) pceltFetched[0] = fetched;
         // S_FALSE (1) when fewer than celt items remain.
-        return (fetched == celt) ? S_OK : 1;                // S_FALSE = ۱
+        return (fetched == celt) ? S_OK : S_FALSE;          // S_FALSE = ۱
     }
     /// <summary>
     /// Skip clamps at the end and returns S_FALSE once nothing remains.
     /// </summary>
-    public int Skip(int celt) { _index = Math.Min(_formats.Length, _index + celt); return _index >= _formats.Length ? 1 : 0; }
+    public int Skip(int celt) { _index = Math.Min(_formats.Length, _index + celt); return _index >= _formats.Length ? S_FALSE : S_OK; }
     public int Reset() { _index = 0; return S_OK; }
     public void Clone(out IEnumFORMATETC newEnum) => newEnum = new FormatEnumerator(_formats) { _index = _index };
 }
