@@ -1,9 +1,6 @@
-using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.Drawing.Printing;
 using System.IO;
-using System.Threading.Tasks;
 
 namespace RemoteDesk.Client.Session;
 
@@ -87,7 +84,7 @@ public sealed class PrinterBridge : IDisposable
     /// </summary>
     private void OnNewFile(string path)
     {
-        _ = System.Threading.Tasks.Task.Run(async () =>
+        _ = Task.Run(async () =>
         {
             // 40 tries × 500 ms gives the 20 s limit; the first check comes after 500 ms.
             for (int i = 0; i < 40; i++)
