@@ -21,7 +21,7 @@ public sealed class FullFrameEncoder(FrameCodec codec) : IVideoEncoder
         {
             var jpeg = ImageCodecInfo.GetImageEncoders().First(c => c.FormatID == ImageFormat.Jpeg.Guid);
             using var ps = new EncoderParameters(1);
-            ps.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
+            ps.Param[0] = new EncoderParameter(Encoder.Quality, (long)Math.Clamp(quality, 1, 100));
             using var ms = new MemoryStream();
             frame.Save(ms, jpeg, ps);
             data = ms.ToArray();
