@@ -12,13 +12,6 @@ namespace RemoteDesk.Client.Session.Capture;
 /// </summary>
 public sealed class H264VideoEncoder : IVideoEncoder
 {
-    private const int MessageCommandDrain = 1;
-    private const int MessageNotifyBeginStreaming = 0x10000000;
-    private const int MessageNotifyEndStreaming = 0x10000001;
-    private const int MessageNotifyEndOfStream = 0x10000002;
-    private const int MessageNotifyStartOfStream = 0x10000003;
-    private const int NotAcceptingHr = MfConst.MF_E_NOTACCEPTING;
-
     private readonly object _gate = new();
     private int _width, _height;
     private int _quality = 60;
@@ -143,24 +136,24 @@ public sealed class H264VideoEncoder : IVideoEncoder
         {
             // A null MFT here means Dispose ran between configuration and encoding.
             var mft = _mft ?? throw new InvalidOperationException("انکودر در حینِ استفاده آزاد شده (رقابتِ Dispose با SendLoop).");
-            int input2 = mft.ProcessInput(0, input, 0);
+            int hr = mft.ProcessInput(0, input, 0);
             // وقتی انکودر ورودی نمی\u200cپذیرد، پیش از تلاشِ دوباره خروجی تخلیه می\u200cشود.
-            if (input2 == NotAcceptingHr)
+            if (hr == MfConst.MF_E_NOTACCEPTING)
             {
                 EncodedFrame? drained = null;
                 // At most 8 retries. Once one output has been drained, later retries only call
                 // ProcessInput again, so a second pending output waits for the next call.
-                for (int i = 0; i < 8 && input2 == NotAcceptingHr; i++)
+                for (int i = 0; i < 8 && hr == MfConst.MF_E_NOTACCEPTING; i++)
                 {
                     drained ??= DrainOneOutput();
-                    input2 = mft.ProcessInput(0, input, 0);
+                    hr = mft.ProcessInput(0, input, 0);
                 }
-                MfUtil.Check(input2, "ProcessInput(retry)");
+                MfUtil.Check(hr, "ProcessInput(retry)");
                 // Returning the drained frame here skips the timing totals and the final drain for
                 // this call.
                 if (drained != null) return drained;
             }
-            else MfUtil.Check(input2, "ProcessInput");
+            else MfUtil.Check(hr, "ProcessInput");
         }
         finally
         {
@@ -281,10 +274,10 @@ public sealed class H264VideoEncoder : IVideoEncoder
 
         if (_mft.GetAttributes(out var attrs) >= 0 && attrs != null)
         {
-            var lowLtncKey = MfGuid.MF_LOW_LATENCY;
+            var lowLatencyKey = MfGuid.MF_LOW_LATENCY;
             // Low latency is set only if the MFT exposes attributes; otherwise it is skipped
             // silently.
-            attrs.SetUINT32(ref lowLtncKey, 1);
+            attrs.SetUINT32(ref lowLatencyKey, 1);
             MfUtil.Release(attrs);
         }
 
@@ -302,9 +295,9 @@ public sealed class H264VideoEncoder : IVideoEncoder
         if (_sequenceHeader == null)
             Log?.Invoke("[ENC] SPS/PPS جدا نبود (احتمالاً inline داخلِ IDR می\u200cآید).");
 
-        MfUtil.Check(_mft.ProcessMessage(MessageNotifyBeginStreaming, nint.Zero),
+        MfUtil.Check(_mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_BEGIN_STREAMING, nint.Zero),
             "BEGIN_STREAMING");
-        MfUtil.Check(_mft.ProcessMessage(MessageNotifyStartOfStream, nint.Zero),
+        MfUtil.Check(_mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_START_OF_STREAM, nint.Zero),
             "START_OF_STREAM");
         _streaming = true;
         // Sample timestamps restart at zero with every build, including keyframe rebuilds.
@@ -319,27 +312,27 @@ public sealed class H264VideoEncoder : IVideoEncoder
         MfUtil.Check(MfApi.MFCreateMediaType(out var type), "MFCreateMediaType(out)");
         try
         {
-            var jmk = MfGuid.MF_MT_MAJOR_TYPE; var jmv = MfGuid.MFMediaType_Video;
-            var jsk = MfGuid.MF_MT_SUBTYPE; var jsv = MfGuid.MFVideoFormat_H264;
-            type.SetGUID(ref jmk, ref jmv);
-            type.SetGUID(ref jsk, ref jsv);
-            var jbk = MfGuid.MF_MT_AVG_BITRATE; type.SetUINT32(ref jbk, _bitrate);
+            var majorKey = MfGuid.MF_MT_MAJOR_TYPE; var majorVal = MfGuid.MFMediaType_Video;
+            var subKey = MfGuid.MF_MT_SUBTYPE; var subVal = MfGuid.MFVideoFormat_H264;
+            type.SetGUID(ref majorKey, ref majorVal);
+            type.SetGUID(ref subKey, ref subVal);
+            var bitrateKey = MfGuid.MF_MT_AVG_BITRATE; type.SetUINT32(ref bitrateKey, _bitrate);
 
-            var jimk = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref jimk, 2); // پویشِ پیشرونده
-            var jfsk = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref jfsk, MfUtil.Pack2UInt32(_width, _height));
-            var jfrk = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref jfrk, MfUtil.Pack2UInt32(_buildFps, 1));
-            var jpa = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref jpa, MfUtil.Pack2UInt32(1, 1));
+            var interlaceKey = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref interlaceKey, MfConst.MFVideoInterlace_Progressive); // پویشِ پیشرونده
+            var sizeKey = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref sizeKey, MfUtil.Pack2UInt32(_width, _height));
+            var rateKey = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref rateKey, MfUtil.Pack2UInt32(_buildFps, 1));
+            var aspectKey = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref aspectKey, MfUtil.Pack2UInt32(1, 1));
 
             // The type is set once without profile and keyframe spacing and again with them, and
             // both calls must succeed.
             MfUtil.Check(_mft!.SetOutputType(0, type, 0), "SetOutputType");
 
             // Profile 66 is Baseline, which has no B-frames, matching BPictureCount = 0.
-            var jmp = MfGuid.MF_MT_MPEG2_PROFILE; type.SetUINT32(ref jmp, 66);
+            var profileKey = MfGuid.MF_MT_MPEG2_PROFILE; type.SetUINT32(ref profileKey, MfConst.eAVEncH264VProfile_Base);
 
             // بیشترین فاصلهٔ کلیدفریم: ۶۰ ثانیه، در بازهٔ ۶۰ تا ۱۸۰۰ فریم.
             int maxKeyFrameSpacing = Math.Clamp(_buildFps * 60, 60, 1800);
-            var jks = MfGuid.MF_MT_MAX_KEYFRAME_SPACING; type.SetUINT32(ref jks, maxKeyFrameSpacing);
+            var spacingKey = MfGuid.MF_MT_MAX_KEYFRAME_SPACING; type.SetUINT32(ref spacingKey, maxKeyFrameSpacing);
             Log?.Invoke($"[ENC] فاصله\u200cی کی\u200cفریم روی {maxKeyFrameSpacing} فریم تنظیم شد (fps={_buildFps}).");
             MfUtil.Check(_mft!.SetOutputType(0, type, 0), "SetOutputType");
         }
@@ -351,16 +344,16 @@ public sealed class H264VideoEncoder : IVideoEncoder
         MfUtil.Check(MfApi.MFCreateMediaType(out var type), "MFCreateMediaType(in)");
         try
         {
-            var jmk2 = MfGuid.MF_MT_MAJOR_TYPE; var jmv2 = MfGuid.MFMediaType_Video;
-            var jsk2 = MfGuid.MF_MT_SUBTYPE; var jsv2 = MfGuid.MFVideoFormat_NV12;
-            type.SetGUID(ref jmk2, ref jmv2);
-            type.SetGUID(ref jsk2, ref jsv2);
-            var jimk2 = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref jimk2, 2);
-            var jfsk2 = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref jfsk2, MfUtil.Pack2UInt32(_width, _height));
-            var jfrk2 = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref jfrk2, MfUtil.Pack2UInt32(_buildFps, 1));
-            var jpa2 = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref jpa2, MfUtil.Pack2UInt32(1, 1));
+            var majorKey = MfGuid.MF_MT_MAJOR_TYPE; var majorVal = MfGuid.MFMediaType_Video;
+            var subKey = MfGuid.MF_MT_SUBTYPE; var subVal = MfGuid.MFVideoFormat_NV12;
+            type.SetGUID(ref majorKey, ref majorVal);
+            type.SetGUID(ref subKey, ref subVal);
+            var interlaceKey = MfGuid.MF_MT_INTERLACE_MODE; type.SetUINT32(ref interlaceKey, MfConst.MFVideoInterlace_Progressive);
+            var sizeKey = MfGuid.MF_MT_FRAME_SIZE; type.SetUINT64(ref sizeKey, MfUtil.Pack2UInt32(_width, _height));
+            var rateKey = MfGuid.MF_MT_FRAME_RATE; type.SetUINT64(ref rateKey, MfUtil.Pack2UInt32(_buildFps, 1));
+            var aspectKey = MfGuid.MF_MT_PIXEL_ASPECT_RATIO; type.SetUINT64(ref aspectKey, MfUtil.Pack2UInt32(1, 1));
             // The stride equals the width because WriteNv12 writes rows with no padding.
-            var jds = MfGuid.MF_MT_DEFAULT_STRIDE; type.SetUINT32(ref jds, _width);
+            var strideKey = MfGuid.MF_MT_DEFAULT_STRIDE; type.SetUINT32(ref strideKey, _width);
 
             MfUtil.Check(_mft!.SetInputType(0, type, 0), "SetInputType");
         }
@@ -372,7 +365,7 @@ public sealed class H264VideoEncoder : IVideoEncoder
         if (_codecApi == null) return;
         void Set(string name, Guid key, uint value)
         { if (!TrySetCodecUInt32(_codecApi, key, value)) Log?.Invoke($"[ENC] ⚠\uFE0F انکودر «{name}» را نپذیرفت — پیش\u200cفرضِ خودش اعمال می\u200cشود."); }
-        Set("RateControlMode", MfGuid.CODECAPI_AVEncCommonRateControlMode, 0);
+        Set("RateControlMode", MfGuid.CODECAPI_AVEncCommonRateControlMode, MfConst.eAVEncCommonRateControlMode_CBR);
         Set("MeanBitRate", MfGuid.CODECAPI_AVEncCommonMeanBitRate, (uint)_bitrate);
         Set("BPictureCount", MfGuid.CODECAPI_AVEncMPVDefaultBPictureCount, 0);
         // GOP = ده ثانیه
@@ -382,7 +375,8 @@ public sealed class H264VideoEncoder : IVideoEncoder
     private void PrepareOutputSample()
     {
         MfUtil.Check(_mft!.GetOutputStreamInfo(0, out var info), "GetOutputStreamInfo");
-        _mftProvidesSamples = (info.dwFlags & 0x300) != 0; // PROVIDES_SAMPLES | CAN_PROVIDE_SAMPLES
+        _mftProvidesSamples = (info.dwFlags & (MfConst.MFT_OUTPUT_STREAM_PROVIDES_SAMPLES
+                                               | MfConst.MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES)) != 0;
         if (_mftProvidesSamples) return; // انکودر بعداً نمونه می\u200cدهد
 
         // At 1920×1080 this is 3,110,400 + 4,096 = 3,114,496 bytes, unless the MFT asks for more.
@@ -400,12 +394,12 @@ public sealed class H264VideoEncoder : IVideoEncoder
         if (_mft!.GetOutputCurrentType(0, out var type) < 0 || type == null) return;
         try
         {
-            var jk = MfGuid.MF_MT_MPEG_SEQUENCE_HEADER;
-            if (type.GetBlobSize(ref jk, out int size) >= 0 && size > 0)
+            var headerKey = MfGuid.MF_MT_MPEG_SEQUENCE_HEADER;
+            if (type.GetBlobSize(ref headerKey, out int size) >= 0 && size > 0)
             {
                 var buf = new byte[size];
                 int count = size;
-                if (type.GetBlob(ref jk, buf, size, ref count) >= 0 && count > 0)
+                if (type.GetBlob(ref headerKey, buf, size, ref count) >= 0 && count > 0)
                 {
                     // Trimmed when GetBlob wrote fewer bytes than the size it reported.
                     _sequenceHeader = count == buf.Length ? buf : buf[..count];
@@ -651,9 +645,9 @@ public sealed class H264VideoEncoder : IVideoEncoder
                 // The end-of-stream, drain, end-streaming order matches the stream lifecycle.
                 // Output still pending is discarded, and errors are swallowed so the COM objects
                 // below are still released.
-                _mft.ProcessMessage(MessageNotifyEndOfStream, nint.Zero);
-                _mft.ProcessMessage(MessageCommandDrain, nint.Zero);
-                _mft.ProcessMessage(MessageNotifyEndStreaming, nint.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_END_OF_STREAM, nint.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_COMMAND_DRAIN, nint.Zero);
+                _mft.ProcessMessage(MfConst.MFT_MESSAGE_NOTIFY_END_STREAMING, nint.Zero);
             }
         }
         catch { /* best-effort */ }
