@@ -13,7 +13,10 @@ public static class PasswordHasher
 {
     /// <summary>Prefix of a challenge-response proof field.</summary>
     public const string ProofPrefix = "cr2:";
-    /// <summary>Marker for a challenge request.</summary>
+    /// <summary>
+    /// A Hello whose PasswordHash equals this marker asks for the challenge/response exchange;
+    /// it is never compared as a hash.
+    /// </summary>
     public const string DirectChallengeMarker = "cr2?";
     /// <summary>Peer id used for direct requests.</summary>
     public const string DirectId = "direct";

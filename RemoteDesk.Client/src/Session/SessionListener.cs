@@ -19,12 +19,6 @@ namespace RemoteDesk.Client.Session
     /// </summary>
     public sealed class SessionListener : IDisposable
     {
-        /// <summary>
-        /// A Hello whose PasswordHash equals this marker asks for the challenge/response exchange;
-        /// it is never compared as a hash.
-        /// </summary>
-        private const string ProofMarker = "cr2?";
-
         public int ActualPort { get; private set; }
 
         public event Action<string>? Log;
@@ -190,7 +184,7 @@ namespace RemoteDesk.Client.Session
                     accepted = IsTokenValid(hello.Token);
                     if (!accepted) ClientGuard.BadHello(ip, "bad-token");
                 }
-                else if (hello.PasswordHash == ProofMarker
+                else if (hello.PasswordHash == PasswordHasher.DirectChallengeMarker
                          && DirectProofValidator is not null)
                 {
                     // اثباتِ چالش/پاسخ: یک چالشِ تازه به هر اتصال.
@@ -283,7 +277,7 @@ namespace RemoteDesk.Client.Session
                 string? account = string.IsNullOrEmpty(hello.Token)
                     ? directAccount
                         ?? (!string.IsNullOrEmpty(hello.PasswordHash)
-                            && hello.PasswordHash != ProofMarker
+                            && hello.PasswordHash != PasswordHasher.DirectChallengeMarker
                                 ? hello.PasswordHash : null)
                     : AuthSecretForToken?.Invoke(hello.Token);
                 // حسابِ تُکن یا اثباتِ چالش/پاسخ، مالکیتِ واقعی است.

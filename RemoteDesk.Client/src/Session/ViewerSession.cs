@@ -528,7 +528,7 @@ public sealed class ViewerSession : IDisposable
                 // This is reset on every attempt so that the EndSession check judges only the
                 // current connection.
                 _gotDirectChallenge = false;
-                string credential = _directChallengeSent ? "cr2?" : _passwordHash;
+                string credential = _directChallengeSent ? PasswordHasher.DirectChallengeMarker : _passwordHash;
                 var hello = new HelloPayload(_token, credential, _viewerName, _machineName, CurrentSettings) { Quality = CurrentQualityStrategy() };   // استراتژیِ کیفیت بسته به شبکهٔ داخلی/اینترنت
                 _channel.Send(SessionMessageType.Hello, hello.Encode());
                 // Direct means no token and no password. The host must approve by hand, so the UI
