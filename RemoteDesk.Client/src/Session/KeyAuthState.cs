@@ -13,7 +13,7 @@ public enum KeyAuthState
     /// <summary>The peer sent a MAC but this side has no secret to check it.</summary>
     NotApplicable,
     /// <summary>This side has a secret; the peer confirmed without one.</summary>
-    LocalNoSecret,
+    PeerNoSecret,
     /// <summary>Neither side has a secret (manual approval).</summary>
-    RemoteNoSecret,
+    NoSecret,
 }

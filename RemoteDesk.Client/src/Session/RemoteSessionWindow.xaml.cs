@@ -422,8 +422,8 @@ public partial class RemoteSessionWindow : Window
         {
             KeyAuthState.Verified => "کلیدِ ارتباط با رازِ مشترک تأیید شد.",
             KeyAuthState.NotApplicable => "طرفِ مقابل کلید را تأیید کرد، ولی این سمت رازی برای بررسیِ آن ندارد.",
-            KeyAuthState.LocalNoSecret => "این سمت راز دارد، ولی طرفِ مقابل بدونِ راز تأیید کرد.",
-            KeyAuthState.RemoteNoSecret => "هیچ‌کدام رازی ندارند (تأییدِ دستی).",
+            KeyAuthState.PeerNoSecret => "این سمت راز دارد، ولی طرفِ مقابل بدونِ راز تأیید کرد.",
+            KeyAuthState.NoSecret => "هیچ‌کدام رازی ندارند (تأییدِ دستی).",
             _ => "کلیدِ ارتباط تأیید نشده است.",
         };
         return $"🔒 ارتباط رمزنگاری شده است.\n{auth}\nکدِ امنیتی: {_session.SecurityCode}\nاین کد را از راهی دیگر (مثلاً تلفن) با طرفِ مقابل مقایسه کنید؛ اگر یکی نبود، کسی میانِ راه است.";

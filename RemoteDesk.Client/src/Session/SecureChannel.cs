@@ -483,7 +483,7 @@ public sealed partial class SecureChannel : IMessageChannel
                 _secure = true;
 
                 // نخستین پیامِ رمزنگاری‌شده: تأییدِ کلید.
-                _inner.Send(SessionMessageType.OutOfBand, Seal(SessionMessageType.RekeyHint, BuildKeyConfirm()));
+                _inner.Send(SessionMessageType.OutOfBand, Seal(SessionMessageType.KeyConfirm, BuildKeyConfirm()));
 
                 // بیننده و میزبانِ بدونِ رمز صف را همین حالا می‌فرستند؛ میزبانِ با رمز پس از تأییدِ کلید.
                 if (_isHost && !_requireAuth) FlushPendingLocked();
@@ -563,7 +563,7 @@ public sealed partial class SecureChannel : IMessageChannel
             else
             {
                 // رمزنگاری در برابرِ شنود هست، ولی هویت با رمز تأیید نشده است.
-                SetAuthState(_authSecret is null ? KeyAuthState.RemoteNoSecret : KeyAuthState.LocalNoSecret);
+                SetAuthState(_authSecret is null ? KeyAuthState.NoSecret : KeyAuthState.PeerNoSecret);
             }
             if (!_requireAuth)
                 AppLog.Log("SECURE", _authSecret is null ? "ℹ جلسه بدونِ رمز (تأییدِ دستی) است — رمزنگاری در برابرِ شنود برقرار است، تأییدِ هویت با رمز ممکن نیست." : "⚠ طرفِ مقابل هویتِ خودش را با رمز تأیید نکرد (مثلاً با تأییدِ دستی پذیرفته شد).");
@@ -691,7 +691,7 @@ public sealed partial class SecureChannel : IMessageChannel
                 {
                     if (TryOpen(raw, out var inner, out var plain))
                     {
-                        if (inner == SessionMessageType.RekeyHint)
+                        if (inner == SessionMessageType.KeyConfirm)
                         {
                             HandleKeyConfirm(plain);
                             continue;

@@ -15,7 +15,7 @@ public enum SessionMessageType : byte
     ChallengeResponse = 5,
     KeyExchange = 6,
     OutOfBand = 7,
-    RekeyHint = 8,
+    KeyConfirm = 8,
     KeepAlive = 9,
     ScreenInfo = 10,
     MonitorList = 11,

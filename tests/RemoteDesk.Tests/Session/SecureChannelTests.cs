@@ -73,8 +73,8 @@ public class SecureChannelTests
 
     [Theory]
     [InlineData("K7-PASS", " k7-pass ", true, KeyAuthState.Verified, KeyAuthState.Verified)]   // case and spaces ignored
-    [InlineData(null, null, false, KeyAuthState.RemoteNoSecret, KeyAuthState.RemoteNoSecret)]
-    [InlineData("K7-PASS", null, false, KeyAuthState.LocalNoSecret, KeyAuthState.NotApplicable)]
+    [InlineData(null, null, false, KeyAuthState.NoSecret, KeyAuthState.NoSecret)]
+    [InlineData("K7-PASS", null, false, KeyAuthState.PeerNoSecret, KeyAuthState.NotApplicable)]
     public void Handshake_encrypts_both_ways_and_reports_key_confirmation(
         string? hostSecret, string? viewerSecret, bool hostRequiresAuth, KeyAuthState hostState, KeyAuthState viewerState)
     {
@@ -145,7 +145,7 @@ public class SecureChannelTests
         var vr = new Reader(viewer);
         _ = new Reader(host);
         host.BeginHandshake();
-        Until(() => viewer.AuthState == KeyAuthState.RemoteNoSecret);   // the host's key confirmation was read
+        Until(() => viewer.AuthState == KeyAuthState.NoSecret);   // the host's key confirmation was read
 
         tamper.Armed = true;
         host.Send(SessionMessageType.ChatMessage, B("tampered"));
