@@ -42,7 +42,7 @@ public partial class MainWindow : Window
         // appears. The key is the server-reported address, which TryResolvePendingRole also
         // matches by IP alone.
         _pendingRole[peerKey] = (info.AsHost, info.PeerId);
-                AppLog.Log("FLOW", $"PunchTo از سرور رسید: peer={info.PeerId} @ {peerKey}، نقشِ من={(info.AsHost ? "میزبان" : "بیننده")}");
+        AppLog.Log("FLOW", $"PunchTo از سرور رسید: peer={info.PeerId} @ {peerKey}، نقشِ من={(info.AsHost ? "میزبان" : "بیننده")}");
         PunchStatusText.Text = $"در حال punch به {peerKey} " + $"({(info.AsHost ? "به\u200Cعنوان میزبان" : "به\u200Cعنوان بیننده")}) ...";
 
         if (_nat != null && IPAddress.TryParse(info.PeerIp, out var ip))
@@ -88,7 +88,7 @@ public partial class MainWindow : Window
         // یک\u200Cبار فقط رله درخواست می\u200Cشود — ارتقا بعداً می\u200Cیابد.
         if (_relayAttempted) return;
 
-                AppLog.Log("NAT", $"⚠\uFE0F اتصال P2P در مهلتِ کوتاه برقرار نشد (نوع NAT من: {_lastNatType}) — سوییچ به رله؛ اگر punch بعداً موفق شود، مسیر ارتقا می\u200Cیابد.");
+        AppLog.Log("NAT", $"⚠\uFE0F اتصال P2P در مهلتِ کوتاه برقرار نشد (نوع NAT من: {_lastNatType}) — سوییچ به رله؛ اگر punch بعداً موفق شود، مسیر ارتقا می\u200Cیابد.");
         Dispatcher.Invoke(() => { if (ConnectOverlay.Visibility == Visibility.Visible) UpdateConnectStep("اتصال مستقیم ممکن نشد — در حال اتصال از طریق سرور رله ..."); });
         // The flag is set even when the request below fails, so later monitors in this attempt do
         // not ask for a relay again.
@@ -183,52 +183,52 @@ public partial class MainWindow : Window
 
         _ = Task.Run(async () =>
         {
-                        var deadline = DateTime.UtcNow.AddMinutes(10);
-                        var upgradeAttempts = 0;   // شمارندهٔ درخواست\u200Cهای ارتقا — پس\u200Cازآن عقب\u200Cنشینی نمایی
+            var deadline = DateTime.UtcNow.AddMinutes(10);
+            var upgradeAttempts = 0;   // شمارندهٔ درخواست\u200Cهای ارتقا — پس\u200Cازآن عقب\u200Cنشینی نمایی
+            try
+            {
+                while (DateTime.UtcNow < deadline)
+                {
+                    await Task.Delay(1000);
+                    // The loop ticks once a second for at most 10 minutes and ends
+                    // early when the channel is disposed.
+                    if (channel.IsDisposed) break;
+                    coord.Tick();
+
+                    // فقط بیننده درخواستِ punch برای ارتقا را به سرور می‌فرستد
+                    if (channel.CanUpgradeNow && !asHost)
+                    {
+                        // پس از هر درخواست عقب\u200Cنشینی نمایی تا سقف ۶۰ ثانیه؛ پس از ۸ درخواست رها می‌شود.
+                        if (upgradeAttempts >= 8) break;
                         try
                         {
-                            while (DateTime.UtcNow < deadline)
+                            // An attempt is counted only when the request is
+                            // actually sent over a connected client.
+                            if (_client != null && _client.IsConnected)
                             {
-                                await Task.Delay(1000);
-                                // The loop ticks once a second for at most 10 minutes and ends
-                                // early when the channel is disposed.
-                                if (channel.IsDisposed) break;
-                                coord.Tick();
-
-                                // فقط بیننده درخواستِ punch برای ارتقا را به سرور می‌فرستد
-                                if (channel.CanUpgradeNow && !asHost)
-                                {
-                                                                // پس از هر درخواست عقب\u200Cنشینی نمایی تا سقف ۶۰ ثانیه؛ پس از ۸ درخواست رها می‌شود.
-                                                                if (upgradeAttempts >= 8) break;
-                                                                try
-                                                                {
-                                                                    // An attempt is counted only when the request is
-                                                                    // actually sent over a connected client.
-                                                                    if (_client != null && _client.IsConnected)
-                                                                    {
-                                                                        upgradeAttempts++;
-                                                                        await _client.RequestPunchAsync(peerId);
-                                                                    }
-                                                                }
-                                                                catch { }
-                                                                // Backoff doubles from 5 s per request sent and
-                                                                // stops growing at the fourth doubling: after 1
-                                                                // request it waits 5 s, then 10 s, 20 s and 40 s;
-                                                                // from the fifth request on, 5000 × 16 = 80000 is
-                                                                // capped to 60000 ms.
-                                                                await Task.Delay(Math.Min(60000, 5000 * (1 << Math.Min(upgradeAttempts - 1, 4))));
-                                }
+                                upgradeAttempts++;
+                                await _client.RequestPunchAsync(peerId);
                             }
                         }
-                        catch (Exception ex) { AppLog.Log("UPGRADE", "حلقه\u200Cی ارتقا متوقف شد: " + ex.Message); }
-                        finally
-                        {
-                            // The entry is removed only if it still points to this coordinator. A
-                            // newer RegisterUpgradeWatch for the same peer must not lose its
-                            // coordinator when an older loop ends.
-                            lock (_upgrades) { if (_upgrades.TryGetValue(peerId, out var c) && c == coord) _upgrades.Remove(peerId); }
-                            try { coord.Dispose(); } catch { }
-                        }
+                        catch { }
+                        // Backoff doubles from 5 s per request sent and
+                        // stops growing at the fourth doubling: after 1
+                        // request it waits 5 s, then 10 s, 20 s and 40 s;
+                        // from the fifth request on, 5000 × 16 = 80000 is
+                        // capped to 60000 ms.
+                        await Task.Delay(Math.Min(60000, 5000 * (1 << Math.Min(upgradeAttempts - 1, 4))));
+                    }
+                }
+            }
+            catch (Exception ex) { AppLog.Log("UPGRADE", "حلقه\u200Cی ارتقا متوقف شد: " + ex.Message); }
+            finally
+            {
+                // The entry is removed only if it still points to this coordinator. A
+                // newer RegisterUpgradeWatch for the same peer must not lose its
+                // coordinator when an older loop ends.
+                lock (_upgrades) { if (_upgrades.TryGetValue(peerId, out var c) && c == coord) _upgrades.Remove(peerId); }
+                try { coord.Dispose(); } catch { }
+            }
         });
     }
 
@@ -321,19 +321,19 @@ public partial class MainWindow : Window
 
     private async void OnRelayAssigned(RemoteDesk.Shared.Relay.RelayAllocation alloc, bool asHost, string peerId)
     {
-                // اگر بیننده لغو کرده باشد، میزبان رله را نادیده می‌گیرد.
-                if (asHost && IsViewerCancelled(peerId))
-                {
-                    AppLog.Log("RELAY", $"رله برای «{peerId}» نادیده گرفته شد — بیننده لغو کرده بود.");
-                    return;
-                }
-                // Captured before any await. For the viewer, a relay that arrives after the
-                // attempt was cancelled or replaced is disposed instead of opened. The host never
-                // checks it.
-                var gen = _connectGen;
-                if (!alloc.Success)
+        // اگر بیننده لغو کرده باشد، میزبان رله را نادیده می‌گیرد.
+        if (asHost && IsViewerCancelled(peerId))
         {
-                        AppLog.Log("RELAY", "تخصیصِ رله ناموفق: " + alloc.Error);
+            AppLog.Log("RELAY", $"رله برای «{peerId}» نادیده گرفته شد — بیننده لغو کرده بود.");
+            return;
+        }
+        // Captured before any await. For the viewer, a relay that arrives after the
+        // attempt was cancelled or replaced is disposed instead of opened. The host never
+        // checks it.
+        var gen = _connectGen;
+        if (!alloc.Success)
+        {
+            AppLog.Log("RELAY", "تخصیصِ رله ناموفق: " + alloc.Error);
             Dispatcher.Invoke(() =>
             {
                 if (asHost) FailPending("اتصالِ رله برقرار نشد");
@@ -341,8 +341,8 @@ public partial class MainWindow : Window
             });
             return;
         }
-                AppLog.Log("RELAY", $"تخصیصِ رله: {alloc.RelayName} ({alloc.RelayHost}:{alloc.RelayPort}) " +
-            $"نقش={(asHost ? "میزبان" : "بیننده")} پولی={alloc.IsPremium}");
+        AppLog.Log("RELAY", $"تخصیصِ رله: {alloc.RelayName} ({alloc.RelayHost}:{alloc.RelayPort}) " +
+    $"نقش={(asHost ? "میزبان" : "بیننده")} پولی={alloc.IsPremium}");
 
         Dispatcher.Invoke(() =>
         {
@@ -590,8 +590,8 @@ public partial class MainWindow : Window
 
     private void OnDisconnectUser(object sender, RoutedEventArgs e)
     {
-                var eid = SessionRef.From(sender);
-                if (eid == null) return;
+        var eid = SessionRef.From(sender);
+        if (eid == null) return;
         // UDP host sessions are kicked with a message to the viewer. Any other ID goes to the
         // listener.
         if (_udpHostSessions.TryGetValue(eid, out var us))
