@@ -324,17 +324,17 @@ public sealed class H264VideoDecoder : IVideoDecoder, IDisposable
     /// <summary>تبدیل NV12 (Y[planeHeight×stride] + UV[planeHeight/2×stride]) به BGRA با ضرایبِ BT.601، ردیفها به موازات.</summary>
     private static void Nv12ToBgra(IntPtr srcPtr, int stride, int planeHeight, int width, int height, byte[] dst)
     {
-        long yBase = (long)srcPtr;
+        long yBase = srcPtr;
         // The UV plane starts after the full decoded luma plane, not the cropped one: 1920 × 1088
         // = 2,088,960 bytes in.
-        long uvBase = (long)srcPtr + (long)stride * planeHeight;
+        long uvBase = srcPtr + (long)stride * planeHeight;
 
         // The array is pinned so its address stays valid while the parallel rows write through
         // pointers.
         var handle = System.Runtime.InteropServices.GCHandle.Alloc(dst, System.Runtime.InteropServices.GCHandleType.Pinned);
         try
         {
-            long dBase = (long)handle.AddrOfPinnedObject();
+            long dBase = handle.AddrOfPinnedObject();
             // Each row writes only its own destination row, so rows can run in parallel.
             System.Threading.Tasks.Parallel.For(0, height, y =>
                 ConvertRow(yBase, uvBase, dBase, stride, width, y));
