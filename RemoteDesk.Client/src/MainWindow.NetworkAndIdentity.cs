@@ -518,14 +518,14 @@ namespace RemoteDesk.Client
             var insecureCompat = InsecureCompatCheck.IsChecked == true;
             if (insecureCompat && !_book.Data.AllowInsecureCompat)
             {
-                var confirm2 = WpfMessageBox.Show(this,
+                var answer = WpfMessageBox.Show(this,
                     "با روشن کردنِ «حالتِ سازگاریِ ناامن»، اتصال با سیستم‌هایی که رمزنگاری ندارند "
                     + "(ویندوز ۷/۸٫۱ یا نسخه‌های قدیمیِ PeldeNor) بدونِ پرسش و بدونِ رمزنگاری انجام می‌شود.\n\n"
                     + "در این حالت تصویر، کلیدهای تایپ‌شده (حتی رمزها) و فایل‌ها روی شبکه قابلِ شنودند.\n\n"
                     + "فقط وقتی روشن کنید که چاره‌ای جز کار با سیستمِ قدیمی ندارید. ادامه می‌دهید؟",
                     "هشدارِ امنیتی", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
                 // Declining only turns this option off. The other settings are still saved.
-                if (confirm2 != MessageBoxResult.Yes) { insecureCompat = false; InsecureCompatCheck.IsChecked = false; }
+                if (answer != MessageBoxResult.Yes) { insecureCompat = false; InsecureCompatCheck.IsChecked = false; }
             }
             _book.Data.AllowInsecureCompat = insecureCompat;
             SecureChannel.AllowInsecureCompat = insecureCompat; // اعمالِ فوری روی اتصال‌های آینده
