@@ -60,7 +60,7 @@ public partial class MainWindow : Window
     private bool _reportByDay; // نمایِ گزارش‌های اتصال: بر اساسِ همتا | بر اساسِ روز
     private bool _uiReady;
     private bool _applyingSuggestion;
-    private long _suggestClosedAt; // زمانِ بسته شدنِ فهرستِ پیشنهادها (Stopwatch.GetTimestamp)
+    private long _suggestClosedAt; // زمانِ بسته شدنِ فهرستِ پیشنهادها (Environment.TickCount64)
     private const int MaxSuggestions = 12;
 
     // ── جابه‌جایی اقلام بین گروه‌ها (drag & drop) ──
@@ -350,7 +350,7 @@ public partial class MainWindow : Window
     private readonly Dictionary<string, (string Hash, DateTime At)> _authSecrets = new();
 
     private readonly Dictionary<string, string> _tokenViewer = new(); // token → viewerId (میزبان)
-    private readonly Dictionary<string, string> _viewerAuthSecrets = new(); // viewerId → راز موقت
+    private readonly Dictionary<string, string> _viewerAuthSecrets = new(); // peerId → راز موقت
 
     // راز احراز هویت نشست برای هر بیننده
     private readonly Dictionary<string, string> _authChallenges = new();
