@@ -590,14 +590,14 @@ public partial class MainWindow : Window
 
     private void OnDisconnectUser(object sender, RoutedEventArgs e)
     {
-        var eid = SessionRef.From(sender);
-        if (eid == null) return;
+        var sessionId = SessionRef.From(sender);
+        if (sessionId == null) return;
         // UDP host sessions are kicked with a message to the viewer. Any other ID goes to the
         // listener.
-        if (_udpHostSessions.TryGetValue(eid, out var us))
-            us.Kick("اتصال توسط میزبان قطع شد.");
+        if (_udpHostSessions.TryGetValue(sessionId, out var udpSession))
+            udpSession.Kick("اتصال توسط میزبان قطع شد.");
         else
-            _listener.Disconnect(eid);
+            _listener.Disconnect(sessionId);
     }
 
     // پنجره‌ی جلسه‌ای که طرفش همزمان بیننده‌ی ما هم هست (یا صفحه را به اشتراک می‌گذارد) از ضبط کنار گذاشته می‌شود تا حلقه‌ی تصویر پیش نیاید.
