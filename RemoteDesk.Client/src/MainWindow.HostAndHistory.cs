@@ -44,9 +44,9 @@ public partial class MainWindow : Window
         {
             // حالتِ «فقط رله» فقط در حالتِ تشخیصی قابلِ ویرایش است؛ ولی اگر روش قبلاً روشن
             // مانده بود (مثلاً برنامه هنگامِ تست بسته شده)، پاکش می‌کنیم تا مسیرِ عادی برگردد.
-            _forceRelayUi = true;
+            _forceRelayUiUpdating = true;
             if (ForceRelayCheck != null) ForceRelayCheck.IsChecked = false;
-            _forceRelayUi = false;
+            _forceRelayUiUpdating = false;
             _book.Data.ForceRelay = false;
             // A failed save is ignored; the setting stays off in memory for this run.
             try { _book.Save(); } catch { }

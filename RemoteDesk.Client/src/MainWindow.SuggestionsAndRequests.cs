@@ -502,7 +502,7 @@ public partial class MainWindow
     /// <summary>تغییرِ حالتِ تستِ «فقط رله» — ذخیره در تنظیمات و نمایشِ وضعیت.</summary>
     private void OnForceRelayChanged(object sender, RoutedEventArgs e)
     {
-        if (_forceRelayUi || _book == null) return;
+        if (_forceRelayUiUpdating || _book == null) return;
         var on = ForceRelayCheck.IsChecked == true;
         _book.Data.ForceRelay = on;
         _book.Save();

@@ -69,7 +69,7 @@ public partial class MainWindow : Window
 
     private Task? _lastChallengeTask;
 
-    private bool _forceRelayUi;
+    private bool _forceRelayUiUpdating;
 
     // ناظر: منتظرِ پذیرش هاست برای اتصال
     private DispatcherTimer? _pendingTimer;

@@ -59,9 +59,9 @@ namespace RemoteDesk.Client
             LoadGatewayUi();
             // Setting IsChecked raises the checkbox events; the flag is held only around this
             // assignment.
-            _forceRelayUi = true;
+            _forceRelayUiUpdating = true;
             ForceRelayCheck.IsChecked = _book.Data.ForceRelay;
-            _forceRelayUi = false;
+            _forceRelayUiUpdating = false;
 
             ClientGuard.Blocked += (ip, kind) =>
             {
