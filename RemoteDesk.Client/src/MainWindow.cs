@@ -346,13 +346,13 @@ public partial class MainWindow : Window
     // آیا سرور از چالش احراز هویت پشتیبانی می‌کند
     private volatile bool _serverSupportsChallenge = true;
 
-    // راز چالش موقت
+    // راز احراز هویت نشست برای هر بیننده
     private readonly Dictionary<string, (string Hash, DateTime At)> _authSecrets = new();
 
     private readonly Dictionary<string, string> _tokenViewer = new(); // token → viewerId (میزبان)
     private readonly Dictionary<string, string> _viewerAuthSecrets = new(); // peerId → راز موقت
 
-    // راز احراز هویت نشست برای هر بیننده
+    // راز چالش موقت
     private readonly Dictionary<string, string> _authChallenges = new();
 
     // آخرین زمانِ دیده‌شدنِ هر اتصالِ در انتظار
