@@ -49,8 +49,8 @@ public sealed class FileTransfer
     private long _markTick, _markBytes, _markLimit;
 
     /// <summary>Queues the file; the task completes when it has been sent (or failed).</summary>
-    public Task SendFile(string path, Action<SessionMessageType, byte[]> send, string? clipTag = null)
-        => Enqueue(ct => SendOne(path, send, clipTag, ct));
+    public Task SendFile(string path, Action<SessionMessageType, byte[]> send, string? tag = null)
+        => Enqueue(ct => SendOne(path, send, tag, ct));
 
     /// <summary>Sends the files of a clipboard offer as one group (directories are made by the paste itself).</summary>
     public void SendClipboardEntries(List<ClipEntry> entries, Action<SessionMessageType, byte[]> send)

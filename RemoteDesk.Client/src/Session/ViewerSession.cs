@@ -1045,7 +1045,7 @@ public sealed class ViewerSession : IDisposable
     public void SendSas() => Send(SessionMessageType.SendSas, Array.Empty<byte>());
 
     /// <summary>ارسال فایل از طرف بیننده به میزبان.</summary>
-    public void SendFile(string path) => _files.SendFile(path, Send, clipTag: null);
+    public void SendFile(string path) => _files.SendFile(path, Send, tag: null);
 
     // ===== فایل‌منیجرِ تک‌پنجره (سمت بیننده) =====
     private static int _nextReqId;
@@ -1073,7 +1073,7 @@ public sealed class ViewerSession : IDisposable
         var tag = $"FEput{id}|{remoteDir}|{fileName}";
         // The put request is sent before the file data that carries the matching tag.
         Send(SessionMessageType.RemotePutFile, RemotePutFilePayload.Encode(id, remoteDir));
-        _files.SendFile(localPath, Send, clipTag: tag);
+        _files.SendFile(localPath, Send, tag: tag);
         return id;
     }
 
@@ -1133,7 +1133,7 @@ public sealed class ViewerSession : IDisposable
                     var putId = NextRequestId();
                     Send(SessionMessageType.RemotePutFile, RemotePutFilePayload.Encode(putId, remoteParent));
                     var tag = $"FEput{putId}|{remoteParent}|{name}";
-                    _files.SendFile(fullSrc, Send, clipTag: tag);
+                    _files.SendFile(fullSrc, Send, tag: tag);
                 }
             }
             // The caller holds the id: a failure is reported under it.
