@@ -606,7 +606,7 @@ public sealed class ViewerSession : IDisposable
                 // legacy retry.
                 _gotDirectChallenge = true;
                 string nonce = System.Text.Encoding.ASCII.GetString(payload);
-                string proof = PasswordHasher.FormatProof(nonce, PasswordHasher.ComputeProof(_passwordHash, nonce, "direct", "direct"));
+                string proof = PasswordHasher.FormatProof(nonce, PasswordHasher.ComputeProof(_passwordHash, nonce, PasswordHasher.DirectId, PasswordHasher.DirectId));
                 _channel?.Send(SessionMessageType.ChallengeResponse, System.Text.Encoding.ASCII.GetBytes(proof));
                 break;
             case SessionMessageType.EndSession:
