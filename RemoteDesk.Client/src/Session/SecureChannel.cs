@@ -21,7 +21,7 @@ namespace RemoteDesk.Client.Session;
 /// اگر رمزنگاری ممکن نباشد (این سیستم یا طرفِ مقابل آن را ندارد، یا تبادلِ کلید نرسد)، جلسه
 /// فقط با تأییدِ صریحِ کاربر (یا حالتِ سازگاریِ ناامن) بدونِ رمزنگاری ادامه می‌یابد؛ وگرنه قطع می‌شود.
 /// </summary>
-public sealed partial class SecureChannel : IMessageChannel
+public sealed class SecureChannel : IMessageChannel
 {
     /// <summary>
     /// آیا این ویندوز رمزنگاریِ AES-GCM دارد؟
