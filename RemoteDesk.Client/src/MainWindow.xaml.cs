@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using RemoteDesk.Client.Services;
 using RemoteDesk.Client.Session;
+using RemoteDesk.Shared;
 using RemoteDesk.Shared.Gateway;
 
 namespace RemoteDesk.Client
@@ -207,7 +208,7 @@ namespace RemoteDesk.Client
                 _listener.PasswordValidator = hash => _security?.IsPasswordValid(hash) ?? false;
                 // Returns the password carried by a valid proof, or null when the proof fails or
                 // _security is not ready.
-                _listener.DirectProofValidator = (nonce, proof) => _security != null && _security.VerifyProof(nonce, "direct", "direct", proof, out var pw) ? pw : null;
+                _listener.DirectProofValidator = (nonce, proof) => _security != null && _security.VerifyProof(nonce, PasswordHasher.DirectId, PasswordHasher.DirectId, proof, out var pw) ? pw : null;
                 _listener.AuthSecretForToken = AuthSecretForToken;
                 // Runs on the listener's thread and blocks it until the dialog closes or 50 s
                 // pass. With interactive approval off, every direct connection is refused without
