@@ -142,11 +142,11 @@ public partial class RemoteSessionWindow : Window
 
     private void ApplyPreferences()
     {
-        if (LoadPreference?.Invoke("cursor") is bool cursor) _view.CursorMenuItem.IsChecked = cursor;
-        if (LoadPreference?.Invoke("clipboard") is bool clipboard) _view.ClipboardMenuItem.IsChecked = clipboard;
+        if (LoadPreference?.Invoke("cursor") is bool cursor) _view.CursorCheck.IsChecked = cursor;
+        if (LoadPreference?.Invoke("clipboard") is bool clipboard) _view.ClipboardCheck.IsChecked = clipboard;
         // Click is raised only by the user, not by the settings applied above.
-        _view.CursorMenuItem.Click += (_, _) => SavePreference?.Invoke("cursor", _view.CursorMenuItem.IsChecked == true);
-        _view.ClipboardMenuItem.Click += (_, _) => SavePreference?.Invoke("clipboard", _view.ClipboardMenuItem.IsChecked == true);
+        _view.CursorCheck.Click += (_, _) => SavePreference?.Invoke("cursor", _view.CursorCheck.IsChecked == true);
+        _view.ClipboardCheck.Click += (_, _) => SavePreference?.Invoke("clipboard", _view.ClipboardCheck.IsChecked == true);
         AutoPasteCheck.IsChecked = LoadAutoPastePreference?.Invoke() == true;
         _view.AutoPasteFiles = AutoPasteCheck.IsChecked == true;
     }
