@@ -19,15 +19,6 @@ namespace RemoteDesk.Client.Session;
 /// </summary>
 public sealed class FeedbackWindow : Window
 {
-    /// <summary>
-    /// Three files of 2 MB each would be 6,291,456 bytes, which is more than the 5,242,880-byte
-    /// total limit. The total limit can therefore reject a third file that passes the per-file
-    /// limit.
-    /// </summary>
-    private const int MaxFiles = 3;
-    private const long MaxFileBytes = 2 * 1024 * 1024;
-    private const long MaxTotalBytes = 5 * 1024 * 1024;
-
     private readonly FeedbackClient _api;
     private readonly string? _token;      // اگر کاربر وارد شده باشد و فعال
     private readonly string _deviceId;
@@ -123,7 +114,7 @@ public sealed class FeedbackWindow : Window
         root.Children.Add(_body);
 
         // پیوست‌ها
-        root.Children.Add(Label($"پیوست (اختیاری): تا {MaxFiles} فایل، هر کدام حداکثر ۲ مگابایت — تصویر، PDF یا متن"));
+        root.Children.Add(Label($"پیوست (اختیاری): تا {FeedbackClient.MaxFiles} فایل، هر کدام حداکثر ۲ مگابایت — تصویر، PDF یا متن"));
         _files.Height = 70;
         root.Children.Add(_files);
         var fileRow = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 6, 0, 0) };
@@ -235,7 +226,7 @@ public sealed class FeedbackWindow : Window
             // Reaching the count limit ends the loop. The other rejections only skip that file.
             // Each ShowStatus call overwrites the previous one, so only the last message stays
             // visible.
-            if (_attachments.Count >= MaxFiles) { ShowStatus($"حداکثر {MaxFiles} پیوست مجاز است."); break; }
+            if (_attachments.Count >= FeedbackClient.MaxFiles) { ShowStatus($"حداکثر {FeedbackClient.MaxFiles} پیوست مجاز است."); break; }
             var ext = Path.GetExtension(path).ToLowerInvariant();
             if (!FeedbackClient.AllowedExtensions.Contains(ext))
             {
@@ -243,14 +234,14 @@ public sealed class FeedbackWindow : Window
                 continue;
             }
             var info = new FileInfo(path);
-            if (info.Length > MaxFileBytes)
+            if (info.Length > FeedbackClient.MaxFileBytes)
             {
                 ShowStatus($"حجمِ «{info.Name}» بیشتر از ۲ مگابایت است.");
                 continue;
             }
             // Two accepted 2 MB files (4,194,304 bytes) plus a 1.5 MB file make 5,767,168 bytes.
             // That is over MaxTotalBytes, so the third file is skipped.
-            if (_attachments.Sum(a => (long)a.Data.Length) + info.Length > MaxTotalBytes)
+            if (_attachments.Sum(a => (long)a.Data.Length) + info.Length > FeedbackClient.MaxTotalBytes)
             {
                 ShowStatus("مجموعِ حجمِ پیوست\u200Cها بیشتر از ۵ مگابایت می\u200Cشود.");
                 continue;
@@ -320,7 +311,7 @@ public sealed class FeedbackWindow : Window
         // This copies the list, so the log attachment never enters _attachments. A retry after a
         // failed send rebuilds it instead of adding a second log.
         var files = new List<FeedbackClient.Attachment>(_attachments);
-        if (_attachLog.IsChecked == true && files.Count < MaxFiles)
+        if (_attachLog.IsChecked == true && files.Count < FeedbackClient.MaxFiles)
         {
             var log = AppLog.Dump();
             var bytes = System.Text.Encoding.UTF8.GetBytes(log);
@@ -329,7 +320,7 @@ public sealed class FeedbackWindow : Window
             if (bytes.Length > 1_500_000) bytes = bytes[^1_500_000..];
             // The log counts toward MaxFiles and MaxTotalBytes. If either limit is reached it is
             // left out without any message. An empty log is never attached.
-            if (bytes.Length > 0 && files.Sum(a => (long)a.Data.Length) + bytes.Length <= MaxTotalBytes)
+            if (bytes.Length > 0 && files.Sum(a => (long)a.Data.Length) + bytes.Length <= FeedbackClient.MaxTotalBytes)
                 files.Add(new FeedbackClient.Attachment($"peldenor-log-{DateTime.Now:yyyyMMdd-HHmm}.txt", bytes));
         }
 
