@@ -91,7 +91,7 @@ public sealed class ClipboardBridge : IDisposable
     /// These private messages carry no data; each handler reads the value that is pending under
     /// _setLock when it runs, so only the most recent request is applied.
     /// </summary>
-    private const uint WM_APP_SET = 0x8001;
+    private const uint WM_APP_SET_TEXT = 0x8001;
     private const uint WM_APP_SET_FILES = 0x8002;
     private const uint WM_APP_OFFER_DELAYED = 0x8003;
     private const uint WM_APP_SET_VIRTUAL = 0x8004;
@@ -205,7 +205,7 @@ public sealed class ClipboardBridge : IDisposable
         if (!_running || _hwnd == IntPtr.Zero) return;
         // Null is stored as an empty string.
         lock (_setLock) { _pendingText = text ?? ""; _pendingFiles = null; }
-        PostMessage(_hwnd, WM_APP_SET, IntPtr.Zero, IntPtr.Zero);
+        PostMessage(_hwnd, WM_APP_SET_TEXT, IntPtr.Zero, IntPtr.Zero);
     }
 
     /// <summary>فایل/پوشهٔ دریافتی را روی کلیپ‌بورد محلی بگذارد.</summary>
@@ -316,7 +316,7 @@ public sealed class ClipboardBridge : IDisposable
                     break;
                 }
 
-            case WM_APP_SET:
+            case WM_APP_SET_TEXT:
                 {
                     string text;
                     // The value is copied under the lock, and the write happens outside it, so
