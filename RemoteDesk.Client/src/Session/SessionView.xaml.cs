@@ -407,8 +407,8 @@ public partial class SessionView : UserControl
         // Indices follow the item order in SizeModeCombo.
         _sizeMode = SizeModeCombo.SelectedIndex switch
         {
-            1 => SizeMode.Actual,
-            2 => SizeMode.Custom,
+            (int)SizeMode.Actual => SizeMode.Actual,
+            (int)SizeMode.Custom => SizeMode.Custom,
             _ => SizeMode.Fit
         };
         ZoomPanel.Visibility = _sizeMode == SizeMode.Custom ? Visibility.Visible : Visibility.Collapsed;
