@@ -57,7 +57,7 @@ public class MigratingChannelTests
         using var hostCoord = new UpgradeCoordinator(host, (_, _) => { }, () => { });
         // The viewer's answer reaches the host as the session's read loop hands it on.
         using var viewerCoord = new UpgradeCoordinator(viewer,
-            (type, p) => { if (type == SessionMessageType.UpgradeAccept) hostCoord.OnAcceptReceived(p[0] == 1); }, () => { });
+            (type, p) => { if (type == SessionMessageType.UpgradeAccept) Task.Run(() => hostCoord.OnAcceptReceived(p[0] == 1)); }, () => { });
         hostCoord.OfferCandidate(direct, "direct");
         viewerCoord.OfferCandidate(directPeer, "direct");
 
