@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO.Pipes;
+using System.Runtime.InteropServices;
 using RemoteDesk.Client.Services;
 using Xunit;
 
@@ -6,9 +8,16 @@ namespace RemoteDesk.Tests.Services;
 
 public class AgentPipeClientTests
 {
+    [DllImport("libc", SetLastError = true)]
+    private static extern int setsid();
+
     [Fact]
     public async Task A_bad_length_from_the_agent_closes_the_pipe_and_connects_again()
     {
+        // A container may start the tests in session 0 (its session leader outside the pid
+        // namespace), which the client refuses as the services' session: a session of their own
+        // stands in for a user's.
+        if (Process.GetCurrentProcess().SessionId <= 0) Assert.NotEqual(-1, setsid());
         NamedPipeServerStream Agent() => new(AgentIpc.PipeName(), PipeDirection.InOut, 2, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         using var first = Agent();
         using var client = new AgentPipeClient();
