@@ -568,8 +568,7 @@ public sealed class ClipboardBridge : IDisposable
         uint seq = GetClipboardSequenceNumber();
         if (wrote) lock (s_seqLock)
         {
-            // A repeated number is not added twice. This happens when a write never opened the
-            // clipboard and so did not change the sequence number.
+            // A repeated number is not added twice.
             if (s_ownSeqs.Last?.Value != seq) s_ownSeqs.AddLast(seq);
             while (s_ownSeqs.Count > 64) s_ownSeqs.RemoveFirst();
         }

@@ -8,7 +8,7 @@ namespace RemoteDesk.Tests.Services;
 
 public class AgentPipeClientTests
 {
-    [DllImport("libc", SetLastError = true)]
+    [DllImport("libc")]
     private static extern int setsid();
 
     [Fact]
